@@ -1,0 +1,19 @@
+using Rendario.Applications.Common.Omp.Interface;
+using Rendario.Applications.Common.Types;
+
+namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
+{
+    /// <summary>
+    /// Read-only wrapper that routes diameter and name reads through the logging calls.
+    /// </summary>
+    internal class LoggingAperture : AbstractionBase
+    {
+        private readonly IAperture aperture;
+
+        public LoggingAperture(IAperture aperture) => this.aperture = aperture;
+
+        public double Diameter => CallFunc(nameof(Diameter), (() => this.aperture.Diameter));
+
+        public string Name => CallFunc(nameof(Name), (() => this.aperture.Name));
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Rendario.Applications.Common.Omp.Interface;
+using Rendario.Applications.Common.Tasks.Interfaces;
+using Rendario.Applications.Common.Types;
+
+namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
+{
+    /// <summary>
+    /// Column wrapper. Mechanisms are read once at construction, so mechanisms added later are not
+    /// seen.
+    /// </summary>
+    internal class LoggingColumn : AbstractionBase
+    {
+        private readonly IColumn next;
+
+        internal LoggingColumn(IColumn next)
+        {
+            this.next = next;
+            this.ApertureMechanisms = (IList<LoggingApertureMechanism>) new List<LoggingApertureMechanism>();
+            this.FillApertureMechanisms();
+        }
+
+        /// <summary>
+        /// Handlers go straight to the wrapped column and are not logged.
+        /// </summary>
+        public event EventHandler<EventArgs<IColumnMode>> ColumnModeChanged
+        {
+            add => this.next.ColumnModeChanged += value;
+            remove => this.next.ColumnModeChanged -= value;
+        }
+
+        public ColumnMode Mode
+        {
+            get => CallFunc(nameof(Mode), (Func<ColumnMode>) (() => this.next.Mode));
+            set => CallAction(nameof(Mode),
+                new Action<ColumnMode>((v => this.next.Mode = v)), value);
+        }
+
+        public Vector FullScanFieldOfViewAsVector
+        {
+            get => CallFunc(nameof(FullScanFieldOfViewAsVector),
+                (Func<Vector>) (() => this.next.FullScanFieldOfViewAsVector));
+            set => CallAction(nameof(FullScanFieldOfViewAsVector),
+                new Action<Vector>((v => this.next.FullScanFieldOfViewAsVector = v)), value);
+        }
+
+        public double ScanRotation
+        {
+            get => CallFunc(nameof(ScanRotation), (Func<double>) (() => this.next.ScanRotation));
+            set => CallAction(nameof(ScanRotation),
+                new Action<double>((v => this.next.ScanRotation = v)), value);
+        }
+
+        public IList<LoggingApertureMechanism> ApertureMechanisms { get; }
+
+        /// <summary>
+        /// Null when the column has no C2 mechanism.
+        /// </summary>
+        public LoggingApertureMechanism C2ApertureMechanism =>
+            this.ApertureMechanisms.FirstOrDefault<LoggingApertureMechanism>((Func<LoggingApertureMechanism, bool>) (x =>
+                x.Id == ApertureMechanismId.C2));
+
+        private void FillApertureMechanisms()
+        {
+            this.ApertureMechanisms.Clear();
+            foreach (IApertureMechanism apertureMechanism in
+                     CallFunc("ApertureMechanisms",
+                         (Func<IList<IApertureMechanism>>) (() => (IList<IApertureMechanism>) this.next.ApertureMechanisms)))
+            {
+                LoggingApertureMechanism apertureMechanism1 =
+                    new LoggingApertureMechanism(apertureMechanism);
+                this.ApertureMechanisms.Add(apertureMechanism1);
+            }
+        }
+    }
+}

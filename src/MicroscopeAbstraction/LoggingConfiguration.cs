@@ -1,0 +1,26 @@
+using Rendario.Applications.Common.Omp.Interface;
+using Rendario.Applications.Common.Tasks.Interfaces;
+
+namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
+{
+    /// <summary>
+    /// Read-only configuration queries, each passed through the base logging call.
+    /// </summary>
+    internal class LoggingConfiguration : AbstractionBase
+    {
+        private readonly IConfiguration next;
+
+        public LoggingConfiguration(IConfiguration next) => this.next = next;
+
+        public bool StemAvailable =>
+            CallFunc(nameof(StemAvailable), (() => this.next.StemAvailable));
+
+        public MicroscopeType ProductFamily => CallFunc(nameof(ProductFamily), (() => this.next.ProductFamily));
+
+        public string ProductVersion =>
+            CallFunc(nameof(ProductVersion), (() => this.next.ProductVersion));
+
+        public CondenserLensSystem CondenserLensSystem => CallFunc(nameof(CondenserLensSystem),
+            (() => this.next.CondenserLensSystem));
+    }
+}

@@ -1,0 +1,30 @@
+using Rendario.Applications.Common.Omp.Interface;
+using Rendario.Applications.Common.Services;
+
+namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
+{
+	/// <summary>
+	/// Wraps IOptics for the blanking check and energy filter access.
+	/// </summary>
+	public class LoggingOptics : AbstractionBase
+	{
+		private readonly IOptics next;
+
+		public LoggingOptics(IOptics next)
+		{
+			this.next = next;
+		}
+
+		public bool IsBeamBlanked()
+		{
+			return CallFunc(nameof(IsBeamBlanked), () => next.IsBeamBlanked());
+		}
+
+		public IEnergyFilter EnergyFilter()
+		{
+			// Exposed as a method even though the wrapped member is a property, so every access is
+			// logged as a call.
+			return CallFunc(nameof(EnergyFilter), () => next.Energyfilter);
+		}
+	}
+}
