@@ -1,7 +1,6 @@
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager;
 
 using Rendario.Applications.Common.Services;
-using Rendario.Applications.Common.Services.Extensions;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
@@ -1162,13 +1161,13 @@ public class AcquisitionParametersStem : AcquisitionParametersBase, IAcquisition
 
         this.CameraLength = preset.Optics.Cameralength;
 
-        // The convergence angle and its range are kept only with the advanced condenser, and are
+        // The convergence angle and its range are kept only with the three-lens condenser, and are
         // cleared otherwise.
-        this.BeamConvergenceAngle = preset.Optics.BeamConvergence == null || microscope.CondenserLensSystem != CondenserLenses.AdvancedCondenser
+        this.BeamConvergenceAngle = preset.Optics.BeamConvergence == null || microscope.CondenserLensSystem != CondenserLensSystem.ThreeLenses
             ? null
             : Angle.FromRadians(preset.Optics.BeamConvergence.Value);
 
-        this.BeamConvergenceAngleRange = microscope.CondenserLensSystem == CondenserLenses.AdvancedCondenser
+        this.BeamConvergenceAngleRange = microscope.CondenserLensSystem == CondenserLensSystem.ThreeLenses
             ? microscope.AcquisitionStem.ToBeamConvergenceAngleRange(preset.Optics.IlluminationProbeSubMode)
             : (BeamConvergenceAngleRange?)null;
 

@@ -7,7 +7,6 @@ using Rendario.Applications.AutoFunctions.Datamodel;
 using Rendario.Applications.Common.Services;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions;
-using Rendario.Applications.Perseus.Plugin.TEM.Manager.Extensions;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties;
 using Rendario.SharedObjects;
@@ -1014,7 +1013,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             MagnificationMode = selectedMagnification.MagnificationMode;
 
             // for TecnaiG
-            IlluminatedArea = microscope.CondenserLensSystem == CondenserLensSystem.OneLens && preset.Optics.BeamDiameter != null && preset.Optics.BeamDiameter != 0 ? preset.Optics.BeamDiameter : default(double?);
+            IlluminatedArea = microscope.CondenserLensSystem == CondenserLensSystem.ThreeLenses && preset.Optics.BeamDiameter != null && preset.Optics.BeamDiameter != 0 ? preset.Optics.BeamDiameter : default(double?);
 
             //for TecnaiNG
             Intensity = microscope.CondenserLensSystem == CondenserLensSystem.TwoLenses ? preset.Optics.Intensity : default(double?);

@@ -1,8 +1,6 @@
-using Rendario.Applications.Perseus.Plugin.TEM.Manager.Extensions;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 using Maps.Plugins.Interfaces;
-using Properties = Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties.Resources;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 {
@@ -32,14 +30,14 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // .Value and throws InvalidOperationException when the value is null.
             if (!acqParams.DigitalCorrectionEnabled.HasValue)
             {
-                AddError(Properties.TemAcquisitionJobEngine_DigitalCorrectionEnabledRequired);
+                AddError(Properties.Resources.TemAcquisitionJobEngine_DigitalCorrectionEnabledRequired);
             }
 
             // The tile set model is built only when correction is enabled, because &&
             // short-circuits.
             if (acqParams.DigitalCorrectionEnabled.Value && !new DigitalCorrectionModel(tileLayer, acqParams).IsTileSetAlreadyCorrected())
             {
-                AddError(Properties.TemAcquisitionJobEngine_ThrowIfDigitalCorrectionNotPrepared_TileSetNotPreparedAccordingly);
+                AddError(Properties.Resources.TemAcquisitionJobEngine_ThrowIfDigitalCorrectionNotPrepared_TileSetNotPreparedAccordingly);
             }
 
             return this;
@@ -54,7 +52,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // chained before the errors are read.
             if (microscope.Column.ColumnValvesAreClosed)
             {
-                AddError(Properties.TemAcquisitionJobEngine_ThrowIfColumnValvesAreClosed_ColumnValvesAreClosed);
+                AddError(Properties.Resources.TemAcquisitionJobEngine_ThrowIfColumnValvesAreClosed_ColumnValvesAreClosed);
             }
             return this;
         }
@@ -69,7 +67,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // CheckCorrectInstrumentMode checks whether it is in that mode now.
             if (!microscope.IsModeSupported(instrumentMode))
             {
-                AddError(string.Format(Properties.TileAcquisitionJobEngineSteps_ThrowIfInstrumentModeNotAvailable_CannotAcquireBecauseModeIsNotAvailableOnMicroscope,
+                AddError(string.Format(Properties.Resources.TileAcquisitionJobEngineSteps_ThrowIfInstrumentModeNotAvailable_CannotAcquireBecauseModeIsNotAvailableOnMicroscope,
                     instrumentMode.GetEnumDescription()));
             }
             return this;
@@ -79,7 +77,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         {
             if (microscope.InstrumentMode != instrumentMode)
             {
-                AddError(string.Format(Properties.TileAcquisitionJobEngineSteps_ThrowIfInWrongInstrumentMode_MicroscopeIsNotInInstrumentMode, instrumentMode.GetEnumDescription()));
+                AddError(string.Format(Properties.Resources.TileAcquisitionJobEngineSteps_ThrowIfInWrongInstrumentMode_MicroscopeIsNotInInstrumentMode, instrumentMode.GetEnumDescription()));
             }
             return this;
         }
@@ -131,31 +129,31 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         {
             // A set illuminated area needs three-lens mode and a set intensity needs two-lens
             // mode, so having both set always yields one error.
-            if (acquisitionParameters.IlluminatedArea.HasValue && microscope.CondenserMode != CondenserMode.Illuminated3Lenses)
+            if (acquisitionParameters.IlluminatedArea.HasValue && microscope.CondenserMode != CondenserMode.ThreeLenses)
             {
-                AddError(Properties.TileAcquisitionJobEngineSteps_ThrowIfInWrongCondenserMode_Enable3CondenserLensesToAcquireTileSet);
+                AddError(Properties.Resources.TileAcquisitionJobEngineSteps_ThrowIfInWrongCondenserMode_Enable3CondenserLensesToAcquireTileSet);
             }
             if (acquisitionParameters.Intensity.HasValue && microscope.CondenserMode != CondenserMode.TwoLenses)
             {
-                AddError(Properties.TileAcquisitionJobEngineStepsTemEftem_ThrowIfInWrongCondenserMode_Enable2CondenserLenses);
+                AddError(Properties.Resources.TileAcquisitionJobEngineStepsTemEftem_ThrowIfInWrongCondenserMode_Enable2CondenserLenses);
             }
         }
         private void CheckCorrectCondenserMode(IAcquisitionParametersStem acquisitionParameters)
         {
             // On a three-lens condenser system, STEM needs three-lens mode no matter what the
             // parameters say.
-            if (microscope.CondenserLensSystem == CondenserLensSystem.ThreeLens && microscope.CondenserMode != CondenserMode.Illuminated3Lenses)
+            if (microscope.CondenserLensSystem == CondenserLensSystem.ThreeLenses && microscope.CondenserMode != CondenserMode.ThreeLenses)
             {
                 AddError(InstrumentMode.Stem.GetEnumDescription() + " " +
-                         Properties.ThrowIfInWrongCondenserMode_TwoLensAcquisitionOnThreeLensSystemNotSupported + "\n" +
-                         Properties.TileAcquisitionJobEngineSteps_ThrowIfInWrongCondenserMode_Enable3CondenserLensesToAcquireTileSet);
+                         Properties.Resources.ThrowIfInWrongCondenserMode_TwoLensAcquisitionOnThreeLensSystemNotSupported + "\n" +
+                         Properties.Resources.TileAcquisitionJobEngineSteps_ThrowIfInWrongCondenserMode_Enable3CondenserLensesToAcquireTileSet);
             }
             // If both checks fail, the same "enable 3 lenses" message is added twice.
             if (acquisitionParameters.BeamConvergenceAngle.HasValue || acquisitionParameters.BeamConvergenceAngleRange.HasValue)
             {
-                if (microscope.CondenserMode != CondenserMode.Illuminated3Lenses)
+                if (microscope.CondenserMode != CondenserMode.ThreeLenses)
                 {
-                    AddError(Properties.TileAcquisitionJobEngineSteps_ThrowIfInWrongCondenserMode_Enable3CondenserLensesToAcquireTileSet);
+                    AddError(Properties.Resources.TileAcquisitionJobEngineSteps_ThrowIfInWrongCondenserMode_Enable3CondenserLensesToAcquireTileSet);
                 }
             }
         }

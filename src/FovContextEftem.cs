@@ -36,7 +36,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         }
 
         /// <inheritdoc />
-        protected override bool Equals(FovContext other)
+        public override bool IsContentEqualTo(FovContext other)
         {
             FovContextEftem otherTem = other as FovContextEftem;
             // Uses the overloaded == declared below, so a null or non-EFTEM context compares as

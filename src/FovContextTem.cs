@@ -36,7 +36,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         }
 
         /// <inheritdoc />
-        protected override bool Equals(FovContext other)
+        public override bool IsContentEqualTo(FovContext other)
         {
             FovContextTem otherTem = other as FovContextTem;
             // The overloaded == below handles null, so a null or non-TEM context is unequal

@@ -3,6 +3,7 @@ using Maps.Plugins.Interfaces;
 using Maps.Plugins.Services;
 using Maps.UsageTracking;
 using System.ServiceProcess;
+using Maps.LoggingService;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 {
@@ -69,7 +70,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 }
                 catch (Exception exception)
                 {
-                    Log.Error("Failed to start Brimerel Scientific Maps Data Exchange Service.", exception);
+                    Log.Error(this, "Failed to start Brimerel Scientific Maps Data Exchange Service.", exception);
                 }
             }
             // The state is reloaded even after a failure, so CurrentServiceState reflects the real
@@ -94,7 +95,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 }
                 catch (Exception exception)
                 {
-                    Log.Error("Failed to stop Brimerel Scientific Maps Data Exchange Service.", exception);
+                    Log.Error(this, "Failed to stop Brimerel Scientific Maps Data Exchange Service.", exception);
                 }
             }
             ReloadServiceState();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 #if !NETCORE
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
@@ -8,7 +9,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
     /// </summary>
     public struct HashCode
     {
-        private readonly int value;
+        private int value;
 
         private HashCode(int val)
         {
@@ -37,6 +38,27 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         public HashCode And<T>(T item)
         {
             return new HashCode(CombineHashCodes(value, GetHashCode(item)));
+        }
+
+        /// <summary>
+        /// Adds the hash of an object to this hash, as System.HashCode does.
+        /// </summary>
+        public void Add<T>(T item)
+        {
+            value = CombineHashCodes(value, GetHashCode(item));
+        }
+
+        /// <summary>
+        /// Adds the hash the comparer gives for an object; a null object adds 0.
+        /// </summary>
+        public void Add<T>(T item, IEqualityComparer<T> comparer)
+        {
+            value = CombineHashCodes(value, item != null ? comparer.GetHashCode(item) : 0);
+        }
+
+        public int ToHashCode()
+        {
+            return value;
         }
 
         private static int CombineHashCodes(int h1, int h2)

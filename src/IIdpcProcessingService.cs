@@ -1,4 +1,3 @@
-using Rendario.Applications.Perseus.Plugin.TEM.Manager.Exceptions;
 using Maps.Plugins.Interfaces;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager

@@ -72,7 +72,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         /// </summary>
         /// <param name="tileLayer"></param>
         /// <returns></returns>
-        (ITemAcquisitionParameters tileLayerParameters, InstrumentMode tileLayerParametersMode) GetTileLayerParametersWithMode(ILayer tileLayer);
+        (ITemAcquisitionParameters parameters, InstrumentMode instrumentMode) GetTileLayerParametersWithMode(ILayer tileLayer);
 
         /// <summary>
         /// Checks whether there are non critical acquisition warnings available which depends on the external context the tile layer got acquired in

@@ -3,7 +3,6 @@ using Rendario.Applications.Perseus.Project;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Data;
 using Maps.Plugins.Interfaces;
-using Maps.Plugins.Interfaces.Jobs;
 using Maps.Plugins.Interfaces.Services.JobControl;
 using System;
 

@@ -1,5 +1,4 @@
 using System;
-using Rendario.Applications.Perseus.Plugin.TEM.Data;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Interfaces;
 

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using Rendario.Applications.Common.TilingMath;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Types;
-using Maps.Common.Exceptions;
 using Plane = Rendario.Applications.Common.TilingMath.Plane;
+using Length = Rendario.Types.Length;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 {

@@ -84,10 +84,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             return MagnificationIndex;
         }
 
-        public TemMagnification ToMagnification()
+        public Rendario.SharedObjects.TemMagnification ToMagnification()
         {
             HighMagnificationSubMode? mag = ToSharedObjectsSubMode(MagnificationMode);
-            return new TemMagnification(MagnificationIndex, mag);
+            return new Rendario.SharedObjects.TemMagnification(MagnificationIndex, mag);
         }
 
         private static HighMagnificationSubMode? ToSharedObjectsSubMode(MagnificationModeTem magnificationMode)

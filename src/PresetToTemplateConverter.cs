@@ -34,9 +34,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 // had before.
                 return false;
             }
-            // Clears first so that nothing from an earlier conversion leaks into this template;
+            // Starts a new template first so that nothing from an earlier conversion leaks into it;
             // the builder is shared between calls.
-            templateBuilder.ClearTemplate()
+            templateBuilder.CreateTemplate()
                 .WithBasics(templateName, mode)
                 .WithDefaultTileLayerProperties()
                 .WithAcquisitionParameters(acqParams);

@@ -9,6 +9,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         Atlas,
         Overview,
         Template,
-        Exposure
+        Exposure,
+        AllManual
     }
 }

@@ -10,7 +10,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         /// <summary>
         /// Only nano and micro probe map across; any other mode throws NotSupportedException.
         /// </summary>
-        public static ProbeModeTem FromSharedObject(ProbeMode probeMode)
+        public static ProbeModeTem FromSharedObject(this ProbeMode probeMode)
         {
             switch (probeMode)
             {

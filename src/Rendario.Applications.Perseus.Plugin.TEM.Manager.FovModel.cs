@@ -4,7 +4,6 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
     using System.Drawing;
     using System.Linq;
     using Rendario.Applications.Common.CalibrationsAccess;
-    using Rendario.Applications.Common.CalibrationsAccess.PixelCenters;
     using Rendario.Applications.Common.Omp.Interface;
     using Rendario.Applications.Perseus.Base.Types;
     using Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper;
@@ -17,6 +16,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
     using Maps.Plugins.Interfaces.Services;
 
     using InstrumentMode = Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction.InstrumentMode;
+    using IStage = Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction.IStage;
     using LoggingService = Maps.LoggingService.Log;
 
     /// <summary>
@@ -389,11 +389,11 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             return new TilingCorrectionKey(
                         this.microscope.InstrumentMode,
                         cameraName: fovContextForAtlas.CameraName,
-                        magnification: (int)Math.Round(fovContextForAtlas.Magnification, MidpointRounding.AwayFromZero),
+                        magnificationValue: (int)Math.Round(fovContextForAtlas.Magnification, MidpointRounding.AwayFromZero),
                         probeMode: ProbeModeTemConverter.FromSharedObject(currentMicroscopeContext.ProbeMode),
                         magnificationRange: currentMicroscopeContext.OpticalMode == OpticalMode.Imaging ?
-                            MagnificationRange.Imaging :
-                            MagnificationRange.Diffraction
+                            MagnificationRange.HM :
+                            MagnificationRange.LM
                         );
         }
 
@@ -435,11 +435,11 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             TilingCorrectionKey tilingCorrectionKey = new TilingCorrectionKey(
                         this.microscope.InstrumentMode,
                         cameraName: fovContext.CameraName,
-                        magnification: (int)Math.Round(fovContext.Magnification, MidpointRounding.AwayFromZero),
+                        magnificationValue: (int)Math.Round(fovContext.Magnification, MidpointRounding.AwayFromZero),
                         probeMode: ProbeModeTemConverter.FromSharedObject(currentMicroscopeContext.ProbeMode),
                         magnificationRange: currentMicroscopeContext.OpticalMode == OpticalMode.Imaging ?
-                            MagnificationRange.Imaging :
-                            MagnificationRange.Diffraction
+                            MagnificationRange.HM :
+                            MagnificationRange.LM
                         );
 
             return this.ConvertToTilingCorrectedPosition(currentMicroscopeContext, tilingCorrectionKey, stagePosition);

@@ -23,7 +23,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
         /// <summary>
         /// Cancel or failure goes to Stopping; otherwise missing tiles return to Idle with an
-        /// error; all tiles acquired goes to Completing.
+        /// error; all tiles acquired goes to Completed.
         /// </summary>
         internal void EndRunning(bool allTilesAcquired, bool jobCanceled, bool jobFailed)
         {
@@ -35,11 +35,11 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                     return;
                 }
                 this.ChangeState(JobState.Idle);
-                Context.OnError(new InvalidOperationException(Resources.RunningState_EndRunning_FailureInOneOrMoreTilesPleaseRerun), sendMessage: true);
+                Context.OnError(new InvalidOperationException(Resources.RunningState_EndRunning_FailureInOneOrMoreTilesPleaseRerun), proceedWithJobQueue: true);
                 return;
             }
 
-            this.ChangeState(JobState.Completing);
+            this.ChangeState(JobState.Completed);
         }
     }
 }

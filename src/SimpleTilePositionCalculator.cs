@@ -2,6 +2,7 @@ using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Types;
 using Maps.Common.Extensions;
 using Maps.Plugins.Interfaces;
+using Length = Rendario.Applications.Perseus.Base.Types.Length;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 {

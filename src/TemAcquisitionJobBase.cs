@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
-using Rendario.Applications.Perseus.Plugin.Serialization;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties;
 using Rendario.SharedObjects;
 using Newtonsoft.Json;

@@ -1,14 +1,10 @@
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
-using Rendario.Applications.Perseus.Plugin.TEM.Manager.Services;
 using Maps.Common.PerseusBase;
-using Maps.Common.PerseusWarehouse;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.AnalyticsService;
 using Maps.Plugins.Interfaces.Services.JobControl;
 using Maps.Plugins.Services.AnalyticsService;
-using Maps.Plugins.Services.JobEngine;
-using Maps.Plugins.Services.JobFactories;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 {

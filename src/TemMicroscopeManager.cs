@@ -1,3 +1,4 @@
+using Rendario.Applications.Perseus.Base.Types;
 using System.Linq;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager

@@ -630,8 +630,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
         private void StemThrowIfInWrongCondenserMode()
         {
-            if (this.microscope.CondenserLensSystem == CondenserLensSystem.TwoLens &&
-                this.microscope.CondenserMode != CondenserMode.Parallel)
+            if (this.microscope.CondenserLensSystem == CondenserLensSystem.ThreeLenses &&
+                this.microscope.CondenserMode != CondenserMode.ThreeLenses)
             {
                 throw new InvalidOperationException(
                     $"{Helper.EnumExtensions.GetEnumDescription(InstrumentMode.Stem)} {Properties.Resources.ThrowIfInWrongCondenserMode_TwoLensAcquisitionOnThreeLensSystemNotSupported}\n" +
@@ -839,7 +839,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // mode; a value for either one already counts as set.
             if (layerAcqParams.Intensity == null && layerAcqParams.IlluminatedArea == null)
             {
-                if (this.microscope.CondenserMode == CondenserMode.Parallel)
+                if (this.microscope.CondenserMode == CondenserMode.ThreeLenses)
                 {
                     layerAcqParams.IlluminatedArea = this.acquisitionEftem.CurrentIlluminatedArea;
                 }
@@ -864,12 +864,12 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // mode would not apply.
             if (layerAcqParams.FocusMethod == FocusMethod.Fixed || layerAcqParams.FocusMethod == FocusMethod.Interpolated)
             {
-                if (layerAcqParams.Focus == null && (layerAcqParams.PresetType == PresetType.None ||
+                if (layerAcqParams.Focus == null && (layerAcqParams.PresetType == PresetType.Unknown ||
                      layerAcqParams.MagnificationMode == this.acquisitionEftem.CurrentMagnification.MagnificationMode))
                 {
                     layerAcqParams.Focus = this.acquisitionEftem.CurrentFocus;
                 }
-                if (layerAcqParams.ObjectiveExcitation == null && (layerAcqParams.PresetType == PresetType.None ||
+                if (layerAcqParams.ObjectiveExcitation == null && (layerAcqParams.PresetType == PresetType.Unknown ||
                      layerAcqParams.MagnificationMode == this.acquisitionEftem.CurrentMagnification.MagnificationMode))
                 {
                     layerAcqParams.ObjectiveExcitation = this.acquisitionEftem.CurrentObjectiveExcitation;
@@ -971,7 +971,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 layerAcqParams.CameraLength = acquisitionStem.CurrentCameraLength;
             }
 
-            if (this.microscope.CondenserMode == CondenserMode.Parallel)
+            if (this.microscope.CondenserMode == CondenserMode.ThreeLenses)
             {
                 if (layerAcqParams.BeamConvergenceAngle == null)
                 {
@@ -1027,22 +1027,22 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             }
             if (layerAcqParams.FocusMethod == FocusMethod.Fixed || layerAcqParams.FocusMethod == FocusMethod.Interpolated)
             {
-                if (layerAcqParams.IntensityFocus == null && (layerAcqParams.PresetType == PresetType.None ||
+                if (layerAcqParams.IntensityFocus == null && (layerAcqParams.PresetType == PresetType.Unknown ||
                      layerAcqParams.StemMagnificationMode == this.acquisitionStem.CurrentMagnificationModeStem))
                 {
                     layerAcqParams.IntensityFocus = this.acquisitionStem.CurrentIntensityFocus;
                 }
-                if (layerAcqParams.IntensityLens == null && (layerAcqParams.PresetType == PresetType.None ||
+                if (layerAcqParams.IntensityLens == null && (layerAcqParams.PresetType == PresetType.Unknown ||
                      layerAcqParams.StemMagnificationMode == this.acquisitionStem.CurrentMagnificationModeStem))
                 {
                     layerAcqParams.IntensityLens = this.acquisitionStem.CurrentIntensityLens;
                 }
-                if (layerAcqParams.ObjectiveFocus == null && (layerAcqParams.PresetType == PresetType.None ||
+                if (layerAcqParams.ObjectiveFocus == null && (layerAcqParams.PresetType == PresetType.Unknown ||
                      layerAcqParams.StemMagnificationMode == this.acquisitionStem.CurrentMagnificationModeStem))
                 {
                     layerAcqParams.ObjectiveFocus = this.acquisitionStem.CurrentObjectiveFocus;
                 }
-                if (layerAcqParams.ObjectiveExcitation == null && (layerAcqParams.PresetType == PresetType.None ||
+                if (layerAcqParams.ObjectiveExcitation == null && (layerAcqParams.PresetType == PresetType.Unknown ||
                      layerAcqParams.StemMagnificationMode == this.acquisitionStem.CurrentMagnificationModeStem))
                 {
                     layerAcqParams.ObjectiveExcitation = this.acquisitionStem.CurrentObjectiveExcitation;
@@ -1150,7 +1150,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
             if (layerAcqParams.Intensity == null && layerAcqParams.IlluminatedArea == null)
             {
-                if (this.microscope.CondenserMode == CondenserMode.Parallel)
+                if (this.microscope.CondenserMode == CondenserMode.ThreeLenses)
                 {
                     layerAcqParams.IlluminatedArea = this.acquisitionTem.CurrentIlluminatedArea;
                 }
@@ -1171,12 +1171,12 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             }
             if (layerAcqParams.FocusMethod == FocusMethod.Fixed || layerAcqParams.FocusMethod == FocusMethod.Interpolated)
             {
-                if (layerAcqParams.Focus == null && (layerAcqParams.PresetType == PresetType.None ||
+                if (layerAcqParams.Focus == null && (layerAcqParams.PresetType == PresetType.Unknown ||
                      layerAcqParams.MagnificationMode == this.acquisitionTem.CurrentMagnification.MagnificationMode))
                 {
                     layerAcqParams.Focus = this.acquisitionTem.CurrentFocus;
                 }
-                if (layerAcqParams.ObjectiveExcitation == null && (layerAcqParams.PresetType == PresetType.None ||
+                if (layerAcqParams.ObjectiveExcitation == null && (layerAcqParams.PresetType == PresetType.Unknown ||
                      layerAcqParams.MagnificationMode == this.acquisitionTem.CurrentMagnification.MagnificationMode))
                 {
                     layerAcqParams.ObjectiveExcitation = this.acquisitionTem.CurrentObjectiveExcitation;
@@ -1799,12 +1799,12 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         /// <returns>True if the auto function is used otherwise false.</returns>
         private bool IsAutoFunctionUsed(ITemAcquisitionParameters acquisitionParameters, AutoFunctionType autoFunction)
         {
-            // An auto function counts as used only when it is present and its mode is not Off;
+            // An auto function counts as used only when it is present and its mode is not None;
             // null parameters count as not used.
             return acquisitionParameters != null && acquisitionParameters.AutoFunctions.Any(
                 function =>
                     function.Definition.Type == autoFunction &&
-                    function.Settings.Mode != AutoFunctionMode.Off);
+                    function.Settings.Mode != AutoFunctionMode.None);
         }
 
         /// <summary>

@@ -21,6 +21,7 @@ using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Imaging;
 using Maps.Common.Extensions;
 using Rendario.Applications.Perseus.Plugin.TEM.HealthMonitoring;
+using InstrumentMode = Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction.InstrumentMode;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 {

@@ -3,7 +3,6 @@ using System.Linq;
 
 using Maps.Plugins.Interfaces;
 
-using Rendario.Applications.Perseus.Base.Types.Conversions;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
@@ -75,7 +74,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         /// <value>
         /// The lower and upper limits of slit width, given in SI base units of energy, i.e. Joules.
         /// </value>
-        public (double lower, double upper) EnergyFilterSlitWidthRange => acquisitionEftem.EnergyFilter.SlitWidthRange;
+        public (double min, double max) EnergyFilterSlitWidthRange => acquisitionEftem.EnergyFilter.SlitWidthRange;
 
         #region Constructors
 
@@ -120,7 +119,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             acquisition.SetOpticsAndNormalize(modifiedParameters, false);
 
             // If the objective excitation is not defined, define it
-            if (!ObjectiveExcitation.HasValue && FocusMethod != FocusMethod.Manual && FocusMethod != FocusMethod.AutoFocus)
+            if (!ObjectiveExcitation.HasValue && FocusMethod != FocusMethod.None && FocusMethod != FocusMethod.AutoFocus)
             {
                 ObjectiveExcitation = acquisition.CurrentObjectiveExcitation;
             }

@@ -1268,7 +1268,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             {
                 // Only Z is given; the null X and Y leave those axes unchanged. The move is
                 // absolute in specimen coordinates.
-                stage.MoveTo(new Position(null, null, StageZ.Value), StageMoveCoordinateSystem.AbsoluteSpecimen);
+                stage.MoveTo(new Position(null, null, StageZ.Value));
             }	
         }
 

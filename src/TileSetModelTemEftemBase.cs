@@ -5,8 +5,8 @@ using System.Linq;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties;
-using Rendario.Applications.Perseus.Plugin.TEM.Manager.TypeConversion;
 using Maps.Common.Extensions;
 using Maps.Common.Types;
 using Maps.Plugins.Interfaces;
@@ -68,7 +68,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // Changes to stage Z or objective excitation made directly on the parameters, not
             // through this model, still notify focusing listeners.
             if (e.PropertyName == nameof(ITemAcquisitionParameters.StageZ) ||
-                e.PropertyName == nameof(ITemAcquisitionParameters.ObjectiveExcitation))
+                e.PropertyName == nameof(IAcquisitionParametersTemEftem.ObjectiveExcitation))
             {
                 this.OnFocusingParametersChanged();
             }
@@ -936,7 +936,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 throw new ArgumentException(
                     string.Format(
                         Resources.TileSetModel_ThrowIfInWrongInstrumentMode_MicroscopeIsNotInInstrumentMode,
-                        this.instrumentMode.GetDescription()));
+                        this.instrumentMode.GetEnumDescription()));
             }
         }
 
@@ -947,7 +947,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 // Only Z is given. The other axes stay null, so X, Y and the tilts are left as
                 // they are. Nothing moves when the focus method is None or no Z is stored.
                 this.stage.MoveTo(
-                    new Position(null, null, this.StageZ.Value, null, null, null), StageMovementType.AutoFocus);
+                    new Position(null, null, this.StageZ.Value, null, null, null));
             }
         }
 

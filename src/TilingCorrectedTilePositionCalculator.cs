@@ -8,10 +8,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
     using Maps.LoggingService;
     using Maps.Plugins.DataTypes;
     using Maps.Plugins.Interfaces;
-    using Maps.Plugins.Interfaces.Plugins;
     using Maps.Plugins.Interfaces.Services.NotificationsService;
     using System;
     using System.Drawing;
+    using Length = Base.Types.Length;
 
     /// <summary>
     /// TILE position calculator for TEM with tiling corrections
@@ -79,10 +79,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             }
 
             var tileSetOriginPos = this.TileLayer.Origin.ToBaseType();
-            // LM mode maps to Range1 and every other magnification mode maps to Range2.
+            // LM mode maps to the LM range and every other magnification mode maps to HM.
             MagnificationRange magnificationRange = this.acquisitionParameters.MagnificationMode == MagnificationModeTem.LM
-                ? MagnificationRange.Range1
-                : MagnificationRange.Range2;
+                ? MagnificationRange.LM
+                : MagnificationRange.HM;
 
             // The key must match a stored key exactly. Magnification is rounded half away from
             // zero, so 2499.5 becomes 2500 and 2499.4 becomes 2499. A null magnification becomes 0

@@ -312,7 +312,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
             // One builder serves every preset of the mode; GetTemplate is read right after each
             // successful Convert.
-            var templateBuilder = new TemTileSetTemplateBuilder(templateService, pluginDescriptor);
+            var templateBuilder = new TemTileSetTemplateBuilder(templateService);
             var converter = new PresetToTemplateConverter(templateBuilder, microscope);
 
             foreach (var preset in tomographyPresets[mode])

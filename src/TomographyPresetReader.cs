@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using Rendario.Applications.Common.Services;
 using Environment = System.Environment;
+using InstrumentMode = Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction.InstrumentMode;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 {

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
-using Rendario.Applications.Perseus.Datamodel.Common;
 using Rendario.Types;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions

@@ -4,7 +4,6 @@ using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 using Rendario.Types;
 using Maps.LoggingService;
 using Perseus.Utilities;
-using TemApp.AcquisitionClient;
 using Resources = Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties.Resources;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions

@@ -1,3 +1,4 @@
+using Rendario.Applications.Perseus.Base.Types;
 using System;
 using System.Threading;
 using Rendario.Applications.Common.Tasks;
@@ -563,7 +564,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
 
                 // A run that finishes with Bad quality counts as failed, so the caller restores
                 // the saved OptiSTEM settings.
-                if (taskResult.ResultQuality == TaskResultQuality.Bad)
+                if (taskResult.ResultQuality == AutoFunctionResultQuality.Bad)
                 {
                     taskResult.State = TaskState.Failed;
                 }

@@ -1,3 +1,4 @@
+using Rendario.Applications.Perseus.Base.Types;
 using System;
 using System.Threading;
 using Rendario.Applications.AutoFunctions.Datamodel;
@@ -9,6 +10,7 @@ using Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties;
 using Rendario.Applications.Perseus.Project;
 using Maps.Plugins.Interfaces.Services.NotificationsService;
 using Maps.LoggingService;
+using InstrumentMode = Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction.InstrumentMode;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
 {
@@ -149,7 +151,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
                     break;
             }
 
-            currentJobTimeTracker.StopMeasurement(MeasurementType.AutoFocusExecution, discarded: true);
+            currentJobTimeTracker.StopMeasurement(MeasurementType.AutoFocusExecution, discardMeasuredTime: true);
             return afTacResult;
         }
 
@@ -238,7 +240,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
                     break;
             }
 
-            currentJobTimeTracker.StopMeasurement(MeasurementType.AutoEucentricExecution, discarded: true);
+            currentJobTimeTracker.StopMeasurement(MeasurementType.AutoEucentricExecution, discardMeasuredTime: true);
             // Restores tile-set imaging conditions and position, since the height search tilts the
             // stage and changes optics; this also runs after a cancel.
             microscope.SetupMicroscope(acqParamsTileset);
@@ -311,6 +313,17 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
             }
 
             return aeTacResult;
+        }
+
+        /// <summary>
+        /// OptiSTEM tunes a STEM probe, so in TEM and EFTEM it is not run and the result is a
+        /// failure.
+        /// </summary>
+        public IAutoFunctionTaskResult PerformOptiStem(IAutoFunctionsContainer autoFunctionsContainer, TileCoordinates tileCoord, ITilePositionCalculator calculator,
+                                                        ITemJobTimeTracker currentJobTimeTracker, INotificationsService notificationsService,
+                                                        INotificationPipeline notificationPipeline, CancellationToken cancellationToken)
+        {
+            return new AutoFunctionTaskResult(Maps.Plugins.Interfaces.Services.TaskState.Failed, Resources.RequestedAutoFunctionIsNotSupported);
         }
 
         /// <summary>

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Maps.Plugins.Interfaces;
-using TemApp.AcquisitionClient;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
 {
@@ -57,10 +56,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
 
       // AutoEucentric runs before acquisition only when AutoEucentricEnabled is explicitly true;
       // false and null both leave it off.
-      autoEucentricFunction.Settings.Mode = AcquisitionParameters.AutoEucentricEnabled == true ? AutoFunctionMode.BeforeAcquisition : AutoFunctionMode.None;
+      autoEucentricFunction.Settings.Mode = AcquisitionParameters.AutoEucentricEnabled == true ? AutoFunctionMode.Once : AutoFunctionMode.None;
       // AutoFocus runs on every tile only when the focus method is AutoFocus; any other method
       // leaves it off.
-      autoFocusFunction.Settings.Mode = AcquisitionParameters.FocusMethod == FocusMethod.AutoFocus ? AutoFunctionMode.EveryTile : AutoFunctionMode.None;
+      autoFocusFunction.Settings.Mode = AcquisitionParameters.FocusMethod == FocusMethod.AutoFocus ? AutoFunctionMode.Local : AutoFunctionMode.None;
 
       AutoFunctions.Add(autoEucentricFunction);
       AutoFunctions.Add(autoFocusFunction);

@@ -105,7 +105,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
       // for its mode, so editing it does not change the service's plugin parameters object.
       AvailableTemplates = tileSetTemplatesService.Templates
         .Where(x => !x.IsFactory)
-        .Select(x => new AutoFunctionTemplateSettings(displayName: x.DisplayName,
+        .Select(x => new AutoFunctionTemplateSettings(name: x.DisplayName,
           guid: x.Guid,
           instrumentMode: InstrumentModeConverter.StringToInstrumentMode(x.Mode),
           acquisitionParameters: CreateFromPluginParametersObject(

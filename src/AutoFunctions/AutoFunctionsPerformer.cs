@@ -131,7 +131,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
                             notificationsService.NotifyWarning(notificationPipeline, autoFunction.Definition.DisplayName + " failed. " + autoFuncTaskResult.NotificationMessage);
                         }
                         else if (autoFunction.Definition.Guid == AutoFunctionHelper.OptiStemId &&
-                                 autoFuncTaskResult.ResultQuality == AutoFunctionQuality.Unable)
+                                 autoFuncTaskResult.ResultQuality == AutoFunctionResultQuality.Bad)
                         {
                             notificationsService.NotifyWarning(notificationPipeline, autoFunction.Definition.DisplayName + " failed. Failed to achieve satisfactory focus quality.  " + autoFuncTaskResult.NotificationMessage);
                             ConfirmationDialogRequested?.Invoke(this, new AutoFunctionConfirmationDialogEventArgs(autoFunction.Definition.DisplayName, "Failed to achieve satisfactory focus quality."));

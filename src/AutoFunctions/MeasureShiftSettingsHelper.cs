@@ -20,7 +20,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
         /// example, a 10 µm wide FOV at 1000 px gives a pixel of 1e-8 m, a high-pass radius of 5e-7
         /// m and a low-pass radius of 5e-8 m.
         /// </summary>
-        public static MeasureShiftSettings GetMeasureShiftSettings(FieldSize fovSize, ITemAcquisitionParameters acquisitionParameters)
+        public static MeasureShiftSettings GetMeasureShiftSettings(this FieldSize fovSize, ITemAcquisitionParameters acquisitionParameters)
         {
             var filterSettings = new DefaultAdaptiveFilterParameters();
 

@@ -16,7 +16,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper
 		/// <summary>
 		/// Returns an appSetting value as type T if possible, otherwise returns the fallback default value.
 		/// </summary>
-		public static T GetFromAppSettingsWithFallback<T>(AppSettingsSection appSettings, string keyName, T defaultValue) where T : IConvertible
+		public static T GetFromAppSettingsWithFallback<T>(this AppSettingsSection appSettings, string keyName, T defaultValue) where T : IConvertible
 		{
 			// A missing key and an empty value both yield the default without logging; only a
 			// failed conversion logs.

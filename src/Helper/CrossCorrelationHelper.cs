@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using Rendario.Applications.Calibrations.BusinessLogic.Tasks;
 using Rendario.Applications.Common.Tasks;
-using Rendario.Applications.Perseus.Plugin.TEM.Manager.Interfaces;
 using Rendario.SharedObjects;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper

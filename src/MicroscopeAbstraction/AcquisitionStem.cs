@@ -23,7 +23,7 @@ using Decimal = Maps.Common.Types.Decimal;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {
-    internal sealed class AcquisitionStem : AbstractionBase, IAcquisitionStem
+    internal sealed class AcquisitionStem : AbstractionBase, IAcquisitionStem, ISetOpticsInternal<IAcquisitionParametersStem>
     {
         private readonly LoggingColumn column;
         private readonly LoggingProjection projection;
@@ -730,7 +730,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             {
                 // This is only valid in three-condenser mode; in other modes it throws
                 // InvalidOperationException.
-                if (illumination.CondenserMode != CondenserMode.ThreeCondenser)
+                if (illumination.CondenserMode != Common.Omp.Interface.CondenserMode.ThreeLenses)
                 {
                     throw new InvalidOperationException(Resources.AcquisitionStem_CurrentBeamConvergenceAngle_UseBeamConvergenceAngleInThreeCondenserMode);
                 }
@@ -743,7 +743,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         {
             get
             {
-                if (illumination.CondenserMode != CondenserMode.ThreeCondenser)
+                if (illumination.CondenserMode != Common.Omp.Interface.CondenserMode.ThreeLenses)
                 {
                     throw new InvalidOperationException(Resources.AcquisitionStem_CurrentBeamConvergenceAngleRange_UseBeamConvergenceAngleRangeInThreeCondenserMode);
                 }
@@ -756,7 +756,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         {
             BeamConvergenceAngleRange? range = null;
             // The result is null outside three-condenser mode.
-            if (illumination.CondenserMode == CondenserMode.ThreeCondenser)
+            if (illumination.CondenserMode == Common.Omp.Interface.CondenserMode.ThreeLenses)
             {
                 // Only a Nanoprobe value picks the small crossover range. A null value and every
                 // other value pick the large one.
@@ -893,7 +893,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                     case CondenserSubMode.Unknown:
                         // When the sub mode is unknown, the condenser mode decides the lens: C3
                         // for any mode other than two-condenser, C2 for two-condenser.
-                        return illumination.CondenserMode != CondenserMode.TwoCondenser
+                        return illumination.CondenserMode != Common.Omp.Interface.CondenserMode.TwoLenses
                                ? illumination.C3LensPercentage
                                : illumination.C2LensPercentage;
                     default:

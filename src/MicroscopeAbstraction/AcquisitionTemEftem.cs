@@ -832,13 +832,13 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         private MicroscopeImagingContext CreateMicroscopeContextBaseTem(string cameraName)
         {
             // get the current magnification to copy microscope state setting, values to be overridden
-            var currentCtx = calibrations.GetCurrentContext();
+            var currentCtx = calibrations.GetCurrentContext(false);
             // Only high tension, lens series and Lorentz mode are taken from the live state;
             // camera and instrument mode are forced so lookups for another camera work.
             return new MicroscopeImagingContext
             {
                 CameraName = cameraName,
-                InstrumentMode = InstrumentMode.TEM,
+                InstrumentMode = Common.Omp.Interface.InstrumentMode.Tem,
                 HighTension = currentCtx.HighTension,
                 LensSeries = currentCtx.LensSeries,
                 LorentzMode = currentCtx.LorentzMode
@@ -893,7 +893,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             {
                 // Intensity is only defined in two-condenser mode; in three-condenser mode the
                 // illuminated area must be used instead.
-                if (illumination.CondenserMode == CondenserMode.ThreeCondenser)
+                if (illumination.CondenserMode == Common.Omp.Interface.CondenserMode.ThreeLenses)
                     throw new InvalidOperationException(Resources.AcquisitionTemEftem_CurrentIntensity_UseCurrentIlluminatedAreaInThreeCondenserMode);
                 return illumination.Intensity;
             }
@@ -904,7 +904,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             get
             {
                 // Illuminated area is only defined outside two-condenser mode.
-                if (illumination.CondenserMode == CondenserMode.TwoCondenser) throw new InvalidOperationException(Resources.AcquisitionTemEftem_CurrentIlluminatedArea_CurrentIlluminatedAreaNotAvailableInTwoCondenserMode);
+                if (illumination.CondenserMode == Common.Omp.Interface.CondenserMode.TwoLenses) throw new InvalidOperationException(Resources.AcquisitionTemEftem_CurrentIlluminatedArea_CurrentIlluminatedAreaNotAvailableInTwoCondenserMode);
                 return illumination.IlluminatedAreaDiameter;
             }
         }

@@ -1,7 +1,4 @@
 using System;
-using Maps.Plugins.Interfaces.Cameras;
-using Maps.Plugins.Interfaces.Microscope;
-using Perseus.Base.Types;
 using StagePosition = Rendario.SharedObjects.StagePosition;
 using MathAngle = Rendario.Applications.Perseus.Base.Types.Angle;
 using MathPosition = Rendario.Applications.Perseus.Base.Types.Position;

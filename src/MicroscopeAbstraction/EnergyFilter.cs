@@ -26,7 +26,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         public bool IsSlitInserted => IsSlitAvailable && OmpEnergyFilter.IsSlitInserted;
 
         /// <inheritdoc />
-        public (double Min, double Max) SlitWidthRange
+        public (double min, double max) SlitWidthRange
         {
             get
             {

@@ -39,7 +39,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// <summary>
         /// Converts an angle in the same way as ConvertVector.
         /// </summary>
-        double ConvertAngle(MicroscopeImagingContext microscopeImagingContext, PointF? stagePosition, CoordinateSystem from, CoordinateSystem to, double angle);
+        double ConvertAngle(MicroscopeImagingContext microscopeImagingContext, PointF? stagePosition, CoordinateSystem from, CoordinateSystem to, double angle = 0.0);
 
         /// <summary>
         /// The function returns the stage pivot radius in meters.

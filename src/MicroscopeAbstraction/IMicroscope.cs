@@ -1,3 +1,4 @@
+using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Common.Tasks;
 using Rendario.Applications.Common.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.HealthMonitoring;

@@ -5,8 +5,8 @@ using Rendario.Applications.Common.Omp.Interface;
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {
     /// <summary>
-    /// Forwards camera access to the wrapped acquisition, with each get and set passing through the
-    /// base logging calls.
+    /// Forwards camera access and acquisitions to the wrapped acquisition, with each call passing
+    /// through the base logging calls.
     /// </summary>
     public class LoggingAcquisition : AbstractionBase
     {
@@ -23,5 +23,26 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             set => CallAction(nameof(CurrentCamera),
                 new Action<ICameraDetector>((v => this.next.CurrentCamera = v)), value);
         }
+
+        public RawImageResult AcquireCcdImage(ICameraSetting cameraSetting) =>
+            CallFunc(nameof(AcquireCcdImage), this.next.AcquireCcdImage, cameraSetting);
+
+        public Dictionary<string, RawImageResult> AcquireImagesWithMetadata(IEnumerable<IStemDetector> detectors, IRasterScanParams rasterScanParams) =>
+            CallFunc(nameof(AcquireImagesWithMetadata), this.next.AcquireImagesWithMetadata, detectors, rasterScanParams);
+
+        public void DeactivateAcquisition() => CallAction(nameof(DeactivateAcquisition), this.next.DeactivateAcquisition);
+
+        public void GetDwellTimeMinMax(out double min, out double max)
+        {
+            // Out arguments cannot reach the lambda, so both values come back as one pair.
+            (min, max) = CallFunc(nameof(GetDwellTimeMinMax), () =>
+            {
+                this.next.GetDwellTimeMinMax(out double nextMin, out double nextMax);
+                return (nextMin, nextMax);
+            });
+        }
+
+        public IList<IResolution> GetSupportedScanningResolutions() =>
+            CallFunc(nameof(GetSupportedScanningResolutions), this.next.GetSupportedScanningResolutions);
     }
 }

@@ -8,9 +8,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
     /// </summary>
     internal class LoggingAperture : AbstractionBase
     {
-        private readonly IAperture aperture;
+        private readonly Common.Omp.Interface.IAperture aperture;
 
-        public LoggingAperture(IAperture aperture) => this.aperture = aperture;
+        public LoggingAperture(Common.Omp.Interface.IAperture aperture) => this.aperture = aperture;
 
         public double Diameter => CallFunc(nameof(Diameter), (() => this.aperture.Diameter));
 

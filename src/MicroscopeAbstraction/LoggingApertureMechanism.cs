@@ -14,12 +14,12 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
     /// </summary>
     internal class LoggingApertureMechanism : AbstractionBase
     {
-        private readonly IApertureMechanism apertureMechanism;
+        private readonly Common.Omp.Interface.IApertureMechanism apertureMechanism;
         private LoggingAperture apertureToUse;
         private ManualResetEventSlim mre;
         private readonly LoggingApertureMechanism.EmptyAperture emptyAperture;
 
-        public LoggingApertureMechanism(IApertureMechanism apertureMechanism)
+        public LoggingApertureMechanism(Common.Omp.Interface.IApertureMechanism apertureMechanism)
         {
             this.apertureMechanism = apertureMechanism;
             this.emptyAperture = new LoggingApertureMechanism.EmptyAperture();
@@ -29,10 +29,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// A new list is built on every read; index 0 is always the empty aperture.
         /// </summary>
         public IList<LoggingAperture> Apertures => CallFunc(nameof(Apertures),
-            (() => this.apertureMechanism.Apertures.Select<IAperture, LoggingAperture>(
-                (Func<IAperture, LoggingAperture>) (aperture =>
+            (() => this.apertureMechanism.Apertures.Select<Common.Omp.Interface.IAperture, LoggingAperture>(
+                (Func<Common.Omp.Interface.IAperture, LoggingAperture>) (aperture =>
                     new LoggingAperture(aperture))).Prepend<LoggingAperture>(
-                new LoggingAperture((IAperture) this.emptyAperture)).ToList<LoggingAperture>()));
+                new LoggingAperture((Common.Omp.Interface.IAperture) this.emptyAperture)).ToList<LoggingAperture>()));
 
         public ApertureMechanismId Id => (ApertureMechanismId) this.apertureMechanism.Id;
 
@@ -112,8 +112,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                 case MicroscopeAbstraction.ApertureMechanismState.Arbitrary:
                     CallAction("ApertureMechanism.SelectAperture",
                         (Action) (() => this.apertureMechanism.SelectAperture(
-                            this.apertureMechanism.Apertures.First<IAperture>(
-                                (Func<IAperture, bool>) (a =>
+                            this.apertureMechanism.Apertures.First<Common.Omp.Interface.IAperture>(
+                                (Func<Common.Omp.Interface.IAperture, bool>) (a =>
                                     a.Name == this.apertureToUse.Name)))));
                     break;
                 case MicroscopeAbstraction.ApertureMechanismState.Inserted:
@@ -122,8 +122,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                     else
                         CallAction("ApertureMechanism.SelectAperture",
                             (Action) (() => this.apertureMechanism.SelectAperture(
-                                this.apertureMechanism.Apertures.First<IAperture>(
-                                    (Func<IAperture, bool>) (a =>
+                                this.apertureMechanism.Apertures.First<Common.Omp.Interface.IAperture>(
+                                    (Func<Common.Omp.Interface.IAperture, bool>) (a =>
                                         a.Name == this.apertureToUse.Name)))));
                     break;
             }
@@ -177,7 +177,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// <summary>
         /// Placeholder that lets "no aperture" appear in the list with diameter 0.
         /// </summary>
-        private class EmptyAperture : IAperture
+        private class EmptyAperture : Common.Omp.Interface.IAperture
         {
             public ApertureType Type { get; }
 

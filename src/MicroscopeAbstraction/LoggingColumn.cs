@@ -1,8 +1,8 @@
+using Rendario.Applications.Perseus.Base.Types;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.Common.Omp.Interface;
-using Rendario.Applications.Common.Tasks.Interfaces;
 using Rendario.Applications.Common.Types;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
@@ -13,9 +13,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
     /// </summary>
     internal class LoggingColumn : AbstractionBase
     {
-        private readonly IColumn next;
+        private readonly Common.Omp.Interface.IColumn next;
 
-        internal LoggingColumn(IColumn next)
+        internal LoggingColumn(Common.Omp.Interface.IColumn next)
         {
             this.next = next;
             this.ApertureMechanisms = (IList<LoggingApertureMechanism>) new List<LoggingApertureMechanism>();
@@ -55,6 +55,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 
         public IList<LoggingApertureMechanism> ApertureMechanisms { get; }
 
+        public FullScanFieldOfViewRange GetFullScanFieldOfViewRange(Rendario.SharedObjects.Optics optics) =>
+            CallFunc(nameof(GetFullScanFieldOfViewRange), next.GetFullScanFieldOfViewRange, optics);
+
         /// <summary>
         /// Null when the column has no C2 mechanism.
         /// </summary>
@@ -65,9 +68,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         private void FillApertureMechanisms()
         {
             this.ApertureMechanisms.Clear();
-            foreach (IApertureMechanism apertureMechanism in
+            foreach (Common.Omp.Interface.IApertureMechanism apertureMechanism in
                      CallFunc("ApertureMechanisms",
-                         (Func<IList<IApertureMechanism>>) (() => (IList<IApertureMechanism>) this.next.ApertureMechanisms)))
+                         (Func<IList<Common.Omp.Interface.IApertureMechanism>>) (() => (IList<Common.Omp.Interface.IApertureMechanism>) this.next.ApertureMechanisms)))
             {
                 LoggingApertureMechanism apertureMechanism1 =
                     new LoggingApertureMechanism(apertureMechanism);

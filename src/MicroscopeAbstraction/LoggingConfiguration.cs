@@ -1,5 +1,4 @@
 using Rendario.Applications.Common.Omp.Interface;
-using Rendario.Applications.Common.Tasks.Interfaces;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {
@@ -20,7 +19,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         public string ProductVersion =>
             CallFunc(nameof(ProductVersion), (() => this.next.ProductVersion));
 
-        public CondenserLensSystem CondenserLensSystem => CallFunc(nameof(CondenserLensSystem),
+        public Common.Omp.Interface.CondenserLensSystem CondenserLensSystem => CallFunc(nameof(CondenserLensSystem),
             (() => this.next.CondenserLensSystem));
     }
 }

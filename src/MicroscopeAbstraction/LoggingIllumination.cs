@@ -12,9 +12,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 	/// </summary>
 	public class LoggingIllumination : AbstractionBase
 	{
-		private readonly IIllumination next;
+		private readonly Common.Omp.Interface.IIllumination next;
 
-		public LoggingIllumination(IIllumination next)
+		public LoggingIllumination(Common.Omp.Interface.IIllumination next)
 		{
 			this.next = next;
 		}
@@ -27,7 +27,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 			set => CallAction(nameof(BeamShift), v => next.BeamShift = v, value);
 		}
 
-		public CondenserMode CondenserMode
+		public Common.Omp.Interface.CondenserMode CondenserMode
 		{
 			get => CallFunc(nameof(CondenserMode), () => next.CondenserMode);
 			set => CallAction(nameof(CondenserMode), v => next.CondenserMode = v, value);
@@ -102,5 +102,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 			get => CallFunc(nameof(CondenserStigmator), () => next.CondenserStigmator);
 			set => CallAction(nameof(CondenserStigmator), v => next.CondenserStigmator = v, value);
 		}
+
+		public Rendario.Applications.Common.Types.RangeData<int> GetSpotSizeRange() => CallFunc(nameof(GetSpotSizeRange), () => next.GetSpotSizeRange());
+
+		public void SetStemFocus(double focus) => CallAction(nameof(SetStemFocus), next.SetStemFocus, focus);
 	}
 }

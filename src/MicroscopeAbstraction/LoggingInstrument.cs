@@ -15,7 +15,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 			this.next = next;
 		}
 
-		public InstrumentMode Mode
+		public Common.Omp.Interface.InstrumentMode Mode
 		{
 			get => CallFunc(nameof(Mode), () => next.Mode);
 			set => CallAction(nameof(Mode), v => next.Mode = v, value);

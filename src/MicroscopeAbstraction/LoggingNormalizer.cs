@@ -1,7 +1,6 @@
 using Rendario.Applications.AutoFunctions.Datamodel;
 using Rendario.Applications.Common.Tasks;
 using Rendario.SharedObjects;
-using RemotingInterfaces;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {
@@ -16,6 +15,16 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 		internal LoggingNormalizer(Common.Tasks.INormalizer next)
 		{
 			this.next = next;
+		}
+
+		public double Normalize(Common.Omp.Interface.Lenses lenses)
+		{
+			return CallFunc(nameof(Normalize), next.Normalize, lenses);
+		}
+
+		public void RestoreSettings()
+		{
+			CallAction(nameof(RestoreSettings), next.RestoreSettings);
 		}
 	}
 }

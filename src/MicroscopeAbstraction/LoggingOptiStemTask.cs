@@ -1,3 +1,4 @@
+using Rendario.Applications.Perseus.Base.Types;
 using System;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Services;
@@ -38,6 +39,29 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 		{
 			TaskExecutionStatus newStatus = ConvertAscTaskStateToExecutionStatus(e);
 			ExecutionStatusChange?.Invoke(sender, new EventArgs<TaskExecutionStatus>(newStatus));
+		}
+
+		/// <summary>
+		/// Runs the tune task and returns when it has ended.
+		/// </summary>
+		public void Execute()
+		{
+			CallAction(nameof(Execute), () => tuneFirstOrderAberrations.Task().Execute());
+		}
+
+		public void Stop()
+		{
+			CallAction(nameof(Stop), () => tuneFirstOrderAberrations.Task().Stop());
+		}
+
+		public void Pause()
+		{
+			throw new NotImplementedException();
+		}
+
+		public void Resume()
+		{
+			throw new NotImplementedException();
 		}
 
 		public Asc.AutoStar.TuneFirstOrderAberrations.Result GetResult()

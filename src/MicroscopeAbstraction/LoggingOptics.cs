@@ -4,7 +4,7 @@ using Rendario.Applications.Common.Services;
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {
 	/// <summary>
-	/// Wraps IOptics for the blanking check and energy filter access.
+	/// Wraps IOptics for blanking and energy filter access.
 	/// </summary>
 	public class LoggingOptics : AbstractionBase
 	{
@@ -20,11 +20,21 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 			return CallFunc(nameof(IsBeamBlanked), () => next.IsBeamBlanked());
 		}
 
-		public IEnergyFilter EnergyFilter()
+		public Common.Omp.Interface.IEnergyFilter EnergyFilter()
 		{
 			// Exposed as a method even though the wrapped member is a property, so every access is
 			// logged as a call.
 			return CallFunc(nameof(EnergyFilter), () => next.Energyfilter);
+		}
+
+		public void BlankBeam()
+		{
+			CallAction(nameof(BlankBeam), next.BlankBeam);
+		}
+
+		public void UnblankBeam()
+		{
+			CallAction(nameof(UnblankBeam), next.UnblankBeam);
 		}
 	}
 }

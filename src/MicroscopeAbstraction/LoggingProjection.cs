@@ -11,9 +11,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 	/// </summary>
 	public class LoggingProjection : AbstractionBase
 	{
-		private readonly IProjection next;
+		private readonly Common.Omp.Interface.IProjection next;
 
-		public LoggingProjection(IProjection next)
+		public LoggingProjection(Common.Omp.Interface.IProjection next)
 		{
 			this.next = next;
 		}
@@ -97,7 +97,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 			set => CallAction(nameof(MagnificationIndex), v => next.MagnificationIndex = v, value);
 		}
 
-		public MagnificationSeries MagnificationSeries
+		public Common.Omp.Interface.MagnificationSeries MagnificationSeries
 		{
 			get => CallFunc(nameof(MagnificationSeries), () => next.MagnificationSeries);
 			set => CallAction(nameof(MagnificationSeries), v => next.MagnificationSeries = v, value);

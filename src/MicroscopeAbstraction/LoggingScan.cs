@@ -1,10 +1,11 @@
+using System.Drawing;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Services;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {
 	/// <summary>
-	/// Holds the scan interface but has no logged members yet.
+	/// Wraps IScan so that frame time queries are logged.
 	/// </summary>
 	internal class LoggingScan : AbstractionBase
 	{
@@ -13,6 +14,11 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 		public LoggingScan(IScan next)
 		{
 			this.next = next;
+		}
+
+		public double GetFrameTime(double dwellTime, Size size)
+		{
+			return CallFunc(nameof(GetFrameTime), () => next.GetFrameTime(dwellTime, size));
 		}
 	}
 }

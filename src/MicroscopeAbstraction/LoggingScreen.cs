@@ -4,7 +4,7 @@ using Rendario.Applications.Common.Services;
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {
 	/// <summary>
-	/// Holds the screen interface but has no logged members yet.
+	/// Wraps IScreen so that screen moves are logged.
 	/// </summary>
 	public class LoggingScreen : AbstractionBase
 	{
@@ -13,6 +13,11 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 		public LoggingScreen(IScreen next)
 		{
 			this.next = next;
+		}
+
+		public void SetScreenPosition(ScreenPosition position)
+		{
+			CallAction(nameof(SetScreenPosition), next.SetScreenPosition, position);
 		}
 	}
 }

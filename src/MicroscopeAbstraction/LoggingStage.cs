@@ -1,3 +1,4 @@
+using Rendario.Applications.Perseus.Base.Types;
 using System;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Services;
@@ -11,9 +12,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 	/// </summary>
 	internal class LoggingStage : AbstractionBase
 	{
-		private readonly IStage next;
+		private readonly Common.Omp.Interface.IStage next;
 
-		public LoggingStage(IStage next)
+		public LoggingStage(Common.Omp.Interface.IStage next)
 		{
 			this.next = next;
 		}

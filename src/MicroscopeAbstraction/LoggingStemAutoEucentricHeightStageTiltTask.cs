@@ -1,7 +1,7 @@
+using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.AutoFunctions.BusinessLogic.Tasks;
 using Rendario.Applications.Common.Tasks;
 using System;
-using Common.CoreLib.Logging;
 using System.ServiceProcess;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
@@ -71,6 +71,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             get => CallFunc<double>(nameof(MaximumZMoveDeviationFromExpectation), () => stemAutoEucentricHeightStageTiltTask.MaximumZMoveDeviationFromExpectation);
             set => CallAction<double>(nameof(MaximumZMoveDeviationFromExpectation), (v) => stemAutoEucentricHeightStageTiltTask.MaximumZMoveDeviationFromExpectation = v, value);
         }
+
+        public void Execute() => CallAction(nameof(Execute), stemAutoEucentricHeightStageTiltTask.Execute);
+
+        public void Stop() => CallAction(nameof(Stop), stemAutoEucentricHeightStageTiltTask.Stop);
 
         public void Pause()
         {

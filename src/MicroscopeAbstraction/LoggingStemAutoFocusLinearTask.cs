@@ -1,10 +1,10 @@
+using Rendario.Applications.Perseus.Base.Types;
 using System.Collections.Generic;
 using Rendario.Applications.AutoFunctions.BusinessLogic.Tasks;
 using Rendario.Applications.AutoFunctions.Datamodel;
 using Rendario.Applications.Common.Tasks;
 using System.Linq;
 using System;
-using Common.CoreLib.Logging;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {
@@ -31,6 +31,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             stemAutoFocusLinearTask.NewImageAvailable += StemAutoFocusLinearTask_NewImageAvailable;
             stemAutoFocusLinearTask.MeasurementUpdated += StemAutoFocusLinearTask_MeasurementUpdated;
         }
+
+        public void Execute() => CallAction(nameof(Execute), stemAutoFocusLinearTask.Execute);
+
+        public void Stop() => CallAction(nameof(Stop), stemAutoFocusLinearTask.Stop);
 
         public void Pause()
         {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Rendario.Applications.Common.Tasks;
 using Rendario.Applications.Common.Omp.Interface;
-using Common.CoreLib.Logging;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {
@@ -60,5 +59,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 
         public bool IsRetractable =>
            CallFunc<bool>(nameof(IsRetractable), () => next.IsRetractable);
+
+        public void Insert() => CallAction(nameof(Insert), next.Insert);
     }
 }

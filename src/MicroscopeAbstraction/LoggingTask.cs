@@ -1,5 +1,4 @@
 using Rendario.Applications.Common.Tasks;
-using Common.CoreLib.Logging;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {

@@ -1,7 +1,7 @@
+using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.AutoFunctions.BusinessLogic.Tasks;
 using Rendario.Applications.Common.Tasks;
 using System;
-using Common.CoreLib.Logging;
 using System.ServiceProcess;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
@@ -67,6 +67,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             get => CallFunc<double>(nameof(MaximumZMoveDeviationFromExpectation), () => temAutoEucentricHeightStageTiltTask.MaximumZMoveDeviationFromExpectation);
             set => CallAction<double>(nameof(MaximumZMoveDeviationFromExpectation), (v) => temAutoEucentricHeightStageTiltTask.MaximumZMoveDeviationFromExpectation = v, value);
         }
+
+        public void Execute() => CallAction(nameof(Execute), temAutoEucentricHeightStageTiltTask.Execute);
+
+        public void Stop() => CallAction(nameof(Stop), temAutoEucentricHeightStageTiltTask.Stop);
 
         public void Pause()
         {

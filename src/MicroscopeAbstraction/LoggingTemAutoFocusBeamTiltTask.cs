@@ -1,8 +1,8 @@
+using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.AutoFunctions.BusinessLogic.Tasks;
 using Rendario.Applications.AutoFunctions.Datamodel;
 using Rendario.Applications.Common.Tasks;
 using System;
-using Common.CoreLib.Logging;
 using System.ServiceProcess;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
@@ -71,6 +71,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         }
 
         public event EventHandler<FeedbackSourceEventArgs> ErrorPosted;
+
+        public void Execute() => CallAction(nameof(Execute), temAutoFocusBeamTiltTask.Execute);
+
+        public void Stop() => CallAction(nameof(Stop), temAutoFocusBeamTiltTask.Stop);
 
         public void Pause()
         {

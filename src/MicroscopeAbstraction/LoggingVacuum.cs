@@ -1,10 +1,10 @@
 using Rendario.Applications.Common.Omp.Interface;
-using Common.CoreLib.Logging;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {
     /// <summary>
-    /// Wraps an IVacuum so reads of the column valves state go through the logging helper.
+    /// Wraps an IVacuum so reads of the column valves state and valve commands go through the
+    /// logging helper.
     /// </summary>
     internal class LoggingVacuum : AbstractionBase
     {
@@ -26,5 +26,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         }
         public ValveState ColumnValvesState =>
             CallFunc(nameof(ColumnValvesState), () => next.ColumnValvesState);
+
+        public void OpenColumnValves() => CallAction(nameof(OpenColumnValves), next.OpenColumnValves);
+
+        public void CloseColumnValves() => CallAction(nameof(CloseColumnValves), next.CloseColumnValves);
     }
 }

@@ -8,7 +8,6 @@ using Rendario.Applications.Common.Services;
 using Rendario.Applications.Common.Tasks;
 using Rendario.Applications.Common.Types;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Plugin.TEM.Config.Settings;
 using Rendario.Applications.Perseus.Plugin.TEM.HealthMonitoring;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties;
@@ -27,6 +26,7 @@ using System.Threading;
 using System.Windows;
 using Point = System.Windows.Point;
 using PointD = Rendario.Types.PointD;
+using Length = Rendario.Applications.Perseus.Base.Types.Length;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {
@@ -78,8 +78,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 
         private bool isColdFegSupported;
 
-        private InstrumentMode cachedOmpInstrumentMode;
-        private MagnificationSeries cachedOmpMagnificationSeries;
+        private Common.Omp.Interface.InstrumentMode cachedOmpInstrumentMode;
+        private Common.Omp.Interface.MagnificationSeries cachedOmpMagnificationSeries;
 
         private FovShifts imageShifts;
 

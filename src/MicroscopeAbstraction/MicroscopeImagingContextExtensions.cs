@@ -22,7 +22,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                            LorentzMode = context.LorentzMode,
                            LensSeries = context.LensSeries,
                            CameraName = "STEM",
-                           InstrumentMode = InstrumentMode.InstrumentModeStem,
+                           InstrumentMode = Common.Omp.Interface.InstrumentMode.InstrumentModeStem,
                            ProjectorMode = ProjectionMode.Diffraction
                        };
         }

@@ -24,13 +24,13 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// </summary>
         public static InstrumentMode FromOmpToMapsInstrumentMode(
             Common.Omp.Interface.InstrumentMode ompInstrumentMode,
-            MagnificationSeries ompMagnificationSeries)
+            Common.Omp.Interface.MagnificationSeries ompMagnificationSeries)
         {
             switch (ompInstrumentMode)
             {
                 case Common.Omp.Interface.InstrumentMode.InstrumentModeTem:
                     // EFTEM mode is not modelled in OMP: EFTEM mode in Maps is determined by Instrument mode TEM and magnificiation series Diffraction.
-                    return ompMagnificationSeries == MagnificationSeries.Diffraction ? InstrumentMode.Eftem : InstrumentMode.Tem;
+                    return ompMagnificationSeries == Common.Omp.Interface.MagnificationSeries.Diffraction ? InstrumentMode.Eftem : InstrumentMode.Tem;
                 case Common.Omp.Interface.InstrumentMode.InstrumentModeStem:
                     return InstrumentMode.Stem;
                 default:
@@ -69,7 +69,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// unlisted value throw NotSupportedException.
         /// </summary>
         public static void ToOmpOpticalMode(
-            MagnificationModeTem temMagMode,
+            this MagnificationModeTem temMagMode,
             out OpticalMode opticalMode,
             out OpticalSubMode? opticalSubMode)
         {
@@ -102,7 +102,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// input, including Mag without a submode, gives Unknown.
         /// </summary>
         public static MagnificationModeTem ToMagnificationModeTem(
-            OpticalMode? opticalMode,
+            this OpticalMode? opticalMode,
             OpticalSubMode? opticalSubmode)
         {
             if (!opticalMode.HasValue)
@@ -212,7 +212,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// comes from the condenser submode, and the objective lens and probe mode come from the
         /// STEM magnification mode.
         /// </summary>
-        public static Common.Omp.Interface.ColumnMode ToColumnMode(CondenserSubMode condenserMode, MagnificationModeStem magnificationModeStem, BeamConvergenceAngleRange? beamConvergenceAngleRange)
+        public static Common.Omp.Interface.ColumnMode ToColumnMode(CondenserSubMode condenserMode, MagnificationModeStem magnificationModeStem, BeamConvergenceAngleRange? beamConvergenceAngleRange = null)
         {
             var mode = new Common.Omp.Interface.ColumnMode
                            {

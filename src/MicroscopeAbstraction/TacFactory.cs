@@ -13,7 +13,6 @@ using Maps.Common.Types;
 using Maps.Plugins.Interfaces;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Project;
-using Rendario.Applications.Common.Omp.Server.Services.ImageBinning;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {

@@ -1,6 +1,5 @@
 using Rendario.Applications.Common.Services.PerformanceLoggingService;
 using Maps.Common.Services;
-using Maps.Common.Services.Logging;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties;
 

@@ -1,0 +1,126 @@
+// Stand-in for the host application's plug-in API: the per-layer cache of a plug-in's data (acquisition parameters), kept in memory.
+using System;
+using System.Collections.Generic;
+using Maps.Plugins.Interfaces;
+
+namespace Maps.Plugins.Services.Layers.DataCache
+{
+    /// <summary>Data of one type a plug-in keeps per layer.</summary>
+    public interface ILayerDataCache<T> where T : class
+    {
+        /// <summary>The layer's data, or null when the layer has none.</summary>
+        T GetParameters(ILayer layer);
+
+        /// <summary>The layer's data, created (new T) on first request.</summary>
+        T GetOrCreateParameters(ILayer layer);
+    }
+
+    /// <summary>An in-memory ILayerDataCache keyed by layer guid.</summary>
+    public class LayerDataCache<T> : ILayerDataCache<T> where T : class, new()
+    {
+        private readonly Dictionary<Guid, T> entries = new Dictionary<Guid, T>();
+        private readonly object sync = new object();
+
+        /// <summary>Raised after an entry was created, set or removed, with the layer's guid.</summary>
+        public event EventHandler<Guid> Changed;
+
+        public T GetParameters(ILayer layer)
+        {
+            if (layer == null)
+            {
+                return null;
+            }
+
+            lock (sync)
+            {
+                return entries.TryGetValue(layer.Guid, out var value) ? value : null;
+            }
+        }
+
+        public T GetOrCreateParameters(ILayer layer)
+        {
+            if (layer == null)
+            {
+                throw new ArgumentNullException(nameof(layer));
+            }
+
+            T value;
+            bool created = false;
+            lock (sync)
+            {
+                if (!entries.TryGetValue(layer.Guid, out value))
+                {
+                    value = new T();
+                    entries.Add(layer.Guid, value);
+                    created = true;
+                }
+            }
+
+            if (created)
+            {
+                Changed?.Invoke(this, layer.Guid);
+            }
+
+            return value;
+        }
+
+        /// <summary>Stores the layer's data (null removes it).</summary>
+        public void SetParameters(ILayer layer, T value)
+        {
+            if (layer == null)
+            {
+                throw new ArgumentNullException(nameof(layer));
+            }
+
+            lock (sync)
+            {
+                if (value == null)
+                {
+                    entries.Remove(layer.Guid);
+                }
+                else
+                {
+                    entries[layer.Guid] = value;
+                }
+            }
+
+            Changed?.Invoke(this, layer.Guid);
+        }
+
+        /// <summary>Forgets the layer's data; false when it had none.</summary>
+        public bool Remove(ILayer layer)
+        {
+            bool removed;
+            lock (sync)
+            {
+                removed = layer != null && entries.Remove(layer.Guid);
+            }
+
+            if (removed)
+            {
+                Changed?.Invoke(this, layer.Guid);
+            }
+
+            return removed;
+        }
+
+        public int Count
+        {
+            get
+            {
+                lock (sync)
+                {
+                    return entries.Count;
+                }
+            }
+        }
+
+        public void Clear()
+        {
+            lock (sync)
+            {
+                entries.Clear();
+            }
+        }
+    }
+}

@@ -1,0 +1,379 @@
+// Stand-in for the host application's project, application, viewer, histogram, notification, job-control, statistics, health-monitoring, usage-tracking and performance-logging services: in-memory implementations.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.JobControl;
+using Maps.Plugins.Interfaces.Services.JobEstimationStatisticsService;
+using Maps.Plugins.Interfaces.Services.NotificationsService;
+using Maps.UsageTracking;
+using Newtonsoft.Json.Linq;
+using Rendario.Applications.Common.Services.PerformanceLoggingService;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Plugin.TEM.HealthMonitoring;
+
+namespace Stubs.HostServices
+{
+    /// <summary>An open project: a name and the folder that holds its files.</summary>
+    public sealed class Project : IProject
+    {
+        public Project(string name, string fileSystemLocation)
+        {
+            Name = name;
+            FileSystemLocation = Path.GetFullPath(fileSystemLocation);
+            Directory.CreateDirectory(FileSystemLocation);
+        }
+
+        public string Name { get; }
+        public string FileSystemLocation { get; }
+    }
+
+    /// <summary>The current project (set by ApplicationService.OpenProject).</summary>
+    public sealed class ProjectService : IProjectService
+    {
+        public ProjectService(IProject currentProject = null) => CurrentProject = currentProject;
+
+        public IProject CurrentProject { get; internal set; }
+    }
+
+    /// <summary>The application: opens projects, telling listeners before the current one changes.</summary>
+    public sealed class ApplicationService : IApplicationService
+    {
+        private readonly ProjectService projectService;
+
+        public ApplicationService(ProjectService projectService) => this.projectService = projectService;
+
+        public event EventHandler CurrentProjectChanging;
+
+        public IProject OpenProject(string name, string folder)
+        {
+            CurrentProjectChanging?.Invoke(this, EventArgs.Empty);
+            var project = new Project(name, folder);
+            projectService.CurrentProject = project;
+            return project;
+        }
+    }
+
+    /// <summary>The viewer: keeps the field-of-view label, colours and state it is given.</summary>
+    public sealed class ViewerService : IViewerService
+    {
+        private bool viewerIsInitialized;
+
+        public ViewerService(bool initialized = true) => viewerIsInitialized = initialized;
+
+        public bool ViewerIsInitialized
+        {
+            get => viewerIsInitialized;
+            set
+            {
+                if (viewerIsInitialized == value) return;
+                viewerIsInitialized = value;
+                ViewerIsInitializedChanged?.Invoke(this, new EventArgs<bool>(value));
+            }
+        }
+
+        public event EventHandler<EventArgs<bool>> ViewerIsInitializedChanged;
+
+        public string FovLabel { get; private set; }
+        public Color FovLabelTextColor { get; private set; }
+        public Color FovLabelOutlineColor { get; private set; }
+        public FovState FovState { get; private set; }
+
+        public void SetFovLabel(string label, Color textColor, Color outlineColor)
+        {
+            FovLabel = label;
+            FovLabelTextColor = textColor;
+            FovLabelOutlineColor = outlineColor;
+        }
+
+        public void SetFovState(FovState state) => FovState = state;
+    }
+
+    /// <summary>The histogram panel: keeps the maximum pixel intensity per channel.</summary>
+    public sealed class HistogramService : IHistogramService
+    {
+        private readonly Dictionary<Guid, int> maxPixelIntensities = new Dictionary<Guid, int>();
+
+        public void SetMaxPixelIntensity(Guid channelGuid, int maxPixelIntensity)
+        {
+            lock (maxPixelIntensities) maxPixelIntensities[channelGuid] = maxPixelIntensity;
+        }
+
+        public int? GetMaxPixelIntensity(Guid channelGuid)
+        {
+            lock (maxPixelIntensities)
+                return maxPixelIntensities.TryGetValue(channelGuid, out var max) ? max : (int?)null;
+        }
+    }
+
+    /// <summary>The notification panel: prints each notification to Console.Out and keeps it.</summary>
+    public sealed class NotificationsService : INotificationsService
+    {
+        private sealed class Pipeline : INotificationPipeline
+        {
+            public Guid Id { get; } = Guid.NewGuid();
+            public string Name { get; set; }
+            public bool IsOpen { get; set; }
+        }
+
+        public sealed class Notification
+        {
+            public Notification(string pipeline, string level, string message, bool isDetail)
+            {
+                PipelineName = pipeline; Level = level; Message = message; IsDetail = isDetail;
+            }
+
+            public string PipelineName { get; }
+            public string Level { get; }
+            public string Message { get; }
+            public bool IsDetail { get; }
+            public override string ToString() => $"[{Level}] {PipelineName}: {Message}";
+        }
+
+        private readonly List<Notification> notifications = new List<Notification>();
+
+        /// <summary>When false, detail messages are kept but not printed.</summary>
+        public bool PrintDetails { get; set; } = true;
+
+        public IReadOnlyList<Notification> Notifications { get { lock (notifications) return notifications.ToList(); } }
+
+        public INotificationPipeline OpenPipeline(string name)
+        {
+            var pipeline = new Pipeline { Name = name, IsOpen = true };
+            Add(pipeline, "open", "pipeline opened", false);
+            return pipeline;
+        }
+
+        public void ClosePipeline(INotificationPipeline pipeline)
+        {
+            if (pipeline is Pipeline p) p.IsOpen = false;
+            Add(pipeline, "close", "pipeline closed", false);
+        }
+
+        public void NotifyInfo(INotificationPipeline pipeline, string message, bool isDetail = false) => Add(pipeline, "info", message, isDetail);
+        public void NotifyWarning(INotificationPipeline pipeline, string message, bool isDetail = false) => Add(pipeline, "warning", message, isDetail);
+        public void NotifyError(INotificationPipeline pipeline, string message, bool isDetail = false) => Add(pipeline, "error", message, isDetail);
+
+        private void Add(INotificationPipeline pipeline, string level, string message, bool isDetail)
+        {
+            var notification = new Notification(pipeline?.Name ?? "(no pipeline)", level, message, isDetail);
+            lock (notifications) notifications.Add(notification);
+            if (!isDetail || PrintDetails)
+                Console.Out.WriteLine("[notification] " + notification);
+        }
+    }
+
+    /// <summary>The job panel's time estimates, kept per job.</summary>
+    public sealed class JobControlTimeEstimationService : IJobControlTimeEstimationService
+    {
+        private readonly Dictionary<Guid, TimeSpan> estimations = new Dictionary<Guid, TimeSpan>();
+
+        public void SetTimeEstimation(Guid jobGuid, TimeSpan estimation)
+        {
+            lock (estimations) estimations[jobGuid] = estimation;
+        }
+
+        public void UnregisterJobTimeEstimation(Guid jobGuid)
+        {
+            lock (estimations) estimations.Remove(jobGuid);
+        }
+
+        public TimeSpan? GetTimeEstimation(Guid jobGuid)
+        {
+            lock (estimations) return estimations.TryGetValue(jobGuid, out var t) ? t : (TimeSpan?)null;
+        }
+
+        /// <summary>The sum of all registered estimates.</summary>
+        public TimeSpan TotalEstimation
+        {
+            get { lock (estimations) return estimations.Values.Aggregate(TimeSpan.Zero, (a, b) => a + b); }
+        }
+    }
+
+    /// <summary>End-of-job options registered by plug-ins, with their callbacks.</summary>
+    public sealed class JobControlPostAcquisitionService : IJobControlPostAcquisitionService
+    {
+        public sealed class Registration
+        {
+            public Registration(string name, Guid pluginGuid, Func<bool?, bool> update)
+            {
+                Name = name; PluginGuid = pluginGuid; Update = update;
+            }
+
+            public string Name { get; }
+            public Guid PluginGuid { get; }
+            public Func<bool?, bool> Update { get; }
+        }
+
+        private readonly List<Registration> registrations = new List<Registration>();
+        private readonly List<PostAcquisitionEventArgs> notifications = new List<PostAcquisitionEventArgs>();
+
+        public IReadOnlyList<Registration> Registrations { get { lock (registrations) return registrations.ToList(); } }
+        public IReadOnlyList<PostAcquisitionEventArgs> ActivationChanges { get { lock (notifications) return notifications.ToList(); } }
+
+        public void RegisterPostAcquisition(string name, Guid pluginGuid, Func<bool?, bool> update)
+        {
+            if (update == null) throw new ArgumentNullException(nameof(update));
+            lock (registrations) registrations.Add(new Registration(name, pluginGuid, update));
+        }
+
+        public void NotifyPostAcquisitionActivationChanged(PostAcquisitionEventArgs args)
+        {
+            lock (notifications) notifications.Add(args);
+        }
+
+        /// <summary>Reads an option (the first registration of that name).</summary>
+        public bool GetOption(string name) => Find(name).Update(null);
+
+        /// <summary>Sets an option as the user would; returns the value the plug-in reports back.</summary>
+        public bool SetOption(string name, bool value) => Find(name).Update(value);
+
+        private Registration Find(string name)
+        {
+            lock (registrations)
+                return registrations.FirstOrDefault(r => r.Name == name)
+                       ?? throw new KeyNotFoundException($"No post-acquisition option '{name}' is registered.");
+        }
+    }
+
+    /// <summary>Job run-time statistics, kept in memory.</summary>
+    public sealed class JobEstimationStatisticsService : IJobEstimationStatisticsService
+    {
+        public sealed class Entry
+        {
+            public Entry(string originator, JObject parameters, TimeSpan runtime)
+            {
+                Originator = originator; Parameters = parameters; Runtime = runtime;
+            }
+
+            public string Originator { get; }
+            public JObject Parameters { get; }
+            public TimeSpan Runtime { get; }
+        }
+
+        private readonly List<Entry> entries = new List<Entry>();
+
+        public IReadOnlyList<Entry> Entries { get { lock (entries) return entries.ToList(); } }
+
+        public void LogJobRuntime(string originator, JObject jobParameters, TimeSpan runtime)
+        {
+            lock (entries) entries.Add(new Entry(originator, (JObject)jobParameters?.DeepClone(), runtime));
+        }
+
+        /// <summary>Mean run time of the jobs of one originator, null when none was logged.</summary>
+        public TimeSpan? MeanRuntime(string originator)
+        {
+            lock (entries)
+            {
+                var runs = entries.Where(e => e.Originator == originator).ToList();
+                return runs.Count == 0 ? (TimeSpan?)null : TimeSpan.FromTicks((long)runs.Average(e => e.Runtime.Ticks));
+            }
+        }
+    }
+
+    /// <summary>Health monitoring: prints one line per report and keeps the reports.</summary>
+    public sealed class HealthMonitoringReporter :
+        IHealthMonitoringAutoFunctionsReporter, IHealthMonitoringAcquisitionReporter, IHealthMonitoringEdsAcquisitionReporter,
+        IHealthMonitoringStageReporter, IHealthMonitoringJobStatusReporter
+    {
+        private readonly List<string> reports = new List<string>();
+
+        public IReadOnlyList<string> Reports { get { lock (reports) return reports.ToList(); } }
+
+        /// <summary>When false, reports are kept but not printed.</summary>
+        public bool Print { get; set; } = true;
+
+        private void Report(string what)
+        {
+            lock (reports) reports.Add(what);
+            if (Print) Console.Out.WriteLine("[health] " + what);
+        }
+
+        public void ReportAutoFocusStarted() => Report("AutoFocus started");
+        public void ReportAutoFocusCompleted() => Report("AutoFocus completed");
+        public void ReportAutoFocusFailed() => Report("AutoFocus failed");
+        public void ReportAutoFocusStopped() => Report("AutoFocus stopped");
+        public void ReportAutoEucentricStarted() => Report("AutoEucentric started");
+        public void ReportAutoEucentricCompleted() => Report("AutoEucentric completed");
+        public void ReportAutoEucentricFailed() => Report("AutoEucentric failed");
+        public void ReportAutoEucentricStopped() => Report("AutoEucentric stopped");
+        public void ReportOptiStemStarted() => Report("OptiSTEM started");
+        public void ReportOptiStemCompleted() => Report("OptiSTEM completed");
+        public void ReportOptiStemFailed() => Report("OptiSTEM failed");
+        public void ReportOptiStemStopped() => Report("OptiSTEM stopped");
+        public void ReportAcquisitionStarted() => Report("Acquisition started");
+        public void ReportAcquisitionCompleted() => Report("Acquisition completed");
+        public void ReportAcquisitionFailed() => Report("Acquisition failed");
+        public void ReportEdsAcquisitionStarted() => Report("EDS acquisition started");
+        public void ReportEdsAcquisitionCompleted() => Report("EDS acquisition completed");
+        public void ReportEdsAcquisitionFailed() => Report("EDS acquisition failed");
+        public void ReportEdsAcquisitionStopped() => Report("EDS acquisition stopped");
+        public void ReportStageIsMoving() => Report("Stage is moving");
+        public void ReportStageIsIdle(double x, double y, double z) =>
+            Report(FormattableString.Invariant($"Stage is idle at x={x:G6} y={y:G6} z={z:G6}"));
+        public void ReportJobIsRunning() => Report("Job is running");
+        public void ReportJobCompleted() => Report("Job completed");
+        public void ReportJobStopped() => Report("Job stopped");
+        public void ReportJobFailed() => Report("Job failed");
+    }
+
+    /// <summary>Usage tracking: keeps the events it is given.</summary>
+    public sealed class RevulyticsService : IRevulyticsService, IRevulyticsSdk
+    {
+        private readonly List<string> events = new List<string>();
+
+        public IRevulyticsSdk revulyticsSDK => this;
+
+        public IReadOnlyList<string> Events { get { lock (events) return events.ToList(); } }
+
+        public void TrackEvent(string category, string name, string extra)
+        {
+            lock (events) events.Add($"{category}/{name}/{extra}");
+        }
+    }
+
+    /// <summary>Performance logging: each entry is timed from Log until it is disposed, and kept.</summary>
+    public sealed class PerformanceLoggingService : IPerformanceLoggingService
+    {
+        public sealed class Entry : IPerformanceLog
+        {
+            private readonly Stopwatch stopwatch = Stopwatch.StartNew();
+            private readonly PerformanceLoggingService owner;
+
+            internal Entry(PerformanceLoggingService owner, string tag, Originator originator, string[] parameters)
+            {
+                this.owner = owner; Tag = tag; Originator = originator; Parameters = parameters ?? new string[0];
+            }
+
+            public string Tag { get; }
+            public Originator Originator { get; }
+            public IReadOnlyList<string> Parameters { get; }
+            public TimeSpan Elapsed => stopwatch.Elapsed;
+            public bool IsEnded => !stopwatch.IsRunning;
+
+            public void Dispose()
+            {
+                if (!stopwatch.IsRunning) return;
+                stopwatch.Stop();
+                owner.Ended(this);
+            }
+        }
+
+        private readonly List<Entry> entries = new List<Entry>();
+
+        /// <summary>The entries that have ended, in the order they ended.</summary>
+        public IReadOnlyList<Entry> Entries { get { lock (entries) return entries.ToList(); } }
+
+        public IPerformanceLog Log(string tag, Originator originator, params string[] parameters) =>
+            new Entry(this, tag, originator, parameters);
+
+        private void Ended(Entry entry)
+        {
+            lock (entries) entries.Add(entry);
+        }
+    }
+}
