@@ -119,7 +119,15 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             PostAcquisitionsManager = new PostAcquisitionsManager(Get<IJobControlPostAcquisitionService>(), Microscope, Settings);
             AlignmentCorrector = new AlignmentCorrector(TileLayerManager, AlignmentCorrections);
             TomographyPresetImporter = new TomographyPresetImporter(Microscope, Get<IDialogService>(), Get<IDialogFactoryService>(), templatesService, MicroscopeManager);
-            GrpcServiceManager = new GrpcServiceManager();
+            try
+            {
+                GrpcServiceManager = new GrpcServiceManager();
+            }
+            catch (NotImplementedException e)
+            {
+                // Mono has no Windows service control: the data-exchange service manager stays absent.
+                Maps.LoggingService.Log.Warning(this, "The data-exchange service cannot be controlled on this platform.", e);
+            }
             ReferenceCorrections = new ReferenceCorrections();
             Dongle = new Dongle();
         }

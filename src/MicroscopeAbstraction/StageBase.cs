@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Types;
 using Rendario.Applications.Perseus.Base.Types;
@@ -357,8 +357,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 
             Log.Trace(
                 this,
-                string.Format(global::Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties.Resources.StageBase_ReadStagePositionFromInstrument_OMPStageReadOut,
-                    pos.X, pos.Y, pos.Z),
+                $"OMP stage read-out: X={pos.X}, Y={pos.Y}, Z={pos.Z}",
                 methodName: "ReadStagePositionFromInstrument");
             return pos;
         }
