@@ -1,5 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
+using Maps.Plugins.Data;
+using Maps.Plugins.Interfaces;
+using Maps.Common.Extensions;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 using Maps.Common.Services;
 using Maps.Plugins.Services.Layers.DataCache;
 using Rendario.Applications.Common.Tasks;
@@ -35,6 +42,29 @@ namespace Example
                 Services.AcquisitionJobDirector.RegisterEngine(engine);
             }
             Services.ProcessingJobDirector.RegisterEngine(Plugin.IdpcProcessingJobEngine);
+        }
+
+        /// <summary>The plug-in's factory template for a mode, as the host asks for it.</summary>
+        public ITileSetTemplate FactoryTemplate(InstrumentMode mode) =>
+            Plugin.TemplateManager.CreateFactoryTemplates(InstrumentModeConverter.InstrumentModeToString(mode),
+                id => new TileSetTemplate(Plugin.MicroscopeManager.PluginGuid, "Factory", isFactory: true, guid: id)).Single();
+
+        /// <summary>
+        /// Creates a tile layer as the host does when the user draws one: a new layer of the
+        /// plug-in, initialised by TemTileLayerManager from the mode's template, then resized and
+        /// placed at the stage position given (metres).
+        /// </summary>
+        public TileLayer CreateTileLayer(InstrumentMode mode, uint rows, uint columns, double x, double y, ITileSetTemplate template = null)
+        {
+            var layer = new TileLayer(Plugin.MicroscopeManager.PluginGuid, mode + " tile set");
+            if (!Plugin.TileLayerManager.OnCreateNewTileLayer(layer, template ?? FactoryTemplate(mode)))
+            {
+                throw new InvalidOperationException("The plug-in refused to create the tile layer.");
+            }
+            layer.Resize(rows, columns);
+            layer.Origin = new Position(Length.FromMeters(x), Length.FromMeters(y)).ToPluginType();
+            Services.LayersManagerService.AddLayer(layer);
+            return layer;
         }
     }
 }

@@ -24,6 +24,7 @@ namespace Example
             IdpcJobs.Register(Jobs);
             LayerJobs.Register(Jobs);
             GateJobs.Register(Jobs);
+            EstimateJobs.Register(Jobs);
             if (args.Length == 0 || !Jobs.ContainsKey(args[0]))
             {
                 Console.WriteLine("usage: Example.exe <job> [input...]; jobs: " + string.Join(", ", Jobs.Keys.OrderBy(k => k)));
