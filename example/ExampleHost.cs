@@ -51,18 +51,24 @@ namespace Example
 
         /// <summary>
         /// Creates a tile layer as the host does when the user draws one: a new layer of the
-        /// plug-in, initialised by TemTileLayerManager from the mode's template, then resized and
-        /// placed at the stage position given (metres).
+        /// plug-in with the template's overlap, resized and placed at the stage position given
+        /// (metres), initialised by TemTileLayerManager from the mode's template, then added to the project.
         /// </summary>
         public TileLayer CreateTileLayer(InstrumentMode mode, uint rows, uint columns, double x, double y, ITileSetTemplate template = null)
         {
             var layer = new TileLayer(Plugin.MicroscopeManager.PluginGuid, mode + " tile set");
-            if (!Plugin.TileLayerManager.OnCreateNewTileLayer(layer, template ?? FactoryTemplate(mode)))
+            template = template ?? FactoryTemplate(mode);
+            // The host takes the grid's overlap from the template's tile layer.
+            layer.HorizontalOverlap = template.TileLayer.HorizontalOverlap;
+            layer.VerticalOverlap = template.TileLayer.VerticalOverlap;
+            // The grid is drawn (size and place) before the plug-in initialises it: OnCreateNewTileLayer
+            // sizes the tiles and then dequeues the tiles lying outside the stage limits.
+            layer.Resize(rows, columns);
+            layer.Origin = new Position(Length.FromMeters(x), Length.FromMeters(y)).ToPluginType();
+            if (!Plugin.TileLayerManager.OnCreateNewTileLayer(layer, template))
             {
                 throw new InvalidOperationException("The plug-in refused to create the tile layer.");
             }
-            layer.Resize(rows, columns);
-            layer.Origin = new Position(Length.FromMeters(x), Length.FromMeters(y)).ToPluginType();
             Services.LayersManagerService.AddLayer(layer);
             return layer;
         }

@@ -943,12 +943,12 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             this.Magnification = magnification.MagnificationValue;
             this.MagnificationMode = magnification.MagnificationMode;
 
-            // The illuminated area is only taken when the microscope has two condenser lenses and
-            // the preset beam diameter is set and non-zero; otherwise it is forced to null,
-            // because a zero or foreign value would break the later conversion.
-            this.IlluminatedArea = microscope.CondenserLensSystem == CondenserLensSystem.TwoLenses && preset.Optics.BeamDiameter != null && preset.Optics.BeamDiameter != 0 ? preset.Optics.BeamDiameter : null;  // <- null has to be enforced otherwise conversion can't work
-            // Intensity is likewise only meaningful with two condenser lenses; any other lens
-            // system leaves it null even when the preset carries a value.
+            // The illuminated area is only taken when the microscope has three condenser lenses
+            // (as for TEM) and the preset beam diameter is set and non-zero; otherwise it is forced
+            // to null, because a zero or foreign value would break the later conversion.
+            this.IlluminatedArea = microscope.CondenserLensSystem == CondenserLensSystem.ThreeLenses && preset.Optics.BeamDiameter != null && preset.Optics.BeamDiameter != 0 ? preset.Optics.BeamDiameter : null;  // <- null has to be enforced otherwise conversion can't work
+            // Intensity is only meaningful with two condenser lenses; any other lens system leaves
+            // it null even when the preset carries a value.
             this.Intensity = microscope.CondenserLensSystem == CondenserLensSystem.TwoLenses ? preset.Optics.Intensity : null;
 
             // Spot size and probe mode keep their current values when the preset leaves them

@@ -360,7 +360,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
         private void OnStopped()
         {
-            mainThreadDispatcher.BeginInvoke(new Action(() =>
+            mainThreadDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 State = JobState.NotStarted;
 
@@ -373,7 +373,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
         private void OnCompleted()
         {
-            mainThreadDispatcher.BeginInvoke(new Action(() =>
+            mainThreadDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 // The engine goes back to NotStarted so it can take the next job, while the job
                 // itself keeps Completed.
@@ -389,7 +389,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
         private void OnError(Exception ex)
         {
-            mainThreadDispatcher.BeginInvoke(new Action(() =>
+            mainThreadDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
                 var message =
                     $"It was not possible to process iDPC on tile layer '{CurrentIdpcProcessingJob.TileLayerAdapter.DisplayName}'.";

@@ -470,7 +470,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                             }
 
                             var detectorSegmentNames = GetComposedSegmentNames(detectorName, detectorParams.SegmentNames);
-                            foreach (var segmentName in detectorSegmentNames)
+                            foreach (var segmentName in detectorSegmentNames.Reverse())
                             {
                                 var channelDefinition = tileLayer.CreateChannel(minValue, maxValue);
                                 channelDefinition.DisplayName = segmentName;
@@ -509,7 +509,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
         /// <summary>
         /// A HashSet is used, so segments that compose to the same name give a single channel, and
-        /// the channel order follows the set's enumeration.
+        /// the channels are added in the reverse of the set's enumeration, as the tile images are numbered.
         /// </summary>
         private HashSet<string> GetComposedSegmentNames(string detectorName, IList<string> segmentNames)
         {
@@ -839,7 +839,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
         private void BeginTile(ITileLayer tileLayer, TileCoordinates tileCoord)
         {
-            UpdateActivityDescription(string.Format(Resources.TemAcquisitionJobEngine_BeginTile_PreparingForTile, tileCoord.ToDisplayString()));
+            UpdateActivityDescription(string.Format(Resources.TemAcquisitionJobEngine_BeginTile_PreparingForTile, tileCoord.Column + 1, tileCoord.Row + 1));
             imageDataService.TileStarted(tileLayer.Guid, (int)tileCoord.Row, (int)tileCoord.Column);
         }
 
@@ -959,7 +959,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             UpdateActivityDescription(
                 string.Format(
                     Resources.TemAcquisitionJobEngine_AcquireTileImage_AcquiringTile,
-                    tileCoord.ToDisplayString()));
+                    tileCoord.Column + 1, tileCoord.Row + 1));
 
             var tileImages = temAcquisitionJobEngineSteps.Acquire(tileLayer, acqParams, tileCoord, cancelToken);
 
@@ -1013,7 +1013,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             UpdateActivityDescription(
                 string.Format(
                     Resources.TemAcquisitionJobEngine_SaveTileImageToProject_SavingImageOfTile,
-                    tileCoord.ToDisplayString()));
+                    tileCoord.Column + 1, tileCoord.Row + 1));
 
             foreach (var tileImage in tileImages)
             {

@@ -106,10 +106,11 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 		private void SetConnectionState(Maps.Plugins.Interfaces.MicroscopeConnectionState newConnectionState)
 		{
 			bool isChanged = !(connectionState == newConnectionState);
+			var previousConnectionState = connectionState;
 			connectionState = newConnectionState;
 			if (isChanged)
 			{
-				Maps.LoggingService.Log.Info(this, Properties.Resources.TemMicroscopeManager_SetConnectionState_MicroscopeConnectionChanged + connectionState.ToString());
+				Maps.LoggingService.Log.Info(this, string.Format(Properties.Resources.TemMicroscopeManager_SetConnectionState_MicroscopeConnectionChanged, previousConnectionState, connectionState));
 				OnConnectionStateChanged();
 			}
 		}
@@ -331,8 +332,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 			parameters.CameraName = microscope.AcquisitionTem.CurrentCamera;
 			parameters.Focus = microscope.AcquisitionTem.CurrentFocus;
 			parameters.ObjectiveExcitation = microscope.AcquisitionTem.CurrentObjectiveExcitation;
-			parameters.IlluminatedArea = microscope.AcquisitionTem.CurrentIlluminatedArea;
-			parameters.Intensity = microscope.AcquisitionTem.CurrentIntensity;
+			// Each getter throws in the other condenser mode: read the one the mode defines.
+			bool threeLenses = microscope.CondenserMode == MicroscopeAbstraction.CondenserMode.ThreeLenses;
+			parameters.IlluminatedArea = threeLenses ? microscope.AcquisitionTem.CurrentIlluminatedArea : (double?)null;
+			parameters.Intensity = threeLenses ? (double?)null : microscope.AcquisitionTem.CurrentIntensity;
 			parameters.MagnificationMode = microscope.AcquisitionTem.CurrentMagnification.MagnificationMode;
 			parameters.Magnification = microscope.AcquisitionTem.CurrentMagnification.MagnificationValue;
 			parameters.ProbeMode = microscope.AcquisitionTem.CurrentProbeMode;

@@ -1679,19 +1679,21 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 // plugin, missing licence, then the dataset's own hint.
                 if (analyticsDataset.IsAcquisitionEnabled)
                 {
+                    // The messages name the layer's type (its mode), the layer and the dataset's hint.
+                    string layerType = Helper.EnumExtensions.GetEnumDescription(this.GetTileLayerParametersWithMode(layer).instrumentMode);
                     if (analyticsService.Current == null)
                     {
-                        reasonWhyNot = Resources.TemTileLayerManager_CheckAnalyticsParameters_MissingAnayticsPlugin;
+                        reasonWhyNot = string.Format(Resources.TemTileLayerManager_CheckAnalyticsParameters_MissingAnayticsPlugin, layerType);
                         return false;
                     }
                     else if (analyticsService.Current.IsAcquisitionLicensed == false)
                     {
-                        reasonWhyNot = Resources.TemTileLayerManager_CheckAnalyticsParameters_MissingAnayticsLicense;
+                        reasonWhyNot = string.Format(Resources.TemTileLayerManager_CheckAnalyticsParameters_MissingAnayticsLicense, layerType);
                         return false;
                     }
                     else if (!analyticsDataset.CanAcquire)
                     {
-                        reasonWhyNot = string.Format(Resources.TemTileLayerManager_CheckAnalyticsParameters_UnableToStartAnalyticsAcquisition, analyticsDataset.CanAcquireHint);
+                        reasonWhyNot = string.Format(Resources.TemTileLayerManager_CheckAnalyticsParameters_UnableToStartAnalyticsAcquisition, layerType, layer.DisplayName, analyticsDataset.CanAcquireHint);
                         return false;
                     }
                 }

@@ -49,9 +49,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
             using (var ms = new MemoryStream())
             {
-                // The serialized form is taken from the original parameters, not the cleared copy,
-                // so it still holds the sample-specific values.
-                DataContractSerializer.Serialize(ms, parameters);
+                // The serialized form is taken from the cleared copy, so that it matches
+                // PluginParametersObject and holds no sample-specific values.
+                DataContractSerializer.Serialize(ms, this.template.PluginParametersObject);
                 this.template.SerializedPluginParameters = System.Convert.ToBase64String(ms.ToArray());
             }
 

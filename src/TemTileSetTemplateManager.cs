@@ -406,8 +406,10 @@ public class TemTileSetTemplateManager : ITemTileSetTemplateManager
         template.PluginParametersObject = Clone(parameters);
         ClearSomeParametersInTemplate(template);
 
+        // The serialized text is taken from the cleared copy, so that it matches
+        // PluginParametersObject and OnLoadTemplate can read it back.
         using var dataStream = new MemoryStream();
-        DataContractSerializer.Serialize(dataStream, parameters);
+        DataContractSerializer.Serialize(dataStream, template.PluginParametersObject);
         template.SerializedPluginParameters = Convert.ToBase64String(dataStream.ToArray());
     }
 

@@ -106,10 +106,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // should not reach here if there are no tiling corrections, but just in case
             if (correction == null)
             {
-                Log.Trace(this, Resources.TilingCorrectedTilePositionCalculator_CalcTilePosition_NoTilingCorrectionSetForMagnification);
+                Log.Trace(this, string.Format(Resources.TilingCorrectedTilePositionCalculator_CalcTilePosition_NoTilingCorrectionSetForMagnification, this.acquisitionParameters.Magnification));
                 this.notificationsService.NotifyWarning(
                     this.notificationPipeline,
-                    Resources.TilingCorrectedTilePositionCalculator_CalcTilePosition_NoTilingCorrectionSetForMagnification,
+                    string.Format(Resources.TilingCorrectedTilePositionCalculator_CalcTilePosition_NoTilingCorrectionSetForMagnification, this.acquisitionParameters.Magnification),
                     false);
 
                 // Without the tomography setting, a lookup miss falls back to the uncorrected

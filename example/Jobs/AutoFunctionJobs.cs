@@ -1,12 +1,392 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using Maps.Plugins.Data;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.NotificationsService;
+using Rendario.Applications.Common.Omp.Simulation;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
+using OmpInstrumentMode = Rendario.Applications.Common.Omp.Interface.InstrumentMode;
+using OmpMagnificationSeries = Rendario.Applications.Common.Omp.Interface.MagnificationSeries;
 
 namespace Example
 {
+    /// <summary>
+    /// Auto focus and auto eucentric height per tile (issue 10), driven as the acquisition engine
+    /// drives them: the layer's auto-function settings in an AutoFunctionsContainer, the strategy of
+    /// the mode from AutoFunctionStrategyFactory, and AutoFunctionsPerformer.PerformTileAutoFunctions
+    /// at each tile after the microscope is set up and moved there.
+    /// </summary>
     public static class AutoFunctionJobs
     {
         public static void Register(IDictionary<string, Action<ExampleHost, string[]>> jobs)
         {
+            // autofunctions <tem|eftem|stem> <rows>x<cols> <focus: none|once|local|tiles:r,c;r,c> <eucentric: none|once> [heightOffsetUm] [focusOffsetUm]
+            // [optistem[:mode]]: OptiSTEM enabled in the configuration (TemConfiguration.EnableOptiStem), run in that mode (default local)
+            jobs["autofunctions"] = (host, args) =>
+            {
+                var optiStem = args.FirstOrDefault(a => a.StartsWith("optistem"));
+                args = args.Where(a => a != optiStem).ToArray();
+                var mode = ParseMode(args.ElementAtOrDefault(0) ?? "tem");
+                var (rows, columns) = ParseSize(args.ElementAtOrDefault(1) ?? "2x2");
+                TemConfiguration.Current.EnableOptiStem = optiStem != null;
+                var run = new AutoFunctionRun(host, mode, rows, columns);
+                if (optiStem != null)
+                    run.SetOptiStemMode(optiStem.Contains(":") ? optiStem.Substring(optiStem.IndexOf(':') + 1) : "local");
+                run.SetFocusMode(args.ElementAtOrDefault(2) ?? "local");
+                run.SetEucentricMode(args.ElementAtOrDefault(3) ?? "once");
+                run.Misalign(Double(args.ElementAtOrDefault(4), 3), Double(args.ElementAtOrDefault(5), 1));
+                run.RunTiles(Console.Out);
+            };
+
+            // autofunctions-fail <tem|eftem|stem> [ignore]: a tile set whose specimen is out of the
+            // stage's Z reach, acquired through the plug-in's job engine
+            jobs["autofunctions-fail"] = (host, args) =>
+            {
+                var mode = ParseMode(args.ElementAtOrDefault(0) ?? "tem");
+                var outcome = AcquireWithFailingAutoFunctions(host, mode, args.Contains("ignore"));
+                Console.WriteLine($"dialogs shown: {outcome.Dialogs.Count}");
+                foreach (var dialog in outcome.Dialogs) Console.WriteLine("  " + dialog);
+                Console.WriteLine("health reports: " + string.Join(", ", outcome.HealthReports));
+                Console.WriteLine("auto-function notifications:");
+                foreach (var n in outcome.Notifications) Console.WriteLine("  " + n);
+                Console.WriteLine($"tiles acquired: {outcome.TilesAcquired}; job {outcome.JobState}");
+            };
+
+            // autofunction-templates: the default-template model, a changed default and Save
+            jobs["autofunction-templates"] = (host, args) => RunTemplates(host).ForEach(Console.WriteLine);
+
+            // autofunction-validate <finalAngleDeg> <maxIterations> <minQuality> | stem <coarseUm> <fineUm> <steps> <dwellUs>
+            jobs["autofunction-validate"] = (host, args) => Console.WriteLine(Validate(host, args));
+        }
+
+        public static InstrumentMode ParseMode(string text)
+        {
+            switch (text.ToLowerInvariant())
+            {
+                case "tem": return InstrumentMode.Tem;
+                case "eftem": return InstrumentMode.Eftem;
+                case "stem": return InstrumentMode.Stem;
+                default: throw new ArgumentException("mode must be tem, eftem or stem: " + text);
+            }
+        }
+
+        private static (uint, uint) ParseSize(string text)
+        {
+            var parts = text.ToLowerInvariant().Split('x');
+            return (uint.Parse(parts[0]), uint.Parse(parts[1]));
+        }
+
+        private static double Double(string text, double fallback) =>
+            text == null ? fallback : double.Parse(text, CultureInfo.InvariantCulture);
+
+        /// <summary>Puts the simulated microscope in the mode (the user does so at the microscope).</summary>
+        public static void SwitchInstrument(InstrumentMode mode)
+        {
+            var sim = SimulatedInstrument.Current;
+            sim.Mode = mode == InstrumentMode.Stem ? OmpInstrumentMode.InstrumentModeStem : OmpInstrumentMode.InstrumentModeTem;
+            sim.Column.Optics.Projection.MagnificationSeries = mode == InstrumentMode.Eftem ? OmpMagnificationSeries.Diffraction : OmpMagnificationSeries.Imaging;
+        }
+
+        /// <summary>
+        /// Saves a user template of the mode from a tile layer (as the host does on "save as
+        /// template"); the default-template model reloads on the service's event.
+        /// </summary>
+        public static ITileSetTemplate SaveUserTemplate(ExampleHost host, TileLayer layer, string name)
+        {
+            var template = host.Services.TileSetTemplatesService.CreateTemplate(host.Plugin.MicroscopeManager.PluginGuid);
+            template.DisplayName = name;
+            template.Mode = host.Plugin.TemplateManager.GetModeForTileLayer(layer);
+            if (!host.Plugin.TemplateManager.OnCreateTemplate(layer, template))
+                throw new InvalidOperationException("The plug-in refused to create the template.");
+            host.Services.TileSetTemplatesService.AddTemplate(template);
+            return template;
+        }
+
+        /// <summary>Dwell time (s) of the STEM auto-focus scans.</summary>
+        public static double StemAutoFocusDwellTime = 2e-5;
+
+        /// <summary>One layer with its auto functions, run tile by tile as the engine does.</summary>
+        public sealed class AutoFunctionRun
+        {
+            private readonly ExampleHost host;
+            private readonly InstrumentMode mode;
+            private readonly TileLayer layer;
+            private readonly INotificationPipeline pipeline;
+
+            public AutoFunctionRun(ExampleHost host, InstrumentMode mode, uint rows, uint columns)
+            {
+                this.host = host;
+                this.mode = mode;
+                SwitchInstrument(mode);
+                // The mode's factory template with the smallest image (small images keep the
+                // simulated auto functions fast) and, in STEM, a longer auto-focus dwell time.
+                var factory = host.FactoryTemplate(mode);
+                var factoryParameters = (ITemAcquisitionParameters)factory.PluginParametersObject;
+                factoryParameters.Resolution = host.Plugin.MicroscopeManager.GetAvailableResolutions().OrderBy(r => r.Width * r.Height).First();
+                if (factoryParameters is IAcquisitionParametersStem stem)
+                    stem.AutoFocusDwellTime = StemAutoFocusDwellTime;
+                layer = host.CreateTileLayer(mode, rows, columns, 0, 0, factory);
+                Parameters = host.Plugin.TileLayerManager.GetTileLayerParameters(layer);
+
+                // The auto functions run with the mode's default templates: one user template
+                // of the mode, selected as default for focus and eucentric height, then saved.
+                var model = host.Plugin.AutoFunctionsDefaultTemplatesModel;
+                SaveUserTemplate(host, layer, mode + " auto functions");
+                var selected = model.GetSelectedTemplatesForMode(mode);
+                var template = model.GetAllTemplatesForMode(mode).Last();
+                selected.AutoFocusTemplateSettings = template;
+                selected.AutoEucentricTemplateSettings = template;
+                model.Save();
+
+                Container = new AutoFunctionsContainer(Parameters);
+                pipeline = host.Services.NotificationsService.OpenPipeline(layer.DisplayName);
+            }
+
+            public ITemAcquisitionParameters Parameters { get; }
+            public TileLayer Layer => layer;
+            public AutoFunctionsContainer Container { get; }
+            public bool IgnoreErrors { get; set; }
+            public List<string> ConfirmationRequests { get; } = new List<string>();
+            public List<(TileCoordinates Tile, TaskState State, double FocusBefore, double FocusAfter, double HeightBefore, double HeightAfter)> Results { get; } =
+                new List<(TileCoordinates, TaskState, double, double, double, double)>();
+
+            private IAutoFunction Function(Guid id) => Container.AutoFunctions.Single(f => f.Definition.Guid == id);
+
+            /// <summary>none, once, local (every tile) or tiles:r,c;r,c (selected tiles, 1-based).</summary>
+            public void SetFocusMode(string text) => SetMode(Function(AutoFunctionHelper.AutoFocusId), text);
+
+            public void SetEucentricMode(string text) => SetMode(Function(AutoFunctionHelper.AutoEucentricId), text);
+
+            public void SetOptiStemMode(string text) => SetMode(Function(AutoFunctionHelper.OptiStemId), text);
+
+            private void SetMode(IAutoFunction function, string text)
+            {
+                text = text.ToLowerInvariant();
+                if (text.StartsWith("tiles:"))
+                {
+                    var list = new SelectedTileList(Guid.NewGuid(), function.Definition.DisplayName + " tiles");
+                    foreach (var pair in text.Substring(6).Split(';'))
+                    {
+                        var rc = pair.Split(',');
+                        list.AddTile(layer.Tiles[int.Parse(rc[1]) - 1, int.Parse(rc[0]) - 1]);
+                    }
+
+                    Container.AddAutoFunctionSelectedTileList(list);
+                    function.Settings.Mode = AutoFunctionMode.SelectedTiles;
+                    function.Settings.SelectedTileListGuid = list.Guid;
+                    return;
+                }
+
+                function.Settings.Mode = text == "once" ? AutoFunctionMode.Once : text == "local" ? AutoFunctionMode.Local : AutoFunctionMode.None;
+            }
+
+            /// <summary>Raises the specimen's eucentric height and sets the objective focus off (µm).</summary>
+            public void Misalign(double heightUm, double focusUm)
+            {
+                var sim = SimulatedInstrument.Current;
+                sim.Specimen.EucentricHeight += heightUm * 1e-6;
+                sim.Column.Optics.Projection.Focus += focusUm * 1e-6;
+            }
+
+            /// <summary>
+            /// Makes the auto functions fail for real: "height" puts the specimen's eucentric
+            /// height beyond the stage's Z range, so the height search cannot move there.
+            /// </summary>
+            public void Break(string how)
+            {
+                if (how != "height")
+                    throw new ArgumentException("height: " + how);
+                SimulatedInstrument.Current.Specimen.EucentricHeight = SimulatedInstrument.StageZLimit + 0.1e-3;
+            }
+
+            public void RunTiles(System.IO.TextWriter output)
+            {
+                var sim = SimulatedInstrument.Current;
+                var plugin = host.Plugin;
+                var strategy = new AutoFunctionStrategyFactory(plugin.Microscope, plugin.AutoFunctionsDefaultTemplatesModel, plugin.TacFactory,
+                    plugin.Settings, host.Services.HealthMonitoring).Create(mode);
+                var performer = new AutoFunctionsPerformer(strategy, host.Services.NotificationsService, pipeline, Container);
+                performer.ConfirmationDialogRequested += (s, e) =>
+                {
+                    ConfirmationRequests.Add(e.AutoFunctionName);
+                    output.WriteLine($"confirmation requested: {e.AutoFunctionName} {e.ErrorMessage}");
+                };
+                performer.ActivityChanged += (s, e) => output.WriteLine("activity: " + e.Description);
+
+                ITilePositionCalculator calculator = new RotatedTilePositionCalculator(layer);
+                var tracker = new TemJobTimeTracker();
+                bool ignore = IgnoreErrors;
+                bool prepared = false;
+                output.WriteLine($"{mode} {layer.Rows}x{layer.Columns}: " +
+                                 string.Join(", ", Container.AutoFunctions.Select(f => $"{f.Definition.DisplayName}={f.Settings.Mode}")));
+                for (uint row = 0; row < layer.Rows; row++)
+                {
+                    for (uint column = 0; column < layer.Columns; column++)
+                    {
+                        var tile = new TileCoordinates(layer, row, column);
+                        plugin.Microscope.SetupMicroscope(Parameters);
+                        plugin.Microscope.MoveToTile(calculator, tile, Parameters, CancellationToken.None);
+                        double focusBefore = sim.FocusError, heightBefore = sim.EucentricHeightError;
+                        var state = performer.PerformTileAutoFunctions(tile, calculator, prepared, tracker, host.Services.HealthMonitoring,
+                            CancellationToken.None, ref ignore);
+                        double focusAfter = sim.FocusError, heightAfter = sim.EucentricHeightError;
+                        prepared = true;
+                        Results.Add((tile, state, focusBefore, focusAfter, heightBefore, heightAfter));
+                        output.WriteLine(FormattableString.Invariant(
+                            $"tile {tile.ToDisplayString()}: {state}; focus error {focusBefore * 1e6:F3} -> {focusAfter * 1e6:F3} µm, height error {heightBefore * 1e6:F3} -> {heightAfter * 1e6:F3} µm, tile set Z {Parameters.StageZ * 1e6:F3} µm"));
+                    }
+                }
+            }
+        }
+
+        /// <summary>What an acquisition with failing auto functions gave.</summary>
+        public sealed class FailureOutcome
+        {
+            public List<string> Dialogs = new List<string>();
+            public List<string> HealthReports = new List<string>();
+            public List<string> Notifications = new List<string>();
+            public int TilesAcquired;
+            public string JobState;
+        }
+
+        /// <summary>
+        /// A 1x2 tile set with auto focus on every tile, whose specimen lies beyond the stage's Z
+        /// range, queued through the plug-in's job creator and run by the host's director: each
+        /// tile's auto focus fails for real (no contrast); the engine's error path decides
+        /// (dialog with its timeout, or only a warning when IgnoreAutoFunctionErrors is set).
+        /// </summary>
+        public static FailureOutcome AcquireWithFailingAutoFunctions(ExampleHost host, InstrumentMode mode, bool ignoreErrors)
+        {
+            var settings = TemConfiguration.Current.MicroscopeSettings;
+            bool ignoreBefore = settings.IgnoreAutoFunctionErrors;
+            settings.IgnoreAutoFunctionErrors = ignoreErrors;
+            try
+            {
+                var run = new AutoFunctionRun(host, mode, 1, 2);
+                run.SetFocusMode("none");
+                run.SetEucentricMode("once");
+                run.Break("height");
+                var outcome = new FailureOutcome();
+                int healthBefore = host.Services.HealthMonitoring.Reports.Count;
+                int notificationsBefore = host.Services.NotificationsService.Notifications.Count;
+                int tilesBefore = host.Services.ImageDataService.StoredTiles.Count;
+
+                var dialogOutput = new System.IO.StringWriter();
+                var console = Console.Out;
+                var job = host.Plugin.JobCreator.CreateJobForTileLayer(run.Layer);
+                Console.SetOut(new TeeWriter(console, dialogOutput));
+                try
+                {
+                    host.Services.AcquisitionJobDirector.QueueJob(job);
+                    host.Services.AcquisitionJobDirector.Start();
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+
+                outcome.Dialogs.AddRange(dialogOutput.ToString().Split('\n').Where(l => l.StartsWith("[dialog")).Select(l => l.TrimEnd('\r')));
+                outcome.HealthReports.AddRange(host.Services.HealthMonitoring.Reports.Skip(healthBefore).Where(r => r.StartsWith("Auto")));
+                outcome.Notifications.AddRange(host.Services.NotificationsService.Notifications.Skip(notificationsBefore)
+                    .Where(n => n.Message.Contains("Eucentric") || n.Message.Contains("Focus") || n.Message.Contains("auto function")).Select(n => $"[{n.Level}] {n.Message}"));
+                outcome.TilesAcquired = host.Services.ImageDataService.StoredTiles.Count - tilesBefore;
+                outcome.JobState = job.JobState.ToString();
+                return outcome;
+            }
+            finally
+            {
+                settings.IgnoreAutoFunctionErrors = ignoreBefore;
+            }
+        }
+
+        /// <summary>Writes to two writers (the console and a capture of the dialogs).</summary>
+        private sealed class TeeWriter : System.IO.TextWriter
+        {
+            private readonly System.IO.TextWriter first, second;
+            public TeeWriter(System.IO.TextWriter first, System.IO.TextWriter second) { this.first = first; this.second = second; }
+            public override System.Text.Encoding Encoding => first.Encoding;
+            public override void Write(char value) { first.Write(value); second.Write(value); }
+            public override void Write(string value) { first.Write(value); second.Write(value); }
+            public override void WriteLine(string value) { first.WriteLine(value); second.WriteLine(value); }
+        }
+
+        /// <summary>
+        /// The default auto-function templates: a TEM tile set that focuses on every tile is
+        /// queued (not started) while no default focus template exists; a user template is saved
+        /// (the model reloads from the templates service), selected as the TEM default and saved
+        /// (TemAppSettings keeps it and the queued job hears of it); a reload finds it again, and
+        /// removing the template clears the selection.
+        /// </summary>
+        public static List<string> RunTemplates(ExampleHost host)
+        {
+            var lines = new List<string>();
+            var model = host.Plugin.AutoFunctionsDefaultTemplatesModel;
+            var settings = host.Plugin.Settings;
+            SwitchInstrument(InstrumentMode.Tem);
+            var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 0, 0);
+            var container = new AutoFunctionsContainer(host.Plugin.TileLayerManager.GetTileLayerParameters(layer));
+            container.AutoFunctions.Single(f => f.Definition.Guid == AutoFunctionHelper.AutoFocusId).Settings.Mode = AutoFunctionMode.Local;
+            int changes = 0;
+            host.Plugin.TileLayerManager.AutoFunctionsDefaultTemplatesChanged += (s, e) => changes++;
+            var job = host.Plugin.JobCreator.CreateJobForTileLayer(layer);
+            host.Services.AcquisitionJobDirector.QueueJob(job);
+            void Report(string step) => lines.Add($"{step}: TEM templates [{string.Join(", ", model.TemTemplates.Select(t => t.Name))}], " +
+                $"default focus '{model.SelectedTemplatesTem.AutoFocusTemplateSettings?.Name}', stored '{settings.AutoFunctionTemplatesSettingsTem.AutoFocusTemplateSettings?.Name}', " +
+                $"queued job ({job.JobState}) can start: {job.CanBeStarted}{(job.CanBeStarted ? "" : " (" + job.ErrorMessage + ")")}, change events {changes}");
+
+            Report("start");
+            var template = SaveUserTemplate(host, layer, "Focus at 13500x");
+            Report("template saved");
+            model.SelectedTemplatesTem.AutoFocusTemplateSettings = model.TemTemplates.Single(t => t.Guid == template.Guid);
+            model.Save();
+            Report("default selected and saved");
+            model.Load();
+            Report("reloaded");
+            host.Services.TileSetTemplatesService.RemoveTemplate(template);
+            Report("template removed");
+            return lines;
+        }
+
+        /// <summary>
+        /// Runs the plug-in's validator on auto-eucentric parameters (final angle in degrees,
+        /// iterations, minimum cross-correlation quality) or, with "stem", on STEM auto-focus
+        /// parameters (coarse and fine step in µm, steps, dwell time in µs).
+        /// </summary>
+        public static string Validate(ExampleHost host, string[] args)
+        {
+            var validator = new AutoFunctionParametersValidator(host.Plugin.Microscope);
+            (bool Success, string ErrorMessage) result;
+            double Arg(int i) => double.Parse(args[i], CultureInfo.InvariantCulture);
+            if (args.Length > 0 && args[0] == "stem")
+            {
+                SwitchInstrument(InstrumentMode.Stem);
+                var parameters = new AutoFocusParametersStem
+                {
+                    AutoFocusCoarseStep = Arg(1) * 1e-6,
+                    AutoFocusFineStep = Arg(2) * 1e-6,
+                    AutoFocusNumberOfSteps = (int)Arg(3),
+                    AutoFocusDwellTime = Arg(4) * 1e-6,
+                };
+                result = validator.ValidateAutoFocusParameters(parameters);
+            }
+            else
+            {
+                var parameters = new AutoEucentricParameters
+                {
+                    FinalStageAngle = Arg(0) * Math.PI / 180,
+                    MaximumIterations = (int)Arg(1),
+                    MinimumCrossCorrelationQuality = Arg(2),
+                };
+                result = validator.ValidateAutoEucentricParameters(parameters);
+            }
+
+            return result.Success ? "valid" : "rejected: " + result.ErrorMessage;
         }
     }
 }

@@ -57,7 +57,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
                 !runOnceAutoFunctionAlreadyRun))
             {
                 var msg = string.Format(Resources.TemAcquisitionJobEngine_PerformLocalAutoFunctions_PerformingAutoFunctionsForTile,
-                          tileCoord.ToDisplayString());
+                          tileCoord.Column + 1, tileCoord.Row + 1);
                 notificationsService.NotifyInfo(notificationPipeline, msg);
 
                 // Returns Aborting, Finished or Failed; Skipped only if nothing matched, which the
@@ -143,18 +143,18 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
                         }
                     }
 
-                    // Runs after the failure branch, so only a Finished OptiStem gets a success
+                    // Runs after the failure branch, so only a completed OptiStem gets a success
                     // message with its quality.
                     if (autoFunction.Definition.Guid == AutoFunctionHelper.OptiStemId &&
-                        autoFuncTaskResult.State == TaskState.Finished)
+                        autoFuncTaskResult.State == TaskState.Completed)
                     {
                         notificationsService.NotifyInfo(notificationPipeline, $"{autoFunction.Definition.DisplayName} successful. Quality: {autoFuncTaskResult.ResultQuality}");
                     }
 
                     // Folds each selected function into one tile result: once any function returns
-                    // anything but Finished, the result stays Failed for the rest of the loop.
-                    // Example: Finished, Failed, Finished gives Failed.
-                    autoFunctionResultingState = autoFuncTaskResult.State == TaskState.Finished && autoFunctionResultingState != TaskState.Failed ?
+                    // anything but Completed (a strategy's success), the result stays Failed for the
+                    // rest of the loop. Example: Completed, Failed, Completed gives Failed.
+                    autoFunctionResultingState = autoFuncTaskResult.State == TaskState.Completed && autoFunctionResultingState != TaskState.Failed ?
                                                  TaskState.Finished : TaskState.Failed;
                 }
             }

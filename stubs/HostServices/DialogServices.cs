@@ -107,10 +107,17 @@ namespace Stubs.HostServices
         /// <summary>Every dialog made so far.</summary>
         public IReadOnlyList<object> CreatedDialogs { get { lock (created) return created.ToList(); } }
 
+        /// <summary>Answers for the next message boxes made, in order (the user's clicks); when empty, they answer their default button.</summary>
+        public Queue<Result> Answers { get; } = new Queue<Result>();
+
         public IMessageDialogViewModel CreateSimpleMessageBoxDialog(string title, string message, ButtonPreset buttons, DialogIcon icon)
         {
             var dialog = new MessageDialogViewModel(title, message, buttons, icon);
-            lock (created) created.Add(dialog);
+            lock (created)
+            {
+                created.Add(dialog);
+                if (Answers.Count > 0) dialog.Answer = Answers.Dequeue();
+            }
             return dialog;
         }
 

@@ -91,7 +91,7 @@ namespace Stubs.HostServices
                 if (queue.Contains(job)) return;
                 queue.Add(job);
             }
-            if (job.JobState == JobState.NotStarted || job.JobState == JobState.Finished || job.JobState == JobState.Stopped)
+            if (job.JobState == JobState.NotStarted || job.JobState == JobState.Ready || job.JobState == JobState.Finished || job.JobState == JobState.Stopped)
                 job.JobState = JobState.Pending;
             Write($"queued {Describe(job)}");
         }

@@ -11,19 +11,23 @@ using Rendario.SharedObjects;
 
 namespace Rendario.Applications.AutoFunctions.Datamodel
 {
-    /// <summary>What an auto focus changes to reach focus.</summary>
+    /// <summary>
+    /// What an auto focus changes to reach focus: the stage height or the objective lens. The
+    /// other names are the same two adjustments under the names the tile-set UI offers (the
+    /// plug-in records the result of Defocus and ObjectiveLensCalibration only).
+    /// </summary>
     public enum FocusAdjustmentMethod
     {
         /// <summary>The stage height (Z).</summary>
         Defocus,
         /// <summary>The objective lens focus, with the objective lens calibration.</summary>
         ObjectiveLensCalibration,
-        /// <summary>The objective excitation.</summary>
-        ObjectiveExcitation,
-        /// <summary>The main (objective) lens.</summary>
-        MainLens,
-        /// <summary>The objective focus, measured with two images.</summary>
-        TwoImageMethod,
+        /// <summary>The objective excitation: the objective lens adjustment.</summary>
+        ObjectiveExcitation = ObjectiveLensCalibration,
+        /// <summary>The main (objective) lens: the objective lens adjustment.</summary>
+        MainLens = ObjectiveLensCalibration,
+        /// <summary>Focus found from two tilted images and set with the stage height.</summary>
+        TwoImageMethod = Defocus,
     }
 
     /// <summary>Why the stage moves.</summary>

@@ -66,7 +66,8 @@ namespace Rendario.Applications.Common.Omp.Simulation
         private readonly SimScan scan;
         private readonly SimScreen screen;
         private readonly SimVacuum vacuum;
-        private bool disposed;
+        private volatile bool disposed;
+        private readonly SimulatorState state;
 
         public SimulatedInstrument()
             : this(OmpConfigurationBase.Load())
@@ -77,7 +78,7 @@ namespace Rendario.Applications.Common.Omp.Simulation
         {
             Settings = settings ?? OmpConfigurationBase.Load();
             Specimen = new SpecimenModel();
-            State = new SimulatorState();
+            state = new SimulatorState();
             configuration = new SimConfiguration(this);
             ompConfiguration = new SimOmpConfiguration(this);
             column = new SimColumn(this);
@@ -98,7 +99,11 @@ namespace Rendario.Applications.Common.Omp.Simulation
         /// <summary>The specimen in the holder.</summary>
         public SpecimenModel Specimen { get; }
 
-        internal SimulatorState State { get; }
+        /// <summary>
+        /// The state behind every member; once the instrument is disposed (its control server
+        /// stopped) reading it throws, so every call to the instrument fails.
+        /// </summary>
+        internal SimulatorState State => !disposed ? state : throw new MicroscopeException("The instrument is not running: its control server has stopped.");
 
         internal ImageFormation ImageFormation { get; }
 

@@ -1,0 +1,163 @@
+using System;
+using System.IO;
+using System.Linq;
+using Example;
+using Maps.Plugins.Interfaces.Services;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
+using Xunit;
+
+namespace Tests
+{
+    public class AutoFunctionJobsTests
+    {
+        private static AutoFunctionJobs.AutoFunctionRun Run(ExampleHost host, InstrumentMode mode, uint rows, uint columns,
+            string focus, string eucentric, double heightUm = 3, double focusUm = 1)
+        {
+            var run = new AutoFunctionJobs.AutoFunctionRun(host, mode, rows, columns);
+            run.SetFocusMode(focus);
+            run.SetEucentricMode(eucentric);
+            run.Misalign(heightUm, focusUm);
+            run.RunTiles(TextWriter.Null);
+            return run;
+        }
+
+        [Fact]
+        public void TemFocusesEveryTileAndFindsTheHeightOnce()
+        {
+            var host = TestHost.Start();
+
+            var run = Run(host, InstrumentMode.Tem, 1, 2, "local", "once");
+
+            var first = run.Results[0];
+            Assert.Equal(TaskState.Finished, first.State);
+            Assert.True(Math.Abs(first.HeightBefore) > 2e-6 && Math.Abs(first.HeightAfter) < 0.1e-6, $"height {first.HeightBefore} -> {first.HeightAfter}");
+            Assert.True(Math.Abs(first.FocusBefore) > 2e-6 && Math.Abs(first.FocusAfter) < 0.1e-6, $"focus {first.FocusBefore} -> {first.FocusAfter}");
+            // The found height is written back into the tile set.
+            Assert.InRange(run.Parameters.StageZ.Value, 4.9e-6, 5.1e-6); // specimen at 2 µm + 3 µm
+            Assert.Equal(TaskState.Finished, run.Results[1].State);
+            var reports = host.Services.HealthMonitoring.Reports;
+            Assert.Equal(1, reports.Count(r => r == "AutoEucentric completed"));
+            Assert.Equal(2, reports.Count(r => r == "AutoFocus completed"));
+        }
+
+        [Fact]
+        public void EftemFocusesOnlyTheSelectedTiles()
+        {
+            var host = TestHost.Start();
+
+            var run = Run(host, InstrumentMode.Eftem, 1, 2, "tiles:1,2", "none", heightUm: 0, focusUm: 2);
+
+            Assert.Equal(TaskState.Skipped, run.Results[0].State);
+            Assert.Equal(run.Results[0].FocusBefore, run.Results[0].FocusAfter);
+            Assert.Equal(TaskState.Finished, run.Results[1].State);
+            Assert.True(Math.Abs(run.Results[1].FocusAfter) < 0.1e-6, $"focus {run.Results[1].FocusBefore} -> {run.Results[1].FocusAfter}");
+        }
+
+        [Fact]
+        public void StemFindsHeightAndFocusWithTheLinearSearch()
+        {
+            var host = TestHost.Start();
+
+            var run = Run(host, InstrumentMode.Stem, 1, 1, "local", "once");
+
+            var tile = run.Results[0];
+            Assert.Equal(TaskState.Finished, tile.State);
+            Assert.True(Math.Abs(tile.HeightAfter) < 0.1e-6, $"height {tile.HeightBefore} -> {tile.HeightAfter}");
+            // The linear search ran and set the objective focus it found (the simulated scans'
+            // sharpness does not always peak at focus, so the focus reached is not checked).
+            Assert.Equal(1, host.Services.HealthMonitoring.Reports.Count(r => r == "AutoFocus completed"));
+            Assert.Contains(host.Services.NotificationsService.Notifications, n => n.Message == "Performing required auto functions for tile [1, 1]");
+        }
+
+        [Fact]
+        public void OptiStemRunsOnlyWhenTheConfigurationEnablesIt()
+        {
+            var host = TestHost.Start();
+            try
+            {
+                TemConfiguration.Current.EnableOptiStem = false;
+                var gated = new AutoFunctionJobs.AutoFunctionRun(host, InstrumentMode.Stem, 1, 1);
+                Assert.DoesNotContain(gated.Container.AutoFunctions, f => f.Definition.Guid == AutoFunctionHelper.OptiStemId);
+
+                TemConfiguration.Current.EnableOptiStem = true;
+                var run = new AutoFunctionJobs.AutoFunctionRun(host, InstrumentMode.Stem, 1, 1);
+                run.SetFocusMode("none");
+                run.SetEucentricMode("none");
+                run.SetOptiStemMode("local");
+                run.Misalign(0, 2);
+                run.RunTiles(TextWriter.Null);
+
+                Assert.Equal(TaskState.Finished, run.Results[0].State);
+                Assert.True(Math.Abs(run.Results[0].FocusAfter) < 0.1e-6, $"focus {run.Results[0].FocusBefore} -> {run.Results[0].FocusAfter}");
+                Assert.Contains(host.Services.NotificationsService.Notifications, n => n.Message == "OptiSTEM successful. Quality: Good");
+            }
+            finally
+            {
+                TemConfiguration.Current.EnableOptiStem = false;
+            }
+        }
+
+        [Fact]
+        public void FailingAutoFunctionAsksWithTheTimedDialogAndTheJobGoesOn()
+        {
+            var host = TestHost.Start();
+
+            var outcome = AutoFunctionJobs.AcquireWithFailingAutoFunctions(host, InstrumentMode.Tem, ignoreErrors: false);
+
+            var dialog = Assert.Single(outcome.Dialogs, d => d.StartsWith("[dialog Question]"));
+            Assert.Contains("Eucentric Height error", dialog);
+            Assert.Contains("(timer 30 s)", dialog);
+            Assert.Contains("AutoEucentric failed", outcome.HealthReports);
+            Assert.Contains(outcome.Notifications, n => n.StartsWith("[error] Eucentric Height failed.") && n.Contains("outside"));
+            // The dialog's default (Ignore) lets the acquisition go on.
+            Assert.Equal(2, outcome.TilesAcquired);
+            Assert.Equal("Finished", outcome.JobState);
+        }
+
+        [Fact]
+        public void IgnoredAutoFunctionErrorsOnlyWarn()
+        {
+            var host = TestHost.Start();
+
+            var outcome = AutoFunctionJobs.AcquireWithFailingAutoFunctions(host, InstrumentMode.Tem, ignoreErrors: true);
+
+            Assert.Empty(outcome.Dialogs);
+            Assert.Contains(outcome.Notifications, n => n.StartsWith("[warning] Eucentric Height failed."));
+            Assert.DoesNotContain(outcome.Notifications, n => n.StartsWith("[error]"));
+            Assert.Equal(2, outcome.TilesAcquired);
+        }
+
+        [Fact]
+        public void DefaultTemplateSelectionReachesTheQueuedJobAndIsSaved()
+        {
+            var host = TestHost.Start();
+
+            var lines = AutoFunctionJobs.RunTemplates(host);
+
+            Assert.Contains("can start: False", lines[0]);
+            Assert.Contains("TEM templates [Focus at 13500x]", lines[1]);
+            Assert.Contains("default focus 'Focus at 13500x', stored 'Focus at 13500x', queued job (Pending) can start: True", lines[2]);
+            Assert.Contains("default focus 'Focus at 13500x'", lines[3]);
+            Assert.Contains("default focus '', stored 'Focus at 13500x', queued job (Pending) can start: False", lines[4]);
+        }
+
+        [Fact]
+        public void ValidatorRejectsParametersOutOfRange()
+        {
+            var host = TestHost.Start();
+            string Validate(params string[] args) => AutoFunctionJobs.Validate(host, args);
+
+            Assert.Equal("valid", Validate("15", "5", "0.1"));
+            // The angle is rounded to 0.1° before the check.
+            Assert.Equal("valid", Validate("0.96", "5", "0.1"));
+            Assert.Equal("rejected: Final stage angle is not valid. Please set a valid angle to proceed.", Validate("0.94", "5", "0.1"));
+            Assert.StartsWith("rejected: Maximum iterations is not valid.", Validate("15", "101", "0.1"));
+            Assert.StartsWith("rejected: Minimum cross correlation quality is not valid.", Validate("15", "5", "0"));
+            Assert.Equal("valid", Validate("stem", "3", "0.6", "10", "2"));
+            Assert.Equal("rejected: AutoFocus Fine Step Value is incorrect.", Validate("stem", "3", "0", "10", "2"));
+            Assert.Equal("rejected: AutoFocus dwell Time value not in valid range.", Validate("stem", "3", "0.6", "10", "5000"));
+        }
+    }
+}

@@ -1,0 +1,176 @@
+using System;
+using System.Linq;
+using Example;
+using Maps.Common.PerseusBase;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
+using Stubs.HostServices;
+using Xunit;
+
+namespace Tests
+{
+    public class EstimateJobsTests
+    {
+        [Fact]
+        public void EstimateGivesTheJobsTimeAndDataSize()
+        {
+            var host = TestHost.Start();
+
+            var result = EstimateJobs.Estimate(host, InstrumentMode.Tem, 2, 2, run: false);
+
+            // Per tile: twice the exposure plus one second, 3 s to save, one 4 s stage move; the first tile one 2 s set-up.
+            var layer = result.Layer;
+            var exposure = host.CacheTem.GetParameters(layer).ExposureTime.Value;
+            Assert.Equal(4 * (exposure * 2 + 1 + 3 + 4) + 2, result.Estimate.TotalSeconds, 6);
+            Assert.Equal((LayersManagerService.CoreDataSize(layer) + LayersManagerService.PyramidDataSize(layer)).ToString(), result.DataSize);
+        }
+
+        [Fact]
+        public void ARunFeedsTheMeasuredTimesIntoTheDefaultEstimates()
+        {
+            var host = TestHost.Start();
+            host.Services.AcquisitionJobDirector.Print = false;
+
+            var result = EstimateJobs.Estimate(host, InstrumentMode.Tem, 1, 2, run: true);
+
+            Assert.True(result.TrackedTileAcquisitionMs > 0);
+            Assert.Equal(result.TrackedTileAcquisitionMs.Value, result.DefaultTileAcquisitionMs, 6);
+            Assert.True(result.EstimateAfterRun < result.Estimate);
+        }
+
+        [Fact]
+        public void TheEstimateSkipsDequeuedTilesAndChargesLongMovesPerTwentyColumns()
+        {
+            var host = TestHost.Start();
+            var layer = host.CreateTileLayer(InstrumentMode.Tem, 2, 21, 0, 0);
+            var parameters = host.CacheTem.GetParameters(layer);
+            parameters.StageSettlingTime = 1;
+            var estimator = new TemJobTimeEstimator(host.Plugin.Microscope, host.Plugin.TileLayerManager, new TemJobTimeTracker(), new DefaultDurationEstimates());
+            double tile = parameters.ExposureTime.Value * 2 + 1 + 3;
+
+            // 42 tiles: 41 moves along a row or the first (4 s + 1 s settling); the move from the row's end
+            // (column 20) to the next row is charged per 20 columns: (20 + 1) / 20 + 1 = 2 moves (8 s + 1 s);
+            // one set-up (2 s).
+            Assert.Equal(42 * tile + 41 * 5 + 9 + 2, estimator.CalculateJobTime(layer, JobState.Pending).TotalSeconds, 6);
+
+            layer.Tiles[20, 0].Queued = false;
+            // The move to the next row now starts at column 19: (19 + 1) / 20 + 1 = 2 moves still.
+            Assert.Equal(41 * tile + 40 * 5 + 9 + 2, estimator.CalculateJobTime(layer, JobState.Pending).TotalSeconds, 6);
+            layer.Tiles[19, 0].Queued = false;
+            layer.Tiles[18, 0].Queued = false;
+            // From column 17: (17 + 1) / 20 + 1 = 1 move.
+            Assert.Equal(39 * tile + 38 * 5 + 5 + 2, estimator.CalculateJobTime(layer, JobState.Pending).TotalSeconds, 6);
+        }
+
+        [Fact]
+        public void InStemTheTileTimeIsTheScanFrameTime()
+        {
+            var host = TestHost.Start();
+
+            var result = EstimateJobs.Estimate(host, InstrumentMode.Stem, 1, 2, run: false);
+
+            var parameters = (IAcquisitionParametersStem)host.Plugin.TileLayerManager.GetTileLayerParameters(result.Layer);
+            var frame = host.Plugin.Microscope.AcquisitionStem.GetFrameTime(parameters.DwellTime.Value,
+                new System.Drawing.Size(parameters.Resolution.Value.Width, parameters.Resolution.Value.Height));
+            // TimeSpan.FromSeconds keeps whole milliseconds.
+            Assert.Equal(2 * (frame + 3 + 4) + 2, result.Estimate.TotalSeconds, 2);
+        }
+
+        [Fact]
+        public void AOnceOnlyAutoFunctionIsChargedOnTheFirstQueuedTileUntilTheJobRuns()
+        {
+            var host = TestHost.Start();
+            var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 3, 0, 0);
+            var parameters = host.CacheTem.GetParameters(layer);
+            var focus = new AutoFunctionsContainer(parameters).AutoFunctions.Single(f => f.Definition.Guid == AutoFunctionHelper.AutoFocusId);
+            focus.Settings.Mode = AutoFunctionMode.Once;
+            var estimator = new TemJobTimeEstimator(host.Plugin.Microscope, host.Plugin.TileLayerManager, new TemJobTimeTracker(), new DefaultDurationEstimates());
+            double tile = parameters.ExposureTime.Value * 2 + 1 + 3 + 4;
+            // The first tile: one set-up, one for running auto functions, one per function, and the 30 s focus.
+            double first = 2 + 2 + 2 + 30;
+
+            Assert.Equal(3 * tile + first, estimator.CalculateJobTime(layer, JobState.Pending).TotalSeconds, 6);
+
+            // Running, after the first tile: the focus already ran; no tile pays it (nor the first set-up).
+            layer.Tiles[0, 0].Queued = false;
+            Assert.Equal(2 * tile, estimator.CalculateJobTime(layer, JobState.Running).TotalSeconds, 6);
+
+            // Not running: the first queued tile is the first again.
+            Assert.Equal(2 * tile + first, estimator.CalculateJobTime(layer, JobState.Pending).TotalSeconds, 6);
+        }
+
+        [Fact]
+        public void TheTrackerAveragesTheLastFifteenMeasurementsAndDropsDiscardedOnes()
+        {
+            var tracker = new TemJobTimeTracker();
+            Assert.Null(tracker.MoveStage);
+
+            for (int i = 1; i <= 16; i++)
+            {
+                tracker.StartMeasurement(MeasurementType.StageMove);
+                tracker.StopMeasurement(MeasurementType.StageMove, offset: i * 1000.0);
+            }
+
+            tracker.StartMeasurement(MeasurementType.StageMove);
+            tracker.StopMeasurement(MeasurementType.StageMove, discardMeasuredTime: true, offset: 1e6);
+            // A stop without a start records nothing.
+            tracker.StopMeasurement(MeasurementType.StageMove, offset: 1e6);
+
+            // 2000 .. 16000 ms, the first measurement dropped.
+            Assert.InRange(tracker.MoveStage.Value, 9000, 9400);
+        }
+
+        [Fact]
+        public void DefaultEstimatesTakeOnlyMeasurementsDifferingByMoreThanOneMillisecond()
+        {
+            var estimates = new DefaultDurationEstimates();
+            int updates = 0;
+            estimates.DefaultEstimatesUpdated += (s, e) => updates++;
+
+            estimates.UpdateDefaultDurationEstimates(new Measured { TileAcquisition = 500, MoveStage = 4000.5 });
+
+            Assert.Equal(500, estimates.TileAcquisition);
+            Assert.Equal(4000, estimates.MoveStage);
+            Assert.Equal(3000, estimates.SaveTileImage);
+
+            // Within 1 ms the estimate stays; the event is raised all the same.
+            estimates.UpdateDefaultDurationEstimates(new Measured { TileAcquisition = 500.9, MoveStage = 3998.5 });
+            Assert.Equal(500, estimates.TileAcquisition);
+            Assert.Equal(3998.5, estimates.MoveStage);
+            Assert.Equal(2, updates);
+        }
+
+        /// <summary>Measured averages as a job's tracker reports them.</summary>
+        private sealed class Measured : ITemJobTimeTracker
+        {
+            public double? TileAcquisition { get; set; }
+            public double? MoveStage { get; set; }
+            public double? SaveTileImage { get; set; }
+            public double? MicroscopeSetup { get; set; }
+            public double? AutoFocusExecution { get; set; }
+            public double? AutoEucentricExecution { get; set; }
+            public double? AutoOptistemExecution { get; set; }
+            public void StartMeasurement(MeasurementType type) => throw new NotSupportedException();
+            public void StopMeasurement(MeasurementType type, bool discardMeasuredTime = false, double offset = 0) => throw new NotSupportedException();
+            public void SetNotificationPipeline(Maps.Plugins.Interfaces.Services.NotificationsService.INotificationsService notificationsService,
+                Maps.Plugins.Interfaces.Services.NotificationsService.INotificationPipeline notificationPipeline) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public void LoadedJobsAreInitialisedAndJobsWithoutTheirLayerDropped()
+        {
+            var host = TestHost.Start();
+
+            var result = EstimateJobs.ReloadJobs(host, 1, 2);
+
+            Assert.Equal(2, result.Saved);
+            var job = Assert.Single(result.Loaded);
+            Assert.Equal(result.KeptLayerGuid, job.TileLayerGuid);
+            Assert.Same(host.Services.LayersManagerService.FindLayer(result.KeptLayerGuid), job.TileLayer);
+            Assert.True(job.CanBeStarted);
+            Assert.True(result.LoadedEstimate > TimeSpan.Zero);
+            Assert.NotNull(job.JobTimeTracker);
+        }
+    }
+}
