@@ -64,6 +64,15 @@ namespace Tests
             return sxy / Math.Sqrt(sxx * syy);
         }
 
+        private static ushort[,] Transpose(ushort[,] pixels)
+        {
+            var result = new ushort[pixels.GetLength(1), pixels.GetLength(0)];
+            for (int r = 0; r < pixels.GetLength(0); r++)
+                for (int c = 0; c < pixels.GetLength(1); c++)
+                    result[c, r] = pixels[r, c];
+            return result;
+        }
+
         private static double[] Flat(ushort[,] pixels) => pixels.Cast<ushort>().Select(p => (double)p).ToArray();
 
         [Fact]
@@ -111,6 +120,19 @@ namespace Tests
             double same = StripCorrelation(left, width - overlap + strip / 2, right, strip / 2, strip);
             double other = StripCorrelation(left, strip / 2, right, strip / 2, strip);
             Assert.True(same > 0.5 && same > other + 0.3, $"overlap correlation {same:0.00}, elsewhere {other:0.00}");
+
+            // Row 1 lies below row 0 (towards -y): the bottom edge of a tile shows what the top
+            // edge of the one below shows.
+            var t10 = result.Tiles.Single(t => t.Row == 1 && t.Column == 0);
+            Assert.Equal(-(1 - layer.VerticalOverlap) * layer.TileVfw.Meters, t10.Y - t00.Y, 9);
+            var top = Transpose(left);
+            var bottom = Transpose(Pixels(stored.Single(s => s.Row == 1 && s.Column == 0).FilePath));
+            int overlapV = (int)(layer.VerticalOverlap * layer.TilePixelHeight);
+            int stripV = overlapV / 2;
+            int height = top.GetLength(1);
+            double sameV = StripCorrelation(top, height - overlapV + stripV / 2, bottom, stripV / 2, stripV);
+            double otherV = StripCorrelation(top, stripV / 2, bottom, stripV / 2, stripV);
+            Assert.True(sameV > 0.5 && sameV > otherV + 0.3, $"vertical overlap correlation {sameV:0.00}, elsewhere {otherV:0.00}");
         }
 
         [Fact]

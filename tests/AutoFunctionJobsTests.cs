@@ -65,9 +65,10 @@ namespace Tests
             var tile = run.Results[0];
             Assert.Equal(TaskState.Finished, tile.State);
             Assert.True(Math.Abs(tile.HeightAfter) < 0.1e-6, $"height {tile.HeightBefore} -> {tile.HeightAfter}");
-            // The linear search ran and set the objective focus it found (the simulated scans'
-            // sharpness does not always peak at focus, so the focus reached is not checked).
+            // The linear search ran and set the sharpest focus it scanned: the one within half a
+            // fine step (0.6 µm) of focus.
             Assert.Equal(1, host.Services.HealthMonitoring.Reports.Count(r => r == "AutoFocus completed"));
+            Assert.True(Math.Abs(tile.FocusBefore) > 1e-6 && Math.Abs(tile.FocusAfter) < 0.35e-6, $"focus {tile.FocusBefore} -> {tile.FocusAfter}");
             Assert.Contains(host.Services.NotificationsService.Notifications, n => n.Message == "Performing required auto functions for tile [1, 1]");
         }
 

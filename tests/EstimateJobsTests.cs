@@ -32,7 +32,9 @@ namespace Tests
             var host = TestHost.Start();
             host.Services.AcquisitionJobDirector.Print = false;
 
-            var result = EstimateJobs.Estimate(host, InstrumentMode.Tem, 1, 2, run: true);
+            // One tile: the default takes the tracked average only when it moved by more than 1 ms, so
+            // after a second tile within 2 ms of the first it would keep the first tile's time.
+            var result = EstimateJobs.Estimate(host, InstrumentMode.Tem, 1, 1, run: true);
 
             Assert.True(result.TrackedTileAcquisitionMs > 0);
             Assert.Equal(result.TrackedTileAcquisitionMs.Value, result.DefaultTileAcquisitionMs, 6);

@@ -159,7 +159,20 @@ namespace Tests
         [Fact]
         public void WatcherFollowsTheMicroscopeAndMarksTheConnectionLost()
         {
-            var host = TestHost.Start();
+            // The watcher takes the polling interval at the start (1 s unless configured); a
+            // shorter one makes the three failed polls that mark the connection lost come sooner.
+            var configuration = TemConfiguration.Current;
+            var poll = configuration.OmpPollingInterval;
+            configuration.OmpPollingInterval = TimeSpan.FromMilliseconds(250);
+            ExampleHost host;
+            try
+            {
+                host = TestHost.Start();
+            }
+            finally
+            {
+                configuration.OmpPollingInterval = poll;
+            }
             var mm = host.Plugin.MicroscopeManager;
 
             var text = MicroscopeJobs.Watch(host, 20, 30e-6, -20e-6);

@@ -86,6 +86,14 @@ namespace Example
 
             plugin.MicroscopeManager.MoveTo(host, result.Target);
             result.StageAfter = plugin.Microscope.Stage.CurrentStagePosition;
+            // The field of view follows the stage on the microscope watcher's loop, after the
+            // correction's optics round: give it time to land on the target (it stays elsewhere if wrong).
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 5000 && !(Math.Abs(plugin.Microscope.FovModel.CurrentPosition.X.Value.Meters - result.Target.X.Value.Meters) < 1e-10
+                && Math.Abs(plugin.Microscope.FovModel.CurrentPosition.Y.Value.Meters - result.Target.Y.Value.Meters) < 1e-10))
+            {
+                System.Threading.Thread.Sleep(10);
+            }
             Console.WriteLine($"Move to {Xy(result.Target)} with the correction: stage at {Xy(result.StageAfter)}; field of view at {Xy(plugin.Microscope.FovModel.CurrentPosition)}");
 
             if (exportFile != null)
@@ -277,10 +285,10 @@ namespace Example
             var image2 = new Rendario.SharedObjects.MicroscopeImage(Maps.Common.Utils.ImageFileHelper.LoadRawImage(plugin.MicroscopeManager.GrabImage(host, second, parameters)));
 
             // The camera's field of view (the layer's TileHfw is the digitally cropped one); the
-            // image content moves against the stage.
+            // image content moves against the stage (image rows run towards -y on the stage).
             var result = new CrossCorrelationResult { PixelSize = plugin.Microscope.FovModel.CurrentFov.Width.Meters / image2.Size.Width };
             result.ExpectedX = -dx / result.PixelSize;
-            result.ExpectedY = -dy / result.PixelSize;
+            result.ExpectedY = dy / result.PixelSize;
             result.Measured = MeasureShift(image1.RawImage, image2.RawImage);
             Console.WriteLine($"Two {image2.Size.Width}x{image2.Size.Height} images, pixel {result.PixelSize * 1e9:0.##} nm, stage moved ({dx * 1e9:0.#}, {dy * 1e9:0.#}) nm: image content expected to move ({result.ExpectedX:0.##}, {result.ExpectedY:0.##}) px");
             Console.WriteLine($"Measured content shift ({result.Measured.PixelShiftVector.X:0.##}, {result.Measured.PixelShiftVector.Y:0.##}) px = " +

@@ -259,20 +259,28 @@ namespace Example
             var mm = host.Plugin.MicroscopeManager;
             var viewer = host.Services.ViewerService;
             var sim = SimulatedInstrument.Current;
+            double hfwBefore = mm.Hfw.Meters;
             var lines = new List<string> { $"Before: HFW {Um(mm.Hfw)}, label '{viewer.FovLabel}', state {viewer.FovState}" };
-            var hfw = new List<double>();
-            var positions = new List<(double, double)>();
-            mm.HfwChanged += (s, e) => { lock (hfw) hfw.Add(e.Hfw.Meters); };
-            mm.CurrentStagePositionChanged += (s, e) => { lock (positions) positions.Add((e.NewPosition.X.Value.Meters, e.NewPosition.Y.Value.Meters)); };
+            // HfwChanged (an HFW) and CurrentStagePositionChanged (a position) in the order raised.
+            var events = new List<(bool IsHfw, double X, double Y)>();
+            mm.HfwChanged += (s, e) => { lock (events) events.Add((true, e.Hfw.Meters, 0)); };
+            mm.CurrentStagePositionChanged += (s, e) => { lock (events) events.Add((false, e.NewPosition.X.Value.Meters, e.NewPosition.Y.Value.Meters)); };
 
             sim.Column.Optics.Projection.MagnificationIndex = (uint)magnificationIndex;
-            WaitFor(() => { lock (hfw) return hfw.Count > 0; }, 5000);
-            lines.Add($"Magnification {sim.Column.Optics.Projection.Magnification}: HfwChanged {string.Join(", ", hfw.Select(h => $"{h * 1e6:0.###} µm"))}; label '{viewer.FovLabel}', state {viewer.FovState}");
+            // A watcher round raises HfwChanged for the size and for the orientation, then
+            // CurrentStagePositionChanged (FovModel.HandleMicroscopeChange): wait for the end of the
+            // round that reports the new HFW, so none of its events is taken for the stage move's.
+            List<double> hfw = null;
+            WaitFor(() => { lock (events) return (hfw = RoundWithNewHfw(events, hfwBefore)) != null; }, 5000);
+            lines.Add($"Magnification {sim.Column.Optics.Projection.Magnification}: HfwChanged {string.Join(", ", (hfw ?? new List<double>()).Select(h => $"{h * 1e6:0.###} µm"))}; label '{viewer.FovLabel}', state {viewer.FovState}");
 
-            lock (positions) positions.Clear();
+            int moveStart;
+            lock (events) moveStart = events.Count;
             sim.Column.Stage.MoveTo(new StagePosition(x, y, 0), StageAxisMask.X | StageAxisMask.Y);
-            WaitFor(() => { lock (positions) return positions.Count > 0; }, 5000);
-            lines.Add($"Stage moved at the microscope: CurrentStagePositionChanged {string.Join(", ", positions.Select(p => $"({p.Item1 * 1e6:0.###}, {p.Item2 * 1e6:0.###}) µm"))}; field of view at ({((FovRectangle)mm.CurrentFov).X.Meters * 1e6:0.###}, {((FovRectangle)mm.CurrentFov).Y.Meters * 1e6:0.###}) µm");
+            WaitFor(() => { lock (events) return events.Skip(moveStart).Any(ev => !ev.IsHfw); }, 5000);
+            List<(bool IsHfw, double X, double Y)> positions;
+            lock (events) positions = events.Skip(moveStart).Where(ev => !ev.IsHfw).ToList();
+            lines.Add($"Stage moved at the microscope: CurrentStagePositionChanged {string.Join(", ", positions.Select(p => $"({p.X * 1e6:0.###}, {p.Y * 1e6:0.###}) µm"))}; field of view at ({((FovRectangle)mm.CurrentFov).X.Meters * 1e6:0.###}, {((FovRectangle)mm.CurrentFov).Y.Meters * 1e6:0.###}) µm");
 
             int modeChanges = 0;
             mm.CurrentModeChanged += (s, e) => Interlocked.Increment(ref modeChanges);
@@ -288,6 +296,28 @@ namespace Example
             Thread.Sleep(200); // lets the watcher finish the round that marked the connection lost
             lines.Add($"Instrument stopped: connection {mm.ConnectionState} after {watch.Elapsed.TotalSeconds:0.0} s, connected {mm.IsConnected}");
             return string.Join(Environment.NewLine, lines);
+        }
+
+        /// <summary>The HFWs of the first complete round (ended by its position event) that reports an HFW other than the one before; null if none yet.</summary>
+        private static List<double> RoundWithNewHfw(List<(bool IsHfw, double X, double Y)> events, double hfwBefore)
+        {
+            var round = new List<double>();
+            foreach (var ev in events)
+            {
+                if (ev.IsHfw)
+                {
+                    round.Add(ev.X);
+                }
+                else if (round.Any(h => Math.Abs(h - hfwBefore) > 1e-12))
+                {
+                    return round;
+                }
+                else
+                {
+                    round.Clear();
+                }
+            }
+            return null;
         }
 
         private static void WaitFor(Func<bool> condition, int timeoutMs)

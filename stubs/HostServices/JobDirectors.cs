@@ -262,6 +262,11 @@ namespace Stubs.HostServices
                 currentJob = job;
                 currentEngine = engine;
             }
+            // The host starts jobs on its UI thread, whose synchronisation context is the
+            // Dispatcher's: what an engine hands back through it (a BackgroundWorker's completion)
+            // runs on this thread while it pumps, not on a pool thread racing the engine's start.
+            var previousContext = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new DispatcherPostContext(Dispatcher.CurrentDispatcher));
             try
             {
                 Write($"starting {Describe(job)}");
@@ -316,6 +321,7 @@ namespace Stubs.HostServices
             }
             finally
             {
+                SynchronizationContext.SetSynchronizationContext(previousContext);
                 engine.Completed -= onCompleted;
                 engine.Stopped -= onStopped;
                 engine.Error -= onError;
@@ -386,6 +392,33 @@ namespace Stubs.HostServices
             var frame = new DispatcherFrame();
             dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
             Dispatcher.PushFrame(frame);
+        }
+
+        /// <summary>
+        /// Posts to a Dispatcher (Mono lacks Dispatcher.BeginInvoke(Delegate, ...), which its own
+        /// context uses). At the pump's priority: Mono's Dispatcher keeps one bit mask of non-empty
+        /// queues, updated under a lock per priority, so a bit set from another thread can be lost
+        /// while the pumping thread clears another priority's; the pump queues at Background every
+        /// round, which sets that bit again.
+        /// </summary>
+        private sealed class DispatcherPostContext : SynchronizationContext
+        {
+            private readonly Dispatcher dispatcher;
+
+            public DispatcherPostContext(Dispatcher dispatcher) => this.dispatcher = dispatcher;
+
+            public override void Post(SendOrPostCallback d, object state) =>
+                dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => d(state)));
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                if (dispatcher.CheckAccess()) { d(state); return; }
+                using var done = new ManualResetEventSlim();
+                Post(s => { try { d(s); } finally { done.Set(); } }, state);
+                done.Wait();
+            }
+
+            public override SynchronizationContext CreateCopy() => new DispatcherPostContext(dispatcher);
         }
 
         protected void Write(string line)

@@ -251,9 +251,10 @@ namespace Rendario.Applications.Common.CalibrationsAccess.Offline
     /// <summary>
     /// Calibrations computed from the simulated instrument: its magnification table, its cameras'
     /// pixel pitch and STEM scan field. The simulated cameras image the specimen in stage
-    /// orientation and the scan coils are rotated only by the scan rotation, so every coordinate
-    /// system has zero rotation against the stage; pixel systems differ from metre systems by the
-    /// pixel size (field of view / image width).
+    /// orientation and the scan coils are rotated only by the scan rotation (clockwise for a
+    /// positive one), so every coordinate system but the scan's (Stem: minus the current scan
+    /// rotation) has zero rotation against the stage; pixel systems differ from metre systems by
+    /// the pixel size (field of view / image width).
     /// </summary>
     public class OfflineCalibrations : ICalibrationService, IBasicCalibration, ICameraCalibration
     {
@@ -328,7 +329,7 @@ namespace Rendario.Applications.Common.CalibrationsAccess.Offline
         public double ConvertAngle(MicroscopeImagingContext context, PointF? stagePosition, CoordinateSystem from, CoordinateSystem to, double angle)
         {
             // A direction turns by the rotation between the systems; scales do not change angles.
-            double result = angle + rotations[from] - rotations[to];
+            double result = angle + Rotation(from) - Rotation(to);
             return Math.IEEERemainder(result, 2 * Math.PI);
         }
 
@@ -344,12 +345,12 @@ namespace Rendario.Applications.Common.CalibrationsAccess.Offline
                 y *= p;
             }
 
-            return Rotate(x, y, rotations[system]);
+            return Rotate(x, y, Rotation(system));
         }
 
         private (double, double) FromStage(MicroscopeImagingContext context, CoordinateSystem system, double x, double y)
         {
-            var (rx, ry) = Rotate(x, y, -rotations[system]);
+            var (rx, ry) = Rotate(x, y, -Rotation(system));
             if (IsPixelSystem(system))
             {
                 double p = PixelSize(context);
@@ -359,6 +360,10 @@ namespace Rendario.Applications.Common.CalibrationsAccess.Offline
 
             return (rx, ry);
         }
+
+        /// <summary>Rotation (radians) of a coordinate system against the stage; the scan's turns with the scan rotation.</summary>
+        private double Rotation(CoordinateSystem system) =>
+            system == CoordinateSystem.Stem ? rotations[system] - Simulator().Column.ScanRotation : rotations[system];
 
         private static (double, double) Rotate(double x, double y, double angle)
         {

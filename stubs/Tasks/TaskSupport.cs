@@ -153,35 +153,58 @@ namespace Rendario.Applications.Common.Tasks
         }
 
         /// <summary>
-        /// Sharpness of an image: mean squared difference of neighbouring pixels over the squared
-        /// mean intensity. Defocus blurs the fine structure and lowers it.
+        /// Sharpness of an image: the autocorrelation at one pixel less that at two pixels
+        /// (Vollath's F4), summed over the image binned 1, 2, 4... times, over the squared mean
+        /// intensity. Shot noise, uncorrelated between pixels, adds nothing to it (the plain
+        /// neighbour-difference energy is mostly noise and hides the focus beyond a micrometre or
+        /// so); the binned scales keep the coarse structure that large defocus leaves. Defocus
+        /// blurs the structure and lowers it at every scale.
         /// </summary>
         public static double Sharpness(MicroscopeImage image)
         {
             var size = image.RawImage.Size;
             var values = image.RawImage.ToDoubles();
             int w = size.Width, h = size.Height;
-            // At most about 512 x 512 samples.
-            int stride = Math.Max(1, Math.Max(w, h) / 512);
-            double sum = 0, energy = 0;
-            long count = 0;
-            for (int y = 0; y + stride < h; y += stride)
+            if (w <= 0 || h <= 0)
+                return 0;
+            double mean = System.Linq.Enumerable.Average(values);
+            if (!(mean > 0))
+                return 0;
+            double sharpness = 0;
+            // From about 512 x 512 bins down to 16 bins a side.
+            for (int bin = Math.Max(1, Math.Max(w, h) / 512); w / bin >= 16 && h / bin >= 16; bin *= 2)
             {
-                for (int x = 0; x + stride < w; x += stride)
+                int bw = w / bin, bh = h / bin;
+                var binned = new double[bw * bh];
+                for (int y = 0; y < bh * bin; y++)
+                    for (int x = 0; x < bw * bin; x++)
+                        binned[y / bin * bw + x / bin] += values[y * w + x] - mean;
+                double sum = 0;
+                long count = 0;
+                for (int y = 0; y < bh; y++)
                 {
-                    double v = values[y * w + x];
-                    double dx = values[y * w + x + 1] - v;
-                    double dy = values[(y + 1) * w + x] - v;
-                    sum += v;
-                    energy += dx * dx + dy * dy;
-                    count++;
+                    for (int x = 0; x < bw; x++)
+                    {
+                        double v = binned[y * bw + x];
+                        if (x + 2 < bw)
+                        {
+                            sum += v * (binned[y * bw + x + 1] - binned[y * bw + x + 2]);
+                            count++;
+                        }
+
+                        if (y + 2 < bh)
+                        {
+                            sum += v * (binned[(y + 1) * bw + x] - binned[(y + 2) * bw + x]);
+                            count++;
+                        }
+                    }
                 }
+
+                double area = (double)bin * bin;
+                sharpness += sum / count / (area * area);
             }
 
-            if (count == 0)
-                return 0;
-            double mean = sum / count;
-            return mean > 0 ? energy / count / (mean * mean) : 0;
+            return sharpness / (mean * mean);
         }
 
         /// <summary>Edge (m) of one image pixel in the specimen: from the image, else from the STEM scan field.</summary>

@@ -404,9 +404,10 @@ namespace Rendario.Applications.Common.Omp.Simulation
             var magnification = SimulatedInstrument.GetMagnification(s.MagnificationIndex);
             double pixel = camera.PixelPitch * binning / magnification.Nominal;
 
-            // Centre of the read-out area relative to the sensor centre, in the specimen.
+            // Centre of the read-out area relative to the sensor centre, in the specimen. Image rows
+            // run down, towards -y on the stage (row 0 is the top, at +y).
             double areaCentreX = ((area.X + area.Width / 2.0) * binning - camera.SensorPixels / 2.0) * camera.PixelPitch / magnification.Nominal;
-            double areaCentreY = ((area.Y + area.Height / 2.0) * binning - camera.SensorPixels / 2.0) * camera.PixelPitch / magnification.Nominal;
+            double areaCentreY = -((area.Y + area.Height / 2.0) * binning - camera.SensorPixels / 2.0) * camera.PixelPitch / magnification.Nominal;
 
             // Centre of the field in stage coordinates: stage, image shifts, and the lateral shift
             // a specimen off eucentric height makes when the stage is tilted.
@@ -416,11 +417,11 @@ namespace Rendario.Applications.Common.Omp.Simulation
             int w = area.Width;
             int h = area.Height;
             double x0 = cx - (w - 1) / 2.0 * pixel;
-            double y0 = cy - (h - 1) / 2.0 * pixel * cosA;
+            double y0 = cy + (h - 1) / 2.0 * pixel * cosA;
 
             // Defocus blurs with the illumination's aperture angle (2 mrad).
             double blur = Math.Abs(snap.FocusError) * 2e-3;
-            double[] mass = instrument.Specimen.RenderMassThickness(w, h, x0, y0, pixel, 0, 0, pixel * cosA,
+            double[] mass = instrument.Specimen.RenderMassThickness(w, h, x0, y0, pixel, 0, 0, -pixel * cosA,
                 pixel, Math.Max(w, h) * pixel, blur);
 
             // Transmitted electrons: counts per binned pixel follow exposure, binning, spot size,
@@ -480,12 +481,14 @@ namespace Rendario.Applications.Common.Omp.Simulation
                 double du = (r.X + r.Width / 2 - 0.5) * fov;
                 double dv = (r.Y + r.Height / 2 - 0.5) * fov;
                 cx += du * cosR - dv * sinR;
-                cy += (du * sinR + dv * cosR) * cosA;
+                cy += (-du * sinR - dv * cosR) * cosA;
             }
 
-            // Scan direction u (columns) and v (rows) rotated by the scan rotation.
-            double ax = pixel * cosR, ay = pixel * sinR * cosA;
-            double bx = -pixel * sinR, by = pixel * cosR * cosA;
+            // Scan direction u (columns) and v (rows: down, towards -y at no rotation). A positive
+            // scan rotation turns the scan frame clockwise on the stage: the plug-in takes the view
+            // orientation as calibration minus scan rotation (AcquisitionStem.GetViewOrientation).
+            double ax = pixel * cosR, ay = -pixel * sinR * cosA;
+            double bx = -pixel * sinR, by = -pixel * cosR * cosA;
             double x0 = cx - (w - 1) / 2.0 * ax - (h - 1) / 2.0 * bx;
             double y0 = cy - (w - 1) / 2.0 * ay - (h - 1) / 2.0 * by;
 
