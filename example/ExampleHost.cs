@@ -7,6 +7,7 @@ using Maps.Common.Extensions;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
+using Rendario.Applications.Common.Omp.Simulation;
 using Maps.Common.Services;
 using Maps.Plugins.Services.Layers.DataCache;
 using Rendario.Applications.Common.Tasks;
@@ -42,6 +43,25 @@ namespace Example
                 Services.AcquisitionJobDirector.RegisterEngine(engine);
             }
             Services.ProcessingJobDirector.RegisterEngine(Plugin.IdpcProcessingJobEngine);
+        }
+
+        /// <summary>
+        /// Puts the simulated microscope into the mode as the user at the microscope does (STEM
+        /// button; for EFTEM the energy-filtered magnification series: the plug-in's Microscope
+        /// reads EFTEM from instrument mode TEM with series Diffraction).
+        /// </summary>
+        public static void SetMicroscopeMode(InstrumentMode mode)
+        {
+            var instrument = SimulatedInstrument.Current;
+            instrument.Mode = mode == InstrumentMode.Stem
+                ? Rendario.Applications.Common.Omp.Interface.InstrumentMode.InstrumentModeStem
+                : Rendario.Applications.Common.Omp.Interface.InstrumentMode.InstrumentModeTem;
+            if (mode != InstrumentMode.Stem)
+            {
+                instrument.Column.Optics.Projection.MagnificationSeries = mode == InstrumentMode.Eftem
+                    ? Rendario.Applications.Common.Omp.Interface.MagnificationSeries.Diffraction
+                    : Rendario.Applications.Common.Omp.Interface.MagnificationSeries.Imaging;
+            }
         }
 
         /// <summary>The plug-in's factory template for a mode, as the host asks for it.</summary>

@@ -39,14 +39,14 @@ namespace Tests
         /// <summary>The simulated microscope is one per process: a test that changes it puts it back.</summary>
         private static void WithMode(InstrumentMode mode, Action action)
         {
-            LayerJobs.SetMode(mode);
+            ExampleHost.SetMicroscopeMode(mode);
             try
             {
                 action();
             }
             finally
             {
-                LayerJobs.SetMode(InstrumentMode.Tem);
+                ExampleHost.SetMicroscopeMode(InstrumentMode.Tem);
             }
         }
 

@@ -10,8 +10,6 @@ using Rendario.Applications.Common.Omp.Simulation;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
-using OmpInstrumentMode = Rendario.Applications.Common.Omp.Interface.InstrumentMode;
-using OmpMagnificationSeries = Rendario.Applications.Common.Omp.Interface.MagnificationSeries;
 
 namespace Example
 {
@@ -119,22 +117,6 @@ namespace Example
         }
 
         /// <summary>
-        /// Puts the simulated microscope into the mode as the user at the microscope does (STEM
-        /// button; for EFTEM the energy-filtered magnification series: the plug-in's Microscope
-        /// reads EFTEM from instrument mode TEM with series Diffraction).
-        /// </summary>
-        public static void SetMicroscopeMode(InstrumentMode mode)
-        {
-            var instrument = SimulatedInstrument.Current;
-            instrument.Mode = mode == InstrumentMode.Stem ? OmpInstrumentMode.InstrumentModeStem : OmpInstrumentMode.InstrumentModeTem;
-            if (mode != InstrumentMode.Stem)
-            {
-                instrument.Column.Optics.Projection.MagnificationSeries =
-                    mode == InstrumentMode.Eftem ? OmpMagnificationSeries.Diffraction : OmpMagnificationSeries.Imaging;
-            }
-        }
-
-        /// <summary>
         /// Creates a layer of rows x columns at (x, y) µm from the mode's factory template, with the
         /// smallest image the camera or scan offers, another spot size than the microscope's (so
         /// the first tile's set-up sets the optics and normalises) and, for TEM/EFTEM, focus
@@ -148,7 +130,7 @@ namespace Example
             double x = args.Length > 2 ? double.Parse(args[2], CultureInfo.InvariantCulture) * 1e-6 : 0;
             double y = args.Length > 3 ? double.Parse(args[3], CultureInfo.InvariantCulture) * 1e-6 : 0;
 
-            SetMicroscopeMode(mode);
+            ExampleHost.SetMicroscopeMode(mode);
             var microscope = host.Plugin.Microscope;
             var result = new AcquisitionResult { Engine = host.Plugin.JobEngines[mode] };
 
@@ -289,9 +271,9 @@ namespace Example
             {
                 case "wrong-mode":
                 {
-                    SetMicroscopeMode(InstrumentMode.Eftem);
+                    ExampleHost.SetMicroscopeMode(InstrumentMode.Eftem);
                     var layer = host.CreateTileLayer(InstrumentMode.Eftem, 1, 1, 0, 0, SmallTemplate(host, InstrumentMode.Eftem));
-                    SetMicroscopeMode(InstrumentMode.Tem);
+                    ExampleHost.SetMicroscopeMode(InstrumentMode.Tem);
                     var job = host.Plugin.JobCreator.CreateJobForTileLayer(layer);
                     host.Services.AcquisitionJobDirector.QueueJob(job);
                     host.Services.AcquisitionJobDirector.Start();

@@ -11,8 +11,6 @@ using Rendario.Applications.Common.Omp.Simulation;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
-using OmpInstrumentMode = Rendario.Applications.Common.Omp.Interface.InstrumentMode;
-using OmpMagnificationSeries = Rendario.Applications.Common.Omp.Interface.MagnificationSeries;
 
 namespace Example
 {
@@ -85,14 +83,6 @@ namespace Example
         private static double Double(string text, double fallback) =>
             text == null ? fallback : double.Parse(text, CultureInfo.InvariantCulture);
 
-        /// <summary>Puts the simulated microscope in the mode (the user does so at the microscope).</summary>
-        public static void SwitchInstrument(InstrumentMode mode)
-        {
-            var sim = SimulatedInstrument.Current;
-            sim.Mode = mode == InstrumentMode.Stem ? OmpInstrumentMode.InstrumentModeStem : OmpInstrumentMode.InstrumentModeTem;
-            sim.Column.Optics.Projection.MagnificationSeries = mode == InstrumentMode.Eftem ? OmpMagnificationSeries.Diffraction : OmpMagnificationSeries.Imaging;
-        }
-
         /// <summary>
         /// Saves a user template of the mode from a tile layer (as the host does on "save as
         /// template"); the default-template model reloads on the service's event.
@@ -123,7 +113,7 @@ namespace Example
             {
                 this.host = host;
                 this.mode = mode;
-                SwitchInstrument(mode);
+                ExampleHost.SetMicroscopeMode(mode);
                 // The mode's factory template with the smallest image (small images keep the
                 // simulated auto functions fast) and, in STEM, a longer auto-focus dwell time.
                 var factory = host.FactoryTemplate(mode);
@@ -328,7 +318,7 @@ namespace Example
             var lines = new List<string>();
             var model = host.Plugin.AutoFunctionsDefaultTemplatesModel;
             var settings = host.Plugin.Settings;
-            SwitchInstrument(InstrumentMode.Tem);
+            ExampleHost.SetMicroscopeMode(InstrumentMode.Tem);
             var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 0, 0);
             var container = new AutoFunctionsContainer(host.Plugin.TileLayerManager.GetTileLayerParameters(layer));
             container.AutoFunctions.Single(f => f.Definition.Guid == AutoFunctionHelper.AutoFocusId).Settings.Mode = AutoFunctionMode.Local;
@@ -365,7 +355,7 @@ namespace Example
             double Arg(int i) => double.Parse(args[i], CultureInfo.InvariantCulture);
             if (args.Length > 0 && args[0] == "stem")
             {
-                SwitchInstrument(InstrumentMode.Stem);
+                ExampleHost.SetMicroscopeMode(InstrumentMode.Stem);
                 var parameters = new AutoFocusParametersStem
                 {
                     AutoFocusCoarseStep = Arg(1) * 1e-6,

@@ -10,8 +10,6 @@ using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 
 namespace Example
 {
-    using OmpInstrumentMode = Rendario.Applications.Common.Omp.Interface.InstrumentMode;
-    using OmpMagnificationSeries = Rendario.Applications.Common.Omp.Interface.MagnificationSeries;
 
     /// <summary>
     /// Job time and data size estimates (TemTileSetAcquisitionJob → TemJobTimeEstimator,
@@ -64,7 +62,7 @@ namespace Example
         public static EstimateResult Estimate(ExampleHost host, InstrumentMode mode, uint rows, uint columns, bool run)
         {
             var result = new EstimateResult();
-            SetMicroscopeMode(mode);
+            ExampleHost.SetMicroscopeMode(mode);
             var layer = host.CreateTileLayer(mode, rows, columns, 0, 0, SmallTemplate(host, mode));
             result.Layer = layer;
             var job = (TemTileSetAcquisitionJob)host.Plugin.JobCreator.CreateJobForTileLayer(layer);
@@ -95,14 +93,6 @@ namespace Example
             }
 
             return result;
-        }
-
-        /// <summary>The user puts the simulated microscope into the mode (STEM; EFTEM is TEM with the energy-filtered series).</summary>
-        public static void SetMicroscopeMode(InstrumentMode mode)
-        {
-            var instrument = SimulatedInstrument.Current;
-            instrument.Mode = mode == InstrumentMode.Stem ? OmpInstrumentMode.InstrumentModeStem : OmpInstrumentMode.InstrumentModeTem;
-            instrument.Column.Optics.Projection.MagnificationSeries = mode == InstrumentMode.Eftem ? OmpMagnificationSeries.Diffraction : OmpMagnificationSeries.Imaging;
         }
 
         /// <summary>The mode's factory template with the smallest image the camera or scan offers (a fast acquisition).</summary>

@@ -12,7 +12,6 @@ using Rendario.Common.Metadata.Interfaces.Quantified;
 using Maps.Common.PerseusBase;
 using Maps.Common.Utils;
 using Rendario.Imaging;
-using OmpInstrumentMode = Rendario.Applications.Common.Omp.Interface.InstrumentMode;
 
 namespace Example
 {
@@ -108,7 +107,7 @@ namespace Example
         /// </summary>
         public static TileLayer CreateStemLayer(ExampleHost host, uint rows, uint columns, int resolution, bool dpc, double? dwellTime = null)
         {
-            SimulatedInstrument.Current.Mode = OmpInstrumentMode.InstrumentModeStem;
+            ExampleHost.SetMicroscopeMode(InstrumentMode.Stem);
             var layer = host.CreateTileLayer(InstrumentMode.Stem, rows, columns, 0, 0);
             var parameters = host.CacheStem.GetParameters(layer);
             var microscope = host.Plugin.Microscope;

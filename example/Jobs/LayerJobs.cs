@@ -39,7 +39,7 @@ namespace Example
                 var x = Arg(args, 3, "0", s => double.Parse(s, Inv)) * 1e-6;
                 var y = Arg(args, 4, "0", s => double.Parse(s, Inv)) * 1e-6;
 
-                SetMode(mode);
+                ExampleHost.SetMicroscopeMode(mode);
                 var layer = host.CreateTileLayer(mode, rows, columns, x, y);
                 PrintLayer(host, layer);
                 PrintChecks(host, layer);
@@ -208,7 +208,7 @@ namespace Example
             Console.WriteLine($"CanServe(MetadataQuantified): {provider.CanServe(typeof(MetadataQuantified))}, CanServe(string): {provider.CanServe(typeof(string))}");
 
             // A small image with the parameters the plug-in gives a new layer of the mode.
-            SetMode(mode);
+            ExampleHost.SetMicroscopeMode(mode);
             var tileLayer = host.CreateTileLayer(mode, 1, 1, 0, 0);
             var parameters = host.Plugin.TileLayerManager.GetLayerAcquisitionParametersForMode(tileLayer, host.FactoryTemplate(mode), mode, updateCache: false);
             ((ITemAcquisitionParameters)parameters).Resolution = new ScanResolution(512, 512);
@@ -347,18 +347,6 @@ namespace Example
             }
 
             return string.Join(", ", parts);
-        }
-
-        /// <summary>The user switches the simulated microscope into a mode (STEM, or the TEM/EFTEM magnification series).</summary>
-        public static void SetMode(InstrumentMode mode)
-        {
-            var instrument = SimulatedInstrument.Current;
-            instrument.Mode = mode == InstrumentMode.Stem ? Rendario.Applications.Common.Omp.Interface.InstrumentMode.InstrumentModeStem
-                : Rendario.Applications.Common.Omp.Interface.InstrumentMode.InstrumentModeTem;
-            if (mode != InstrumentMode.Stem)
-            {
-                instrument.Column.Optics.Projection.MagnificationSeries = mode == InstrumentMode.Eftem ? MagnificationSeries.Diffraction : MagnificationSeries.Imaging;
-            }
         }
 
         private static T Arg<T>(string[] args, int index, string fallback, Func<string, T> parse) =>

@@ -202,14 +202,7 @@ namespace Example
         /// </summary>
         public static void SetMode(ExampleHost host, InstrumentMode mode)
         {
-            var sim = SimulatedInstrument.Current;
-            sim.Mode = mode == InstrumentMode.Stem ? Rendario.Applications.Common.Omp.Interface.InstrumentMode.InstrumentModeStem
-                : Rendario.Applications.Common.Omp.Interface.InstrumentMode.InstrumentModeTem;
-            if (mode != InstrumentMode.Stem)
-            {
-                sim.Column.Optics.Projection.MagnificationSeries = mode == InstrumentMode.Eftem ? MagnificationSeries.Diffraction : MagnificationSeries.Imaging;
-            }
-
+            ExampleHost.SetMicroscopeMode(mode);
             WaitFor(() => host.Plugin.Microscope.InstrumentMode == mode, 5000);
         }
 
