@@ -25,5 +25,26 @@ namespace Tests
             Assert.NotNull(host.CacheTem.GetParameters(layer));
             Assert.Same(layer, host.Services.LayersManagerService.FindLayer(layer.Guid));
         }
+
+        [Fact]
+        public void OnlineWithoutSimulationConnectsThroughOneOmp()
+        {
+            var configuration = TemConfiguration.Current;
+            configuration.Online = true;
+            configuration.UseMicroscopeSimulation = false;
+            try
+            {
+                var host = TestHost.Start();
+
+                Assert.IsType<OneOmpMicroscopeConnection>(host.Plugin.Connection);
+                Assert.True(host.Plugin.Microscope.IsConnected);
+                Assert.True(host.Plugin.Connection.IsRunning);
+            }
+            finally
+            {
+                configuration.Online = false;
+                configuration.UseMicroscopeSimulation = true;
+            }
+        }
     }
 }
