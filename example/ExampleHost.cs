@@ -69,6 +69,25 @@ namespace Example
             Plugin.TemplateManager.CreateFactoryTemplates(InstrumentModeConverter.InstrumentModeToString(mode),
                 id => new TileSetTemplate(Plugin.MicroscopeManager.PluginGuid, "Factory", isFactory: true, guid: id)).Single();
 
+        /// <summary>The mode's factory template with the smallest image the camera or scan offers (the microscope must be in the mode).</summary>
+        public ITileSetTemplate SmallTemplate(InstrumentMode mode)
+        {
+            var template = FactoryTemplate(mode);
+            ((ITemAcquisitionParameters)template.PluginParametersObject).Resolution = Plugin.MicroscopeManager.GetAvailableResolutions()
+                .OrderBy(r => r.Width * r.Height).First();
+            return template;
+        }
+
+        /// <summary>Waits until the condition holds or the time is up (the plug-in follows the microscope on its own loop).</summary>
+        public static void WaitFor(Func<bool> condition, int timeoutMs)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < timeoutMs)
+            {
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
         /// <summary>
         /// Creates a tile layer as the host does when the user draws one: a new layer of the
         /// plug-in with the template's overlap, resized and placed at the stage position given

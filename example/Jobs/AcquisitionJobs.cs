@@ -134,7 +134,7 @@ namespace Example
             var microscope = host.Plugin.Microscope;
             var result = new AcquisitionResult { Engine = host.Plugin.JobEngines[mode] };
 
-            var template = SmallTemplate(host, mode);
+            var template = host.SmallTemplate(mode);
             var templateParameters = (ITemAcquisitionParameters)template.PluginParametersObject;
             result.SpotSizeBefore = CurrentSpotSize(host, mode);
             // The next smaller probe (larger index) when there is one.
@@ -272,7 +272,7 @@ namespace Example
                 case "wrong-mode":
                 {
                     ExampleHost.SetMicroscopeMode(InstrumentMode.Eftem);
-                    var layer = host.CreateTileLayer(InstrumentMode.Eftem, 1, 1, 0, 0, SmallTemplate(host, InstrumentMode.Eftem));
+                    var layer = host.CreateTileLayer(InstrumentMode.Eftem, 1, 1, 0, 0, host.SmallTemplate(InstrumentMode.Eftem));
                     ExampleHost.SetMicroscopeMode(InstrumentMode.Tem);
                     var job = host.Plugin.JobCreator.CreateJobForTileLayer(layer);
                     host.Services.AcquisitionJobDirector.QueueJob(job);
@@ -286,7 +286,7 @@ namespace Example
                 {
                     // The tile's centre is beyond the stage's travel: the plug-in dequeues it;
                     // the user queues it anyway.
-                    var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, SimulatedInstrument.StageXyLimit + 5e-6, 0, SmallTemplate(host, InstrumentMode.Tem));
+                    var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, SimulatedInstrument.StageXyLimit + 5e-6, 0, host.SmallTemplate(InstrumentMode.Tem));
                     Console.WriteLine($"Queued tiles: {layer.Tiles.Count(t => t.Queued)} of {layer.Rows * layer.Columns}");
                     foreach (var tile in layer.Tiles) tile.Queued = true;
                     Console.WriteLine($"Queued tiles after the user queues them: {layer.Tiles.Count(t => t.Queued)} of {layer.Rows * layer.Columns}");
@@ -301,7 +301,7 @@ namespace Example
                 case "focus-points":
                 {
                     // Interpolated focus asked for with two focus points only.
-                    var template = SmallTemplate(host, InstrumentMode.Tem);
+                    var template = host.SmallTemplate(InstrumentMode.Tem);
                     var parameters = (IAcquisitionParametersTemEftem)template.PluginParametersObject;
                     parameters.FocusMethod = FocusMethod.Interpolated;
                     parameters.FocusPoints = new List<FocusPoint> { FocusPointAt(0, -10e-6, 0, 0, 0), FocusPointAt(1, 10e-6, 0, 0, 0) };
@@ -320,15 +320,6 @@ namespace Example
 
             Console.WriteLine("The plug-in says: " + message);
             return message;
-        }
-
-        /// <summary>The mode's factory template with the smallest image the camera or scan offers (the microscope must be in the mode).</summary>
-        public static ITileSetTemplate SmallTemplate(ExampleHost host, InstrumentMode mode)
-        {
-            var template = host.FactoryTemplate(mode);
-            ((ITemAcquisitionParameters)template.PluginParametersObject).Resolution = host.Plugin.MicroscopeManager.GetAvailableResolutions()
-                .OrderBy(r => r.Width * r.Height).First();
-            return template;
         }
 
         private static uint CurrentSpotSize(ExampleHost host, InstrumentMode mode) =>

@@ -88,12 +88,8 @@ namespace Example
             result.StageAfter = plugin.Microscope.Stage.CurrentStagePosition;
             // The field of view follows the stage on the microscope watcher's loop, after the
             // correction's optics round: give it time to land on the target (it stays elsewhere if wrong).
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < 5000 && !(Math.Abs(plugin.Microscope.FovModel.CurrentPosition.X.Value.Meters - result.Target.X.Value.Meters) < 1e-10
-                && Math.Abs(plugin.Microscope.FovModel.CurrentPosition.Y.Value.Meters - result.Target.Y.Value.Meters) < 1e-10))
-            {
-                System.Threading.Thread.Sleep(10);
-            }
+            ExampleHost.WaitFor(() => Math.Abs(plugin.Microscope.FovModel.CurrentPosition.X.Value.Meters - result.Target.X.Value.Meters) < 1e-10
+                && Math.Abs(plugin.Microscope.FovModel.CurrentPosition.Y.Value.Meters - result.Target.Y.Value.Meters) < 1e-10, 5000);
             Console.WriteLine($"Move to {Xy(result.Target)} with the correction: stage at {Xy(result.StageAfter)}; field of view at {Xy(plugin.Microscope.FovModel.CurrentPosition)}");
 
             if (exportFile != null)

@@ -63,7 +63,7 @@ namespace Example
         {
             var result = new EstimateResult();
             ExampleHost.SetMicroscopeMode(mode);
-            var layer = host.CreateTileLayer(mode, rows, columns, 0, 0, SmallTemplate(host, mode));
+            var layer = host.CreateTileLayer(mode, rows, columns, 0, 0, host.SmallTemplate(mode));
             result.Layer = layer;
             var job = (TemTileSetAcquisitionJob)host.Plugin.JobCreator.CreateJobForTileLayer(layer);
             result.Estimate = host.Services.TimeEstimationService.GetTimeEstimation(job.Guid) ?? TimeSpan.Zero;
@@ -93,15 +93,6 @@ namespace Example
             }
 
             return result;
-        }
-
-        /// <summary>The mode's factory template with the smallest image the camera or scan offers (a fast acquisition).</summary>
-        public static ITileSetTemplate SmallTemplate(ExampleHost host, InstrumentMode mode)
-        {
-            var template = host.FactoryTemplate(mode);
-            ((ITemAcquisitionParameters)template.PluginParametersObject).Resolution = host.Plugin.MicroscopeManager.GetAvailableResolutions()
-                .OrderBy(r => r.Width * r.Height).First();
-            return template;
         }
 
         private static string Ms(double? value) => value.HasValue ? value.Value.ToString("0.#") : "-";

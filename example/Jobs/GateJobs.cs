@@ -113,7 +113,7 @@ namespace Example
 
             result.Before = MicroscopeProtection.Read();
             result.Lines.Add("Before the job: " + result.Before);
-            var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 0, 0, EstimateJobs.SmallTemplate(host, InstrumentMode.Tem));
+            var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 0, 0, host.SmallTemplate(InstrumentMode.Tem));
             var job = host.Plugin.JobCreator.CreateJobForTileLayer(layer);
             var director = host.Services.AcquisitionJobDirector;
             director.QueueJob(job);

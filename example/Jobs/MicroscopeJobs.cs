@@ -145,7 +145,7 @@ namespace Example
                 stage.PositionChanged -= record;
             }
 
-            WaitFor(() => Math.Abs(host.Plugin.Microscope.FovModel.CurrentFov.X.Meters - x) < 1e-9 || result.Refused != null, 3000);
+            ExampleHost.WaitFor(() => Math.Abs(host.Plugin.Microscope.FovModel.CurrentFov.X.Meters - x) < 1e-9 || result.Refused != null, 3000);
             var fov = host.Plugin.Microscope.FovModel.CurrentFov;
             result.Fov = (fov.X.Meters, fov.Y.Meters);
             var p = stage.Position;
@@ -203,7 +203,7 @@ namespace Example
         public static void SetMode(ExampleHost host, InstrumentMode mode)
         {
             ExampleHost.SetMicroscopeMode(mode);
-            WaitFor(() => host.Plugin.Microscope.InstrumentMode == mode, 5000);
+            ExampleHost.WaitFor(() => host.Plugin.Microscope.InstrumentMode == mode, 5000);
         }
 
         private static ScanResolution SmallestResolution(ExampleHost host, InstrumentMode mode)
@@ -264,13 +264,13 @@ namespace Example
             // CurrentStagePositionChanged (FovModel.HandleMicroscopeChange): wait for the end of the
             // round that reports the new HFW, so none of its events is taken for the stage move's.
             List<double> hfw = null;
-            WaitFor(() => { lock (events) return (hfw = RoundWithNewHfw(events, hfwBefore)) != null; }, 5000);
+            ExampleHost.WaitFor(() => { lock (events) return (hfw = RoundWithNewHfw(events, hfwBefore)) != null; }, 5000);
             lines.Add($"Magnification {sim.Column.Optics.Projection.Magnification}: HfwChanged {string.Join(", ", (hfw ?? new List<double>()).Select(h => $"{h * 1e6:0.###} µm"))}; label '{viewer.FovLabel}', state {viewer.FovState}");
 
             int moveStart;
             lock (events) moveStart = events.Count;
             sim.Column.Stage.MoveTo(new StagePosition(x, y, 0), StageAxisMask.X | StageAxisMask.Y);
-            WaitFor(() => { lock (events) return events.Skip(moveStart).Any(ev => !ev.IsHfw); }, 5000);
+            ExampleHost.WaitFor(() => { lock (events) return events.Skip(moveStart).Any(ev => !ev.IsHfw); }, 5000);
             List<(bool IsHfw, double X, double Y)> positions;
             lock (events) positions = events.Skip(moveStart).Where(ev => !ev.IsHfw).ToList();
             lines.Add($"Stage moved at the microscope: CurrentStagePositionChanged {string.Join(", ", positions.Select(p => $"({p.X * 1e6:0.###}, {p.Y * 1e6:0.###}) µm"))}; field of view at ({((FovRectangle)mm.CurrentFov).X.Meters * 1e6:0.###}, {((FovRectangle)mm.CurrentFov).Y.Meters * 1e6:0.###}) µm");
@@ -278,7 +278,7 @@ namespace Example
             int modeChanges = 0;
             mm.CurrentModeChanged += (s, e) => Interlocked.Increment(ref modeChanges);
             sim.Mode = Rendario.Applications.Common.Omp.Interface.InstrumentMode.InstrumentModeStem;
-            WaitFor(() => viewer.FovLabel == "STEM", 5000);
+            ExampleHost.WaitFor(() => viewer.FovLabel == "STEM", 5000);
             lines.Add($"STEM selected at the microscope: mode {mm.CurrentMode} ({modeChanges} CurrentModeChanged), HFW {Um(mm.Hfw)}, label '{viewer.FovLabel}', state {viewer.FovState}");
 
             var disconnected = new ManualResetEventSlim();
@@ -311,15 +311,6 @@ namespace Example
                 }
             }
             return null;
-        }
-
-        private static void WaitFor(Func<bool> condition, int timeoutMs)
-        {
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < timeoutMs)
-            {
-                Thread.Sleep(20);
-            }
         }
     }
 }
