@@ -35,7 +35,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                     return;
                 }
                 this.ChangeState(JobState.Idle);
-                Context.OnError(new InvalidOperationException(Resources.RunningState_EndRunning_FailureInOneOrMoreTilesPleaseRerun), proceedWithJobQueue: true);
+                Context.OnError(new InvalidOperationException(Resources.RunningState_EndRunning_FailureInOneOrMoreTilesPleaseRerun));
                 return;
             }
 
