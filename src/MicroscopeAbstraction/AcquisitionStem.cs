@@ -730,7 +730,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             {
                 // This is only valid in three-condenser mode; in other modes it throws
                 // InvalidOperationException.
-                if (illumination.CondenserMode != Common.Omp.Interface.CondenserMode.ThreeLenses)
+                if (illumination.CondenserMode != Common.Omp.Interface.CondenserMode.ThreeCondenser)
                 {
                     throw new InvalidOperationException(Resources.AcquisitionStem_CurrentBeamConvergenceAngle_UseBeamConvergenceAngleInThreeCondenserMode);
                 }
@@ -743,7 +743,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         {
             get
             {
-                if (illumination.CondenserMode != Common.Omp.Interface.CondenserMode.ThreeLenses)
+                if (illumination.CondenserMode != Common.Omp.Interface.CondenserMode.ThreeCondenser)
                 {
                     throw new InvalidOperationException(Resources.AcquisitionStem_CurrentBeamConvergenceAngleRange_UseBeamConvergenceAngleRangeInThreeCondenserMode);
                 }
@@ -756,7 +756,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         {
             BeamConvergenceAngleRange? range = null;
             // The result is null outside three-condenser mode.
-            if (illumination.CondenserMode == Common.Omp.Interface.CondenserMode.ThreeLenses)
+            if (illumination.CondenserMode == Common.Omp.Interface.CondenserMode.ThreeCondenser)
             {
                 // Only a Nanoprobe value picks the small crossover range. A null value and every
                 // other value pick the large one.
@@ -893,7 +893,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                     case CondenserSubMode.Unknown:
                         // When the sub mode is unknown, the condenser mode decides the lens: C3
                         // for any mode other than two-condenser, C2 for two-condenser.
-                        return illumination.CondenserMode != Common.Omp.Interface.CondenserMode.TwoLenses
+                        return illumination.CondenserMode != Common.Omp.Interface.CondenserMode.TwoCondenser
                                ? illumination.C3LensPercentage
                                : illumination.C2LensPercentage;
                     default:

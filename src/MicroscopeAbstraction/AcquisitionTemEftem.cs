@@ -838,7 +838,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             return new MicroscopeImagingContext
             {
                 CameraName = cameraName,
-                InstrumentMode = Common.Omp.Interface.InstrumentMode.Tem,
+                InstrumentMode = Common.Omp.Interface.InstrumentMode.TEM,
                 HighTension = currentCtx.HighTension,
                 LensSeries = currentCtx.LensSeries,
                 LorentzMode = currentCtx.LorentzMode
@@ -893,7 +893,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             {
                 // Intensity is only defined in two-condenser mode; in three-condenser mode the
                 // illuminated area must be used instead.
-                if (illumination.CondenserMode == Common.Omp.Interface.CondenserMode.ThreeLenses)
+                if (illumination.CondenserMode == Common.Omp.Interface.CondenserMode.ThreeCondenser)
                     throw new InvalidOperationException(Resources.AcquisitionTemEftem_CurrentIntensity_UseCurrentIlluminatedAreaInThreeCondenserMode);
                 return illumination.Intensity;
             }
@@ -904,7 +904,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             get
             {
                 // Illuminated area is only defined outside two-condenser mode.
-                if (illumination.CondenserMode == Common.Omp.Interface.CondenserMode.TwoLenses) throw new InvalidOperationException(Resources.AcquisitionTemEftem_CurrentIlluminatedArea_CurrentIlluminatedAreaNotAvailableInTwoCondenserMode);
+                if (illumination.CondenserMode == Common.Omp.Interface.CondenserMode.TwoCondenser) throw new InvalidOperationException(Resources.AcquisitionTemEftem_CurrentIlluminatedArea_CurrentIlluminatedAreaNotAvailableInTwoCondenserMode);
                 return illumination.IlluminatedAreaDiameter;
             }
         }

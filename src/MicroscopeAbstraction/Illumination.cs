@@ -28,7 +28,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                                   illumination.CondenserSubMode == CondenserSubMode.Condenser2
                                     ? illumination.C3LensPercentage
                                     : illumination.CondenserSubMode == CondenserSubMode.Micro
-                                        ? (illumination.CondenserMode == Common.Omp.Interface.CondenserMode.TwoLenses 
+                                        ? (illumination.CondenserMode == Common.Omp.Interface.CondenserMode.Nano 
                                                 ? illumination.C2LensPercentage 
                                                 : illumination.C3LensPercentage)
                                         : throw new System.ArgumentOutOfRangeException(nameof(illumination.CondenserSubMode));
