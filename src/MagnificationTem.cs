@@ -84,10 +84,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             return MagnificationIndex;
         }
 
-        public Rendario.SharedObjects.TemMagnification ToMagnification()
+        public TemMagnification ToMagnification()
         {
             HighMagnificationSubMode? mag = ToSharedObjectsSubMode(MagnificationMode);
-            return new Rendario.SharedObjects.TemMagnification(MagnificationIndex, mag);
+            return new TemMagnification(MagnificationIndex, mag);
         }
 
         private static HighMagnificationSubMode? ToSharedObjectsSubMode(MagnificationModeTem magnificationMode)

@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 using System.ComponentModel;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.Microscope;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 {

@@ -2,6 +2,7 @@ using System;
 using Rendario.Applications.Common.CalibrationsAccess;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Perseus.Base.Interfaces;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.Microscope;
 using SharedObjects = Rendario.SharedObjects;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager

@@ -1,4 +1,4 @@
-﻿using System;
+using System;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Types;
 using Rendario.Applications.Perseus.Base.Types;
