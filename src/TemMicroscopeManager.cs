@@ -1,5 +1,5 @@
-using Rendario.Applications.Perseus.Base.Types;
 using System.Linq;
+using Rendario.Applications.Perseus.Base.Types;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 {

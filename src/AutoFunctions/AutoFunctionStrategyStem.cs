@@ -1,8 +1,8 @@
-using Rendario.Applications.Perseus.Base.Types;
 using System;
 using System.Threading;
 using Rendario.Applications.Common.Tasks;
 using Rendario.Applications.AutoFunctions.BusinessLogic.Tasks;
+using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 using Rendario.Applications.Perseus.Plugin.TEM.HealthMonitoring;
 using Asc.AutoStar.OpticsAutomation.Client;

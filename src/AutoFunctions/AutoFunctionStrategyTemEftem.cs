@@ -1,9 +1,9 @@
-using Rendario.Applications.Perseus.Base.Types;
 using System;
 using System.Threading;
 using Rendario.Applications.AutoFunctions.Datamodel;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Tasks;
+using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.HealthMonitoring;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties;

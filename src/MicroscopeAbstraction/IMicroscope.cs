@@ -1,6 +1,6 @@
-using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Common.Tasks;
 using Rendario.Applications.Common.Types;
+using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.HealthMonitoring;
 using Rendario.Types;
 using Maps.Plugins.DataTypes;

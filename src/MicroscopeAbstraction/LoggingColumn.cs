@@ -1,9 +1,9 @@
-using Rendario.Applications.Perseus.Base.Types;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Types;
+using Rendario.Applications.Perseus.Base.Types;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {

@@ -1,10 +1,10 @@
-using Rendario.Applications.Perseus.Base.Types;
 using System;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Services;
 using Asc.AutoStar.Common.Task;
 using Rendario.Applications.AutoFunctions.BusinessLogic.Tasks.Alignment.ConditionerLensAberrations.PlumaArrangement;
 using Rendario.Applications.Common.Tasks;
+using Rendario.Applications.Perseus.Base.Types;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 {

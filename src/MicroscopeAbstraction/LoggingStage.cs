@@ -1,8 +1,8 @@
-using Rendario.Applications.Perseus.Base.Types;
 using System;
 using Rendario.Applications.Common.Omp.Interface;
 using Rendario.Applications.Common.Services;
 using Rendario.Applications.Common.Types;
+using Rendario.Applications.Perseus.Base.Types;
 using Rendario.SharedObjects;
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction

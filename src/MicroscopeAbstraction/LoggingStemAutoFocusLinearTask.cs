@@ -1,8 +1,8 @@
-using Rendario.Applications.Perseus.Base.Types;
 using System.Collections.Generic;
 using Rendario.Applications.AutoFunctions.BusinessLogic.Tasks;
 using Rendario.Applications.AutoFunctions.Datamodel;
 using Rendario.Applications.Common.Tasks;
+using Rendario.Applications.Perseus.Base.Types;
 using System.Linq;
 using System;
 

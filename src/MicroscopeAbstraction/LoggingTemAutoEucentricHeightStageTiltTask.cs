@@ -1,6 +1,6 @@
-using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.AutoFunctions.BusinessLogic.Tasks;
 using Rendario.Applications.Common.Tasks;
+using Rendario.Applications.Perseus.Base.Types;
 using System;
 using System.ServiceProcess;
 

@@ -1,7 +1,7 @@
-using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.AutoFunctions.BusinessLogic.Tasks;
 using Rendario.Applications.AutoFunctions.Datamodel;
 using Rendario.Applications.Common.Tasks;
+using Rendario.Applications.Perseus.Base.Types;
 using System;
 using System.ServiceProcess;
 
