@@ -1266,8 +1266,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // stored.
             if (FocusMethod != FocusMethod.None && StageZ != null)
             {
-                // Only Z is given; the null X and Y leave those axes unchanged. The move is
-                // absolute in specimen coordinates.
+                // Only Z is given; the null X and Y leave those axes unchanged.
                 stage.MoveTo(new Position(null, null, StageZ.Value));
             }	
         }
