@@ -36,10 +36,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         public AutoFunctionsDefaultTemplatesModel AutoFunctionsDefaultTemplatesModel { get; private set; }
         public TemTileLayerManager TileLayerManager { get; private set; }
         public TemTileSetTemplateManager TemplateManager { get; private set; }
-        public InterpolatedFocusCalculator FocusCalculator { get; private set; }
-        public AcquisitionValidator AcquisitionValidator { get; private set; }
         public DefaultDurationEstimates DefaultDurationEstimates { get; private set; }
-        public TemAcquisitionJobEngineFactory JobEngineFactory { get; private set; }
         public IDictionary<InstrumentMode, TemAcquisitionJobEngine> JobEngines { get; } = new Dictionary<InstrumentMode, TemAcquisitionJobEngine>();
         public TemTileLayerJobCreator JobCreator { get; private set; }
         public TemJobManager JobManager { get; private set; }
@@ -47,7 +44,6 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         public TemMetadataProvider MetadataProvider { get; private set; }
         public IdpcProcessingService IdpcProcessingService { get; private set; }
         public IdpcProcessingJobEngine IdpcProcessingJobEngine { get; private set; }
-        public MicroscopeProtector MicroscopeProtector { get; private set; }
         public PostAcquisitionsManager PostAcquisitionsManager { get; private set; }
         public AlignmentCorrector AlignmentCorrector { get; private set; }
         public TomographyPresetImporter TomographyPresetImporter { get; private set; }
@@ -93,18 +89,18 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             TemplateManager = new TemTileSetTemplateManager(MicroscopeManager, Microscope, templatesService, TileLayerManager);
             TileLayerManager.TemplateManager = TemplateManager;
 
-            FocusCalculator = new InterpolatedFocusCalculator();
-            AcquisitionValidator = new AcquisitionValidator(Microscope, FocusCalculator);
+            var focusCalculator = new InterpolatedFocusCalculator();
+            var acquisitionValidator = new AcquisitionValidator(Microscope, focusCalculator);
             DefaultDurationEstimates = new DefaultDurationEstimates();
-            JobEngineFactory = new TemAcquisitionJobEngineFactory(MicroscopeManager, layersManagerService, Microscope, TileLayerManager,
-                FocusCalculator, configurationProvider, Get<ILayerLockService>(), Get<ISystemLockService>(), analyticsService,
+            var jobEngineFactory = new TemAcquisitionJobEngineFactory(MicroscopeManager, layersManagerService, Microscope, TileLayerManager,
+                focusCalculator, configurationProvider, Get<ILayerLockService>(), Get<ISystemLockService>(), analyticsService,
                 Get<IImageDataService>(), Get<IDialogFactoryService>(), Get<IImageProcessingService>(), BackgroundTask,
                 Get<IJobEstimationStatisticsService>(), Get<INotificationsService>(), AutoFunctionsDefaultTemplatesModel,
-                AcquisitionValidator, Settings, Get<IHealthMonitoringJobStatusReporter>(), Get<IHealthMonitoringAutoFunctionsReporter>(),
+                acquisitionValidator, Settings, Get<IHealthMonitoringJobStatusReporter>(), Get<IHealthMonitoringAutoFunctionsReporter>(),
                 Get<IHealthMonitoringEdsAcquisitionReporter>(), TacFactory);
             foreach (var mode in MicroscopeManager.GetSupportedModes())
             {
-                JobEngines[mode] = JobEngineFactory.Create(mode);
+                JobEngines[mode] = jobEngineFactory.Create(mode);
             }
             JobCreator = new TemTileLayerJobCreator(acquisitionJobDirector, layersManagerService, Microscope, TileLayerManager,
                 analyticsService, timeEstimationService, DefaultDurationEstimates, BackgroundTask);
@@ -115,7 +111,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             MetadataProvider = new TemMetadataProvider(configurationProvider, layersManagerService);
             IdpcProcessingService = new IdpcProcessingService(acquisitionJobDirector, Get<IProcessingJobDirector>(), TileLayerManager, timeEstimationService);
             IdpcProcessingJobEngine = new IdpcProcessingJobEngine(Get<IImageDataService>(), Get<INotificationsService>(), Get<IProjectService>());
-            MicroscopeProtector = new MicroscopeProtector(acquisitionJobDirector, Microscope, Settings);
+            // Kept alive by the director's events it subscribes to.
+            new MicroscopeProtector(acquisitionJobDirector, Microscope, Settings);
             PostAcquisitionsManager = new PostAcquisitionsManager(Get<IJobControlPostAcquisitionService>(), Microscope, Settings);
             AlignmentCorrector = new AlignmentCorrector(TileLayerManager, AlignmentCorrections);
             TomographyPresetImporter = new TomographyPresetImporter(Microscope, Get<IDialogService>(), Get<IDialogFactoryService>(), templatesService, MicroscopeManager);
