@@ -7,6 +7,7 @@ using Maps.Common.Extensions;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
+using Rendario.Applications.Common.Omp.Base;
 using Rendario.Applications.Common.Omp.Simulation;
 using Maps.Common.Services;
 using Maps.Plugins.Services.Layers.DataCache;
@@ -28,8 +29,11 @@ namespace Example
         public LayerDataCache<AcquisitionParametersEftem> CacheEftem { get; } = new LayerDataCache<AcquisitionParametersEftem>();
         public LayerDataCache<AcquisitionParametersStem> CacheStem { get; } = new LayerDataCache<AcquisitionParametersStem>();
 
-        public ExampleHost(string rootFolder)
+        /// <param name="instrument">What the simulated instrument has (gun type, STEM unit, energy filter): the plug-in
+        /// reads it once when it connects, so it is set before the start; null for the default instrument.</param>
+        public ExampleHost(string rootFolder, OmpConfigurationBase instrument = null)
         {
+            OmpConfigurationBase.Installed = instrument ?? new OmpConfigurationBase();
             Directory.CreateDirectory(rootFolder);
             Services = new HostServiceSet(rootFolder).Register();
             MapsServices.Register<ILayerDataCache<AcquisitionParametersTem>>(CacheTem);

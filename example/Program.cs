@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Rendario.Applications.Common.Omp.Base;
 
 namespace Example
 {
@@ -32,7 +33,9 @@ namespace Example
             }
 
             var root = Environment.GetEnvironmentVariable("EXAMPLE_ROOT") ?? Path.Combine(Path.GetTempPath(), "tem-example-" + Guid.NewGuid().ToString("N"));
-            var host = new ExampleHost(root);
+            // The gun type is read from the command line first: the plug-in reads it once, when it starts.
+            var instrument = new OmpConfigurationBase { ColdFeg = !args.Skip(1).Contains("thermionic", StringComparer.OrdinalIgnoreCase) };
+            var host = new ExampleHost(root, instrument);
             Console.WriteLine($"Plug-in started; host folder {host.Services.RootFolder}");
             Jobs[args[0]](host, args.Skip(1).ToArray());
             return 0;

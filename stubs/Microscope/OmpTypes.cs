@@ -395,8 +395,11 @@ namespace Rendario.Applications.Common.Omp.Base
         /// <summary>Whether the simulated source is a cold FEG (else a thermionic source).</summary>
         public bool ColdFeg { get; set; } = true;
 
-        /// <summary>Reads the configuration (the defaults of the simulated instrument).</summary>
-        public static OmpConfigurationBase Load() => new OmpConfigurationBase();
+        /// <summary>What the installed instrument has; the host's side sets it before the instrument is created.</summary>
+        public static OmpConfigurationBase Installed { get; set; } = new OmpConfigurationBase();
+
+        /// <summary>Reads the configuration (a copy of <see cref="Installed"/>).</summary>
+        public static OmpConfigurationBase Load() => (OmpConfigurationBase)Installed.MemberwiseClone();
     }
 }
 
