@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Xml;
 using Example;
+using Maps.Common.PerseusBase;
+using Rendario.Applications.Common.Omp.Base;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager;
 using Xunit;
 
@@ -29,13 +31,18 @@ namespace Tests
         [Fact]
         public void AfterAFailedJobTheThermionicEmissionIsSwitchedOffAndNothingElseAsked()
         {
-            var host = TestHost.Start();
+            // A thermionic source, known when the plug-in starts: the emission option; the valves are left as they are.
+            var host = new ExampleHost(Path.Combine(Path.GetTempPath(), "tem-tests", Guid.NewGuid().ToString("N")), new OmpConfigurationBase { ColdFeg = false });
             host.Services.AcquisitionJobDirector.Print = false;
 
-            // A thermionic source: the emission option; the valves are left as they are.
-            var result = GateJobs.Protect(host, "emission", "thermionic");
+            // The tile lies beyond the stage's travel: the job fails at the stage move.
+            var result = GateJobs.Protect(host, "emission", "thermionic", "outside-stage");
 
+            Assert.True(result.EndedInError);
+            Assert.Equal(JobState.Stopped, result.Job.JobState);
+            Assert.Contains("Failed to move to position", result.Job.ErrorMessage);
             Assert.True(result.Before.Emission);
+            Assert.False(result.Before.BeamBlanked);
             Assert.False(result.After.Emission);
             Assert.True(result.After.BeamBlanked);
             Assert.False(result.After.ValvesClosed);

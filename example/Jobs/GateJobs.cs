@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Xml;
+using Maps.Common.PerseusBase;
 using Rendario.Applications.Common.Omp.Simulation;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
@@ -20,7 +21,7 @@ namespace Example
     {
         public static void Register(IDictionary<string, Action<ExampleHost, string[]>> jobs)
         {
-            // protect [valves] [emission] [cfeg] [thermionic] [closed]
+            // protect [valves] [emission] [cfeg] [thermionic] [closed] [outside-stage]
             jobs["protect"] = (host, args) => Print(Protect(host, args.Select(a => a.ToLowerInvariant()).ToArray()).Lines);
 
             jobs["dongle"] = (host, args) =>
@@ -78,6 +79,8 @@ namespace Example
         {
             public MicroscopeProtection Before { get; set; }
             public MicroscopeProtection After { get; set; }
+            public IJob Job { get; set; }
+            public bool EndedInError { get; set; }
             public List<string> Lines { get; } = new List<string>();
         }
 
@@ -85,24 +88,29 @@ namespace Example
         /// Sets the end-of-job options as the user does in the host's job panel (the callbacks PostAcquisitionsManager
         /// registered), runs a one-tile acquisition through the host's acquisition director and reads the simulated
         /// microscope before and after. Options: valves, emission, cfeg (the three settings), thermionic (the simulated
-        /// source becomes a thermionic one), closed (the column valves are closed before the job, so the engine's
-        /// CheckPrerequisites offers to open them and the director applies that offer).
+        /// source is a thermionic one: set before the plug-in starts, see Program), closed (the column valves are closed
+        /// before the job, so the engine's CheckPrerequisites offers to open them and the director applies that offer),
+        /// outside-stage (the tile lies beyond the stage's travel: the plug-in dequeues it, the user queues it anyway and
+        /// the job fails at the stage move).
         /// </summary>
         public static ProtectResult Protect(ExampleHost host, params string[] options)
         {
             var result = new ProtectResult();
             var post = host.Services.PostAcquisitionService;
             var instrument = SimulatedInstrument.Current;
-            if (options.Contains("thermionic"))
-            {
-                instrument.Settings.ColdFeg = false;
-            }
-
             result.Lines.Add("Options registered with the host: " + string.Join("; ", post.Registrations.Select(r => r.Name)));
             post.SetOption("TEM.PostAcquisitionsManager_CloseColumnValvesWhenDone", options.Contains("valves"));
             // The emission option is registered only for a thermionic source, the cold FEG option only when the
             // configuration allows powering it down; otherwise the setting is changed through the same callback.
-            host.Plugin.PostAcquisitionsManager.UpdateSwitchOffEmission(options.Contains("emission"));
+            if (host.Plugin.Microscope.Column.HasThermionicSource)
+            {
+                post.SetOption("TEM.PostAcquisitionsManager_ReduceStopEmissionWhenDone", options.Contains("emission"));
+            }
+            else
+            {
+                host.Plugin.PostAcquisitionsManager.UpdateSwitchOffEmission(options.Contains("emission"));
+            }
+
             host.Plugin.PostAcquisitionsManager.UpdateSwitchOffCfeg(options.Contains("cfeg"));
             result.Lines.Add($"Settings: close valves {host.Plugin.Settings.CloseColumnValvesWhenDone}, switch off emission {host.Plugin.Settings.SwitchOffEmissionWhenDone}, switch off cold FEG {host.Plugin.Settings.SwitchOffCfegWhenDone}; source {instrument.Column.Source.Type}");
 
@@ -113,9 +121,18 @@ namespace Example
 
             result.Before = MicroscopeProtection.Read();
             result.Lines.Add("Before the job: " + result.Before);
-            var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 0, 0, host.SmallTemplate(InstrumentMode.Tem));
+            // outside-stage: the tile's centre is beyond the stage's travel, so the plug-in dequeues it; the user queues it anyway.
+            var outside = options.Contains("outside-stage");
+            var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, outside ? SimulatedInstrument.StageXyLimit + 5e-6 : 0, 0, host.SmallTemplate(InstrumentMode.Tem));
+            if (outside)
+            {
+                foreach (var tile in layer.Tiles) tile.Queued = true;
+            }
+
             var job = host.Plugin.JobCreator.CreateJobForTileLayer(layer);
+            result.Job = job;
             var director = host.Services.AcquisitionJobDirector;
+            director.AcqusitionIdleAfterError += (s, e) => result.EndedInError = e.Job == job;
             director.QueueJob(job);
             director.Start();
             result.After = MicroscopeProtection.Read();
