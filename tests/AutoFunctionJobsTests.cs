@@ -1,8 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
 using Example;
-using Maps.Plugins.Interfaces.Services;
+using Maps.Common.PerseusBase;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
@@ -13,13 +12,15 @@ namespace Tests
     public class AutoFunctionJobsTests
     {
         private static AutoFunctionJobs.AutoFunctionRun Run(ExampleHost host, InstrumentMode mode, uint rows, uint columns,
-            string focus, string eucentric, double heightUm = 3, double focusUm = 1)
+            string focus, string eucentric, double heightUm = 3)
         {
             var run = new AutoFunctionJobs.AutoFunctionRun(host, mode, rows, columns);
             run.SetFocusMode(focus);
             run.SetEucentricMode(eucentric);
-            run.Misalign(heightUm, focusUm);
-            run.RunTiles(TextWriter.Null);
+            run.RaiseSpecimen(heightUm);
+            run.Acquire();
+            Assert.Equal(JobState.Finished, run.Job.JobState);
+            Assert.Equal((int)(rows * columns), run.Results.Count);
             return run;
         }
 
@@ -31,15 +32,13 @@ namespace Tests
             var run = Run(host, InstrumentMode.Tem, 1, 2, "local", "once");
 
             var first = run.Results[0];
-            Assert.Equal(TaskState.Finished, first.State);
-            Assert.True(Math.Abs(first.HeightBefore) > 2e-6 && Math.Abs(first.HeightAfter) < 0.1e-6, $"height {first.HeightBefore} -> {first.HeightAfter}");
-            Assert.True(Math.Abs(first.FocusBefore) > 2e-6 && Math.Abs(first.FocusAfter) < 0.1e-6, $"focus {first.FocusBefore} -> {first.FocusAfter}");
+            Assert.Equal(new[] { "AutoEucentric completed", "AutoFocus completed" }, first.AutoFunctions);
+            Assert.True(Math.Abs(first.HeightBefore.Value) > 2e-6 && Math.Abs(first.HeightAfter) < 0.1e-6, $"height {first.HeightBefore} -> {first.HeightAfter}");
+            Assert.True(Math.Abs(first.FocusBefore.Value) > 2e-6 && Math.Abs(first.FocusAfter) < 0.1e-6, $"focus {first.FocusBefore} -> {first.FocusAfter}");
             // The found height is written back into the tile set.
             Assert.InRange(run.Parameters.StageZ.Value, 4.9e-6, 5.1e-6); // specimen at 2 µm + 3 µm
-            Assert.Equal(TaskState.Finished, run.Results[1].State);
-            var reports = host.Services.HealthMonitoring.Reports;
-            Assert.Equal(1, reports.Count(r => r == "AutoEucentric completed"));
-            Assert.Equal(2, reports.Count(r => r == "AutoFocus completed"));
+            Assert.Equal(new[] { "AutoFocus completed" }, run.Results[1].AutoFunctions);
+            Assert.True(Math.Abs(run.Results[1].FocusAfter) < 0.1e-6, $"focus {run.Results[1].FocusAfter}");
         }
 
         [Fact]
@@ -47,11 +46,11 @@ namespace Tests
         {
             var host = TestHost.Start();
 
-            var run = Run(host, InstrumentMode.Eftem, 1, 2, "tiles:1,2", "none", heightUm: 0, focusUm: 2);
+            var run = Run(host, InstrumentMode.Eftem, 1, 2, "tiles:1,2", "none", heightUm: 0);
 
-            Assert.Equal(TaskState.Skipped, run.Results[0].State);
-            Assert.Equal(run.Results[0].FocusBefore, run.Results[0].FocusAfter);
-            Assert.Equal(TaskState.Finished, run.Results[1].State);
+            Assert.Empty(run.Results[0].AutoFunctions);
+            Assert.True(Math.Abs(run.Results[0].FocusAfter) > 1e-6, $"focus {run.Results[0].FocusAfter}");
+            Assert.Equal(new[] { "AutoFocus completed" }, run.Results[1].AutoFunctions);
             Assert.True(Math.Abs(run.Results[1].FocusAfter) < 0.1e-6, $"focus {run.Results[1].FocusBefore} -> {run.Results[1].FocusAfter}");
         }
 
@@ -63,13 +62,11 @@ namespace Tests
             var run = Run(host, InstrumentMode.Stem, 1, 1, "local", "once");
 
             var tile = run.Results[0];
-            Assert.Equal(TaskState.Finished, tile.State);
+            Assert.Equal(new[] { "AutoEucentric completed", "AutoFocus completed" }, tile.AutoFunctions);
             Assert.True(Math.Abs(tile.HeightAfter) < 0.1e-6, $"height {tile.HeightBefore} -> {tile.HeightAfter}");
             // The linear search ran and set the sharpest focus it scanned: the one within half a
             // fine step (0.6 µm) of focus.
-            Assert.Equal(1, host.Services.HealthMonitoring.Reports.Count(r => r == "AutoFocus completed"));
-            Assert.True(Math.Abs(tile.FocusBefore) > 1e-6 && Math.Abs(tile.FocusAfter) < 0.35e-6, $"focus {tile.FocusBefore} -> {tile.FocusAfter}");
-            Assert.Contains(host.Services.NotificationsService.Notifications, n => n.Message == "Performing required auto functions for tile [1, 1]");
+            Assert.True(Math.Abs(tile.FocusBefore.Value) > 1e-6 && Math.Abs(tile.FocusAfter) < 0.35e-6, $"focus {tile.FocusBefore} -> {tile.FocusAfter}");
         }
 
         [Fact]
@@ -87,11 +84,11 @@ namespace Tests
                 run.SetFocusMode("none");
                 run.SetEucentricMode("none");
                 run.SetOptiStemMode("local");
-                run.Misalign(0, 2);
-                run.RunTiles(TextWriter.Null);
+                run.Acquire();
 
-                Assert.Equal(TaskState.Finished, run.Results[0].State);
-                Assert.True(Math.Abs(run.Results[0].FocusAfter) < 0.1e-6, $"focus {run.Results[0].FocusBefore} -> {run.Results[0].FocusAfter}");
+                var tile = Assert.Single(run.Results);
+                Assert.Equal(new[] { "OptiSTEM completed" }, tile.AutoFunctions);
+                Assert.True(Math.Abs(tile.FocusBefore.Value) > 1e-6 && Math.Abs(tile.FocusAfter) < 0.1e-6, $"focus {tile.FocusBefore} -> {tile.FocusAfter}");
                 Assert.Contains(host.Services.NotificationsService.Notifications, n => n.Message == "OptiSTEM successful. Quality: Good");
             }
             finally

@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Threading;
+using System.Text.RegularExpressions;
 using Maps.Plugins.Data;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
-using Maps.Plugins.Interfaces.Services.NotificationsService;
 using Rendario.Applications.Common.Omp.Simulation;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions;
@@ -15,16 +14,15 @@ using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 namespace Example
 {
     /// <summary>
-    /// Auto focus and auto eucentric height per tile (issue 10), driven as the acquisition engine
-    /// drives them: the layer's auto-function settings in an AutoFunctionsContainer, the strategy of
-    /// the mode from AutoFunctionStrategyFactory, and AutoFunctionsPerformer.PerformTileAutoFunctions
-    /// at each tile after the microscope is set up and moved there.
+    /// Auto focus and auto eucentric height per tile (issue 10): the modes set on the layer's
+    /// auto-function settings, the layer acquired through TemTileLayerJobCreator, the host's
+    /// acquisition director and TemAcquisitionJobEngine.
     /// </summary>
     public static class AutoFunctionJobs
     {
         public static void Register(IDictionary<string, Action<ExampleHost, string[]>> jobs)
         {
-            // autofunctions <tem|eftem|stem> <rows>x<cols> <focus: none|once|local|tiles:r,c;r,c> <eucentric: none|once> [heightOffsetUm] [focusOffsetUm]
+            // autofunctions <tem|eftem|stem> <rows>x<cols> <focus: none|once|local|tiles:r,c;r,c> <eucentric: none|once> [heightOffsetUm]
             // [optistem[:mode]]: OptiSTEM enabled in the configuration (TemConfiguration.EnableOptiStem), run in that mode (default local)
             jobs["autofunctions"] = (host, args) =>
             {
@@ -38,8 +36,15 @@ namespace Example
                     run.SetOptiStemMode(optiStem.Contains(":") ? optiStem.Substring(optiStem.IndexOf(':') + 1) : "local");
                 run.SetFocusMode(args.ElementAtOrDefault(2) ?? "local");
                 run.SetEucentricMode(args.ElementAtOrDefault(3) ?? "once");
-                run.Misalign(Double(args.ElementAtOrDefault(4), 3), Double(args.ElementAtOrDefault(5), 1));
-                run.RunTiles(Console.Out);
+                run.RaiseSpecimen(Double(args.ElementAtOrDefault(4), 3));
+                Console.WriteLine($"{mode} {rows}x{columns}: " +
+                                  string.Join(", ", run.Container.AutoFunctions.Select(f => $"{f.Definition.DisplayName}={f.Settings.Mode}")));
+                run.Acquire();
+                foreach (var t in run.Results)
+                    Console.WriteLine(FormattableString.Invariant(
+                        $"tile [{t.Column + 1}, {t.Row + 1}]: {(t.AutoFunctions.Count == 0 ? "no auto functions" : string.Join(", ", t.AutoFunctions))}; focus error {t.FocusBefore * 1e6:F3} -> {t.FocusAfter * 1e6:F3} µm, height error {t.HeightBefore * 1e6:F3} -> {t.HeightAfter * 1e6:F3} µm"));
+                Console.WriteLine(FormattableString.Invariant(
+                    $"Job '{run.Job.DisplayName}': {run.Job.JobState}, progress {run.Job.Progress:0.00}; tile set Z {run.Parameters.StageZ * 1e6:F3} µm"));
             };
 
             // autofunctions-fail <tem|eftem|stem> [ignore]: a tile set whose specimen is out of the
@@ -101,13 +106,15 @@ namespace Example
         /// <summary>Dwell time (s) of the STEM auto-focus scans.</summary>
         public static double StemAutoFocusDwellTime = 2e-5;
 
-        /// <summary>One layer with its auto functions, run tile by tile as the engine does.</summary>
+        /// <summary>
+        /// One layer with its auto functions set on the layer's own settings, queued through the
+        /// plug-in's job creator and acquired by the host's acquisition director.
+        /// </summary>
         public sealed class AutoFunctionRun
         {
             private readonly ExampleHost host;
             private readonly InstrumentMode mode;
             private readonly TileLayer layer;
-            private readonly INotificationPipeline pipeline;
 
             public AutoFunctionRun(ExampleHost host, InstrumentMode mode, uint rows, uint columns)
             {
@@ -116,10 +123,8 @@ namespace Example
                 ExampleHost.SetMicroscopeMode(mode);
                 // The mode's factory template with the smallest image (small images keep the
                 // simulated auto functions fast) and, in STEM, a longer auto-focus dwell time.
-                var factory = host.FactoryTemplate(mode);
-                var factoryParameters = (ITemAcquisitionParameters)factory.PluginParametersObject;
-                factoryParameters.Resolution = host.Plugin.MicroscopeManager.GetAvailableResolutions().OrderBy(r => r.Width * r.Height).First();
-                if (factoryParameters is IAcquisitionParametersStem stem)
+                var factory = host.SmallTemplate(mode);
+                if (factory.PluginParametersObject is IAcquisitionParametersStem stem)
                     stem.AutoFocusDwellTime = StemAutoFocusDwellTime;
                 layer = host.CreateTileLayer(mode, rows, columns, 0, 0, factory);
                 Parameters = host.Plugin.TileLayerManager.GetTileLayerParameters(layer);
@@ -134,17 +139,25 @@ namespace Example
                 selected.AutoEucentricTemplateSettings = template;
                 model.Save();
 
+                // The layer's own auto-function settings, as the tile-set panel holds them.
                 Container = new AutoFunctionsContainer(Parameters);
-                pipeline = host.Services.NotificationsService.OpenPipeline(layer.DisplayName);
             }
 
             public ITemAcquisitionParameters Parameters { get; }
             public TileLayer Layer => layer;
             public AutoFunctionsContainer Container { get; }
-            public bool IgnoreErrors { get; set; }
-            public List<string> ConfirmationRequests { get; } = new List<string>();
-            public List<(TileCoordinates Tile, TaskState State, double FocusBefore, double FocusAfter, double HeightBefore, double HeightAfter)> Results { get; } =
-                new List<(TileCoordinates, TaskState, double, double, double, double)>();
+            public IAcquisitionJob Job { get; private set; }
+
+            /// <summary>Per tile, in the engine's order: the auto functions' health reports and the simulated errors (m) before and after them.</summary>
+            public List<TileResult> Results { get; } = new List<TileResult>();
+
+            public sealed class TileResult
+            {
+                public int Row, Column, ReportsBefore;
+                public List<string> AutoFunctions = new List<string>();
+                public double? FocusBefore, HeightBefore;
+                public double FocusAfter, HeightAfter;
+            }
 
             private IAutoFunction Function(Guid id) => Container.AutoFunctions.Single(f => f.Definition.Guid == id);
 
@@ -176,61 +189,51 @@ namespace Example
                 function.Settings.Mode = text == "once" ? AutoFunctionMode.Once : text == "local" ? AutoFunctionMode.Local : AutoFunctionMode.None;
             }
 
-            /// <summary>Raises the specimen's eucentric height and sets the objective focus off (µm).</summary>
-            public void Misalign(double heightUm, double focusUm)
-            {
-                var sim = SimulatedInstrument.Current;
-                sim.Specimen.EucentricHeight += heightUm * 1e-6;
-                sim.Column.Optics.Projection.Focus += focusUm * 1e-6;
-            }
+            /// <summary>Raises the specimen's eucentric height (µm).</summary>
+            public void RaiseSpecimen(double heightUm) => SimulatedInstrument.Current.Specimen.EucentricHeight += heightUm * 1e-6;
 
             /// <summary>
-            /// Makes the auto functions fail for real: "height" puts the specimen's eucentric
-            /// height beyond the stage's Z range, so the height search cannot move there.
+            /// Queues the layer's job and runs the director. The engine's activity tells the tile
+            /// ("Preparing to acquire tile"), its first auto function or, without one, the set-up
+            /// after the stage move (errors before), and the tile's acquisition (errors after).
             /// </summary>
-            public void Break(string how)
-            {
-                if (how != "height")
-                    throw new ArgumentException("height: " + how);
-                SimulatedInstrument.Current.Specimen.EucentricHeight = SimulatedInstrument.StageZLimit + 0.1e-3;
-            }
-
-            public void RunTiles(System.IO.TextWriter output)
+            public void Acquire()
             {
                 var sim = SimulatedInstrument.Current;
-                var plugin = host.Plugin;
-                var strategy = new AutoFunctionStrategyFactory(plugin.Microscope, plugin.AutoFunctionsDefaultTemplatesModel, plugin.TacFactory,
-                    plugin.Settings, host.Services.HealthMonitoring).Create(mode);
-                var performer = new AutoFunctionsPerformer(strategy, host.Services.NotificationsService, pipeline, Container);
-                performer.ConfirmationDialogRequested += (s, e) =>
+                var engine = host.Plugin.JobEngines[mode];
+                var reports = host.Services.HealthMonitoring;
+                Job = host.Plugin.JobCreator.CreateJobForTileLayer(layer);
+                EventHandler onActivity = (s, e) =>
                 {
-                    ConfirmationRequests.Add(e.AutoFunctionName);
-                    output.WriteLine($"confirmation requested: {e.AutoFunctionName} {e.ErrorMessage}");
-                };
-                performer.ActivityChanged += (s, e) => output.WriteLine("activity: " + e.Description);
-
-                ITilePositionCalculator calculator = new RotatedTilePositionCalculator(layer);
-                var tracker = new TemJobTimeTracker();
-                bool ignore = IgnoreErrors;
-                bool prepared = false;
-                output.WriteLine($"{mode} {layer.Rows}x{layer.Columns}: " +
-                                 string.Join(", ", Container.AutoFunctions.Select(f => $"{f.Definition.DisplayName}={f.Settings.Mode}")));
-                for (uint row = 0; row < layer.Rows; row++)
-                {
-                    for (uint column = 0; column < layer.Columns; column++)
+                    var activity = engine.CurrentActivityDescription ?? string.Empty;
+                    var tile = Regex.Match(activity, @"^Preparing to acquire tile \[(\d+), (\d+)\]");
+                    if (tile.Success)
+                        Results.Add(new TileResult { Column = int.Parse(tile.Groups[1].Value) - 1, Row = int.Parse(tile.Groups[2].Value) - 1, ReportsBefore = reports.Reports.Count });
+                    var current = Results.LastOrDefault();
+                    if (current == null || tile.Success)
+                        return;
+                    if ((activity == "Performing auto function" || activity == "Set up microscope") && current.FocusBefore == null)
                     {
-                        var tile = new TileCoordinates(layer, row, column);
-                        plugin.Microscope.SetupMicroscope(Parameters);
-                        plugin.Microscope.MoveToTile(calculator, tile, Parameters, CancellationToken.None);
-                        double focusBefore = sim.FocusError, heightBefore = sim.EucentricHeightError;
-                        var state = performer.PerformTileAutoFunctions(tile, calculator, prepared, tracker, host.Services.HealthMonitoring,
-                            CancellationToken.None, ref ignore);
-                        double focusAfter = sim.FocusError, heightAfter = sim.EucentricHeightError;
-                        prepared = true;
-                        Results.Add((tile, state, focusBefore, focusAfter, heightBefore, heightAfter));
-                        output.WriteLine(FormattableString.Invariant(
-                            $"tile {tile.ToDisplayString()}: {state}; focus error {focusBefore * 1e6:F3} -> {focusAfter * 1e6:F3} µm, height error {heightBefore * 1e6:F3} -> {heightAfter * 1e6:F3} µm, tile set Z {Parameters.StageZ * 1e6:F3} µm"));
+                        current.FocusBefore = sim.FocusError;
+                        current.HeightBefore = sim.EucentricHeightError;
                     }
+
+                    if (activity.StartsWith("Acquiring tile"))
+                    {
+                        current.FocusAfter = sim.FocusError;
+                        current.HeightAfter = sim.EucentricHeightError;
+                        current.AutoFunctions.AddRange(reports.Reports.Skip(current.ReportsBefore).Where(r => (r.StartsWith("Auto") || r.StartsWith("OptiSTEM")) && !r.EndsWith("started")));
+                    }
+                };
+                engine.CurrentActivityDescriptionChanged += onActivity;
+                try
+                {
+                    host.Services.AcquisitionJobDirector.QueueJob(Job);
+                    host.Services.AcquisitionJobDirector.Start();
+                }
+                finally
+                {
+                    engine.CurrentActivityDescriptionChanged -= onActivity;
                 }
             }
         }
@@ -246,9 +249,8 @@ namespace Example
         }
 
         /// <summary>
-        /// A 1x2 tile set with auto focus on every tile, whose specimen lies beyond the stage's Z
-        /// range, queued through the plug-in's job creator and run by the host's director: each
-        /// tile's auto focus fails for real (no contrast); the engine's error path decides
+        /// A 1x2 tile set that finds the eucentric height once, whose specimen lies beyond the
+        /// stage's Z range, so the height search fails for real; the engine's error path decides
         /// (dialog with its timeout, or only a warning when IgnoreAutoFunctionErrors is set).
         /// </summary>
         public static FailureOutcome AcquireWithFailingAutoFunctions(ExampleHost host, InstrumentMode mode, bool ignoreErrors)
@@ -261,7 +263,7 @@ namespace Example
                 var run = new AutoFunctionRun(host, mode, 1, 2);
                 run.SetFocusMode("none");
                 run.SetEucentricMode("once");
-                run.Break("height");
+                SimulatedInstrument.Current.Specimen.EucentricHeight = SimulatedInstrument.StageZLimit + 0.1e-3;
                 var outcome = new FailureOutcome();
                 int healthBefore = host.Services.HealthMonitoring.Reports.Count;
                 int notificationsBefore = host.Services.NotificationsService.Notifications.Count;
@@ -269,12 +271,10 @@ namespace Example
 
                 var dialogOutput = new System.IO.StringWriter();
                 var console = Console.Out;
-                var job = host.Plugin.JobCreator.CreateJobForTileLayer(run.Layer);
                 Console.SetOut(new TeeWriter(console, dialogOutput));
                 try
                 {
-                    host.Services.AcquisitionJobDirector.QueueJob(job);
-                    host.Services.AcquisitionJobDirector.Start();
+                    run.Acquire();
                 }
                 finally
                 {
@@ -286,7 +286,7 @@ namespace Example
                 outcome.Notifications.AddRange(host.Services.NotificationsService.Notifications.Skip(notificationsBefore)
                     .Where(n => n.Message.Contains("Eucentric") || n.Message.Contains("Focus") || n.Message.Contains("auto function")).Select(n => $"[{n.Level}] {n.Message}"));
                 outcome.TilesAcquired = host.Services.ImageDataService.StoredTiles.Count - tilesBefore;
-                outcome.JobState = job.JobState.ToString();
+                outcome.JobState = run.Job.JobState.ToString();
                 return outcome;
             }
             finally
