@@ -54,9 +54,10 @@ namespace Tests
         {
             var host = TestHost.Start();
             var layer = IdpcJobs.CreateStemLayer(host, 1, 2, 256, dpc: true);
-            IdpcJobs.MakeTiles(host, layer, (row, column) => column == 1);
+            // The user dequeues the first tile: the engine acquires only the second.
+            layer.Tiles[0, 0].Queued = false;
+            IdpcJobs.AcquireThroughPlugin(host, layer);
 
-            host.Plugin.IdpcProcessingService.QueueIdpcProcessing(layer);
             var result = IdpcJobs.RunProcessing(host, layer);
 
             Assert.Null(result.Error);

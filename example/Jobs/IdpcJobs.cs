@@ -4,11 +4,8 @@ using System.Globalization;
 using System.Linq;
 using Maps.Plugins.Data;
 using Maps.Plugins.Interfaces;
-using Rendario.Applications.Common.Omp.Simulation;
-using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
-using Rendario.Common.Metadata.Interfaces.Quantified;
 using Maps.Common.PerseusBase;
 using Maps.Common.Utils;
 using Rendario.Imaging;
@@ -24,33 +21,32 @@ namespace Example
     {
         public static void Register(IDictionary<string, Action<ExampleHost, string[]>> jobs)
         {
-            // idpc [rows] [columns] [resolution] [dwell µs] [make]: a DPC tile set acquired by the
-            // plug-in's acquisition job (or, with "make", tiles made here), then iDPC processing.
+            // idpc [rows] [columns] [resolution] [dwell µs] [again]: a DPC tile set acquired by the
+            // plug-in's acquisition job, then iDPC processing; with "again" the user queues it once
+            // more on the acquired layer (QueueIdpcProcessing).
             jobs["idpc"] = (host, args) =>
             {
                 uint rows = args.Length > 0 ? uint.Parse(args[0]) : 1;
                 uint columns = args.Length > 1 ? uint.Parse(args[1]) : 2;
                 int resolution = args.Length > 2 ? int.Parse(args[2]) : 256;
-                double dwell = args.Length > 3 && args[3] != "make" ? double.Parse(args[3], CultureInfo.InvariantCulture) * 1e-6 : 100e-6;
-                bool acquire = !args.Contains("make");
+                double dwell = args.Length > 3 && args[3] != "again" ? double.Parse(args[3], CultureInfo.InvariantCulture) * 1e-6 : 100e-6;
 
                 var layer = CreateStemLayer(host, rows, columns, resolution, dpc: true, dwell);
-                if (acquire)
-                {
-                    // The acquisition job; its completion queues the iDPC job (JobCompleted).
-                    AcquireThroughPlugin(host, layer);
-                }
-                else
-                {
-                    MakeTiles(host, layer);
-                    host.Plugin.IdpcProcessingService.QueueIdpcProcessing(layer);
-                }
+                // The acquisition job; its completion queues the iDPC job (JobCompleted).
+                AcquireThroughPlugin(host, layer);
 
                 var parameters = host.CacheStem.GetParameters(layer);
                 Console.WriteLine($"Tile set '{layer.DisplayName}': {layer.Rows} x {layer.Columns}, {parameters.Resolution}, dwell {parameters.DwellTime * 1e6:0.#} µs, DPC {parameters.IsDpcModeEnabled}, {layer.CountAcquiredTiles()} tiles acquired, channels {ChannelList(layer)}");
                 Console.WriteLine($"Processing queue: {string.Join(", ", host.Services.ProcessingJobDirector.QueuedJobs.Select(j => j.DisplayName))}");
                 var result = RunProcessing(host, layer);
                 Print(result);
+                if (args.Contains("again"))
+                {
+                    host.Plugin.IdpcProcessingService.QueueIdpcProcessing(layer);
+                    Console.WriteLine($"Queued again (QueueIdpcProcessing): {string.Join(", ", host.Services.ProcessingJobDirector.QueuedJobs.Select(j => $"{j.DisplayName} ({j.JobState})"))}");
+                    var again = RunProcessing(host, layer);
+                    Console.WriteLine($"Processed again: {(again.Error ?? "no error")}; channels {ChannelList(layer)}; the same {again.Files.Count} files: {again.Files.SequenceEqual(result.Files)}; mean {again.Mean:0.0}");
+                }
             };
 
             // idpc-refused: STEM tile sets without the DF segment channels.
@@ -129,58 +125,6 @@ namespace Example
             var job = host.Plugin.JobCreator.CreateJobForTileLayer(layer);
             host.Services.AcquisitionJobDirector.QueueJob(job);
             host.Services.AcquisitionJobDirector.Start();
-        }
-
-        /// <summary>
-        /// Makes the layer's tiles without the acquisition job: per tile the stage goes to the
-        /// tile's position, the plug-in's STEM acquisition reads the selected detectors (the DF-S
-        /// segments combined into DF-A..DF-D in DPC mode) from the simulated microscope, and each
-        /// image is handed to the host's image data service, which stores it where the layer's
-        /// tile files go. Channels are laid out as the acquisition job lays them out: one per
-        /// image, in reverse order of the results. Only the tiles <paramref name="which"/> (row,
-        /// column) accepts are made (all when null).
-        /// </summary>
-        public static void MakeTiles(ExampleHost host, TileLayer layer, Func<int, int, bool> which = null)
-        {
-            var microscope = host.Plugin.Microscope;
-            var parameters = host.CacheStem.GetParameters(layer);
-            bool dpc = parameters.IsMultiSegmentDetectorSelected() && parameters.IsDpcModeEnabled == true;
-            var positions = new RotatedTilePositionCalculator(layer);
-            var imageData = host.Services.ImageDataService;
-            for (int row = 0; row < layer.Rows; row++)
-            {
-                for (int column = 0; column < layer.Columns; column++)
-                {
-                    if (which != null && !which(row, column))
-                    {
-                        continue;
-                    }
-
-                    microscope.Stage.MoveTo(positions.CalcTilePosition(column, row));
-                    var results = ((IImageAcquisitionStem)microscope.AcquisitionStem).AcquireMultipleImages(parameters, dpc);
-                    var names = results.Keys.Reverse().ToList();
-                    if (layer.ChannelDefinitions.Count == 0)
-                    {
-                        foreach (var name in names)
-                        {
-                            var channel = layer.CreateChannel(ushort.MinValue, ushort.MaxValue);
-                            channel.DisplayName = name;
-                            channel.SetMetadata("DetectorName", name);
-                            layer.AddChannel(channel);
-                        }
-                    }
-
-                    imageData.TileStarted(layer.Guid, row, column);
-                    foreach (var name in names)
-                    {
-                        var path = ImageHelper.SaveImageToTemporaryLocation(results[name].RawImage, results[name].Metadata as IMetadataQuantified);
-                        int channelIndex = layer.ChannelDefinitions.IndexOf(layer.ChannelDefinitions.First(c => c.DisplayName == name));
-                        imageData.TileAcquired(path, layer.Guid, row, column, layer.DisplayPlaneIndex, channelIndex);
-                    }
-
-                    imageData.TileFinished(layer.Guid, row, column);
-                }
-            }
         }
 
         /// <summary>
