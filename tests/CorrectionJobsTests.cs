@@ -143,19 +143,22 @@ namespace Tests
         }
 
         [Fact]
-        public void CrossCorrelationJobFindsTheStageShiftBetweenTwoImages()
+        public void CrossCorrelationPlacesTheCirclesAtTheShiftsFromTheImageCentre()
         {
             var host = TestHost.Start();
+            var shift = new Rendario.Applications.Calibrations.BusinessLogic.Tasks.MeasureShiftResults(
+                new Rendario.Drawing.PointD(-36.2, 24), new Rendario.Drawing.PointD(61, -3), 0.3);
 
-            var result = CorrectionJobs.CrossCorrelate(host, 300e-9, -200e-9);
+            var result = CorrectionJobs.CrossCorrelate(host, shift);
 
-            Assert.InRange(Math.Abs(result.Measured.PixelShiftVector.X - result.ExpectedX), 0, 0.5);
-            Assert.InRange(Math.Abs(result.Measured.PixelShiftVector.Y - result.ExpectedY), 0, 0.5);
-            // The circle sits at the shift from the cross's centre (to within the helper's rounding).
-            var centre = result.Model.PrimaryCircle.Center;
-            var cross = new System.Windows.Point(result.Model.CrossData.Line1.Item2.X + 5, result.Model.CrossData.Line1.Item2.Y);
-            Assert.InRange(centre.X - cross.X - result.ExpectedX, -1.5, 1.5);
-            Assert.InRange(centre.Y - cross.Y - result.ExpectedY, -1.5, 1.5);
+            // The cross marks the image's centre; each circle sits at its shift from it (the
+            // helper's rounding adds one pixel).
+            var model = result.Model;
+            int cx = result.Image2.Size.Width / 2, cy = result.Image2.Size.Height / 2;
+            Assert.Equal(new System.Windows.Point(cx - 5, cy), model.CrossData.Line1.Item2);
+            Assert.Equal(new System.Windows.Point(cx - 36 + 1, cy + 24 + 1), model.PrimaryCircle.Center);
+            Assert.Equal(new System.Windows.Point(cx + 61 + 1, cy - 3 + 1), model.SecondaryCircle.Center);
+            Assert.Equal(model.PrimaryCircle.Center, result.Graphics["CrossCenter"]);
         }
     }
 }

@@ -28,7 +28,9 @@ namespace Example
             jobs["reference"] = (host, args) => Reference(host, Num(args, 0, 1.02), Num(args, 1, 3));
             jobs["quality"] = (host, args) => Quality(host, (uint)Num(args, 0, 3), (uint)Num(args, 1, 3), (int)Num(args, 2, 0),
                 Um(args, 3, 0.1), Um(args, 4, 0.2));
-            jobs["xcorr"] = (host, args) => CrossCorrelate(host, Num(args, 0, 300) * 1e-9, Num(args, 1, -200) * 1e-9);
+            // xcorr <shift x> <shift y> [<second x> <second y> <confidence>]: the measured shift in pixels
+            jobs["xcorr"] = (host, args) => CrossCorrelate(host, new MeasureShiftResults(new Rendario.Drawing.PointD(Num(args, 0, 12), Num(args, 1, -8)),
+                new Rendario.Drawing.PointD(Num(args, 2, 0), Num(args, 3, 0)), Num(args, 4, 0)));
         }
 
         private static double Num(string[] args, int index, double fallback) =>
@@ -251,188 +253,41 @@ namespace Example
             return quality;
         }
     
-        /// <summary>What the cross-correlation job measured: shifts of the image content in pixels.</summary>
+        /// <summary>What the cross-correlation job placed.</summary>
         public sealed class CrossCorrelationResult
         {
-            public double PixelSize;
-            public double ExpectedX, ExpectedY;
-            public MeasureShiftResults Measured;
+            public Rendario.SharedObjects.MicroscopeImage Image1, Image2;
             public IDictionary<string, System.Windows.Point> Graphics;
             public CrossCorrelationImageDataModel Model;
         }
 
         /// <summary>
         /// Grabs two camera images through TemMicroscopeManager.GrabImage at the smallest
-        /// resolution, at (10, 10) µm and (dx, dy) metres further; measures the shift between them
-        /// by phase correlation (the host's measure-shift step), and hands it to the plug-in's
-        /// CrossCorrelationHelper and CrossCorrelationImageDataModel, which place the circles and
-        /// the cross on the second image.
+        /// resolution and hands them, with the shift the host's measure-shift step gave (pixels),
+        /// to the plug-in's CrossCorrelationHelper and CrossCorrelationImageDataModel, which place
+        /// the circles and the cross on the second image.
         /// </summary>
-        public static CrossCorrelationResult CrossCorrelate(ExampleHost host, double dx, double dy)
+        public static CrossCorrelationResult CrossCorrelate(ExampleHost host, MeasureShiftResults shift)
         {
             var plugin = host.Plugin;
             var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 10e-6, 10e-6);
             var parameters = host.CacheTem.GetParameters(layer);
-            var smallest = plugin.MicroscopeManager.GetAvailableResolutions().OrderBy(r => r.Width).First();
-            parameters.Resolution = smallest;
-            var first = new Position(Length.FromMeters(10e-6), Length.FromMeters(10e-6));
-            var second = new Position(Length.FromMeters(10e-6 + dx), Length.FromMeters(10e-6 + dy));
-            var image1 = new Rendario.SharedObjects.MicroscopeImage(Maps.Common.Utils.ImageFileHelper.LoadRawImage(plugin.MicroscopeManager.GrabImage(host, first, parameters)));
-            var image2 = new Rendario.SharedObjects.MicroscopeImage(Maps.Common.Utils.ImageFileHelper.LoadRawImage(plugin.MicroscopeManager.GrabImage(host, second, parameters)));
-
-            // The camera's field of view (the layer's TileHfw is the digitally cropped one); the
-            // image content moves against the stage (image rows run towards -y on the stage).
-            var result = new CrossCorrelationResult { PixelSize = plugin.Microscope.FovModel.CurrentFov.Width.Meters / image2.Size.Width };
-            result.ExpectedX = -dx / result.PixelSize;
-            result.ExpectedY = dy / result.PixelSize;
-            result.Measured = MeasureShift(image1.RawImage, image2.RawImage);
-            Console.WriteLine($"Two {image2.Size.Width}x{image2.Size.Height} images, pixel {result.PixelSize * 1e9:0.##} nm, stage moved ({dx * 1e9:0.#}, {dy * 1e9:0.#}) nm: image content expected to move ({result.ExpectedX:0.##}, {result.ExpectedY:0.##}) px");
-            Console.WriteLine($"Measured content shift ({result.Measured.PixelShiftVector.X:0.##}, {result.Measured.PixelShiftVector.Y:0.##}) px = " +
-                              $"({result.Measured.PixelShiftVector.X * result.PixelSize * 1e9:0.#}, {result.Measured.PixelShiftVector.Y * result.PixelSize * 1e9:0.#}) nm; " +
-                              $"second peak ({result.Measured.SecondaryPixelShiftVector.X:0}, {result.Measured.SecondaryPixelShiftVector.Y:0}) px, confidence {result.Measured.SecondaryShiftVectorConfidence:0.##}");
+            parameters.Resolution = plugin.MicroscopeManager.GetAvailableResolutions().OrderBy(r => r.Width).First();
+            var position = new Position(Length.FromMeters(10e-6), Length.FromMeters(10e-6));
+            Rendario.SharedObjects.MicroscopeImage Grab() =>
+                new Rendario.SharedObjects.MicroscopeImage(Maps.Common.Utils.ImageFileHelper.LoadRawImage(plugin.MicroscopeManager.GrabImage(host, position, parameters)));
+            var result = new CrossCorrelationResult { Image1 = Grab(), Image2 = Grab() };
+            Console.WriteLine($"Two {result.Image2.Size.Width}x{result.Image2.Size.Height} images; shift ({shift.PixelShiftVector.X:0.##}, {shift.PixelShiftVector.Y:0.##}) px, " +
+                              $"second ({shift.SecondaryPixelShiftVector.X:0.##}, {shift.SecondaryPixelShiftVector.Y:0.##}) px, confidence {shift.SecondaryShiftVectorConfidence:0.##}");
 
             result.Graphics = new Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper.CrossCorrelationHelper().GetCorrelationData(
-                new Dictionary<string, object> { ["ShiftResults"] = result.Measured }, image1, image2);
-            result.Model = new CrossCorrelationImageDataModel(host.Services.DispatcherService) { MicroscopeImage = image2 };
+                new Dictionary<string, object> { ["ShiftResults"] = shift }, result.Image1, result.Image2);
+            result.Model = new CrossCorrelationImageDataModel(host.Services.DispatcherService) { MicroscopeImage = result.Image2 };
             result.Model.ImageGraphicData = result.Graphics;
             Console.WriteLine($"Graphics: {string.Join(", ", result.Graphics.Select(g => $"{g.Key} {g.Value}"))}");
             Console.WriteLine($"Image model: primary circle at {result.Model.PrimaryCircle?.Center}, secondary at {result.Model.SecondaryCircle?.Center}, " +
-                              $"cross {result.Model.CrossData?.Line1.Item1}-{result.Model.CrossData?.Line2.Item1}");
+                              $"cross {result.Model.CrossData?.Line1.Item1}-{result.Model.CrossData?.Line2.Item1} and {result.Model.CrossData?.Line3.Item1}-{result.Model.CrossData?.Line4.Item1}");
             return result;
-        }
-
-        /// <summary>
-        /// Phase correlation of the central power-of-two square of two 16-bit images: the
-        /// position d of the peak of IFFT(F2·conj(F1)/|F2·conj(F1)|), refined by a parabola, is
-        /// how far the content moved from image 1 to image 2 (image2(x) ≈ image1(x - d)); the
-        /// second peak is the highest one more than 3 pixels from the first, its confidence its
-        /// height over the first's.
-        /// </summary>
-        public static MeasureShiftResults MeasureShift(Rendario.Imaging.RawImage image1, Rendario.Imaging.RawImage image2)
-        {
-            int n = 1;
-            while (n * 2 <= Math.Min(Math.Min(image1.Size.Width, image1.Size.Height), Math.Min(image2.Size.Width, image2.Size.Height)))
-                n *= 2;
-            var f1 = Spectrum(image1, n);
-            var f2 = Spectrum(image2, n);
-            var cross = new Complex[n, n];
-            for (int r = 0; r < n; r++)
-            for (int c = 0; c < n; c++)
-            {
-                var v = f2[r, c] * f1[r, c].Conjugate;
-                cross[r, c] = v.Magnitude > 1e-12 ? v / v.Magnitude : default;
-            }
-
-            Fft2(cross, inverse: true);
-            double At(int r, int c) => cross[(r % n + n) % n, (c % n + n) % n].Real;
-            int pr = 0, pc = 0;
-            for (int r = 0; r < n; r++)
-            for (int c = 0; c < n; c++)
-                if (At(r, c) > At(pr, pc)) { pr = r; pc = c; }
-            int sr = -1, sc = -1;
-            for (int r = 0; r < n; r++)
-            for (int c = 0; c < n; c++)
-            {
-                int drow = Math.Abs(r - pr), dcol = Math.Abs(c - pc);
-                if (Math.Min(drow, n - drow) <= 3 && Math.Min(dcol, n - dcol) <= 3) continue;
-                if (sr < 0 || At(r, c) > At(sr, sc)) { sr = r; sc = c; }
-            }
-
-            double Parabola(double minus, double centre, double plus) =>
-                Math.Abs(minus - 2 * centre + plus) < 1e-12 ? 0 : 0.5 * (minus - plus) / (minus - 2 * centre + plus);
-            double Wrap(double v) => v > n / 2 ? v - n : v;
-            double x = Wrap(pc) + Parabola(At(pr, pc - 1), At(pr, pc), At(pr, pc + 1));
-            double y = Wrap(pr) + Parabola(At(pr - 1, pc), At(pr, pc), At(pr + 1, pc));
-            return new MeasureShiftResults(new Rendario.Drawing.PointD(x, y), new Rendario.Drawing.PointD(Wrap(sc), Wrap(sr)),
-                Math.Max(0, At(sr, sc) / At(pr, pc)));
-        }
-
-        /// <summary>FFT of the central n x n square, mean removed and Hann-windowed.</summary>
-        private static Complex[,] Spectrum(Rendario.Imaging.RawImage image, int n)
-        {
-            var pixels = image.GetReadAccess<ushort>();
-            int top = (image.Size.Height - n) / 2, left = (image.Size.Width - n) / 2;
-            double mean = 0;
-            for (int r = 0; r < n; r++)
-            for (int c = 0; c < n; c++)
-                mean += pixels[top + r, left + c];
-            mean /= n * n;
-            var data = new Complex[n, n];
-            for (int r = 0; r < n; r++)
-            for (int c = 0; c < n; c++)
-            {
-                double window = (0.5 - 0.5 * Math.Cos(2 * Math.PI * r / n)) * (0.5 - 0.5 * Math.Cos(2 * Math.PI * c / n));
-                data[r, c] = (pixels[top + r, left + c] - mean) * window;
-            }
-
-            Fft2(data, inverse: false);
-            return data;
-        }
-
-        private static void Fft2(Complex[,] data, bool inverse)
-        {
-            int n = data.GetLength(0);
-            var line = new Complex[n];
-            for (int pass = 0; pass < 2; pass++)
-            for (int i = 0; i < n; i++)
-            {
-                for (int j = 0; j < n; j++) line[j] = pass == 0 ? data[i, j] : data[j, i];
-                Fft(line, inverse);
-                for (int j = 0; j < n; j++)
-                {
-                    if (pass == 0) data[i, j] = line[j];
-                    else data[j, i] = line[j];
-                }
-            }
-        }
-
-        /// <summary>A complex number (System.Numerics is not referenced by the example).</summary>
-        private readonly struct Complex
-        {
-            public readonly double Real, Imaginary;
-            public Complex(double real, double imaginary) { Real = real; Imaginary = imaginary; }
-            public double Magnitude => Math.Sqrt(Real * Real + Imaginary * Imaginary);
-            public Complex Conjugate => new Complex(Real, -Imaginary);
-            public static implicit operator Complex(double value) => new Complex(value, 0);
-            public static Complex operator +(Complex a, Complex b) => new Complex(a.Real + b.Real, a.Imaginary + b.Imaginary);
-            public static Complex operator -(Complex a, Complex b) => new Complex(a.Real - b.Real, a.Imaginary - b.Imaginary);
-            public static Complex operator *(Complex a, Complex b) =>
-                new Complex(a.Real * b.Real - a.Imaginary * b.Imaginary, a.Real * b.Imaginary + a.Imaginary * b.Real);
-            public static Complex operator /(Complex a, double b) => new Complex(a.Real / b, a.Imaginary / b);
-        }
-
-        /// <summary>In-place radix-2 FFT (the inverse scaled by 1/n).</summary>
-        private static void Fft(Complex[] a, bool inverse)
-        {
-            int n = a.Length;
-            for (int i = 1, j = 0; i < n; i++)
-            {
-                int bit = n >> 1;
-                for (; (j & bit) != 0; bit >>= 1) j ^= bit;
-                j ^= bit;
-                if (i < j) (a[i], a[j]) = (a[j], a[i]);
-            }
-
-            for (int len = 2; len <= n; len <<= 1)
-            {
-                double angle = 2 * Math.PI / len * (inverse ? 1 : -1);
-                var step = new Complex(Math.Cos(angle), Math.Sin(angle));
-                for (int i = 0; i < n; i += len)
-                {
-                    var w = new Complex(1, 0);
-                    for (int k = 0; k < len / 2; k++)
-                    {
-                        var u = a[i + k];
-                        var v = a[i + k + len / 2] * w;
-                        a[i + k] = u + v;
-                        a[i + k + len / 2] = u - v;
-                        w *= step;
-                    }
-                }
-            }
-
-            if (inverse)
-                for (int i = 0; i < n; i++) a[i] /= n;
         }
     }
 }
