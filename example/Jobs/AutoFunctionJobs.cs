@@ -144,7 +144,6 @@ namespace Example
             }
 
             public ITemAcquisitionParameters Parameters { get; }
-            public TileLayer Layer => layer;
             public AutoFunctionsContainer Container { get; }
             public IAcquisitionJob Job { get; private set; }
 
