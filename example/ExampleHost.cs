@@ -18,9 +18,10 @@ namespace Example
 {
     /// <summary>
     /// The host's part: registers the stand-in host services in MapsServices, starts the plug-in
-    /// through its start class and hands its job engines to the host's job directors.
+    /// through its start class and hands its job engines to the host's job directors; disposing it
+    /// disconnects the plug-in from the microscope, which ends its watcher.
     /// </summary>
-    public sealed class ExampleHost
+    public sealed class ExampleHost : IDisposable
     {
         public HostServiceSet Services { get; }
         public TemManagerPlugin Plugin { get; } = new TemManagerPlugin();
@@ -78,14 +79,17 @@ namespace Example
             return template;
         }
 
-        /// <summary>Waits until the condition holds or the time is up (the plug-in follows the microscope on its own loop).</summary>
-        public static void WaitFor(Func<bool> condition, int timeoutMs)
+        public void Dispose() => Plugin.MicroscopeManager.Disconnect();
+
+        /// <summary>Waits until the condition holds or the time is up (the plug-in follows the microscope on its own loop); tells whether it held.</summary>
+        public static bool WaitFor(Func<bool> condition, int timeoutMs)
         {
             var watch = System.Diagnostics.Stopwatch.StartNew();
             while (!condition() && watch.ElapsedMilliseconds < timeoutMs)
             {
                 System.Threading.Thread.Sleep(20);
             }
+            return condition();
         }
 
         /// <summary>

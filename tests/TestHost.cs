@@ -7,10 +7,18 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Starts the plug-in through its start class, with the example's stand-in host, in a new folder.</summary>
+    /// <summary>
+    /// Starts the plug-in through its start class, with the example's stand-in host, in a new folder;
+    /// the previous test's host is ended first (disconnected from its microscope, which stops its watcher).
+    /// </summary>
     public static class TestHost
     {
-        public static ExampleHost Start() =>
-            new ExampleHost(Path.Combine(Path.GetTempPath(), "tem-tests", Guid.NewGuid().ToString("N")));
+        private static ExampleHost last;
+
+        public static ExampleHost Start()
+        {
+            last?.Dispose();
+            return last = new ExampleHost(Path.Combine(Path.GetTempPath(), "tem-tests", Guid.NewGuid().ToString("N")));
+        }
     }
 }
