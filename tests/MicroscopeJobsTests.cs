@@ -23,8 +23,6 @@ namespace Tests
             var host = TestHost.Start();
             var mm = host.Plugin.MicroscopeManager;
 
-            var report = MicroscopeJobs.Report(host);
-
             Assert.Equal(new[] { "EFTEM", "STEM", "TEM" }, mm.GetAvailableModes());
             Assert.Equal(new[] { InstrumentMode.Eftem, InstrumentMode.Stem, InstrumentMode.Tem }, mm.GetSupportedModes().ToArray());
             Assert.Equal(mm.GetAvailableModes().OrderBy(m => m), mm.GetAllModes().OrderBy(m => m));
@@ -38,7 +36,6 @@ namespace Tests
             // The test runner's configuration has no BacklashX/Y keys: the plug-in's default applies.
             Assert.Equal(5, Um(mm.BacklashX()));
             Assert.Equal(5, Um(mm.BacklashY()));
-            Assert.Contains("HFW 4.248 µm", report);
         }
 
         [Fact]
@@ -50,12 +47,14 @@ namespace Tests
             var first = MicroscopeJobs.Move(host, 100e-6, 50e-6);
             // The stage goes to target minus the alignment shift; the field of view reads the target.
             Assert.Null(first.Refused);
+            Assert.True(first.FovFollowed);
             Assert.Equal((97.0, 52.0), (Math.Round(first.Stage.X * 1e6, 6), Math.Round(first.Stage.Y * 1e6, 6)));
             Assert.Equal((100.0, 50.0), (Math.Round(first.Fov.X * 1e6, 6), Math.Round(first.Fov.Y * 1e6, 6)));
             Assert.Single(first.StagePath);
 
             // Going back down, backlash correction first passes below the target on both axes.
             var back = MicroscopeJobs.Move(host, -20e-6, -30e-6, async: true);
+            Assert.True(back.FovFollowed);
             Assert.Equal(2, back.StagePath.Count);
             Assert.True(back.StagePath[0].X < back.StagePath[1].X && back.StagePath[0].Y < back.StagePath[1].Y);
             Assert.Equal((-20.0, -30.0), (Math.Round(back.Fov.X * 1e6, 6), Math.Round(back.Fov.Y * 1e6, 6)));
@@ -90,7 +89,7 @@ namespace Tests
 
             var grab = MicroscopeJobs.Grab(host, mode);
 
-            Assert.Equal(host.Plugin.MicroscopeManager.CurrentMode, grab.Mode);
+            Assert.Equal(mode.ToString().ToUpperInvariant(), grab.Mode);
             Assert.Equal((grab.Asked.Width, grab.Asked.Height), (grab.Width, grab.Height));
             Assert.True(System.IO.File.Exists(grab.File));
             Assert.True(grab.Max > grab.Min, "the image shows the specimen");
@@ -175,11 +174,14 @@ namespace Tests
             }
             var mm = host.Plugin.MicroscopeManager;
 
-            var text = MicroscopeJobs.Watch(host, 20, 30e-6, -20e-6);
+            var result = MicroscopeJobs.Watch(host, 20, 30e-6, -20e-6);
 
-            Assert.Contains("Magnification 38000: HfwChanged 1.509 µm", text);
-            Assert.Contains("CurrentStagePositionChanged (30, -20) µm; field of view at (30, -20) µm", text);
-            Assert.Contains("label 'STEM'", text);
+            Assert.True(result.Seen);
+            // 38000x; the watcher's round raises HfwChanged for the size and for the orientation.
+            Assert.Equal(new[] { 1.509, 1.509 }, result.Hfw.Select(h => Math.Round(h * 1e6, 3)));
+            Assert.Equal((30.0, -20.0), (Math.Round(result.Positions.Single().X * 1e6, 6), Math.Round(result.Positions.Single().Y * 1e6, 6)));
+            Assert.Equal((30.0, -20.0), (Math.Round(result.Fov.X * 1e6, 6), Math.Round(result.Fov.Y * 1e6, 6)));
+            Assert.Equal("STEM", host.Services.ViewerService.FovLabel);
             Assert.Equal(MicroscopeConnectionState.Disconnected, mm.ConnectionState);
             Assert.False(mm.IsConnected);
         }

@@ -60,7 +60,7 @@ namespace Example
             jobs["watch"] = (host, args) =>
             {
                 int index = args.Length > 0 ? int.Parse(args[0], CultureInfo.InvariantCulture) : 20;
-                Console.WriteLine(Watch(host, index, Um(args, 1, 30), Um(args, 2, -20)));
+                Console.WriteLine(string.Join(Environment.NewLine, Watch(host, index, Um(args, 1, 30), Um(args, 2, -20)).Lines));
             };
         }
 
@@ -105,6 +105,7 @@ namespace Example
             public readonly List<StagePosition> StagePath = new List<StagePosition>();
             public (double X, double Y) Fov;
             public (double X, double Y) Stage;
+            public bool FovFollowed;
         }
 
         /// <summary>
@@ -145,7 +146,7 @@ namespace Example
                 stage.PositionChanged -= record;
             }
 
-            ExampleHost.WaitFor(() => Math.Abs(host.Plugin.Microscope.FovModel.CurrentFov.X.Meters - x) < 1e-9 || result.Refused != null, 3000);
+            result.FovFollowed = ExampleHost.WaitFor(() => Math.Abs(host.Plugin.Microscope.FovModel.CurrentFov.X.Meters - x) < 1e-9 || result.Refused != null, 3000);
             var fov = host.Plugin.Microscope.FovModel.CurrentFov;
             result.Fov = (fov.X.Meters, fov.Y.Meters);
             var p = stage.Position;
@@ -243,17 +244,29 @@ namespace Example
             return string.Join(Environment.NewLine, lines);
         }
 
+        /// <summary>What the plug-in reported while watching; Seen: every wait saw what it waited for.</summary>
+        public sealed class WatchResult
+        {
+            public readonly List<string> Lines = new List<string>();
+            public bool Seen = true;
+            public List<double> Hfw;
+            public List<(double X, double Y)> Positions;
+            public (double X, double Y) Fov;
+        }
+
         /// <summary>
         /// Watches the microscope as a user at it changes the magnification and moves the stage,
         /// then stops the simulated instrument and waits for the connection to be marked lost.
         /// </summary>
-        public static string Watch(ExampleHost host, int magnificationIndex, double x, double y)
+        public static WatchResult Watch(ExampleHost host, int magnificationIndex, double x, double y)
         {
             var mm = host.Plugin.MicroscopeManager;
             var viewer = host.Services.ViewerService;
             var sim = SimulatedInstrument.Current;
             double hfwBefore = mm.Hfw.Meters;
-            var lines = new List<string> { $"Before: HFW {Um(mm.Hfw)}, label '{viewer.FovLabel}', state {viewer.FovState}" };
+            var result = new WatchResult();
+            var lines = result.Lines;
+            lines.Add($"Before: HFW {Um(mm.Hfw)}, label '{viewer.FovLabel}', state {viewer.FovState}");
             // HfwChanged (an HFW) and CurrentStagePositionChanged (a position) in the order raised.
             var events = new List<(bool IsHfw, double X, double Y)>();
             mm.HfwChanged += (s, e) => { lock (events) events.Add((true, e.Hfw.Meters, 0)); };
@@ -263,32 +276,29 @@ namespace Example
             // A watcher round raises HfwChanged for the size and for the orientation, then
             // CurrentStagePositionChanged (FovModel.HandleMicroscopeChange): wait for the end of the
             // round that reports the new HFW, so none of its events is taken for the stage move's.
-            List<double> hfw = null;
-            ExampleHost.WaitFor(() => { lock (events) return (hfw = RoundWithNewHfw(events, hfwBefore)) != null; }, 5000);
-            lines.Add($"Magnification {sim.Column.Optics.Projection.Magnification}: HfwChanged {string.Join(", ", (hfw ?? new List<double>()).Select(h => $"{h * 1e6:0.###} µm"))}; label '{viewer.FovLabel}', state {viewer.FovState}");
+            result.Seen &= ExampleHost.WaitFor(() => { lock (events) return (result.Hfw = RoundWithNewHfw(events, hfwBefore)) != null; }, 5000);
+            lines.Add($"Magnification {sim.Column.Optics.Projection.Magnification}: HfwChanged {string.Join(", ", (result.Hfw ?? new List<double>()).Select(h => $"{h * 1e6:0.###} µm"))}; label '{viewer.FovLabel}', state {viewer.FovState}");
 
             int moveStart;
             lock (events) moveStart = events.Count;
             sim.Column.Stage.MoveTo(new StagePosition(x, y, 0), StageAxisMask.X | StageAxisMask.Y);
-            ExampleHost.WaitFor(() => { lock (events) return events.Skip(moveStart).Any(ev => !ev.IsHfw); }, 5000);
-            List<(bool IsHfw, double X, double Y)> positions;
-            lock (events) positions = events.Skip(moveStart).Where(ev => !ev.IsHfw).ToList();
-            lines.Add($"Stage moved at the microscope: CurrentStagePositionChanged {string.Join(", ", positions.Select(p => $"({p.X * 1e6:0.###}, {p.Y * 1e6:0.###}) µm"))}; field of view at ({((FovRectangle)mm.CurrentFov).X.Meters * 1e6:0.###}, {((FovRectangle)mm.CurrentFov).Y.Meters * 1e6:0.###}) µm");
+            result.Seen &= ExampleHost.WaitFor(() => { lock (events) return events.Skip(moveStart).Any(ev => !ev.IsHfw); }, 5000);
+            lock (events) result.Positions = events.Skip(moveStart).Where(ev => !ev.IsHfw).Select(ev => (ev.X, ev.Y)).ToList();
+            var fov = (FovRectangle)mm.CurrentFov;
+            result.Fov = (fov.X.Meters, fov.Y.Meters);
+            lines.Add($"Stage moved at the microscope: CurrentStagePositionChanged {string.Join(", ", result.Positions.Select(p => $"({p.X * 1e6:0.###}, {p.Y * 1e6:0.###}) µm"))}; field of view at ({result.Fov.X * 1e6:0.###}, {result.Fov.Y * 1e6:0.###}) µm");
 
             int modeChanges = 0;
             mm.CurrentModeChanged += (s, e) => Interlocked.Increment(ref modeChanges);
             sim.Mode = Rendario.Applications.Common.Omp.Interface.InstrumentMode.InstrumentModeStem;
-            ExampleHost.WaitFor(() => viewer.FovLabel == "STEM", 5000);
+            result.Seen &= ExampleHost.WaitFor(() => viewer.FovLabel == "STEM", 5000);
             lines.Add($"STEM selected at the microscope: mode {mm.CurrentMode} ({modeChanges} CurrentModeChanged), HFW {Um(mm.Hfw)}, label '{viewer.FovLabel}', state {viewer.FovState}");
 
-            var disconnected = new ManualResetEventSlim();
-            mm.ConnectionStateChanged += (s, e) => { if (mm.ConnectionState == MicroscopeConnectionState.Disconnected) disconnected.Set(); };
             var watch = System.Diagnostics.Stopwatch.StartNew();
             sim.Dispose();
-            disconnected.Wait(10000);
-            Thread.Sleep(200); // lets the watcher finish the round that marked the connection lost
+            result.Seen &= ExampleHost.WaitFor(() => mm.ConnectionState == MicroscopeConnectionState.Disconnected && !mm.IsConnected, 10000);
             lines.Add($"Instrument stopped: connection {mm.ConnectionState} after {watch.Elapsed.TotalSeconds:0.0} s, connected {mm.IsConnected}");
-            return string.Join(Environment.NewLine, lines);
+            return result;
         }
 
         /// <summary>The HFWs of the first complete round (ended by its position event) that reports an HFW other than the one before; null if none yet.</summary>
