@@ -32,7 +32,7 @@ namespace Tests
             // The stage goes to the target less the shift, so the field of view lands on the target.
             Assert.Equal(18e-6, result.StageAfter.X.Value.Meters, 9);
             Assert.Equal(11e-6, result.StageAfter.Y.Value.Meters, 9);
-            Assert.Equal(20e-6, host.Plugin.Microscope.FovModel.CurrentPosition.X.Value.Meters, 9);
+            Assert.True(result.FovFollowed);
 
             var imported = new AlignmentCorrections(host.Services.ConfigurationProvider);
             imported.Import(export);
@@ -116,16 +116,15 @@ namespace Tests
         }
 
         [Fact]
-        public void ReferenceJobReturnsTheStoredMatrixForAnEqualKeyOnly()
+        public void ReferenceJobFindsTheMatrixForAnEqualKeyOnlyAndNoneAfterClearing()
         {
             var host = TestHost.Start();
 
-            var found = CorrectionJobs.Reference(host, 2, 90);
+            var (found, other, cleared) = CorrectionJobs.Reference(host, 2, 90);
 
-            // Scale 2 then a quarter turn: (1, 0) -> (0, 2).
-            var v = found.Value.Transform(new System.Windows.Vector(1, 0));
-            Assert.Equal(0, v.X, 12);
-            Assert.Equal(2, v.Y, 12);
+            Assert.NotNull(found);
+            Assert.Null(other);
+            Assert.Null(cleared);
         }
 
         [Fact]

@@ -49,6 +49,7 @@ namespace Example
             public Position Target;
             public Position StageBefore;
             public Position StageAfter;
+            public bool FovFollowed;
         }
 
         /// <summary>
@@ -88,7 +89,7 @@ namespace Example
             result.StageAfter = plugin.Microscope.Stage.CurrentStagePosition;
             // The field of view follows the stage on the microscope watcher's loop, after the
             // correction's optics round: give it time to land on the target (it stays elsewhere if wrong).
-            ExampleHost.WaitFor(() => Math.Abs(plugin.Microscope.FovModel.CurrentPosition.X.Value.Meters - result.Target.X.Value.Meters) < 1e-10
+            result.FovFollowed = ExampleHost.WaitFor(() => Math.Abs(plugin.Microscope.FovModel.CurrentPosition.X.Value.Meters - result.Target.X.Value.Meters) < 1e-10
                 && Math.Abs(plugin.Microscope.FovModel.CurrentPosition.Y.Value.Meters - result.Target.Y.Value.Meters) < 1e-10, 5000);
             Console.WriteLine($"Move to {Xy(result.Target)} with the correction: stage at {Xy(result.StageAfter)}; field of view at {Xy(plugin.Microscope.FovModel.CurrentPosition)}");
 
@@ -200,7 +201,7 @@ namespace Example
         /// camera and magnification in ReferenceCorrections and reads it back with an equal key of
         /// other camera-name case, with a key of another magnification index, and after clearing.
         /// </summary>
-        public static System.Windows.Media.Matrix? Reference(ExampleHost host, double scale, double rotationDegrees)
+        public static (System.Windows.Media.Matrix? Found, System.Windows.Media.Matrix? Other, System.Windows.Media.Matrix? Cleared) Reference(ExampleHost host, double scale, double rotationDegrees)
         {
             var plugin = host.Plugin;
             var camera = plugin.Microscope.AcquisitionTem.CurrentCamera;
@@ -215,8 +216,9 @@ namespace Example
                 new ReferenceCorrectionKey(InstrumentMode.Tem, camera, 21, ProbeModeTem.MicroProbe, MagnificationRange.HM));
             Console.WriteLine($"Stored for {camera} index 20: {matrix}; read with {camera.ToUpperInvariant()}: {found}; (1 µm, 0) maps to {found?.Transform(new System.Windows.Vector(1, 0))} µm; index 21: {(other.HasValue ? other.ToString() : "none")}");
             plugin.ReferenceCorrections.ClearReferenceCorrections();
-            Console.WriteLine($"After clearing: {(plugin.ReferenceCorrections.GetReferenceCorrection(key).HasValue ? "still stored" : "none")}");
-            return found;
+            var cleared = plugin.ReferenceCorrections.GetReferenceCorrection(key);
+            Console.WriteLine($"After clearing: {(cleared.HasValue ? "still stored" : "none")}");
+            return (found, other, cleared);
         }
 
         /// <summary>
