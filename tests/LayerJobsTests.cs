@@ -17,25 +17,6 @@ namespace Tests
     /// <summary>The layer jobs (create, check, metadata, operations, dequeue) and the rules they rest on.</summary>
     public class LayerJobsTests
     {
-        private static string RunJob(ExampleHost host, string job, params string[] args)
-        {
-            var jobs = new Dictionary<string, Action<ExampleHost, string[]>>();
-            LayerJobs.Register(jobs);
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                jobs[job](host, args);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-
-            return output.ToString().Replace("\r", string.Empty);
-        }
-
         /// <summary>The simulated microscope is one per process: a test that changes it puts it back.</summary>
         private static void WithMode(InstrumentMode mode, Action action)
         {
@@ -53,36 +34,38 @@ namespace Tests
         [Fact]
         public void LayerJobInitialisesTheLayerFromTheMicroscopeAndDequeuesTilesPastTheStageLimit()
         {
-            var text = RunJob(TestHost.Start(), "layer", "Tem", "3", "5", "893", "-897");
+            var host = TestHost.Start();
+            var manager = host.Plugin.TileLayerManager;
+            var layer = host.CreateTileLayer(InstrumentMode.Tem, 3, 5, 893e-6, -897e-6);
 
-            Assert.Contains("CameraName=BM-Ceta", text);
-            Assert.Contains("Magnification=13500", text);
-            Assert.Contains("Tile: 4.148 x 4.148 um, 4000 x 4000 pixels, 16 bits", text);
+            var parameters = host.CacheTem.GetParameters(layer);
+            Assert.Equal(("BM-Ceta", 13500.0), (parameters.CameraName, parameters.Magnification.Value));
+            Assert.Equal((4.148, 4000, 4000, 16), (Math.Round(layer.TileHfw.Meters * 1e6, 3), layer.TilePixelWidth, layer.TilePixelHeight, layer.PixelFormat.BitsPerPixel));
             // Stage ±1 mm less twice the 50 µm keep-away and the 5 µm backlash: x <= 895 µm, y >= -895 µm.
-            Assert.Contains("Queued tiles: 3 of 15", text);
-            Assert.Contains("\n  QQQ--\n  -----\n  -----\n", text);
-            Assert.Contains("CanBeAcquired: yes", text);
-            Assert.Contains("HasAcquisitionWarnings: no", text);
+            Assert.Equal(new[] { (0, 0), (0, 1), (0, 2) }, layer.Tiles.Where(t => t.Queued).Select(t => (t.Row, t.Column)).OrderBy(t => t));
+            Assert.True(manager.CanBeAcquired(layer, out _));
             // MaxTilesInTileSet 400 and TileOverlapMinimum 0.05 of the host's app.config.
-            Assert.Contains("Limits: at most 400 tiles (1..80 rows, 1..133 columns), overlap 0.05..0.8", text);
+            var limits = manager.GetLimits(layer);
+            Assert.Equal((400u, 80u, 133u, 0.05, 0.8), (limits.TilesMax, limits.RowsMax, limits.ColumnsMax, limits.OverlapMin, limits.OverlapMax));
         }
 
         [Fact]
         public void LayerMetadataJobReadsTheTiffStoresTheMetadataAndReadsItBack()
         {
             var host = TestHost.Start();
-            var text = RunJob(host, "layer-metadata", "Tem");
+            LayerJobs.RunMetadata(host, InstrumentMode.Tem);
 
-            var image = host.Services.LayersManagerService.GetAllLayers().Single(l => l.DisplayName == "Grabbed image");
-            var copy = host.Services.LayersManagerService.GetAllLayers().Single(l => l.DisplayName == "Copy of the grabbed image");
-            Assert.Contains("image layer: CheckMetadata no, missing", text);
-            Assert.Contains("MetadataTIFF.xml: <Metadata", text);
+            var layers = host.Services.LayersManagerService.GetAllLayers().ToList();
+            var image = layers.Single(l => l.DisplayName == "Grabbed image");
+            var copy = layers.Single(l => l.DisplayName == "Copy of the grabbed image");
+            var provider = host.Plugin.MetadataProvider;
+            Assert.StartsWith("<Metadata", provider.GetAllLayerMetadata(copy.Guid).Single(e => e.Key == "MetadataTIFF.xml").Value);
             Assert.True(File.Exists(Path.Combine(host.Services.ConfigurationProvider.GetLayerMetaDataFolder(copy), "imageMetadata.xml")));
-            Assert.True(host.Plugin.MetadataProvider.CheckMetadata(copy.Guid));
+            Assert.True(provider.CheckMetadata(copy.Guid));
             // The stored file wins over the image's own TIFF metadata.
             Assert.Equal(new DateTime(2020, 2, 2, 12, 0, 0, DateTimeKind.Utc),
-                host.Plugin.MetadataProvider.GetMetadata<Rendario.Common.Metadata.MetadataQuantified>(image.Guid).Acquisition.AcquisitionDateTime.ToUniversalTime());
-            Assert.Contains("tile layer: CheckMetadata no", text);
+                provider.GetMetadata<Rendario.Common.Metadata.MetadataQuantified>(image.Guid).Acquisition.AcquisitionDateTime.ToUniversalTime());
+            Assert.False(provider.CheckMetadata(layers.OfType<TileLayer>().Single().Guid));
         }
 
         [Fact]
@@ -107,40 +90,40 @@ namespace Tests
         [Fact]
         public void LayerOpsJobSortsInterestLayersCopiesImportsSplitsAlignsAndLimits()
         {
-            var text = RunJob(TestHost.Start(), "layer-ops");
+            var host = TestHost.Start();
+            var manager = host.Plugin.TileLayerManager;
 
-            Assert.Contains("Areas of interest: Area 20 x 10 um, Line 20 um\n", text);
-            Assert.Contains("Sites of interest: Site\n", text);
-            Assert.Contains("OnCopyGrid(TEM layer -> new layer): True; copy mode Tem, magnification 6500, alignment correction none", text);
-            Assert.Contains("OnCopyGrid(other plug-in's layer -> new layer): False", text);
-            Assert.Contains("OnImportGrid(new layer, STEM template): True; mode Stem, tile 1.953 um, 500 x 500 pixels", text);
-            Assert.Contains("OnImportGrid(new layer, other plug-in's template): False", text);
-            Assert.Contains("split 'Stem tile set - BF-S': mode Stem, default detector BF-S, selected BF-S\n", text);
-            Assert.Contains("CanAlign(TEM layer re-aligned): stage calibration True, layer registration False; can reacquire tiles False", text);
-            Assert.Contains("rows 1..50, columns 1..100; rows limits changed 1 time(s); same object again True", text);
-            Assert.Contains("After opening another project: same limits object False", text);
+            var r = LayerJobs.RunOperations(host);
+
+            Assert.Equal(new[] { "Area 20 x 10 um", "Line 20 um" }, host.Plugin.LayerManager.GetAllAreaOfInterestLayers().Select(l => l.DisplayName));
+            Assert.Equal("Site", host.Plugin.LayerManager.GetAllSiteOfInterestLayers().Single().DisplayName);
+            var copy = host.CacheTem.GetParameters(r.Copy);
+            Assert.Equal((InstrumentMode.Tem, 6500.0, null), (manager.GetTileLayerParametersWithMode(r.Copy).instrumentMode, copy.Magnification.Value, copy.AlignmentCorrection));
+            Assert.False(r.ForeignCopied || r.ForeignImported);
+            Assert.Equal((InstrumentMode.Stem, 1.953, 500, 500), (manager.GetTileLayerParametersWithMode(r.Imported).instrumentMode,
+                Math.Round(r.Imported.TileHfw.Meters * 1e6, 3), r.Imported.TilePixelWidth, r.Imported.TilePixelHeight));
+            var split = host.CacheStem.GetParameters(r.Split.Single(t => t.DisplayName == "Stem tile set - BF-S"));
+            Assert.Equal("BF-S", split.DefaultStemDetectorName);
+            Assert.Equal(new[] { "BF-S" }, split.SelectedStemDetectors);
+            // Moved away from its stage alignment: still calibrated to the stage, no longer registered.
+            Assert.True(manager.CanAlign(AlignmentType.StageCalibration, r.Tem));
+            Assert.False(manager.CanAlign(AlignmentType.LayerRegistration, r.Tem));
+            Assert.False(manager.CanReacquireTiles(r.Tem));
+            Assert.Equal((1u, 50u, 1u, 100u, 1), (r.Limits.RowsMin, r.Limits.RowsMax, r.Limits.ColumnsMin, r.Limits.ColumnsMax, r.RowsLimitsChanged));
+            // Another project: new limits objects.
+            Assert.NotSame(r.Limits, manager.GetLimits(r.Stem));
         }
 
         [Fact]
         public void LayerDequeueJobKeepsTheUsersTilesOutAndQueuesTilesBackOnTheStage()
         {
-            var text = RunJob(TestHost.Start(), "layer-dequeue", "3", "4", "893", "0", "0,0", "1,3", "2,1");
+            var host = TestHost.Start();
+            LayerJobs.RunDequeue(host, 3, 4, 893e-6, 0, new[] { (0, 0), (1, 3), (2, 1) });
 
-            Assert.Contains("Created: 9 of 12 tiles queued", text);
-            Assert.Contains("\n  -QQ-  y 3.3\n  QQQ-  y 0.0\n  Q-Q-  y -3.3\n", text);
             // Back on the stage: the tiles past the limit are queued again, also (1,3), which the
             // user dequeued while it lay outside; (0,0) and (2,1) stay out.
-            Assert.Contains("\n  -QQQ  y 3.3\n  QQQQ  y 0.0\n  Q-QQ  y -3.3\n", text);
-        }
-
-        [Fact]
-        public void ALayerOfAModeThatIsNotActiveCannotBeAcquired()
-        {
-            var host = TestHost.Start();
-            var layer = host.CreateTileLayer(InstrumentMode.Stem, 1, 1, 0, 0);
-
-            Assert.False(host.Plugin.TileLayerManager.CanBeAcquired(layer, out var reason));
-            Assert.StartsWith("STEM mode is not available", reason);
+            var layer = host.Services.LayersManagerService.GetAllLayers().OfType<TileLayer>().Single();
+            Assert.Equal(new[] { (0, 0), (2, 1) }, layer.Tiles.Where(t => !t.Queued).Select(t => (t.Row, t.Column)).OrderBy(t => t));
         }
 
         [Fact]

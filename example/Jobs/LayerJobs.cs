@@ -110,9 +110,20 @@ namespace Example
             }
         }
 
-        /// <summary>TemLayerManager and the layer operations of TemTileLayerManager.</summary>
-        public static void RunOperations(ExampleHost host)
+        /// <summary>The layers RunOperations made and what the plug-in answered for them.</summary>
+        public sealed class OperationsResult
         {
+            public TileLayer Tem, Copy, Imported, Stem;
+            public ITileLayer[] Split;
+            public bool ForeignCopied, ForeignImported;
+            public ITileLayerLimits Limits;
+            public int RowsLimitsChanged;
+        }
+
+        /// <summary>TemLayerManager and the layer operations of TemTileLayerManager.</summary>
+        public static OperationsResult RunOperations(ExampleHost host)
+        {
+            var result = new OperationsResult();
             var manager = host.Plugin.TileLayerManager;
             var layers = host.Services.LayersManagerService;
 
@@ -121,7 +132,7 @@ namespace Example
             layers.AddLayer(new AnnotationLayer("Line 20 um", new LengthValue(20e-6), new LengthValue(0)));
             layers.AddLayer(new AnnotationLayer("Site", new LengthValue(0), new LengthValue(0)));
             layers.AddLayer(new AnnotationLayer("Other plug-in's area", new LengthValue(20e-6), new LengthValue(10e-6), Guid.NewGuid()));
-            var tem = host.CreateTileLayer(InstrumentMode.Tem, 2, 2, 0, 0);
+            var tem = result.Tem = host.CreateTileLayer(InstrumentMode.Tem, 2, 2, 0, 0);
             var layerManager = host.Plugin.LayerManager;
             foreach (var layer in layers.GetAllLayers())
             {
@@ -134,22 +145,22 @@ namespace Example
             var temParameters = host.CacheTem.GetParameters(tem);
             temParameters.AlignmentCorrection = new AlignmentCorrection(1e-6, -2e-6, 0.01);
             temParameters.Magnification = 6500;
-            var copy = new TileLayer(host.Plugin.MicroscopeManager.PluginGuid, "Copy of the TEM grid", 2, 2);
+            var copy = result.Copy = new TileLayer(host.Plugin.MicroscopeManager.PluginGuid, "Copy of the TEM grid", 2, 2);
             Console.WriteLine($"OnCopyGrid(TEM layer -> new layer): {manager.OnCopyGrid(tem, copy)}; copy mode {manager.GetTileLayerParametersWithMode(copy).instrumentMode}, " +
                               $"magnification {host.CacheTem.GetParameters(copy).Magnification}, alignment correction {Show(host.CacheTem.GetParameters(copy).AlignmentCorrection)} (source {Show(temParameters.AlignmentCorrection)})");
             var foreign = new TileLayer(Guid.NewGuid(), "Other plug-in's tile layer");
-            Console.WriteLine($"OnCopyGrid(other plug-in's layer -> new layer): {manager.OnCopyGrid(foreign, new TileLayer(Guid.NewGuid(), "Copy"))}");
+            Console.WriteLine($"OnCopyGrid(other plug-in's layer -> new layer): {result.ForeignCopied = manager.OnCopyGrid(foreign, new TileLayer(Guid.NewGuid(), "Copy"))}");
 
             // Import a grid with a STEM template.
-            var imported = new TileLayer(host.Plugin.MicroscopeManager.PluginGuid, "Imported STEM grid", 2, 3);
+            var imported = result.Imported = new TileLayer(host.Plugin.MicroscopeManager.PluginGuid, "Imported STEM grid", 2, 3);
             Console.WriteLine($"OnImportGrid(new layer, STEM template): {manager.OnImportGrid(imported, host.FactoryTemplate(InstrumentMode.Stem))}; " +
                               string.Format(Inv, "mode {0}, tile {1:0.###} um, {2} x {3} pixels, detector {4}", manager.GetTileLayerParametersWithMode(imported).instrumentMode,
                                   imported.TileHfw.Meters * 1e6, imported.TilePixelWidth, imported.TilePixelHeight, host.CacheStem.GetParameters(imported).DefaultStemDetectorName));
             var foreignTemplate = new TileSetTemplate(Guid.NewGuid(), "Other plug-in's template") { PluginParametersObject = new AcquisitionParametersTem() };
-            Console.WriteLine($"OnImportGrid(new layer, other plug-in's template): {manager.OnImportGrid(new TileLayer(host.Plugin.MicroscopeManager.PluginGuid, "Import"), foreignTemplate)}");
+            Console.WriteLine($"OnImportGrid(new layer, other plug-in's template): {result.ForeignImported = manager.OnImportGrid(new TileLayer(host.Plugin.MicroscopeManager.PluginGuid, "Import"), foreignTemplate)}");
 
             // Split the channels of a STEM layer acquired with several detectors.
-            var stem = host.CreateTileLayer(InstrumentMode.Stem, 2, 2, 0, 0);
+            var stem = result.Stem = host.CreateTileLayer(InstrumentMode.Stem, 2, 2, 0, 0);
             var stemParameters = host.CacheStem.GetParameters(stem);
             foreach (var detector in stemParameters.StemDetectorParameters)
             {
@@ -164,7 +175,7 @@ namespace Example
                 stem.AddChannel(channel);
             }
             Console.WriteLine($"STEM layer channels: {string.Join(", ", stem.ChannelDefinitions.Select(c => c.DisplayName))}; selected detectors {string.Join(", ", stemParameters.SelectedStemDetectors)}");
-            var targets = stem.ChannelDefinitions.Select(c => (ITileLayer)new TileLayer(stem.PluginGuid, stem.DisplayName + " - " + c.DisplayName)).ToArray();
+            var targets = result.Split = stem.ChannelDefinitions.Select(c => (ITileLayer)new TileLayer(stem.PluginGuid, stem.DisplayName + " - " + c.DisplayName)).ToArray();
             manager.OnSplitChannels(stem, targets);
             foreach (var target in targets)
             {
@@ -183,14 +194,14 @@ namespace Example
             Console.WriteLine($"CanAlign(other plug-in's layer): layer registration {manager.CanAlign(AlignmentType.LayerRegistration, foreign)}");
 
             // Limits: one object per layer until the project changes; rows and columns bounded by the tile count.
-            var limits = manager.GetLimits(stem);
-            var rowsLimitsChanged = 0;
-            limits.RowsLimitsChanged += (sender, e) => rowsLimitsChanged++;
+            var limits = result.Limits = manager.GetLimits(stem);
+            limits.RowsLimitsChanged += (sender, e) => result.RowsLimitsChanged++;
             layers.ResizeTileLayer(stem, 4, 8);
             Console.WriteLine($"GetLimits(STEM layer 4 x 8): at most {limits.TilesMax} tiles, rows {limits.RowsMin}..{limits.RowsMax}, columns {limits.ColumnsMin}..{limits.ColumnsMax}; " +
-                              $"rows limits changed {rowsLimitsChanged} time(s); same object again {ReferenceEquals(limits, manager.GetLimits(stem))}");
+                              $"rows limits changed {result.RowsLimitsChanged} time(s); same object again {ReferenceEquals(limits, manager.GetLimits(stem))}");
             host.Services.ApplicationService.OpenProject("Second project", Path.Combine(host.Services.RootFolder, "Second project"));
             Console.WriteLine($"After opening another project: same limits object {ReferenceEquals(limits, manager.GetLimits(stem))}");
+            return result;
         }
 
         private static string Show(AlignmentCorrection? correction) => correction.HasValue ? correction.Value.ToString() : "none";
