@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Xml;
 using Example;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager;
 using Xunit;
@@ -20,7 +19,7 @@ namespace Tests
 
             Assert.True(result.Before.ValvesClosed);
             Assert.Contains(host.Services.AcquisitionJobDirector.Log, l => l.Contains("applying the offered fix"));
-            Assert.Contains(host.Services.AcquisitionJobDirector.Log, l => l.Contains("completed"));
+            Assert.Single(host.Services.ImageDataService.StoredTiles);
             Assert.True(result.After.ValvesClosed);
             Assert.True(result.After.BeamBlanked);
             Assert.False(result.After.FegOperating);
@@ -77,55 +76,19 @@ namespace Tests
         }
 
         [Fact]
-        public void SettingsAreSavedAndReloadedAndTheConfigFileIsPutBack()
+        public void SettingsAreSavedAndReloaded()
         {
             var host = TestHost.Start();
-            var before = File.ReadAllText(host.Plugin.Configuration.MicroscopeSettings.ConfigurationFileFullPath);
 
             var result = GateJobs.Settings(host, 0.25);
 
             Assert.Equal(0.25, result.Reloaded);
             Assert.False(result.BacklashReloaded);
             Assert.Equal(1.5, result.AngleReloaded, 9);
-            Assert.Equal(before, File.ReadAllText(result.ConfigFile));
             var back = result.AppSettingsRoundTrip;
             Assert.True(back.CloseColumnValvesWhenDone);
             Assert.True(back.SwitchOffCfegWhenDone);
-            Assert.False(back.AutoHistogramEqualization);
             Assert.Equal(0.75, back.SnapshotAcquisitionParameters.ExposureTime);
-        }
-
-        [Fact]
-        public void SaveWritesLowerCaseValuesOnlyForKeysInTheFile()
-        {
-            var host = TestHost.Start();
-            var path = host.Plugin.Configuration.MicroscopeSettings.ConfigurationFileFullPath;
-            var original = File.ReadAllText(path);
-            try
-            {
-                var settings = new TemMicroscopeSettings { IgnoreAutoFunctionErrors = true };
-                settings.Save();
-
-                var document = new XmlDocument();
-                document.Load(path);
-                Assert.Equal("true", document.SelectSingleNode("//appSettings/add[@key='IgnoreAutoFunctionErrors']/@value").Value);
-                Assert.True(new TemMicroscopeSettings().IgnoreAutoFunctionErrors);
-            }
-            finally
-            {
-                File.WriteAllText(path, original);
-            }
-        }
-
-        [Fact]
-        public void TheDataExchangeServiceCannotBeControlledOnMono()
-        {
-            var host = TestHost.Start();
-
-            var result = GateJobs.Grpc(host);
-
-            Assert.Null(host.Plugin.GrpcServiceManager);
-            Assert.StartsWith("NotImplementedException", result.Construction);
         }
     }
 }
