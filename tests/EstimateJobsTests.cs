@@ -103,11 +103,10 @@ namespace Tests
         }
 
         [Fact]
-        public void TheTrackerAveragesTheLastFifteenMeasurementsAndDropsDiscardedOnes()
+        public void TheEstimateTakesTheTrackersAverageOfTheLastFifteenMeasurementsWithoutDiscardedOnes()
         {
+            var host = TestHost.Start();
             var tracker = new TemJobTimeTracker();
-            Assert.Null(tracker.MoveStage);
-
             for (int i = 1; i <= 16; i++)
             {
                 tracker.StartMeasurement(MeasurementType.StageMove);
@@ -119,44 +118,47 @@ namespace Tests
             // A stop without a start records nothing.
             tracker.StopMeasurement(MeasurementType.StageMove, offset: 1e6);
 
-            // 2000 .. 16000 ms, the first measurement dropped.
-            Assert.InRange(tracker.MoveStage.Value, 9000, 9400);
+            // 2000 .. 16000 ms, the first measurement dropped: 9 s per move, one per tile.
+            var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 2, 0, 0);
+            double tile = host.CacheTem.GetParameters(layer).ExposureTime.Value * 2 + 1 + 3;
+            var estimator = new TemJobTimeEstimator(host.Plugin.Microscope, host.Plugin.TileLayerManager, tracker, new DefaultDurationEstimates());
+            Assert.Equal(2 * (tile + 9) + 2, estimator.CalculateJobTime(layer, JobState.Pending).TotalSeconds, 0);
+        }
+
+        private static TemJobTimeTracker Tracker(double tileMs, double moveMs)
+        {
+            // Each time is the offset plus the few µs between start and stop; a first, discarded
+            // stop compiles what the stop runs before it reads the time.
+            var tracker = new TemJobTimeTracker();
+            tracker.StartMeasurement(MeasurementType.TileAcquisition);
+            tracker.StopMeasurement(MeasurementType.TileAcquisition, discardMeasuredTime: true);
+            tracker.StartMeasurement(MeasurementType.TileAcquisition);
+            tracker.StopMeasurement(MeasurementType.TileAcquisition, offset: tileMs);
+            tracker.StartMeasurement(MeasurementType.StageMove);
+            tracker.StopMeasurement(MeasurementType.StageMove, offset: moveMs);
+            return tracker;
         }
 
         [Fact]
         public void DefaultEstimatesTakeOnlyMeasurementsDifferingByMoreThanOneMillisecond()
         {
+            var host = TestHost.Start();
+            var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 0, 0);
+            // Without an exposure time the tile time is the default estimate's.
+            host.CacheTem.GetParameters(layer).ExposureTime = null;
             var estimates = new DefaultDurationEstimates();
+            var estimator = new TemJobTimeEstimator(host.Plugin.Microscope, host.Plugin.TileLayerManager, new TemJobTimeTracker(), estimates);
             int updates = 0;
             estimates.DefaultEstimatesUpdated += (s, e) => updates++;
 
-            estimates.UpdateDefaultDurationEstimates(new Measured { TileAcquisition = 500, MoveStage = 4000.5 });
+            // The tile takes 500 ms; 4000.7 ms is within 1 ms of the 4 s move, which stays; 3 s to save, 2 s set-up.
+            estimates.UpdateDefaultDurationEstimates(Tracker(500, 4000.7));
+            Assert.Equal(0.5 + 4 + 3 + 2, estimator.CalculateJobTime(layer, JobState.Pending).TotalSeconds, 3);
 
-            Assert.Equal(500, estimates.TileAcquisition);
-            Assert.Equal(4000, estimates.MoveStage);
-            Assert.Equal(3000, estimates.SaveTileImage);
-
-            // Within 1 ms the estimate stays; the event is raised all the same.
-            estimates.UpdateDefaultDurationEstimates(new Measured { TileAcquisition = 500.9, MoveStage = 3998.5 });
-            Assert.Equal(500, estimates.TileAcquisition);
-            Assert.Equal(3998.5, estimates.MoveStage);
+            // Now the tile time stays and the move takes 3998 ms; the event is raised all the same.
+            estimates.UpdateDefaultDurationEstimates(Tracker(500.7, 3998));
+            Assert.Equal(0.5 + 3.998 + 3 + 2, estimator.CalculateJobTime(layer, JobState.Pending).TotalSeconds, 3);
             Assert.Equal(2, updates);
-        }
-
-        /// <summary>Measured averages as a job's tracker reports them.</summary>
-        private sealed class Measured : ITemJobTimeTracker
-        {
-            public double? TileAcquisition { get; set; }
-            public double? MoveStage { get; set; }
-            public double? SaveTileImage { get; set; }
-            public double? MicroscopeSetup { get; set; }
-            public double? AutoFocusExecution { get; set; }
-            public double? AutoEucentricExecution { get; set; }
-            public double? AutoOptistemExecution { get; set; }
-            public void StartMeasurement(MeasurementType type) => throw new NotSupportedException();
-            public void StopMeasurement(MeasurementType type, bool discardMeasuredTime = false, double offset = 0) => throw new NotSupportedException();
-            public void SetNotificationPipeline(Maps.Plugins.Interfaces.Services.NotificationsService.INotificationsService notificationsService,
-                Maps.Plugins.Interfaces.Services.NotificationsService.INotificationPipeline notificationPipeline) => throw new NotSupportedException();
         }
 
         [Fact]
@@ -171,8 +173,9 @@ namespace Tests
             Assert.Equal(result.KeptLayerGuid, job.TileLayerGuid);
             Assert.Same(host.Services.LayersManagerService.FindLayer(result.KeptLayerGuid), job.TileLayer);
             Assert.True(job.CanBeStarted);
-            Assert.True(result.LoadedEstimate > TimeSpan.Zero);
-            Assert.NotNull(job.JobTimeTracker);
+            // Two tiles: twice the exposure plus one second, 3 s to save, one 4 s move each; one 2 s set-up.
+            var exposure = host.CacheTem.GetParameters(job.TileLayer).ExposureTime.Value;
+            Assert.Equal(2 * (exposure * 2 + 1 + 3 + 4) + 2, result.LoadedEstimate.Value.TotalSeconds, 6);
         }
     }
 }
