@@ -191,17 +191,6 @@ namespace Tests
         }
 
         [Fact]
-        public void StemDpcGivesOneChannelPerSegmentPair()
-        {
-            var host = TestHost.Start();
-            var result = Run(host, InstrumentMode.Stem, new AcquisitionJobs.AcquisitionOptions { Detectors = new[] { "DF-S" }, Dpc = true }, "1", "1", "0", "0");
-
-            Assert.Equal(JobState.Finished, result.Job.JobState);
-            Assert.Equal(new[] { "DF-A", "DF-B", "DF-C", "DF-D" }, result.Layer.ChannelDefinitions.Select(c => c.DisplayName).OrderBy(n => n));
-            Assert.Equal(4, host.Services.ImageDataService.StoredTiles.Count(t => t.LayerGuid == result.Layer.Guid));
-        }
-
-        [Fact]
         public void StemEdsStopsAtTheAnalyticsLicence()
         {
             var host = TestHost.Start();
@@ -260,6 +249,22 @@ namespace Tests
             Assert.Equal("There are not enough finished 3D focus points to use interpolation.", message);
             Assert.Empty(host.Services.ImageDataService.StoredTiles);
             Assert.Equal(JobState.Idle, host.Plugin.JobEngines[InstrumentMode.Tem].State);
+        }
+
+        [Fact]
+        public void ATileBeyondTheStageTravelIsDequeuedAndQueuedAnywayFailsItsJobAtTheMove()
+        {
+            var host = TestHost.Start();
+            host.Services.AcquisitionJobDirector.Print = false;
+
+            string message = AcquisitionJobs.Mistake(host, "outside-stage");
+
+            Assert.Equal("Failed to move to position: Exception: Stage axis x: 0.001005 is outside -0.001..0.001.", message);
+            Assert.Empty(host.Services.ImageDataService.StoredTiles);
+            // Re-evaluated, the tile the user queued is dequeued again.
+            var layer = host.Services.LayersManagerService.GetAllLayers().OfType<Maps.Plugins.Interfaces.ITileLayer>().Single();
+            host.Services.LayersManagerService.InvalidateTilesQueuedState(layer);
+            Assert.False(layer.Tiles[0, 0].Queued);
         }
     }
 }

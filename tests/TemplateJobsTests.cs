@@ -54,6 +54,7 @@ namespace Tests
             var layerParameters = host.CacheTem.GetParameters(layer);
             layerParameters.ExposureTime = 0.25;
             layerParameters.Defocus = -3e-6;
+            layerParameters.StageZ = 5e-6;
 
             var template = host.Services.TileSetTemplatesService.CreateTemplate(host.Plugin.MicroscopeManager.PluginGuid);
             template.DisplayName = "Mine (TEM)";
@@ -66,6 +67,7 @@ namespace Tests
             Assert.Equal(FocusMethod.Fixed, loaded.FocusMethod);
             Assert.Equal(layerParameters.Magnification, loaded.Magnification);
             Assert.Equal(layerParameters.CameraName, loaded.CameraName);
+            // The stored text is the cleared copy, not the layer's own sample values.
             Assert.Null(loaded.StageZ);
 
             layerParameters.ExposureTime = 0.5;
@@ -90,7 +92,7 @@ namespace Tests
         }
 
         [Fact]
-        public void StoredTextOfFactoryAndNewTemplatesLoadsBackWithoutSampleValues()
+        public void StoredTextOfFactoryTemplatesLoadsBack()
         {
             var host = TestHost.Start();
             foreach (var mode in AllModes)
@@ -99,13 +101,6 @@ namespace Tests
                 Assert.EndsWith($" ({InstrumentModeConverter.InstrumentModeToString(mode)})", factory.DisplayName);
                 Assert.Equal(factory.PluginParametersObject.GetType(), Loaded(host, factory).PluginParametersObject.GetType());
             }
-
-            // The text OnCreateTemplate stores is the cleared copy, not the layer's own values.
-            var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 0, 0);
-            host.CacheTem.GetParameters(layer).StageZ = 5e-6;
-            var template = host.Services.TileSetTemplatesService.CreateTemplate(host.Plugin.MicroscopeManager.PluginGuid);
-            host.Plugin.TemplateManager.OnCreateTemplate(layer, template);
-            Assert.Null(((AcquisitionParametersTem)Loaded(host, template).PluginParametersObject).StageZ);
         }
 
         [Fact]
