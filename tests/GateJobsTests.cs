@@ -31,7 +31,7 @@ namespace Tests
         public void AfterAFailedJobTheThermionicEmissionIsSwitchedOffAndNothingElseAsked()
         {
             // A thermionic source, known when the plug-in starts: the emission option; the valves are left as they are.
-            var host = new ExampleHost(Path.Combine(Path.GetTempPath(), "tem-tests", Guid.NewGuid().ToString("N")), new OmpConfigurationBase { ColdFeg = false });
+            var host = TestHost.Start(new OmpConfigurationBase { ColdFeg = false });
             host.Services.AcquisitionJobDirector.Print = false;
 
             // The tile lies beyond the stage's travel: the job fails at the stage move.

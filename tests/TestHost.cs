@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Example;
+using Rendario.Applications.Common.Omp.Base;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -15,10 +16,10 @@ namespace Tests
     {
         private static ExampleHost last;
 
-        public static ExampleHost Start()
+        public static ExampleHost Start(OmpConfigurationBase instrument = null)
         {
             last?.Dispose();
-            return last = new ExampleHost(Path.Combine(Path.GetTempPath(), "tem-tests", Guid.NewGuid().ToString("N")));
+            return last = new ExampleHost(Path.Combine(Path.GetTempPath(), "tem-tests", Guid.NewGuid().ToString("N")), instrument);
         }
     }
 }
