@@ -214,6 +214,23 @@ namespace Tests
         }
 
         [Fact]
+        public void StemEdsWithTheAnalyticsLicenceStoresTheEdsChannelImages()
+        {
+            var host = TestHost.Start();
+            host.Services.AnalyticsService.Provider.SetAcquisitionLicensedForTest(true);
+            var result = Run(host, InstrumentMode.Stem, new AcquisitionJobs.AcquisitionOptions { Eds = true }, "1", "1", "0", "0");
+
+            Assert.Equal(JobState.Finished, result.Job.JobState);
+            var channels = result.Layer.ChannelDefinitions.Select(c => c.DisplayName).ToList();
+            Assert.Equal(new[] { "HAADF", "C K", "Cu K" }, channels);
+            var files = host.Services.ImageDataService.StoredTiles.Where(t => t.LayerGuid == result.Layer.Guid)
+                .ToDictionary(t => channels[t.ChannelIndex], t => t.FilePath);
+            // On the film: the carbon map follows the HAADF image (both the mass thickness), no copper.
+            Assert.True(Correlation(Flat(Pixels(files["HAADF"])), Flat(Pixels(files["C K"]))) > 0.5);
+            Assert.True(Flat(Pixels(files["C K"])).Average() > 10 * Flat(Pixels(files["Cu K"])).Average());
+        }
+
+        [Fact]
         public void StopEndsTheJobStoppedKeepingTheTilesAcquiredAndTheEngineCanRunItAgain()
         {
             var host = TestHost.Start();

@@ -187,27 +187,6 @@ namespace Tests
         }
 
         [Fact]
-        public void EdsNeedsTheAnalyticsLicenceAndThenADataSetThatCanAcquire()
-        {
-            var host = TestHost.Start();
-            WithMode(InstrumentMode.Stem, () =>
-            {
-                var layer = host.CreateTileLayer(InstrumentMode.Stem, 1, 1, 0, 0);
-                var manager = host.Plugin.TileLayerManager;
-                Assert.True(manager.CanBeAcquired(layer, out _));
-
-                layer.GetAnalyticsDataset().IsAcquisitionEnabled = true;
-                Assert.False(manager.CanBeAcquired(layer, out var unlicensed));
-                Assert.Equal("Chosen tile layer type STEM requires analytics license.", unlicensed);
-
-                // The dataset's hint goes into a message naming the layer (this used to throw a FormatException).
-                host.Services.AnalyticsService.Provider.SetAcquisitionLicensedForTest(true);
-                Assert.False(manager.CanBeAcquired(layer, out var cannotAcquire));
-                Assert.Equal($"Unable to start Analytics Acquisition of type STEM for tile layer {layer.DisplayName}. Exception: {layer.GetAnalyticsDataset().CanAcquireHint}", cannotAcquire);
-            });
-        }
-
-        [Fact]
         public void ALayerWithParametersOfTwoModesIsBroken()
         {
             var host = TestHost.Start();

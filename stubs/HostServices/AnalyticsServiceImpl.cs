@@ -9,7 +9,9 @@ using BitMiracle.LibTiff.Classic;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services.AnalyticsService.AnalyticsProvider;
 using Maps.Plugins.Interfaces.Services.AnalyticsService.AnalyticsProvider.Dataset;
-using Rendario.Imaging;
+using Rendario.Applications.Common.Omp.Interface;
+using Rendario.Applications.Common.Omp.Interface.HelperClasses;
+using Rendario.Applications.Common.Omp.Simulation;
 using Rendario.Imaging.IO;
 
 namespace Stubs.HostServices
@@ -17,7 +19,7 @@ namespace Stubs.HostServices
     /// <summary>
     /// The analytics service. IsAvailable is given to the constructor (default true: a provider is
     /// installed). Each tile layer gets its own data set on first request; its acquisition is
-    /// disabled until the layer's parameters enable it, and it cannot acquire until a test says so.
+    /// disabled until the layer's parameters enable it, and it can acquire while the provider is licensed.
     /// Images a data set acquires are written under TemporaryFolder, one sub-folder per acquisition.
     /// </summary>
     public sealed class AnalyticsService : IAnalyticsService
@@ -47,15 +49,9 @@ namespace Stubs.HostServices
             lock (datasets)
             {
                 if (!datasets.TryGetValue(tileLayer.Guid, out var dataset))
-                    datasets[tileLayer.Guid] = dataset = new AnalyticsDataset(tileLayer, TemporaryFolder);
+                    datasets[tileLayer.Guid] = dataset = new AnalyticsDataset(tileLayer, TemporaryFolder, provider);
                 return dataset;
             }
-        }
-
-        /// <summary>The data set of a layer, for tests (its CanAcquire setter); null when none was made yet.</summary>
-        public AnalyticsDataset FindDataset(Guid tileLayerGuid)
-        {
-            lock (datasets) return datasets.TryGetValue(tileLayerGuid, out var d) ? d : null;
         }
     }
 
@@ -70,8 +66,14 @@ namespace Stubs.HostServices
 
         public bool IsAcquisitionLicensed { get; private set; }
 
+        internal event EventHandler LicenceChanged;
+
         /// <summary>For tests only: grants or refuses the acquisition licence.</summary>
-        public void SetAcquisitionLicensedForTest(bool licensed) => IsAcquisitionLicensed = licensed;
+        public void SetAcquisitionLicensedForTest(bool licensed)
+        {
+            IsAcquisitionLicensed = licensed;
+            LicenceChanged?.Invoke(this, EventArgs.Empty);
+        }
 
         public bool AreTiffTagsAvailable(string imagePath) => ReadAnalyticsTag(imagePath) != null;
 
@@ -135,44 +137,36 @@ namespace Stubs.HostServices
     }
 
     /// <summary>
-    /// The analytics data set of one tile layer: a HAADF reference channel and two element maps.
-    /// CanAcquire is false (hint: no licence) until a test sets it. An acquisition writes one
-    /// 16-bit TIFF per channel and one spectrum text file, computed from the tile position, into
-    /// its own folder.
+    /// The analytics data set of one tile layer: a HAADF reference channel and the X-ray maps of
+    /// carbon and copper. It can acquire while the provider's licence is granted. An acquisition
+    /// scans the simulated instrument where it stands (SimulatedInstrument.ImageFormation.ScanEds)
+    /// and writes one 16-bit TIFF per channel into its own folder.
     /// </summary>
     public sealed class AnalyticsDataset : IAnalyticsDataset
     {
         private readonly ITileLayer tileLayer;
         private readonly string temporaryFolder;
-        private bool canAcquire;
-        private string canAcquireHint = "Analytics acquisition is not licensed.";
+        private readonly AnalyticsProvider provider;
         private bool isAcquisitionEnabled;
         private volatile bool stopRequested;
 
-        internal AnalyticsDataset(ITileLayer tileLayer, string temporaryFolder)
+        internal AnalyticsDataset(ITileLayer tileLayer, string temporaryFolder, AnalyticsProvider provider)
         {
             this.tileLayer = tileLayer;
             this.temporaryFolder = temporaryFolder;
+            this.provider = provider;
+            provider.LicenceChanged += (sender, e) => CanAcquireChanged?.Invoke(this, EventArgs.Empty);
             Channels = new List<IAnalyticsChannel>
             {
                 new AnalyticsChannel(Guid.NewGuid(), new AnalyticsChannelMetadata("HAADF", Color.White, false)),
-                new AnalyticsChannel(Guid.NewGuid(), new AnalyticsChannelMetadata("Fe K", Color.Red, true)),
-                new AnalyticsChannel(Guid.NewGuid(), new AnalyticsChannelMetadata("O K", Color.Lime, true)),
+                new AnalyticsChannel(Guid.NewGuid(), new AnalyticsChannelMetadata("C K", Color.Red, true)),
+                new AnalyticsChannel(Guid.NewGuid(), new AnalyticsChannelMetadata("Cu K", Color.Lime, true)),
             };
         }
 
-        public bool CanAcquire => canAcquire;
-        public string CanAcquireHint => canAcquire ? string.Empty : canAcquireHint;
+        public bool CanAcquire => provider.IsAcquisitionLicensed;
+        public string CanAcquireHint => CanAcquire ? string.Empty : "Analytics acquisition is not licensed.";
         public event EventHandler CanAcquireChanged;
-
-        /// <summary>For tests only: lets the data set acquire (or not), with the hint shown when it cannot.</summary>
-        public void SetCanAcquireForTest(bool value, string hint = null)
-        {
-            if (hint != null) canAcquireHint = hint;
-            if (canAcquire == value) return;
-            canAcquire = value;
-            CanAcquireChanged?.Invoke(this, EventArgs.Empty);
-        }
 
         public bool IsAcquisitionEnabled
         {
@@ -193,83 +187,57 @@ namespace Stubs.HostServices
 
         public IEnumerable<IAnalyticsChannel> Channels { get; }
 
-        public int AcquisitionCount { get; private set; }
-
+        /// <summary>Scans the tile (10 µs dwell, about the layer's tile width in pixels); null when it cannot acquire or is stopped.</summary>
         public List<IImageResult> Acquire(AcquisitionParameters parameters)
         {
             if (parameters == null) throw new ArgumentNullException(nameof(parameters));
-            if (!canAcquire) return null;
+            var instrument = SimulatedInstrument.Current;
+            if (!CanAcquire || instrument == null) return null;
             stopRequested = false;
 
-            int width = Math.Max(8, Math.Min(tileLayer.TilePixelWidth, 512));
-            int height = Math.Max(8, Math.Min(tileLayer.TilePixelHeight, 512));
+            int binning = Math.Max(1, Conversions.FullScanPixels / Math.Max(1, tileLayer.TilePixelWidth));
+            var haadf = instrument.StemDetectors.First(d => d.Kind == ScanningDetectorType.HAADF);
+            var maps = instrument.ImageFormation.ScanEds(haadf, new RasterScanParams(10e-6, binning, RasterScanImageSize.Full));
             string folder = Path.Combine(temporaryFolder, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
 
-            var counts = new Dictionary<string, double>();
-            var images = new List<(IAnalyticsChannel Channel, string Path)>();
-            int index = 0;
+            var results = new List<IImageResult>();
             foreach (var channel in Channels)
             {
                 if (stopRequested) return null;
-                string path = Path.Combine(folder, $"{channel.ChannelMetadata.Name.Replace(' ', '_')}_X{parameters.X}-Y{parameters.Y}.tif");
-                counts[channel.ChannelMetadata.Name] = WriteChannelImage(path, channel, index++, parameters, width, height);
-                images.Add((channel, path));
+                string name = channel.ChannelMetadata.Name;
+                string path = Path.Combine(folder, $"{name.Replace(' ', '_')}_X{parameters.X}-Y{parameters.Y}.tif");
+                using (var image = maps[name])
+                using (var writer = new TiffFileWriter(path))
+                {
+                    writer.Write(image);
+                    writer.Close();
+                }
+
+                WriteTag(path, string.Format(CultureInfo.InvariantCulture, "{0}channel={1};id={2};x={3};y={4}",
+                    AnalyticsProvider.TagPrefix, name, channel.Id, parameters.X, parameters.Y));
+                results.Add(new Maps.Plugins.Data.ImageResult(channel.Id, path, new[] { path },
+                    new Dictionary<string, string>
+                    {
+                        ["Analytics.Channel"] = name,
+                        ["Analytics.TileX"] = parameters.X.ToString(CultureInfo.InvariantCulture),
+                        ["Analytics.TileY"] = parameters.Y.ToString(CultureInfo.InvariantCulture),
+                    }));
             }
 
-            string spectrum = Path.Combine(folder, $"Spectrum_X{parameters.X}-Y{parameters.Y}.txt");
-            File.WriteAllLines(spectrum, counts.Select(c => string.Format(CultureInfo.InvariantCulture, "{0}\t{1:0}", c.Key, c.Value)));
-
-            AcquisitionCount++;
-            return images.Select(i => (IImageResult)new Maps.Plugins.Data.ImageResult(i.Channel.Id, i.Path, new[] { i.Path, spectrum },
-                new Dictionary<string, string>
-                {
-                    ["Analytics.Channel"] = i.Channel.ChannelMetadata.Name,
-                    ["Analytics.TileX"] = parameters.X.ToString(CultureInfo.InvariantCulture),
-                    ["Analytics.TileY"] = parameters.Y.ToString(CultureInfo.InvariantCulture),
-                })).ToList();
+            return results;
         }
 
         public void Stop() => stopRequested = true;
 
-        /// <summary>
-        /// Writes the channel's map: a pattern over the whole grid (so neighbouring tiles continue
-        /// each other), different per channel. Returns the sum of its counts.
-        /// </summary>
-        private static double WriteChannelImage(string path, IAnalyticsChannel channel, int channelIndex, AcquisitionParameters p, int width, int height)
+        private static void WriteTag(string path, string tag)
         {
-            var image = new RawImage(width, height, RawImage.Encoding.Integer, 16, RawImage.Access.ReadWrite);
-            var pixels = image.GetWriteAccess<ushort>();
-            double sum = 0;
-            double phase = 0.7 * channelIndex;
-            for (int row = 0; row < height; row++)
-            {
-                for (int column = 0; column < width; column++)
-                {
-                    double gx = p.X * width + column, gy = p.Y * height + row;
-                    double value = 0.5 + 0.25 * Math.Sin(gx / 23.0 + phase) + 0.25 * Math.Cos(gy / 31.0 - phase);
-                    ushort v = (ushort)Math.Round(value * (channelIndex == 0 ? 60000 : 4000));
-                    pixels[row, column] = v;
-                    sum += v;
-                }
-            }
-
-            using (var writer = new TiffFileWriter(path))
-            {
-                writer.Write(image);
-                writer.Close();
-            }
-            image.Dispose();
-
-            string tag = string.Format(CultureInfo.InvariantCulture, "{0}channel={1};id={2};x={3};y={4}",
-                AnalyticsProvider.TagPrefix, channel.ChannelMetadata.Name, channel.Id, p.X, p.Y);
             using (new TiffFileReader(path)) { }
             using (Tiff tiff = Tiff.Open(path, "r+"))
             {
                 tiff.SetField(TiffTag.IMAGEDESCRIPTION, tag);
                 tiff.RewriteDirectory();
             }
-            return sum;
         }
     }
 }

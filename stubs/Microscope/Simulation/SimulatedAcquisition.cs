@@ -449,9 +449,43 @@ namespace Rendario.Applications.Common.Omp.Simulation
 
         public Dictionary<string, RawImageResult> Scan(IList<SimStemDetector> detectors, IRasterScanParams p)
         {
+            double[] mass = ScanMassThickness(p, out var snap, out int w, out int h, out double electrons);
+            double noise = electrons > 0 ? 1 / Math.Sqrt(electrons) : 0;
+
+            var result = new Dictionary<string, RawImageResult>();
+            var random = new Random(Seed(snap));
+            foreach (var detector in detectors)
+            {
+                if (detector.InsertionState != DetectorInsertionState.Enabled)
+                    throw new AcquisitionException($"Detector {detector.Name} is not inserted.");
+                IReadOnlyCollection<string> segments = null;
+                p.ScanParameters?.TryGetValue(detector.Name, out segments);
+                if (detector is SimMultiSegmentStemDetector multi && segments != null && segments.Count > 0)
+                {
+                    foreach (var segmentName in segments)
+                    {
+                        var segment = multi.Segments.Cast<SimSegment>().FirstOrDefault(x => x.Name == segmentName)
+                                      ?? throw new AcquisitionException($"Detector {detector.Name} has no segment '{segmentName}'.");
+                        var signal = SegmentSignal(mass, w, h, segment);
+                        result[detector.Name + "." + segment.Name] = Detect(detector, signal, snap.BeamOn, noise, random, w, h);
+                    }
+                }
+                else
+                {
+                    var signal = DetectorSignal(mass, detector.Kind);
+                    result[detector.Name] = Detect(detector, signal, snap.BeamOn, noise, random, w, h);
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>The specimen's mass thickness under a raster scan (w x h pixels) and the electrons per pixel.</summary>
+        private double[] ScanMassThickness(IRasterScanParams p, out Snapshot snap, out int w, out int h, out double electrons)
+        {
             int fullPixels = HelperClassesFullScan / Math.Max(1, p.Binning);
-            int w = fullPixels;
-            int h = fullPixels;
+            w = fullPixels;
+            h = fullPixels;
             switch (p.ImageSize)
             {
                 case RasterScanImageSize.Half:
@@ -464,7 +498,7 @@ namespace Rendario.Applications.Common.Omp.Simulation
                     break;
             }
 
-            var snap = TakeSnapshot(instrument.Settings.ColdFeg);
+            snap = TakeSnapshot(instrument.Settings.ColdFeg);
             var s = snap.State;
             double fov = s.FullScanFieldOfView;
             double pixel = fov / fullPixels;
@@ -499,35 +533,34 @@ namespace Rendario.Applications.Common.Omp.Simulation
 
             // Beam current (relative) and dose per pixel set the noise.
             double current = Math.Pow(2, (5.0 - s.SpotSizeIndex) / 2.0) * snap.Emission;
-            double electrons = snap.BeamOn ? 2e8 * current * p.DwellTime : 0;
-            double noise = electrons > 0 ? 1 / Math.Sqrt(electrons) : 0;
+            electrons = snap.BeamOn ? 2e8 * current * p.DwellTime : 0;
+            return mass;
+        }
 
-            var result = new Dictionary<string, RawImageResult>();
+        /// <summary>
+        /// An EDS scan: the HAADF image and the X-ray maps of the carbon film (C K: the mass
+        /// thickness up to 1) and of the copper grid bars (Cu K: the mass thickness above 1), one
+        /// X-ray per 10 electrons and unit of mass thickness, with shot noise.
+        /// </summary>
+        public Dictionary<string, RawImage> ScanEds(SimStemDetector haadf, IRasterScanParams p)
+        {
+            double[] mass = ScanMassThickness(p, out var snap, out int w, out int h, out double electrons);
             var random = new Random(Seed(snap));
-            foreach (var detector in detectors)
+            var carbon = new double[mass.Length];
+            var copper = new double[mass.Length];
+            for (int i = 0; i < mass.Length; i++)
             {
-                if (detector.InsertionState != DetectorInsertionState.Enabled)
-                    throw new AcquisitionException($"Detector {detector.Name} is not inserted.");
-                IReadOnlyCollection<string> segments = null;
-                p.ScanParameters?.TryGetValue(detector.Name, out segments);
-                if (detector is SimMultiSegmentStemDetector multi && segments != null && segments.Count > 0)
-                {
-                    foreach (var segmentName in segments)
-                    {
-                        var segment = multi.Segments.Cast<SimSegment>().FirstOrDefault(x => x.Name == segmentName)
-                                      ?? throw new AcquisitionException($"Detector {detector.Name} has no segment '{segmentName}'.");
-                        var signal = SegmentSignal(mass, w, h, segment);
-                        result[detector.Name + "." + segment.Name] = Detect(detector, signal, snap.BeamOn, noise, random, w, h);
-                    }
-                }
-                else
-                {
-                    var signal = DetectorSignal(mass, detector.Kind);
-                    result[detector.Name] = Detect(detector, signal, snap.BeamOn, noise, random, w, h);
-                }
+                double c = electrons / 10 * Math.Min(mass[i], 1), cu = electrons / 10 * Math.Max(mass[i] - 1, 0);
+                carbon[i] = c + Gaussian(random) * Math.Sqrt(c);
+                copper[i] = cu + Gaussian(random) * Math.Sqrt(cu);
             }
 
-            return result;
+            return new Dictionary<string, RawImage>
+            {
+                ["HAADF"] = Detect(haadf, DetectorSignal(mass, haadf.Kind), snap.BeamOn, electrons > 0 ? 1 / Math.Sqrt(electrons) : 0, random, w, h).RawImage,
+                ["C K"] = ToImage(carbon, w, h),
+                ["Cu K"] = ToImage(copper, w, h),
+            };
         }
 
         private const int HelperClassesFullScan = Rendario.Applications.Common.Omp.Interface.HelperClasses.Conversions.FullScanPixels;
