@@ -74,7 +74,3 @@ namespace Rendario.Common.Metadata
         public DateTime AcquisitionDateTime { get; set; }
     }
 }
-
-// Namespaces of the metadata library that the plug-in imports without using a type from them.
-
-

@@ -1,4 +1,4 @@
-// Stand-in for the microscope's auto-function library (Rendario.Applications.AutoFunctions.*): auto focus by beam tilt, auto eucentric height by stage tilt and STEM linear auto focus, measured on the simulated instrument.
+// Stand-in for the microscope's auto-function library (Rendario.Applications.AutoFunctions.*): auto focus by beam tilt and auto eucentric height by stage tilt, which take the simulated instrument's focus and height error (rounded) instead of measuring an image shift, and STEM linear auto focus, which compares the sharpness of simulated scans.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -68,12 +68,12 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
     }
 
     /// <summary>
-    /// Auto focus by beam tilt (TEM). The beam is tilted by ±TiltAngle; an image pair then shows
-    /// a shift of 2·tilt·defocus, which is measured to a twentieth of a pixel (a fiftieth with the
-    /// three-image method). The correction is repeated until the measured defocus is within
+    /// Auto focus by beam tilt (TEM). The images of the tilted beam (±TiltAngle) are taken only to
+    /// check their contrast; the defocus is not measured from them: it is the simulator's focus
+    /// error, rounded to the shift (2·tilt·defocus) of a twentieth of a pixel (a fiftieth with the
+    /// three-image method). The correction is repeated until that defocus is within
     /// tolerance (1 % of the aim, at least 10 nm; lens hysteresis is taken out the same way), or
-    /// MaximumIterations is reached, which fails the task. It first iterates to IterateToDefocus (where the
-    /// measurement is reliable) and then steps by the known difference to DesiredDefocus.
+    /// MaximumIterations is reached, which fails the task. It first iterates to IterateToDefocus and then steps by the known difference to DesiredDefocus.
     /// FocusMethod Defocus moves the stage height; the others change the objective focus.
     /// </summary>
     public class AutoFocusBeamTiltTask : ControllableTaskBase
@@ -91,7 +91,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         /// <summary>Defocus (m) to end at.</summary>
         public double DesiredDefocus { get; set; }
 
-        /// <summary>Defocus (m) at which the measurement iterates (0: iterate at DesiredDefocus).</summary>
+        /// <summary>Defocus (m) at which the correction iterates (0: iterate at DesiredDefocus).</summary>
         public double IterateToDefocus { get; set; }
 
         public bool UseThreeImageMethod { get; set; }
@@ -106,7 +106,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         /// <summary>Filters of the shift measurement (kept; the simulated images need none).</summary>
         public MeasureShiftSettings MeasureShiftSettings { get; set; }
 
-        /// <summary>Defocus (m) measured last.</summary>
+        /// <summary>Defocus (m) taken last (the simulator's focus error, rounded).</summary>
         public double MeasuredDefocus { get; private set; }
 
         /// <summary>Iterations of the last run.</summary>
@@ -126,7 +126,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
                 double pixel = TaskSimulation.PixelSize(image);
                 double precision = UseThreeImageMethod ? 0.02 : 0.05;
                 double shiftPixels = 2 * TiltAngle * simulator.FocusError / pixel;
-                MeasuredDefocus = TaskSimulation.MeasurePixels(shiftPixels, precision) * pixel / (2 * TiltAngle);
+                MeasuredDefocus = TaskSimulation.RoundPixels(shiftPixels, precision) * pixel / (2 * TiltAngle);
                 double tolerance = Math.Max(Math.Max(10e-9, 0.01 * Math.Abs(target)), 2 * precision * pixel / (2 * TiltAngle));
                 double deviation = MeasuredDefocus - target;
                 if (Math.Abs(deviation) <= tolerance)
@@ -137,7 +137,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
             }
 
             if (!converged)
-                throw Fail($"Auto focus did not converge in {iterations} iterations (last measured defocus {MeasuredDefocus * 1e6:F3} µm, aim {target * 1e6:F3} µm).");
+                throw Fail($"Auto focus did not converge in {iterations} iterations (last defocus {MeasuredDefocus * 1e6:F3} µm, aim {target * 1e6:F3} µm).");
             if (target != DesiredDefocus)
                 ChangeDefocus(DesiredDefocus - target);
         }
@@ -175,9 +175,9 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
     }
 
     /// <summary>
-    /// Auto eucentric height by stage tilt. At a tilt of ±a the image of a specimen dz off the
-    /// eucentric height shifts by 2·dz·sin a; the shift is measured to a tenth of a pixel and Z
-    /// corrected by the resulting dz. The tilt starts at 2° and doubles up to FinalStageTiltAngle
+    /// Auto eucentric height by stage tilt. The images at a tilt of ±a are taken only to check their
+    /// contrast; the height error dz is not measured from them: it is the simulator's, rounded to
+    /// the shift (2·dz·sin a) of a tenth of a pixel, and Z is corrected by it. The tilt starts at 2° and doubles up to FinalStageTiltAngle
     /// whenever a correction was within MaximumZMoveDeviationFromExpectation; the task is done
     /// when such a small correction happens at the final angle. The tilt is restored at the end.
     /// </summary>
@@ -198,13 +198,13 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         /// <summary>Smallest image contrast (standard deviation over mean) the cross-correlation accepts.</summary>
         public double MinimumCrossCorrelationQuality { get; set; } = 0.01;
 
-        /// <summary>Largest tilt (rad) of the measurement.</summary>
+        /// <summary>Largest tilt (rad).</summary>
         public double FinalStageTiltAngle { get; set; } = 15.0 * Math.PI / 180.0;
 
         /// <summary>Z correction (m) small enough to count as converged.</summary>
         public double MaximumZMoveDeviationFromExpectation { get; set; } = 250e-9;
 
-        /// <summary>Height error (m) measured last.</summary>
+        /// <summary>Height error (m) taken last (the simulator's, rounded).</summary>
         public double MeasuredHeightError { get; private set; }
 
         /// <summary>Total Z move (m) of the last run.</summary>
@@ -233,7 +233,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
 
                     double pixel = TaskSimulation.PixelSize(minus);
                     double shiftPixels = 2 * simulator.EucentricHeightError * Math.Sin(angle) / pixel;
-                    MeasuredHeightError = TaskSimulation.MeasurePixels(shiftPixels, 0.1) * pixel / (2 * Math.Sin(angle));
+                    MeasuredHeightError = TaskSimulation.RoundPixels(shiftPixels, 0.1) * pixel / (2 * Math.Sin(angle));
 
                     var position = TaskSimulation.StagePosition();
                     position.Z -= MeasuredHeightError;

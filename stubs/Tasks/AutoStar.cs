@@ -1,4 +1,4 @@
-// Stand-in for the optics automation library (Asc.AutoStar, OptiSTEM): tuning the first-order aberrations of the STEM probe on the simulated instrument.
+// Stand-in for the optics automation library (Asc.AutoStar, OptiSTEM): tuning the first-order aberrations of the STEM probe, which it reads from the simulated instrument (rounded) rather than measures.
 using System;
 using System.Linq;
 using Rendario.Applications.AutoFunctions.BusinessLogic.Tasks.Alignment.ConditionerLensAberrations.PlumaArrangement;
@@ -124,8 +124,9 @@ namespace Asc.AutoStar.TuneFirstOrderAberrations
     }
 
     /// <summary>
-    /// Measures C1 (the probe's focus error) to 2 nm and A1 (the condenser stigmator's offset from
-    /// its stigmatic setting, scaled to metres) and corrects both: C1 with the objective focus (the
+    /// Takes C1 from the simulator (its focus error, rounded to 2 nm; not measured from images) and
+    /// A1 (the condenser stigmator's offset from its stigmatic setting, scaled to metres) and
+    /// corrects both: C1 with the objective focus (the
     /// intensity focus in STEM LM), A1 with the condenser stigmator. A scan before and after checks
     /// that the beam reaches the specimen. Quality: Good below 5 nm left, Improved when smaller
     /// than before, otherwise Bad.
@@ -186,11 +187,11 @@ namespace Asc.AutoStar.TuneFirstOrderAberrations
                 if (!IsSupported())
                     throw new InvalidOperationException("OptiSTEM needs the instrument in STEM mode.");
                 var simulator = Instrument as SimulatedInstrument
-                                ?? throw new InvalidOperationException("OptiSTEM needs the simulated instrument to measure on.");
+                                ?? throw new InvalidOperationException("OptiSTEM needs the simulated instrument to read the aberrations from.");
                 CheckBeam("before tuning");
                 CheckStop();
-                var before = Measure(simulator);
-                Message($"Measured {before}.");
+                var before = Read(simulator);
+                Message($"Read {before}.");
                 CheckStop();
 
                 var illumination = Instrument.Column.Optics.Illumination;
@@ -204,7 +205,7 @@ namespace Asc.AutoStar.TuneFirstOrderAberrations
                 CheckStop();
 
                 CheckBeam("after tuning");
-                var after = Measure(simulator);
+                var after = Read(simulator);
                 var quality = after.Magnitude < GoodResidual ? ResultQuality.Good
                     : after.Magnitude < before.Magnitude ? ResultQuality.Improved
                     : ResultQuality.Bad;
@@ -230,7 +231,8 @@ namespace Asc.AutoStar.TuneFirstOrderAberrations
         private bool UsesIntensityFocus =>
             Instrument.Column.Mode.ObjectiveLensMode == ObjectiveLensMode.tsm_ObjectiveLensMode_lowmag;
 
-        private static FirstOrderAberrations Measure(SimulatedInstrument simulator)
+        /// <summary>The simulator's focus error (rounded to C1Precision) and condenser stigmator as aberrations.</summary>
+        private static FirstOrderAberrations Read(SimulatedInstrument simulator)
         {
             double c1 = Math.Round(simulator.FocusError / C1Precision) * C1Precision;
             var stigmator = simulator.Column.Optics.Illumination.CondenserStigmator;

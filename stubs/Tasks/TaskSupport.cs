@@ -218,8 +218,8 @@ namespace Rendario.Applications.Common.Tasks
             throw new TaskFailedException("The pixel size of the image is unknown.");
         }
 
-        /// <summary>Rounds a shift (pixels) to the precision a cross-correlation reaches.</summary>
-        public static double MeasurePixels(double shiftInPixels, double precisionInPixels) =>
+        /// <summary>Rounds a shift (pixels) to the precision a cross-correlation would reach.</summary>
+        public static double RoundPixels(double shiftInPixels, double precisionInPixels) =>
             Math.Round(shiftInPixels / precisionInPixels) * precisionInPixels;
 
         /// <summary>Moves the stage axes given (absolute) and waits for the move; move errors fail the task.</summary>
