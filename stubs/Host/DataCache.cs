@@ -21,9 +21,6 @@ namespace Maps.Plugins.Services.Layers.DataCache
         private readonly Dictionary<Guid, T> entries = new Dictionary<Guid, T>();
         private readonly object sync = new object();
 
-        /// <summary>Raised after an entry was created, set or removed, with the layer's guid.</summary>
-        public event EventHandler<Guid> Changed;
-
         public T GetParameters(ILayer layer)
         {
             if (layer == null)
@@ -58,69 +55,9 @@ namespace Maps.Plugins.Services.Layers.DataCache
 
             if (created)
             {
-                Changed?.Invoke(this, layer.Guid);
             }
 
             return value;
-        }
-
-        /// <summary>Stores the layer's data (null removes it).</summary>
-        public void SetParameters(ILayer layer, T value)
-        {
-            if (layer == null)
-            {
-                throw new ArgumentNullException(nameof(layer));
-            }
-
-            lock (sync)
-            {
-                if (value == null)
-                {
-                    entries.Remove(layer.Guid);
-                }
-                else
-                {
-                    entries[layer.Guid] = value;
-                }
-            }
-
-            Changed?.Invoke(this, layer.Guid);
-        }
-
-        /// <summary>Forgets the layer's data; false when it had none.</summary>
-        public bool Remove(ILayer layer)
-        {
-            bool removed;
-            lock (sync)
-            {
-                removed = layer != null && entries.Remove(layer.Guid);
-            }
-
-            if (removed)
-            {
-                Changed?.Invoke(this, layer.Guid);
-            }
-
-            return removed;
-        }
-
-        public int Count
-        {
-            get
-            {
-                lock (sync)
-                {
-                    return entries.Count;
-                }
-            }
-        }
-
-        public void Clear()
-        {
-            lock (sync)
-            {
-                entries.Clear();
-            }
         }
     }
 }

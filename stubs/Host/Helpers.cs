@@ -49,15 +49,11 @@ namespace Maps.Plugins.Data.Helpers.Result
     /// <summary>A value, or failure with an error message.</summary>
     public class Result<T> : Result
     {
-        private readonly T value;
 
         protected internal Result(T value, bool isSuccess, string error)
             : base(isSuccess, error)
         {
-            this.value = value;
         }
-
-        public T Value => IsSuccess ? value : throw new InvalidOperationException("A failed result has no value: " + Error);
     }
 }
 
@@ -96,8 +92,6 @@ namespace Maps.Plugins.Data.Helpers.Tile
 
             return Result.Result.Ok(new TileOverlap(overlap));
         }
-
-        public static implicit operator double(TileOverlap overlap) => overlap.Value;
 
         public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }

@@ -50,8 +50,6 @@ namespace Maps.Common.PerseusBase
         bool UsesMicroscope { get; }
 
         string ErrorMessage { get; set; }
-
-        string WarningMessage { get; }
     }
 
     /// <summary>A job event.</summary>
@@ -85,27 +83,12 @@ namespace Maps.Common.PerseusBase
 
         IJob CurrentJob { get; }
 
-        IEnumerable<IJob> QueuedJobs { get; }
-
-        event EventHandler StateChanged;
-
         event EventHandler<JobEventArgs> JobCompleted;
 
         /// <summary>The first queued (or current) job of type T that matches.</summary>
         T FindJob<T>(Func<T, bool> predicate) where T : class, IJob;
 
         void QueueJob(IJob job);
-
-        bool RemoveJob(IJob job);
-
-        /// <summary>Registers an engine that runs the jobs it can serve.</summary>
-        void RegisterEngine(IJobEngine engine);
-
-        /// <summary>Runs the queued jobs, one after the other.</summary>
-        void Start();
-
-        /// <summary>Stops the current job and the queue.</summary>
-        void Stop();
     }
 
     /// <summary>The director of acquisition jobs (they use the microscope).</summary>
@@ -126,12 +109,6 @@ namespace Maps.Common.PerseusBase
     /// <summary>What the host's job manager asks of a plug-in's job manager.</summary>
     public interface IJobManager
     {
-        Guid PluginGuid { get; }
-
-        bool CanServe(IJob job);
-
-        /// <summary>Gives a job loaded with a project its services back; null when it cannot run.</summary>
-        IJob InitializeJob(IJob job);
     }
 
     /// <summary>
@@ -143,18 +120,13 @@ namespace Maps.Common.PerseusBase
         protected JobManagerBase(Guid pluginGuid, IConfigurationProvider configurationProvider)
         {
             PluginGuid = pluginGuid;
-            ConfigurationProvider = configurationProvider;
         }
 
         public Guid PluginGuid { get; }
 
-        protected IConfigurationProvider ConfigurationProvider { get; }
-
         public abstract bool CanServe(IJob job);
 
         public abstract T InitializeJob(T job);
-
-        IJob IJobManager.InitializeJob(IJob job) => job is T typed && CanServe(job) ? InitializeJob(typed) : null;
 
         /// <summary>The file the jobs of this plug-in are kept in, inside a project folder.</summary>
         public string GetJobsFileName(string folder) => Path.Combine(folder, "Jobs_" + PluginGuid.ToString("N") + ".xml");
@@ -212,9 +184,6 @@ namespace Maps.Plugins.Interfaces
     /// <summary>A job that acquires data with the microscope.</summary>
     public interface IAcquisitionJob : IJob
     {
-        bool IsScheduled { get; set; }
-
-        event EventHandler DataSpaceNeededChanged;
 
         Task<DataSize> EstimateDataSpaceNeededAsync(CancellationToken cancellationToken);
     }
@@ -350,11 +319,6 @@ namespace Maps.Plugins.Data.Job
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public event EventHandler DataSpaceNeededChanged;
-
-        /// <summary>Raised when JobState changes, with the old and the new state.</summary>
-        public event EventHandler<JobStateChangedEventArgs> JobStateChanged;
-
         public Guid Guid
         {
             get => guid;
@@ -381,7 +345,6 @@ namespace Maps.Plugins.Data.Job
                 var old = jobState;
                 if (SetField(ref jobState, value))
                 {
-                    JobStateChanged?.Invoke(this, new JobStateChangedEventArgs(old, value));
                 }
             }
         }
@@ -430,7 +393,6 @@ namespace Maps.Plugins.Data.Job
 
         protected void OnDataSpaceNeededChanged()
         {
-            DataSpaceNeededChanged?.Invoke(this, EventArgs.Empty);
         }
 
         protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
@@ -458,13 +420,7 @@ namespace Maps.Plugins.Data.Job
     {
         public JobStateChangedEventArgs(JobState oldState, JobState newState)
         {
-            OldState = oldState;
-            NewState = newState;
         }
-
-        public JobState OldState { get; }
-
-        public JobState NewState { get; }
     }
 }
 
@@ -482,8 +438,6 @@ namespace Rendario.Applications.Perseus.Project
         private string warningMessage;
 
         public event PropertyChangedEventHandler PropertyChanged;
-
-        public Guid PluginGuid { get; set; }
 
         public JobState JobState
         {
@@ -536,27 +490,15 @@ namespace Maps.Plugins.Services.Job
     public abstract class BaseTileLayerJobCreator
     {
         protected readonly IAcquisitionJobDirector jobDirector;
-        protected readonly ILayersManagerService layersManagerService;
 
         protected BaseTileLayerJobCreator(IAcquisitionJobDirector jobDirector, ILayersManagerService layersManagerService)
         {
             this.jobDirector = jobDirector;
-            this.layersManagerService = layersManagerService;
         }
 
         /// <summary>The plug-in whose tile layers this creator serves.</summary>
         public Guid PluginGuid { get; protected set; }
 
-        public virtual bool CanCreateJobFor(ITileLayer tileLayer) => tileLayer != null && tileLayer.PluginGuid == PluginGuid;
-
         public abstract IAcquisitionJob CreateJobForTileLayer(ITileLayer tileLayer);
-
-        /// <summary>Creates the job for the layer with that guid; null when there is no such tile layer of this plug-in.</summary>
-        public IAcquisitionJob CreateJobForTileLayer(Guid tileLayerGuid)
-        {
-            return layersManagerService.FindLayer(tileLayerGuid) is ITileLayer tileLayer && CanCreateJobFor(tileLayer)
-                ? CreateJobForTileLayer(tileLayer)
-                : null;
-        }
     }
 }

@@ -22,22 +22,13 @@ namespace System.Windows.Media
 
         public override int GetHashCode() => (name ?? string.Empty).GetHashCode() ^ BitsPerPixel;
 
-        public static bool operator ==(PixelFormat left, PixelFormat right) => left.Equals(right);
-
-        public static bool operator !=(PixelFormat left, PixelFormat right) => !left.Equals(right);
-
         public override string ToString() => name ?? "Default";
     }
 
     /// <summary>The pixel formats the plug-in uses.</summary>
     public static class PixelFormats
     {
-        public static PixelFormat Default => new PixelFormat("Default", 0);
-
-        public static PixelFormat Gray8 => new PixelFormat("Gray8", 8);
 
         public static PixelFormat Gray16 => new PixelFormat("Gray16", 16);
-
-        public static PixelFormat Gray32Float => new PixelFormat("Gray32Float", 32);
     }
 }

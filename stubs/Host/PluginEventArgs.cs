@@ -55,15 +55,9 @@ namespace Maps.Plugins.Interfaces
         public TileLayerResizedEventArgs(ITileLayer tileLayer, uint oldRows, uint oldColumns)
         {
             TileLayer = tileLayer;
-            OldRows = oldRows;
-            OldColumns = oldColumns;
         }
 
         public ITileLayer TileLayer { get; }
-
-        public uint OldRows { get; }
-
-        public uint OldColumns { get; }
     }
 
     /// <summary>A tile layer's outline colour changed.</summary>
@@ -105,18 +99,8 @@ namespace Maps.Plugins.Interfaces
     /// <summary>A status message of the microscope shown by the host.</summary>
     public class MicroscopeMessage
     {
-        public MicroscopeMessage(string text, bool isError = false)
-        {
-            Text = text;
-            IsError = isError;
-            Time = DateTime.Now;
-        }
 
         public string Text { get; }
-
-        public bool IsError { get; }
-
-        public DateTime Time { get; }
 
         public override string ToString() => Text;
     }

@@ -73,10 +73,6 @@ namespace Maps.Plugins.Interfaces
         ITile this[int column, int row] { get; }
 
         ITile this[uint column, uint row] { get; }
-
-        int Columns { get; }
-
-        int Rows { get; }
     }
 
     /// <summary>One image channel of a tile layer.</summary>
@@ -94,10 +90,6 @@ namespace Maps.Plugins.Interfaces
         bool IsAdditive { get; set; }
 
         bool ZeroIsTransparent { get; set; }
-
-        ushort MinPixelIntensity { get; }
-
-        ushort MaxPixelIntensity { get; }
 
         ushort UserMinPixelIntensity { get; set; }
 

@@ -154,9 +154,6 @@ namespace Maps.Plugins.Data
             StateChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        /// <summary>All recorded images: (channel, plane, time) and file name.</summary>
-        public IEnumerable<KeyValuePair<(int channel, int plane, int time), string>> ImageFilenames => imageFilenames;
-
         /// <summary>Forgets the images of the tile (it counts as not acquired again).</summary>
         public void ClearImages()
         {
@@ -219,10 +216,6 @@ namespace Maps.Plugins.Data
 
             public ITile this[uint column, uint row] => grid[checked((int)column), checked((int)row)];
 
-            public int Columns => grid.Columns;
-
-            public int Rows => grid.Rows;
-
             public IEnumerator<ITile> GetEnumerator() => grid.GetEnumerator();
 
             IEnumerator IEnumerable.GetEnumerator() => grid.GetEnumerator();
@@ -242,8 +235,6 @@ namespace Maps.Plugins.Data
             }
 
             Guid = Guid.NewGuid();
-            MinPixelIntensity = minPixelIntensity;
-            MaxPixelIntensity = maxPixelIntensity;
             UserMinPixelIntensity = minPixelIntensity;
             UserMaxPixelIntensity = maxPixelIntensity;
             DisplayName = displayName ?? string.Empty;
@@ -261,10 +252,6 @@ namespace Maps.Plugins.Data
         public bool IsAdditive { get; set; }
 
         public bool ZeroIsTransparent { get; set; }
-
-        public ushort MinPixelIntensity { get; }
-
-        public ushort MaxPixelIntensity { get; }
 
         public ushort UserMinPixelIntensity { get; set; }
 
@@ -329,9 +316,6 @@ namespace Maps.Plugins.Data
 
         /// <summary>Raised after Rows or Columns changed and the grid was rebuilt.</summary>
         public event EventHandler<TileLayerResizedEventArgs> Resized;
-
-        /// <summary>Raised by UpdateQueuedState, and when a tile's state changes while tile updates are not suspended.</summary>
-        public event EventHandler TilesChanged;
 
         public Guid PluginGuid
         {
@@ -545,9 +529,6 @@ namespace Maps.Plugins.Data
             set => SetField(ref suspendTileUpdates, value);
         }
 
-        /// <summary>How often the tiles' state was published (UpdateQueuedState or unsuspended tile changes).</summary>
-        public int TileUpdateCount { get; private set; }
-
         public void UpdateQueuedState()
         {
             PublishTileChanges();
@@ -636,8 +617,6 @@ namespace Maps.Plugins.Data
 
         private void PublishTileChanges()
         {
-            TileUpdateCount++;
-            TilesChanged?.Invoke(this, EventArgs.Empty);
         }
 
         protected void OnDataSizeParameterChanged(string propertyName)

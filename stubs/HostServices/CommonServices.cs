@@ -23,21 +23,6 @@ namespace Maps.Common.Services
             }
         }
 
-        /// <summary>Registers one instance for several service types.</summary>
-        public static void Register(object service, params Type[] serviceTypes)
-        {
-            if (service == null) throw new ArgumentNullException(nameof(service));
-            lock (Sync)
-            {
-                foreach (var type in serviceTypes)
-                {
-                    if (!type.IsInstanceOfType(service))
-                        throw new ArgumentException($"{service.GetType().FullName} is not a {type.FullName}.", nameof(serviceTypes));
-                    Services[type] = service;
-                }
-            }
-        }
-
         /// <summary>
         /// The service registered for T, or null (default) when none is: optional services such as
         /// usage tracking are asked for with a null check.
@@ -48,28 +33,6 @@ namespace Maps.Common.Services
             {
                 return Services.TryGetValue(typeof(T), out var service) ? (T)service : default;
             }
-        }
-
-        /// <summary>The service registered for T; throws when none is.</summary>
-        public static T GetRequiredService<T>()
-        {
-            lock (Sync)
-            {
-                if (Services.TryGetValue(typeof(T), out var service))
-                    return (T)service;
-            }
-            throw new InvalidOperationException($"No service of type {typeof(T).FullName} is registered in MapsServices.");
-        }
-
-        public static bool IsRegistered<T>()
-        {
-            lock (Sync) return Services.ContainsKey(typeof(T));
-        }
-
-        /// <summary>Removes every registration (used between tests).</summary>
-        public static void Clear()
-        {
-            lock (Sync) Services.Clear();
         }
     }
 }
@@ -117,8 +80,6 @@ namespace Rendario.Applications.Common.Services.PerformanceLoggingService
     /// <summary>One timed entry: it ends when disposed.</summary>
     public interface IPerformanceLog : IDisposable
     {
-        string Tag { get; }
-        TimeSpan Elapsed { get; }
     }
 
     public interface IPerformanceLoggingService
@@ -129,15 +90,6 @@ namespace Rendario.Applications.Common.Services.PerformanceLoggingService
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.HealthMonitoring
 {
-    /// <summary>Quality of an auto function's result as health monitoring records it.</summary>
-    public enum AutoFunctionQuality
-    {
-        Unable,
-        Bad,
-        Improved,
-        Good,
-        Unknown,
-    }
 
     public interface IHealthMonitoringAutoFunctionsReporter
     {

@@ -36,22 +36,17 @@ namespace Stubs.HostServices
         public ButtonPreset Buttons { get; }
         public DialogIcon Icon { get; }
         public Result Result { get; set; }
-        public bool IsOpen { get; private set; }
 
         /// <summary>The answer Show gives; null means the preset's first button.</summary>
         public Result? Answer { get; set; }
 
         public void Show()
         {
-            IsOpen = true;
             var results = MessageDialogWithDefaultTimerViewModel.PresetResults(Buttons);
             Console.Out.WriteLine($"[dialog {Icon}] {Title}: {Content.Message} [{string.Join(" | ", results)}]");
             Result = Answer ?? results[0];
             Console.Out.WriteLine($"[dialog] answering '{Result}'");
-            IsOpen = false;
         }
-
-        public void Close() => IsOpen = false;
     }
 
     public sealed class ProgressContentViewModel : IProgressContentViewModel
@@ -103,9 +98,6 @@ namespace Stubs.HostServices
     public sealed class DialogFactoryService : IDialogFactoryService
     {
         private readonly List<object> created = new List<object>();
-
-        /// <summary>Every dialog made so far.</summary>
-        public IReadOnlyList<object> CreatedDialogs { get { lock (created) return created.ToList(); } }
 
         /// <summary>Answers for the next message boxes made, in order (the user's clicks); when empty, they answer their default button.</summary>
         public Queue<Result> Answers { get; } = new Queue<Result>();

@@ -18,10 +18,7 @@ namespace Maps.Plugins.ViewModels
         {
             this.execute = execute ?? throw new ArgumentNullException(nameof(execute));
             this.canExecute = canExecute;
-            Name = name;
         }
-
-        public string Name { get; }
 
         public event EventHandler CanExecuteChanged;
 
@@ -32,8 +29,6 @@ namespace Maps.Plugins.ViewModels
             if (CanExecute(parameter))
                 execute(parameter);
         }
-
-        public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 }
 
@@ -76,7 +71,6 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog
         public int DefaultTimeoutSeconds { get; }
         public bool IsNotAgainChecked { get; set; }
         public Result Result { get; set; }
-        public bool IsOpen { get; private set; }
 
         public void AddCustomButton(string text, ICommand command, bool preventClose = false, bool isCancel = false,
             bool isDefault = false, string tooltip = null, string automationId = null)
@@ -90,7 +84,6 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog
 
         public Result ShowDialog()
         {
-            IsOpen = true;
             Result = Result.None;
             var buttonNames = PresetResults(Buttons).Select(r => r.ToString()).Concat(customButtons.Select(b => b.Text));
             Console.Out.WriteLine($"[dialog {Icon}] {Title}: {Message} [{string.Join(" | ", buttonNames)}] (timer {DefaultTimeoutSeconds} s)");
@@ -101,20 +94,17 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog
                 Console.Out.WriteLine($"[dialog] timer elapsed, answering '{defaultButton.Text}'");
                 if (defaultButton.Command != null && defaultButton.Command.CanExecute(null))
                     defaultButton.Command.Execute(null);
-                if (!defaultButton.PreventClose)
-                    IsOpen = false;
             }
             else
             {
                 Result = PresetResults(Buttons)[0];
                 Console.Out.WriteLine($"[dialog] timer elapsed, answering '{Result}'");
-                IsOpen = false;
             }
 
             return Result;
         }
 
-        public void Close() => IsOpen = false;
+        public void Close() { }
 
         /// <summary>The answers a preset offers, default first.</summary>
         internal static Result[] PresetResults(ButtonPreset preset)

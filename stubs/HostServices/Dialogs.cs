@@ -12,10 +12,8 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs
     public interface IDialogViewModel
     {
         string Title { get; }
-        bool IsOpen { get; }
         /// <summary>Shows the dialog and waits for its answer (the stand-in answers at once).</summary>
         void Show();
-        void Close();
     }
 }
 
@@ -55,8 +53,6 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageD
     public interface IMessageDialogViewModel : IDialogViewModel
     {
         IMessageContentViewModel Content { get; }
-        ButtonPreset Buttons { get; }
-        DialogIcon Icon { get; }
         Result Result { get; set; }
     }
 }
@@ -74,7 +70,6 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.Progress
     public interface IProgressContentViewModel
     {
         string Caption { get; set; }
-        string Message { get; set; }
     }
 }
 
@@ -85,7 +80,6 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.Progress
     {
         TContent Content { get; }
         bool IsCancelVisible { get; set; }
-        bool IsOpen { get; }
         void ShowDialog();
         void Close();
     }

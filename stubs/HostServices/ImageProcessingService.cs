@@ -16,7 +16,6 @@ namespace Stubs.HostServices
     /// </summary>
     public sealed class ImageProcessingService : IImageProcessingService
     {
-        public int RotationCount { get; private set; }
 
         public void RotateImage(string imageFilePath, Angle angle)
         {
@@ -35,7 +34,6 @@ namespace Stubs.HostServices
                 writer.Write(rotated);
                 writer.Close();
             }
-            RotationCount++;
         }
     }
 }

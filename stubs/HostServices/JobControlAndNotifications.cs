@@ -37,9 +37,7 @@ namespace Maps.Plugins.Interfaces.Services.NotificationsService
     /// <summary>A stream of notifications about one activity (usually one job).</summary>
     public interface INotificationPipeline
     {
-        Guid Id { get; }
         string Name { get; }
-        bool IsOpen { get; }
     }
 
     /// <summary>The host's notification panel.</summary>

@@ -56,7 +56,6 @@ namespace Stubs.HostServices
                     if (state == value) return;
                     state = value;
                 }
-                StateChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -64,12 +63,8 @@ namespace Stubs.HostServices
 
         public IEnumerable<IJob> QueuedJobs { get { lock (sync) return queue.ToList(); } }
 
-        public IReadOnlyList<IJobEngine> Engines { get { lock (sync) return engines.ToList(); } }
-
         /// <summary>What the director did, one line per event.</summary>
         public IReadOnlyList<string> Log { get { lock (sync) return log.ToList(); } }
-
-        public event EventHandler StateChanged;
 
         public event EventHandler<JobEventArgs> JobCompleted;
 
@@ -96,17 +91,6 @@ namespace Stubs.HostServices
             Write($"queued {Describe(job)}");
         }
 
-        public bool RemoveJob(IJob job)
-        {
-            lock (sync)
-            {
-                if (ReferenceEquals(job, currentJob)) return false;
-                if (!queue.Remove(job)) return false;
-            }
-            Write($"removed {Describe(job)}");
-            return true;
-        }
-
         public void RegisterEngine(IJobEngine engine)
         {
             if (engine == null) throw new ArgumentNullException(nameof(engine));
@@ -114,11 +98,6 @@ namespace Stubs.HostServices
             {
                 if (!engines.Contains(engine)) engines.Add(engine);
             }
-        }
-
-        public bool UnregisterEngine(IJobEngine engine)
-        {
-            lock (sync) return engines.Remove(engine);
         }
 
         public void Stop()
@@ -144,7 +123,6 @@ namespace Stubs.HostServices
                     throw new InvalidOperationException($"The {Name} director is already running.");
                 state = JobState.Running;
             }
-            StateChanged?.Invoke(this, EventArgs.Empty);
             stopRequested = false;
 
             var passedOver = new HashSet<IJob>();

@@ -27,7 +27,6 @@ namespace Stubs.HostServices
         private ILayer currentLayer;
 
         public event EventHandler<LayerEventArgs> LayerAdded;
-        public event EventHandler<LayerEventArgs> LayerRemoved;
         public event EventHandler CurrentLayerChanged;
         public event EventHandler<TileLayerEventArgs> TileLayerReset;
         public event EventHandler<TileLayerResizedEventArgs> TileLayerResized;
@@ -73,7 +72,6 @@ namespace Stubs.HostServices
             }
             if (layer is TileLayer tileLayer)
                 tileLayer.Resized -= TileLayer_Resized;
-            LayerRemoved?.Invoke(this, new LayerEventArgs(layer));
             if (ReferenceEquals(CurrentLayer, layer)) CurrentLayer = null;
             return true;
         }

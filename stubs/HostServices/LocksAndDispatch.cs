@@ -16,12 +16,6 @@ namespace Stubs.HostServices
         private object owner;
         private int count;
 
-        /// <summary>The key that holds the lock now, null when free.</summary>
-        public object Owner { get { lock (sync) return owner; } }
-
-        /// <summary>How many times the owner holds the lock.</summary>
-        public int LockCount { get { lock (sync) return count; } }
-
         public IDisposable Lock(object key)
         {
             if (key == null) throw new ArgumentNullException(nameof(key));
@@ -75,21 +69,12 @@ namespace Stubs.HostServices
             }
         }
 
-        /// <summary>True when someone holds the lock of the layer.</summary>
-        public bool IsLocked(Guid layerGuid)
-        {
-            lock (locks)
-                return locks.TryGetValue(layerGuid, out var layerLock) && layerLock.IsHeld;
-        }
-
         private sealed class LayerLock : ILayerLock
         {
             private readonly SemaphoreSlim semaphore = new SemaphoreSlim(1, 1);
             private readonly Guid layerGuid;
 
             public LayerLock(Guid layerGuid) => this.layerGuid = layerGuid;
-
-            public bool IsHeld => semaphore.CurrentCount == 0;
 
             public IDisposable WaitForLock(TimeSpan timeout)
             {
@@ -112,14 +97,11 @@ namespace Stubs.HostServices
     {
         private readonly object sync = new object();
 
-        public int InvokeCount { get; private set; }
-
         public void Invoke(Action action)
         {
             if (action == null) throw new ArgumentNullException(nameof(action));
             lock (sync)
             {
-                InvokeCount++;
                 action();
             }
         }

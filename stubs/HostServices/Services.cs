@@ -112,7 +112,6 @@ namespace Maps.Plugins.Interfaces.Services
     /// <summary>An open project.</summary>
     public interface IProject
     {
-        string Name { get; }
         string FileSystemLocation { get; }
     }
 

@@ -23,12 +23,9 @@ namespace Stubs.HostServices
     {
         public Project(string name, string fileSystemLocation)
         {
-            Name = name;
             FileSystemLocation = Path.GetFullPath(fileSystemLocation);
             Directory.CreateDirectory(FileSystemLocation);
         }
-
-        public string Name { get; }
         public string FileSystemLocation { get; }
     }
 
@@ -79,15 +76,11 @@ namespace Stubs.HostServices
         public event EventHandler<EventArgs<bool>> ViewerIsInitializedChanged;
 
         public string FovLabel { get; private set; }
-        public Color FovLabelTextColor { get; private set; }
-        public Color FovLabelOutlineColor { get; private set; }
         public FovState FovState { get; private set; }
 
         public void SetFovLabel(string label, Color textColor, Color outlineColor)
         {
             FovLabel = label;
-            FovLabelTextColor = textColor;
-            FovLabelOutlineColor = outlineColor;
         }
 
         public void SetFovState(FovState state) => FovState = state;
@@ -102,12 +95,6 @@ namespace Stubs.HostServices
         {
             lock (maxPixelIntensities) maxPixelIntensities[channelGuid] = maxPixelIntensity;
         }
-
-        public int? GetMaxPixelIntensity(Guid channelGuid)
-        {
-            lock (maxPixelIntensities)
-                return maxPixelIntensities.TryGetValue(channelGuid, out var max) ? max : (int?)null;
-        }
     }
 
     /// <summary>The notification panel: prints each notification to Console.Out and keeps it.</summary>
@@ -115,22 +102,18 @@ namespace Stubs.HostServices
     {
         private sealed class Pipeline : INotificationPipeline
         {
-            public Guid Id { get; } = Guid.NewGuid();
             public string Name { get; set; }
-            public bool IsOpen { get; set; }
         }
 
         public sealed class Notification
         {
             public Notification(string pipeline, string level, string message, bool isDetail)
             {
-                PipelineName = pipeline; Level = level; Message = message; IsDetail = isDetail;
-            }
+                PipelineName = pipeline; Level = level; Message = message;             }
 
             public string PipelineName { get; }
             public string Level { get; }
             public string Message { get; }
-            public bool IsDetail { get; }
             public override string ToString() => $"[{Level}] {PipelineName}: {Message}";
         }
 
@@ -143,15 +126,14 @@ namespace Stubs.HostServices
 
         public INotificationPipeline OpenPipeline(string name)
         {
-            var pipeline = new Pipeline { Name = name, IsOpen = true };
+            var pipeline = new Pipeline { Name = name };
             Add(pipeline, "open", "pipeline opened", false);
             return pipeline;
         }
 
         public void ClosePipeline(INotificationPipeline pipeline)
         {
-            if (pipeline is Pipeline p) p.IsOpen = false;
-            Add(pipeline, "close", "pipeline closed", false);
+            if (pipeline is Pipeline p)             Add(pipeline, "close", "pipeline closed", false);
         }
 
         public void NotifyInfo(INotificationPipeline pipeline, string message, bool isDetail = false) => Add(pipeline, "info", message, isDetail);
@@ -186,12 +168,6 @@ namespace Stubs.HostServices
         {
             lock (estimations) return estimations.TryGetValue(jobGuid, out var t) ? t : (TimeSpan?)null;
         }
-
-        /// <summary>The sum of all registered estimates.</summary>
-        public TimeSpan TotalEstimation
-        {
-            get { lock (estimations) return estimations.Values.Aggregate(TimeSpan.Zero, (a, b) => a + b); }
-        }
     }
 
     /// <summary>End-of-job options registered by plug-ins, with their callbacks.</summary>
@@ -201,11 +177,10 @@ namespace Stubs.HostServices
         {
             public Registration(string name, Guid pluginGuid, Func<bool?, bool> update)
             {
-                Name = name; PluginGuid = pluginGuid; Update = update;
+                Name = name; Update = update;
             }
 
             public string Name { get; }
-            public Guid PluginGuid { get; }
             public Func<bool?, bool> Update { get; }
         }
 
@@ -213,7 +188,6 @@ namespace Stubs.HostServices
         private readonly List<PostAcquisitionEventArgs> notifications = new List<PostAcquisitionEventArgs>();
 
         public IReadOnlyList<Registration> Registrations { get { lock (registrations) return registrations.ToList(); } }
-        public IReadOnlyList<PostAcquisitionEventArgs> ActivationChanges { get { lock (notifications) return notifications.ToList(); } }
 
         public void RegisterPostAcquisition(string name, Guid pluginGuid, Func<bool?, bool> update)
         {
@@ -225,9 +199,6 @@ namespace Stubs.HostServices
         {
             lock (notifications) notifications.Add(args);
         }
-
-        /// <summary>Reads an option (the first registration of that name).</summary>
-        public bool GetOption(string name) => Find(name).Update(null);
 
         /// <summary>Sets an option as the user would; returns the value the plug-in reports back.</summary>
         public bool SetOption(string name, bool value) => Find(name).Update(value);
@@ -247,31 +218,14 @@ namespace Stubs.HostServices
         {
             public Entry(string originator, JObject parameters, TimeSpan runtime)
             {
-                Originator = originator; Parameters = parameters; Runtime = runtime;
             }
-
-            public string Originator { get; }
-            public JObject Parameters { get; }
-            public TimeSpan Runtime { get; }
         }
 
         private readonly List<Entry> entries = new List<Entry>();
 
-        public IReadOnlyList<Entry> Entries { get { lock (entries) return entries.ToList(); } }
-
         public void LogJobRuntime(string originator, JObject jobParameters, TimeSpan runtime)
         {
             lock (entries) entries.Add(new Entry(originator, (JObject)jobParameters?.DeepClone(), runtime));
-        }
-
-        /// <summary>Mean run time of the jobs of one originator, null when none was logged.</summary>
-        public TimeSpan? MeanRuntime(string originator)
-        {
-            lock (entries)
-            {
-                var runs = entries.Where(e => e.Originator == originator).ToList();
-                return runs.Count == 0 ? (TimeSpan?)null : TimeSpan.FromTicks((long)runs.Average(e => e.Runtime.Ticks));
-            }
         }
     }
 
@@ -328,8 +282,6 @@ namespace Stubs.HostServices
 
         public IRevulyticsSdk revulyticsSDK => this;
 
-        public IReadOnlyList<string> Events { get { lock (events) return events.ToList(); } }
-
         public void TrackEvent(string category, string name, string extra)
         {
             lock (events) events.Add($"{category}/{name}/{extra}");
@@ -346,14 +298,7 @@ namespace Stubs.HostServices
 
             internal Entry(PerformanceLoggingService owner, string tag, Originator originator, string[] parameters)
             {
-                this.owner = owner; Tag = tag; Originator = originator; Parameters = parameters ?? new string[0];
-            }
-
-            public string Tag { get; }
-            public Originator Originator { get; }
-            public IReadOnlyList<string> Parameters { get; }
-            public TimeSpan Elapsed => stopwatch.Elapsed;
-            public bool IsEnded => !stopwatch.IsRunning;
+                this.owner = owner;             }
 
             public void Dispose()
             {
@@ -364,9 +309,6 @@ namespace Stubs.HostServices
         }
 
         private readonly List<Entry> entries = new List<Entry>();
-
-        /// <summary>The entries that have ended, in the order they ended.</summary>
-        public IReadOnlyList<Entry> Entries { get { lock (entries) return entries.ToList(); } }
 
         public IPerformanceLog Log(string tag, Originator originator, params string[] parameters) =>
             new Entry(this, tag, originator, parameters);

@@ -18,9 +18,6 @@ namespace Stubs.HostServices
 
         public event EventHandler TemplatesChanged;
 
-        /// <summary>Raised when the active template changes.</summary>
-        public event EventHandler ActiveTemplateChanged;
-
         public IEnumerable<ITileSetTemplate> Templates { get { lock (sync) return templates.ToList(); } }
 
         /// <summary>The template active in the host's tile-set panel: the first one added unless set.</summary>
@@ -36,15 +33,11 @@ namespace Stubs.HostServices
                         throw new InvalidOperationException("Only a template of the service can be active.");
                     activeTemplate = value;
                 }
-                ActiveTemplateChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
         /// <summary>A new template of the plug-in, not yet added.</summary>
         public ITileSetTemplate CreateTemplate(Guid pluginGuid) => new TileSetTemplate(pluginGuid, "New template");
-
-        /// <summary>A factory template of the plug-in (read-only for the user), not yet added.</summary>
-        public ITileSetTemplate CreateFactoryTemplate(Guid pluginGuid, string displayName) => new TileSetTemplate(pluginGuid, displayName, isFactory: true);
 
         public void AddTemplate(ITileSetTemplate template)
         {
@@ -72,16 +65,6 @@ namespace Stubs.HostServices
             if (wasActive) ActivateTemplate = Templates.FirstOrDefault();
             TemplatesChanged?.Invoke(this, EventArgs.Empty);
         }
-
-        public ITileSetTemplate FindTemplate(Guid guid)
-        {
-            lock (sync) return templates.FirstOrDefault(t => t.Guid == guid);
-        }
-
-        public IEnumerable<ITileSetTemplate> FindTemplates(string displayName)
-        {
-            lock (sync) return templates.Where(t => t.DisplayName == displayName).ToList();
-        }
     }
 
     /// <summary>
@@ -97,19 +80,14 @@ namespace Stubs.HostServices
         {
             internal StoredTile(Guid layer, int row, int column, int plane, int channel, int time, string file, IDictionary<string, string> metadata)
             {
-                LayerGuid = layer; Row = row; Column = column; PlaneIndex = plane; ChannelIndex = channel; TimeIndex = time;
-                FilePath = file;
-                Metadata = metadata == null ? new Dictionary<string, string>() : new Dictionary<string, string>(metadata);
+                LayerGuid = layer; Row = row; Column = column; ChannelIndex = channel;                 FilePath = file;
             }
 
             public Guid LayerGuid { get; }
             public int Row { get; }
             public int Column { get; }
-            public int PlaneIndex { get; }
             public int ChannelIndex { get; }
-            public int TimeIndex { get; }
             public string FilePath { get; }
-            public IReadOnlyDictionary<string, string> Metadata { get; }
         }
 
         private readonly object sync = new object();
@@ -127,14 +105,6 @@ namespace Stubs.HostServices
 
         /// <summary>Every image stored, in order.</summary>
         public IReadOnlyList<StoredTile> StoredTiles { get { lock (sync) return stored.ToList(); } }
-
-        /// <summary>Every tile finished, in order.</summary>
-        public IReadOnlyList<(Guid Layer, int Row, int Column)> FinishedTiles { get { lock (sync) return finished.ToList(); } }
-
-        public bool IsTileInProgress(Guid tileLayerGuid, int row, int column)
-        {
-            lock (sync) return inProgress.Contains((tileLayerGuid, row, column));
-        }
 
         public void TileStarted(Guid tileLayerGuid, int row, int column)
         {

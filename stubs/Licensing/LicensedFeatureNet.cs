@@ -14,10 +14,7 @@ namespace Rendario.Licensing.TEM
     {
         public LicensedFeatureNet(FeatureListTEM feature)
         {
-            Feature = feature;
         }
-
-        public FeatureListTEM Feature { get; }
 
         /// <summary>Tries to reach the licence server; there is none, so this returns false.</summary>
         public bool LogIn() => false;

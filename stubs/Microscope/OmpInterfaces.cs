@@ -50,13 +50,6 @@ namespace Rendario.Applications.Common.Omp.Interface
     /// <summary>Description of a column mode.</summary>
     public interface IColumnMode
     {
-        ColumnOperatingMode ColumnOperatingMode { get; }
-        ObjectiveLensMode ObjectiveLensMode { get; }
-        ProjectorMode ProjectorMode { get; }
-        ProbeMode? ProbeMode { get; }
-        IlluminationMode? IlluminationMode { get; }
-        IlluminationProbeSubMode? IlluminationProbeSubMode { get; }
-        bool Eftem { get; }
     }
 
     /// <summary>Optics of the column: illumination, projection, energy filter, beam blanker.</summary>
@@ -189,7 +182,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         FegType TipType { get; }
         bool IsOperating { get; }
         void PowerDown();
-        void PowerUp();
 
         /// <summary>Whether the tip needs flashing (cold FEG emission decays with time).</summary>
         bool IsFlashingAdvised { get; }
@@ -216,7 +208,6 @@ namespace Rendario.Applications.Common.Omp.Interface
     /// <summary>Fluorescent screen.</summary>
     public interface IScreen
     {
-        ScreenPosition ScreenPosition { get; }
         void SetScreenPosition(ScreenPosition position);
     }
 
@@ -296,7 +287,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         void Enable();
         void Disable();
         void Insert();
-        void Retract();
         void SelectAperture(IAperture aperture);
     }
 
@@ -426,7 +416,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         DetectorInsertionState InsertionState { get; }
         bool IsRetractable { get; }
         void Insert();
-        void Retract();
     }
 
     /// <summary>A STEM detector made of several segments.</summary>

@@ -91,8 +91,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         public IlluminationProbeSubMode? IlluminationProbeSubMode { get; set; }
         public bool Eftem { get; set; }
 
-        public ColumnMode Clone() => (ColumnMode)MemberwiseClone();
-
         public override string ToString() =>
             $"{ColumnOperatingMode}, {ObjectiveLensMode}, {ProjectorMode}, {ProbeMode}, {IlluminationMode}, {IlluminationProbeSubMode}, Eftem={Eftem}";
     }
@@ -254,10 +252,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         public ColumnException(string message) : base(message)
         {
         }
-
-        public ColumnException(string message, Exception innerException) : base(message, innerException)
-        {
-        }
     }
 
     /// <summary>A TEM camera is in a state that does not allow the acquisition.</summary>
@@ -270,10 +264,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         public TEMCameraException(string message) : base(message)
         {
         }
-
-        public TEMCameraException(string message, Exception innerException) : base(message, innerException)
-        {
-        }
     }
 
     /// <summary>An aperture mechanism operation failed.</summary>
@@ -284,10 +274,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         }
 
         public ApertureMechanismException(string message) : base(message)
-        {
-        }
-
-        public ApertureMechanismException(string message, Exception innerException) : base(message, innerException)
         {
         }
     }

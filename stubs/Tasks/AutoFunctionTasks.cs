@@ -29,25 +29,10 @@ namespace Rendario.Applications.AutoFunctions.Datamodel
         /// <summary>Focus found from two tilted images and set with the stage height.</summary>
         TwoImageMethod = Defocus,
     }
-
-    /// <summary>Why the stage moves.</summary>
-    public enum StageMovementType
-    {
-        Normal,
-        AutoFocus,
-        AutoEucentric,
-    }
 }
 
 namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
 {
-    /// <summary>Quality of an auto-function result.</summary>
-    public enum TaskResultQuality
-    {
-        Bad,
-        Improved,
-        Good,
-    }
 
     /// <summary>One measurement of the STEM linear auto focus: a focus value and the image sharpness there.</summary>
     public class DefocusPoint
@@ -109,19 +94,14 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         /// <summary>Defocus (m) taken last (the simulator's focus error, rounded).</summary>
         public double MeasuredDefocus { get; private set; }
 
-        /// <summary>Iterations of the last run.</summary>
-        public int Iterations { get; private set; }
-
         protected override void Run()
         {
             var simulator = TaskSimulation.Simulator;
             double target = IterateToDefocus != 0 ? IterateToDefocus : DesiredDefocus;
             int iterations = Math.Max(1, MaximumIterations);
             bool converged = false;
-            Iterations = 0;
             for (int i = 1; i <= iterations && !converged; i++)
             {
-                Iterations = i;
                 var image = AcquirePair(i);
                 double pixel = TaskSimulation.PixelSize(image);
                 double precision = UseThreeImageMethod ? 0.02 : 0.05;
@@ -207,9 +187,6 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         /// <summary>Height error (m) taken last (the simulator's, rounded).</summary>
         public double MeasuredHeightError { get; private set; }
 
-        /// <summary>Total Z move (m) of the last run.</summary>
-        public double TotalZMove { get; private set; }
-
         protected override void Run()
         {
             var simulator = TaskSimulation.Simulator;
@@ -220,7 +197,6 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
             double angle = Math.Min(StartAngle, finalAngle);
             int iterations = Math.Max(1, MaximumIterations);
             bool converged = false;
-            TotalZMove = 0;
             try
             {
                 for (int i = 1; i <= iterations && !converged; i++)
@@ -239,7 +215,6 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
                     position.Z -= MeasuredHeightError;
                     position.A = start.A;
                     TaskSimulation.MoveStage(position, StageAxisMask.Z | StageAxisMask.A);
-                    TotalZMove -= MeasuredHeightError;
 
                     if (Math.Abs(MeasuredHeightError) <= MaximumZMoveDeviationFromExpectation)
                     {
@@ -361,9 +336,6 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
             get { lock (measurements) return measurements.ToList(); }
         }
 
-        /// <summary>Focus (m) the last run set.</summary>
-        public double BestFocus { get; private set; }
-
         protected override void Run()
         {
             var parameters = AutofocusParameters ?? new StemAutoFocusLinearParameters();
@@ -383,8 +355,6 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
                 Focus = start;
                 throw;
             }
-
-            BestFocus = centre;
             Focus = centre;
         }
 

@@ -43,10 +43,6 @@ namespace Rendario.AutoStar.Tasks
         public TaskAbortedException() : base("The task was aborted.")
         {
         }
-
-        public TaskAbortedException(string message) : base(message)
-        {
-        }
     }
 }
 
@@ -102,14 +98,10 @@ namespace Asc.AutoStar.TuneFirstOrderAberrations
         {
             Quality = quality;
             Message = message;
-            Before = before;
-            After = after;
         }
 
         public ResultQuality Quality { get; }
         public string Message { get; }
-        public FirstOrderAberrations Before { get; }
-        public FirstOrderAberrations After { get; }
 
         public override string ToString() => $"{Quality}: {Message}";
     }

@@ -65,8 +65,6 @@ namespace Rendario.Applications.Common.CalibrationsAccess
         public int MagnificationIndex { get; set; }
         public int SpotSizeIndex { get; set; }
 
-        public MicroscopeImagingContext Clone() => (MicroscopeImagingContext)MemberwiseClone();
-
         public bool IsStem => InstrumentMode == InstrumentMode.InstrumentModeStem;
 
         /// <summary>Reads the context the instrument is in now; skipCameraName leaves CameraName null.</summary>
@@ -153,16 +151,6 @@ namespace Rendario.Applications.Common.CalibrationsAccess
         public SizeF Apply(SizeF v) => new SizeF(
             (float)(v.Width * Matrix.M11 + v.Height * Matrix.M21),
             (float)(v.Width * Matrix.M12 + v.Height * Matrix.M22));
-
-        /// <summary>The inverse map; throws for a singular matrix.</summary>
-        public PhysicalTransformation Invert()
-        {
-            double det = Matrix.M11 * Matrix.M22 - Matrix.M12 * Matrix.M21;
-            if (Math.Abs(det) < double.Epsilon)
-                throw new InvalidOperationException("The transformation cannot be inverted.");
-            var inverse = new Matrix(Matrix.M22 / det, -Matrix.M12 / det, -Matrix.M21 / det, Matrix.M11 / det, 0, 0);
-            return new PhysicalTransformation(inverse, Unit == PhysicalUnit.Meters ? PhysicalUnit.Pixels : PhysicalUnit.Meters);
-        }
     }
 
     /// <summary>Calibrations of the column (stage, deflectors, coordinate systems).</summary>
@@ -228,20 +216,6 @@ namespace Rendario.Applications.Common.CalibrationsAccess
 
         public IBasicCalibration BasicCalibration => Current.BasicCalibration;
         public ICameraCalibration CameraCalibration => Current.CameraCalibration;
-    }
-
-    /// <summary>Compares magnification values with a relative tolerance of 0.1 %.</summary>
-    public static class RangeComparer
-    {
-        public const double RelativeTolerance = 1e-3;
-
-        public static int Compare(double a, double b)
-        {
-            double scale = Math.Max(Math.Abs(a), Math.Abs(b));
-            if (Math.Abs(a - b) <= RelativeTolerance * scale)
-                return 0;
-            return a < b ? -1 : 1;
-        }
     }
 }
 

@@ -62,8 +62,6 @@ namespace Rendario.Applications.Common.Tasks
     /// <summary>Waits a given time.</summary>
     public interface IDelayTask : ITask
     {
-        /// <summary>Time to wait in milliseconds.</summary>
-        int DelayInMilliseconds { get; set; }
     }
 
     /// <summary>Flashes the tip of a cold field emission gun.</summary>
@@ -107,10 +105,6 @@ namespace Rendario.Applications.Common.Tasks
         public TaskStoppedException(string message) : base(message)
         {
         }
-
-        public TaskStoppedException(string message, Exception innerException) : base(message, innerException)
-        {
-        }
     }
 
     /// <summary>A task hands out an image it has taken (for display).</summary>
@@ -118,14 +112,7 @@ namespace Rendario.Applications.Common.Tasks
     {
         public CommunicateImageEventArgs(MicroscopeImage image, string description)
         {
-            Image = image;
-            Description = description;
         }
-
-        public MicroscopeImage Image { get; }
-
-        /// <summary>What the image shows, e.g. "Beam tilt +" or "Focus step 3".</summary>
-        public string Description { get; }
     }
 
     /// <summary>A task reports an error (or a warning) while it goes on or before it fails.</summary>
@@ -133,13 +120,7 @@ namespace Rendario.Applications.Common.Tasks
     {
         public FeedbackSourceEventArgs(string message, Exception exception = null)
         {
-            Message = message;
-            Exception = exception;
         }
-
-        public string Message { get; }
-
-        public Exception Exception { get; }
     }
 }
 

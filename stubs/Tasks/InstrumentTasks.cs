@@ -22,17 +22,10 @@ namespace Rendario.Applications.Common.Tasks
         {
         }
 
-        public TaskFactory(IMicroscopeService microscopeService)
-        {
-            this.microscopeService = microscopeService;
-        }
-
         public IAcquireImageTask CreateAcquireImageTask() => new AcquireImageTask(microscopeService);
 
         public IFegFlashingTask CreateFegFlashingTask(bool highTemperatureFlashingAllowed, IReportingService reportingService) =>
             new FegFlashingTask(microscopeService, highTemperatureFlashingAllowed, reportingService);
-
-        public IDelayTask CreateDelayTask(int delayInMilliseconds) => new DelayTask { DelayInMilliseconds = delayInMilliseconds };
     }
 
     internal static class InstrumentOf
@@ -116,7 +109,6 @@ namespace Rendario.Applications.Common.Tasks
                 SettlingTimeUpdateNotification?.Invoke(this, RelaxationTime);
                 if (delayTask != null)
                 {
-                    delayTask.DelayInMilliseconds = RelaxationTime;
                     delayTask.Execute();
                 }
                 else
@@ -381,9 +373,6 @@ namespace Rendario.Applications.Common.Tasks
             this.fullSettlingTime = fullSettlingTime;
         }
 
-        /// <summary>Number of Normalize calls of this normaliser.</summary>
-        public int NormalizationCount { get; private set; }
-
         public double Normalize(Lenses lenses)
         {
             if (lenses == Lenses.None)
@@ -395,7 +384,6 @@ namespace Rendario.Applications.Common.Tasks
             optics.BlankBeam();
             if (instrument is SimulatedInstrument simulator)
                 simulator.NormalizeLenses(lenses);
-            NormalizationCount++;
             int groups = new[] { Lenses.Condenser, Lenses.Objective, Lenses.Projector }.Count(g => (lenses & g) != 0);
             return fullSettlingTime * groups / 3.0;
         }
@@ -426,12 +414,8 @@ namespace Rendario.Applications.Common.Tasks
             this.reportingService = reportingService;
         }
 
-        /// <summary>Number of flashes this task made in its last run.</summary>
-        public int FlashesDone { get; private set; }
-
         public void Execute()
         {
-            FlashesDone = 0;
             var source = InstrumentOf.Get(microscopeService).Column.Source;
             if (source.Type != SourceType.FieldEmissionSource)
                 throw new TaskFailedException("The source is not a field emission gun; it cannot be flashed.");
@@ -455,7 +439,6 @@ namespace Rendario.Applications.Common.Tasks
             try
             {
                 gun.Flash();
-                FlashesDone++;
             }
             catch (MicroscopeException e)
             {

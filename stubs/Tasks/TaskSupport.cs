@@ -73,8 +73,6 @@ namespace Rendario.Applications.Common.Tasks
 
         public void Resume() => throw new NotSupportedException($"{GetType().Name} cannot be paused.");
 
-        protected bool StopRequested => stopRequested;
-
         protected void ThrowIfStopped()
         {
             if (stopRequested)
@@ -241,7 +239,5 @@ namespace Rendario.Applications.Common.Tasks
             var p = Instrument.Column.Stage.Position;
             return new StagePosition(p.X, p.Y, p.Z, p.A, p.B);
         }
-
-        public static SizeF Square(double value) => new SizeF((float)value, (float)value);
     }
 }

@@ -191,13 +191,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
             lock (sync) insertionState = DetectorInsertionState.Enabled;
         }
 
-        public void Retract()
-        {
-            if (!IsRetractable)
-                throw new MicroscopeException($"Detector {Name} cannot be retracted.");
-            lock (sync) insertionState = DetectorInsertionState.Retracted;
-        }
-
         public override string ToString() => Name;
     }
 
@@ -264,7 +257,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
 
         private readonly SimulatedInstrument instrument;
         private SimulatedCamera current;
-        private volatile bool deactivated;
 
         public SimAcquisition(SimulatedInstrument instrument)
         {
@@ -301,7 +293,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
                 throw new ArgumentNullException(nameof(cameraSetting));
             var camera = Cameras.FirstOrDefault(c => ReferenceEquals(c, cameraSetting.Detector) || c.Name == cameraSetting.Detector?.Name)
                          ?? throw new AcquisitionException($"Camera '{cameraSetting.Detector?.Name}' is not on this instrument.");
-            deactivated = false;
             lock (instrument.Sync) current = camera;
             return instrument.ImageFormation.AcquireCamera(camera, cameraSetting.AcqParams);
         }
@@ -319,13 +310,10 @@ namespace Rendario.Applications.Common.Omp.Simulation
                 throw new AcquisitionException("No detector to scan with.");
             var simulated = list.Select(d => instrument.StemDetectors.FirstOrDefault(s => ReferenceEquals(s, d) || s.Name == d?.Name)
                                               ?? throw new AcquisitionException($"Detector '{d?.Name}' is not on this instrument.")).ToList();
-            deactivated = false;
             return instrument.ImageFormation.Scan(simulated, rasterScanParams);
         }
 
-        public void DeactivateAcquisition() => deactivated = true;
-
-        internal bool Deactivated => deactivated;
+        public void DeactivateAcquisition() { }
 
         public void GetDwellTimeMinMax(out double min, out double max)
         {

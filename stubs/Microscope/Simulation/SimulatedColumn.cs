@@ -714,15 +714,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
             }
         }
 
-        public void PowerUp()
-        {
-            lock (instrument.Sync)
-            {
-                instrument.State.FegOperating = true;
-                instrument.State.Emission = true;
-            }
-        }
-
         /// <summary>Advised once the emission has dropped below 90 % of a fresh tip.</summary>
         public bool IsFlashingAdvised
         {
@@ -736,7 +727,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
                 if (!instrument.State.FegOperating)
                     throw new MicroscopeException("The gun is powered down; it cannot be flashed.");
                 instrument.State.EmissionLevel = 1.0;
-                instrument.State.FlashCount++;
             }
         }
 
@@ -790,16 +780,10 @@ namespace Rendario.Applications.Common.Omp.Simulation
             this.instrument = instrument;
         }
 
-        public ScreenPosition ScreenPosition
-        {
-            get { lock (instrument.Sync) return instrument.State.Screen; }
-        }
-
         public void SetScreenPosition(ScreenPosition position)
         {
             if (position == ScreenPosition.Unknown)
                 throw new ArgumentException("The screen can be moved up or down only.", nameof(position));
-            lock (instrument.Sync) instrument.State.Screen = position;
         }
     }
 
@@ -808,11 +792,8 @@ namespace Rendario.Applications.Common.Omp.Simulation
         /// <summary>Fly-back time at the end of each line (s).</summary>
         public const double LineFlyback = 20e-6;
 
-        private readonly SimulatedInstrument instrument;
-
         public SimScan(SimulatedInstrument instrument)
         {
-            this.instrument = instrument;
         }
 
         public double GetFrameTime(double dwellTime, Size size)
@@ -984,12 +965,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
         {
             ThrowIfDisabled();
             Change(ApertureMechanismState.Inserted);
-        }
-
-        public void Retract()
-        {
-            ThrowIfDisabled();
-            Change(ApertureMechanismState.Retracted);
         }
 
         public void SelectAperture(IAperture aperture)

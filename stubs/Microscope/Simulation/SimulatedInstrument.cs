@@ -177,18 +177,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
             }
         }
 
-        /// <summary>The objective focus value (m) that images the specimen under the beam sharply (TEM, STEM Mag).</summary>
-        public double InFocusObjectiveFocus
-        {
-            get { lock (Sync) return State.InFocusObjectiveFocus(Specimen); }
-        }
-
-        /// <summary>The intensity (probe) focus value (m) that focuses the probe on the specimen in STEM LM.</summary>
-        public double InFocusIntensityFocus
-        {
-            get { lock (Sync) return State.InFocusIntensityFocus(Specimen); }
-        }
-
         /// <summary>Current focus error (m) of the image (TEM) or of the probe (STEM), lens hysteresis included.</summary>
         public double FocusError
         {
@@ -218,18 +206,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
             }
         }
 
-        /// <summary>Emission of the gun relative to a freshly flashed tip (1 = full); it decays with every exposure of a cold FEG.</summary>
-        public double EmissionLevel
-        {
-            get { lock (Sync) return State.EmissionLevel; }
-        }
-
-        /// <summary>Number of FEG flashings done.</summary>
-        public int FlashCount
-        {
-            get { lock (Sync) return State.FlashCount; }
-        }
-
         /// <summary>Number of images taken (cameras and scans).</summary>
         public int AcquisitionCount
         {
@@ -250,64 +226,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
             if (index < 1 || index > TemMagnifications.Count)
                 throw new ArgumentOutOfRangeException(nameof(index), index, $"Magnification index must be 1..{TemMagnifications.Count}.");
             return TemMagnifications[index - 1];
-        }
-
-        /// <summary>
-        /// Takes a camera image with shared acquisition settings: the camera by name (the current
-        /// camera when no name is given), its binning, read-out area (binned pixels; empty: the
-        /// resolution of the scan settings, else the whole sensor) and exposure time.
-        /// </summary>
-        public RawImageResult AcquireCameraImage(Acquisition settings)
-        {
-            if (settings == null)
-                throw new ArgumentNullException(nameof(settings));
-            var cameraSettings = settings.Camera ?? new Camera();
-            var camera = string.IsNullOrEmpty(cameraSettings.Name)
-                ? (SimulatedCamera)acquisition.CurrentCamera
-                : acquisition.Cameras.FirstOrDefault(c => c.Name == cameraSettings.Name)
-                  ?? throw new AcquisitionException($"Camera '{cameraSettings.Name}' is not on this instrument.");
-            var acqParams = camera.GetDefaultAcqParams();
-            int binning = Math.Max(1, cameraSettings.Binning.X);
-            acqParams.Readout.Binning = new Resolution(binning, Math.Max(1, cameraSettings.Binning.Y));
-            var area = cameraSettings.ReadoutArea;
-            if (area.IsEmpty && settings.ScanSettings != null && !settings.ScanSettings.Resolution.IsEmpty)
-                area = new Rectangle(0, 0, settings.ScanSettings.Resolution.Width, settings.ScanSettings.Resolution.Height);
-            if (area.IsEmpty)
-                area = new Rectangle(0, 0, camera.SensorPixels / binning, camera.SensorPixels / binning);
-            acqParams.Readout.Area = area;
-            acqParams.Exposure.ExposureMode = ExposureMode.ManualExposure;
-            if (cameraSettings.ExposureTime > 0)
-                acqParams.Exposure.ExposureTime = cameraSettings.ExposureTime;
-            if (acqParams is ICetaAcqParams ceta && cameraSettings.CameraSpecificInput != null &&
-                cameraSettings.CameraSpecificInput.TryGetValue("CetaFramesSummed", out var frames))
-                ceta.FramesSummed = Convert.ToInt32(frames);
-            return acquisition.AcquireCcdImage(new CameraSetting(camera, acqParams));
-        }
-
-        /// <summary>
-        /// Scans one frame with the detectors named in the settings: each is inserted and gets the
-        /// gain and offset given (when given). Segments of multi-segment detectors are read when the
-        /// scan parameters list them. Keys are detector names, or "detector.segment".
-        /// </summary>
-        public Dictionary<string, RawImageResult> AcquireStemImages(IEnumerable<ScanningDetector> detectorSettings, IRasterScanParams rasterScanParams)
-        {
-            if (detectorSettings == null)
-                throw new ArgumentNullException(nameof(detectorSettings));
-            var chosen = new List<IStemDetector>();
-            foreach (var setting in detectorSettings)
-            {
-                var detector = detectors.All.FirstOrDefault(d => d.Name == setting.Name)
-                               ?? throw new AcquisitionException($"Detector '{setting.Name}' is not on this instrument.");
-                if (setting.Gain.HasValue)
-                    detector.Gain = setting.Gain.Value;
-                if (setting.Offset.HasValue)
-                    detector.Offset = setting.Offset.Value;
-                if (detector.InsertionState != DetectorInsertionState.Enabled)
-                    detector.Insert();
-                chosen.Add(detector);
-            }
-
-            return acquisition.AcquireImagesWithMetadata(chosen, rasterScanParams);
         }
 
         /// <summary>The cameras of the instrument.</summary>
@@ -380,10 +298,8 @@ namespace Rendario.Applications.Common.Omp.Simulation
         public bool Emission = true;
         public double HighTension = 300e3;
         public double EmissionLevel = 1.0;
-        public int FlashCount;
         public bool FegOperating = true;
         public ValveState Valves = ValveState.OPEN;
-        public ScreenPosition Screen = ScreenPosition.Up;
         public bool SlitInserted;
         public double SlitWidth = 20.0;
         public double BeamBlankerUnblankSettingTime = 0.001;
