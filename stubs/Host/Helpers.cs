@@ -49,7 +49,6 @@ namespace Maps.Plugins.Data.Helpers.Result
     /// <summary>A value, or failure with an error message.</summary>
     public class Result<T> : Result
     {
-
         protected internal Result(T value, bool isSuccess, string error)
             : base(isSuccess, error)
         {

@@ -26,7 +26,6 @@ namespace Maps.Common.PerseusBase
         Initializing,
         Starting,
         Running,
-        Completing,
         Completed,
         Stopping,
         Stopped,
@@ -184,7 +183,6 @@ namespace Maps.Plugins.Interfaces
     /// <summary>A job that acquires data with the microscope.</summary>
     public interface IAcquisitionJob : IJob
     {
-
         Task<DataSize> EstimateDataSpaceNeededAsync(CancellationToken cancellationToken);
     }
 }
@@ -413,14 +411,6 @@ namespace Maps.Plugins.Data.Job
         }
 
         public override string ToString() => $"{GetType().Name} '{DisplayName}' ({JobState})";
-    }
-
-    /// <summary>A job's state changed.</summary>
-    public class JobStateChangedEventArgs : EventArgs
-    {
-        public JobStateChangedEventArgs(JobState oldState, JobState newState)
-        {
-        }
     }
 }
 

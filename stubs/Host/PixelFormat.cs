@@ -28,7 +28,6 @@ namespace System.Windows.Media
     /// <summary>The pixel formats the plug-in uses.</summary>
     public static class PixelFormats
     {
-
         public static PixelFormat Gray16 => new PixelFormat("Gray16", 16);
     }
 }

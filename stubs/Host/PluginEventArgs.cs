@@ -99,7 +99,6 @@ namespace Maps.Plugins.Interfaces
     /// <summary>A status message of the microscope shown by the host.</summary>
     public class MicroscopeMessage
     {
-
         public string Text { get; }
 
         public override string ToString() => Text;

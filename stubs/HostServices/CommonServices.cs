@@ -72,8 +72,6 @@ namespace Rendario.Applications.Common.Services.PerformanceLoggingService
     /// <summary>Who writes a performance entry.</summary>
     public enum Originator
     {
-        Unknown,
-        Host,
         TemManager,
     }
 
@@ -90,7 +88,6 @@ namespace Rendario.Applications.Common.Services.PerformanceLoggingService
 
 namespace Rendario.Applications.Perseus.Plugin.TEM.HealthMonitoring
 {
-
     public interface IHealthMonitoringAutoFunctionsReporter
     {
         void ReportAutoFocusStarted();

@@ -97,17 +97,14 @@ namespace Stubs.HostServices
 
     public sealed class DialogFactoryService : IDialogFactoryService
     {
-        private readonly List<object> created = new List<object>();
-
         /// <summary>Answers for the next message boxes made, in order (the user's clicks); when empty, they answer their default button.</summary>
         public Queue<Result> Answers { get; } = new Queue<Result>();
 
         public IMessageDialogViewModel CreateSimpleMessageBoxDialog(string title, string message, ButtonPreset buttons, DialogIcon icon)
         {
             var dialog = new MessageDialogViewModel(title, message, buttons, icon);
-            lock (created)
+            lock (Answers)
             {
-                created.Add(dialog);
                 if (Answers.Count > 0) dialog.Answer = Answers.Dequeue();
             }
             return dialog;
@@ -115,9 +112,7 @@ namespace Stubs.HostServices
 
         public IProgressDialogViewModel<IProgressContentViewModel> CreateProgressDialog(string caption, string message)
         {
-            var dialog = new ProgressDialogViewModel(caption, message);
-            lock (created) created.Add(dialog);
-            return dialog;
+            return new ProgressDialogViewModel(caption, message);
         }
     }
 

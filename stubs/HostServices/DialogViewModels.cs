@@ -46,11 +46,7 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog
         {
             public string Text;
             public ICommand Command;
-            public bool PreventClose;
-            public bool IsCancel;
             public bool IsDefault;
-            public string Tooltip;
-            public string AutomationId;
         }
 
         private readonly List<CustomButton> customButtons = new List<CustomButton>();
@@ -77,8 +73,7 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs.MessageDialog
         {
             customButtons.Add(new CustomButton
             {
-                Text = text, Command = command, PreventClose = preventClose, IsCancel = isCancel,
-                IsDefault = isDefault, Tooltip = tooltip, AutomationId = automationId,
+                Text = text, Command = command, IsDefault = isDefault,
             });
         }
 

@@ -32,7 +32,6 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageD
         None,
         Information,
         Question,
-        Warning,
         Error,
     }
 
@@ -45,8 +44,6 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageD
         Yes,
         No,
         UserDefined1,
-        UserDefined2,
-        UserDefined3,
     }
 
     /// <summary>A message box.</summary>

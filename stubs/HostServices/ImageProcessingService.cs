@@ -16,7 +16,6 @@ namespace Stubs.HostServices
     /// </summary>
     public sealed class ImageProcessingService : IImageProcessingService
     {
-
         public void RotateImage(string imageFilePath, Angle angle)
         {
             if (string.IsNullOrEmpty(imageFilePath)) throw new ArgumentException("A file is needed.", nameof(imageFilePath));

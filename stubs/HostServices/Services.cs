@@ -13,7 +13,6 @@ namespace Maps.Plugins.Interfaces.Services
     public enum TaskState
     {
         NotStarted,
-        Running,
         Skipped,
         Completed,
         Finished,

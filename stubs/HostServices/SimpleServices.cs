@@ -86,14 +86,11 @@ namespace Stubs.HostServices
         public void SetFovState(FovState state) => FovState = state;
     }
 
-    /// <summary>The histogram panel: keeps the maximum pixel intensity per channel.</summary>
+    /// <summary>The histogram panel: nothing in the example reads the maximum pixel intensity, so it is not kept.</summary>
     public sealed class HistogramService : IHistogramService
     {
-        private readonly Dictionary<Guid, int> maxPixelIntensities = new Dictionary<Guid, int>();
-
         public void SetMaxPixelIntensity(Guid channelGuid, int maxPixelIntensity)
         {
-            lock (maxPixelIntensities) maxPixelIntensities[channelGuid] = maxPixelIntensity;
         }
     }
 
@@ -107,9 +104,10 @@ namespace Stubs.HostServices
 
         public sealed class Notification
         {
-            public Notification(string pipeline, string level, string message, bool isDetail)
+            public Notification(string pipeline, string level, string message)
             {
-                PipelineName = pipeline; Level = level; Message = message;             }
+                PipelineName = pipeline; Level = level; Message = message;
+            }
 
             public string PipelineName { get; }
             public string Level { get; }
@@ -133,7 +131,7 @@ namespace Stubs.HostServices
 
         public void ClosePipeline(INotificationPipeline pipeline)
         {
-            if (pipeline is Pipeline p)             Add(pipeline, "close", "pipeline closed", false);
+            Add(pipeline, "close", "pipeline closed", false);
         }
 
         public void NotifyInfo(INotificationPipeline pipeline, string message, bool isDetail = false) => Add(pipeline, "info", message, isDetail);
@@ -142,7 +140,7 @@ namespace Stubs.HostServices
 
         private void Add(INotificationPipeline pipeline, string level, string message, bool isDetail)
         {
-            var notification = new Notification(pipeline?.Name ?? "(no pipeline)", level, message, isDetail);
+            var notification = new Notification(pipeline?.Name ?? "(no pipeline)", level, message);
             lock (notifications) notifications.Add(notification);
             if (!isDetail || PrintDetails)
                 Console.Out.WriteLine("[notification] " + notification);
@@ -175,7 +173,7 @@ namespace Stubs.HostServices
     {
         public sealed class Registration
         {
-            public Registration(string name, Guid pluginGuid, Func<bool?, bool> update)
+            public Registration(string name, Func<bool?, bool> update)
             {
                 Name = name; Update = update;
             }
@@ -185,19 +183,17 @@ namespace Stubs.HostServices
         }
 
         private readonly List<Registration> registrations = new List<Registration>();
-        private readonly List<PostAcquisitionEventArgs> notifications = new List<PostAcquisitionEventArgs>();
 
         public IReadOnlyList<Registration> Registrations { get { lock (registrations) return registrations.ToList(); } }
 
         public void RegisterPostAcquisition(string name, Guid pluginGuid, Func<bool?, bool> update)
         {
             if (update == null) throw new ArgumentNullException(nameof(update));
-            lock (registrations) registrations.Add(new Registration(name, pluginGuid, update));
+            lock (registrations) registrations.Add(new Registration(name, update));
         }
 
         public void NotifyPostAcquisitionActivationChanged(PostAcquisitionEventArgs args)
         {
-            lock (notifications) notifications.Add(args);
         }
 
         /// <summary>Sets an option as the user would; returns the value the plug-in reports back.</summary>
@@ -211,21 +207,11 @@ namespace Stubs.HostServices
         }
     }
 
-    /// <summary>Job run-time statistics, kept in memory.</summary>
+    /// <summary>Job run-time statistics: nothing in the example reads them, so they are not kept.</summary>
     public sealed class JobEstimationStatisticsService : IJobEstimationStatisticsService
     {
-        public sealed class Entry
-        {
-            public Entry(string originator, JObject parameters, TimeSpan runtime)
-            {
-            }
-        }
-
-        private readonly List<Entry> entries = new List<Entry>();
-
         public void LogJobRuntime(string originator, JObject jobParameters, TimeSpan runtime)
         {
-            lock (entries) entries.Add(new Entry(originator, (JObject)jobParameters?.DeepClone(), runtime));
         }
     }
 
@@ -275,47 +261,26 @@ namespace Stubs.HostServices
         public void ReportJobFailed() => Report("Job failed");
     }
 
-    /// <summary>Usage tracking: keeps the events it is given.</summary>
+    /// <summary>Usage tracking: nothing in the example reads the events, so they are not kept.</summary>
     public sealed class RevulyticsService : IRevulyticsService, IRevulyticsSdk
     {
-        private readonly List<string> events = new List<string>();
-
         public IRevulyticsSdk revulyticsSDK => this;
 
         public void TrackEvent(string category, string name, string extra)
         {
-            lock (events) events.Add($"{category}/{name}/{extra}");
         }
     }
 
-    /// <summary>Performance logging: each entry is timed from Log until it is disposed, and kept.</summary>
+    /// <summary>Performance logging: nothing in the example reads the entries, so they are not kept.</summary>
     public sealed class PerformanceLoggingService : IPerformanceLoggingService
     {
-        public sealed class Entry : IPerformanceLog
+        private sealed class Entry : IPerformanceLog
         {
-            private readonly Stopwatch stopwatch = Stopwatch.StartNew();
-            private readonly PerformanceLoggingService owner;
-
-            internal Entry(PerformanceLoggingService owner, string tag, Originator originator, string[] parameters)
-            {
-                this.owner = owner;             }
-
             public void Dispose()
             {
-                if (!stopwatch.IsRunning) return;
-                stopwatch.Stop();
-                owner.Ended(this);
             }
         }
 
-        private readonly List<Entry> entries = new List<Entry>();
-
-        public IPerformanceLog Log(string tag, Originator originator, params string[] parameters) =>
-            new Entry(this, tag, originator, parameters);
-
-        private void Ended(Entry entry)
-        {
-            lock (entries) entries.Add(entry);
-        }
+        public IPerformanceLog Log(string tag, Originator originator, params string[] parameters) => new Entry();
     }
 }

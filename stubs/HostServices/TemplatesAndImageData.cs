@@ -78,9 +78,9 @@ namespace Stubs.HostServices
     {
         public sealed class StoredTile
         {
-            internal StoredTile(Guid layer, int row, int column, int plane, int channel, int time, string file, IDictionary<string, string> metadata)
+            internal StoredTile(Guid layer, int row, int column, int channel, string file)
             {
-                LayerGuid = layer; Row = row; Column = column; ChannelIndex = channel;                 FilePath = file;
+                LayerGuid = layer; Row = row; Column = column; ChannelIndex = channel; FilePath = file;
             }
 
             public Guid LayerGuid { get; }
@@ -93,9 +93,7 @@ namespace Stubs.HostServices
         private readonly object sync = new object();
         private readonly ILayersManagerService layersManagerService;
         private readonly ConfigurationProvider configurationProvider;
-        private readonly HashSet<(Guid, int, int)> inProgress = new HashSet<(Guid, int, int)>();
         private readonly List<StoredTile> stored = new List<StoredTile>();
-        private readonly List<(Guid Layer, int Row, int Column)> finished = new List<(Guid, int, int)>();
 
         public ImageDataService(ILayersManagerService layersManagerService, ConfigurationProvider configurationProvider)
         {
@@ -109,7 +107,6 @@ namespace Stubs.HostServices
         public void TileStarted(Guid tileLayerGuid, int row, int column)
         {
             FindTile(tileLayerGuid, row, column, out _);
-            lock (sync) inProgress.Add((tileLayerGuid, row, column));
         }
 
         public void TileAcquired(string imageFilePath, Guid tileLayerGuid, int row, int column, int planeIndex, int channelIndex,
@@ -136,17 +133,12 @@ namespace Stubs.HostServices
                 File.Copy(thumbnailFilePath, Path.ChangeExtension(target, ".thumbnail" + Path.GetExtension(thumbnailFilePath)), overwrite: true);
 
             tile.SetImageFilename(channelIndex, planeIndex, timeIndex, fileName);
-            lock (sync) stored.Add(new StoredTile(tileLayerGuid, row, column, planeIndex, channelIndex, timeIndex, target, metadata));
+            lock (sync) stored.Add(new StoredTile(tileLayerGuid, row, column, channelIndex, target));
         }
 
         public void TileFinished(Guid tileLayerGuid, int row, int column)
         {
             FindTile(tileLayerGuid, row, column, out _);
-            lock (sync)
-            {
-                inProgress.Remove((tileLayerGuid, row, column));
-                finished.Add((tileLayerGuid, row, column));
-            }
         }
 
         private TileData FindTile(Guid tileLayerGuid, int row, int column, out TileLayer layer)

@@ -23,12 +23,10 @@ namespace Rendario.Applications.Common.Omp.Interface
         OpticalModeStemLm = 2,
         OpticalModeStemMag = 3,
         OpticalModeDiffraction = 4,
-        Image = OpticalModeLm,
         TEMMag = OpticalModeMag,
         Imaging = OpticalModeMag,
         Conventional = OpticalModeMag,
         LM_STEM = OpticalModeStemLm,
-        Diffraction = OpticalModeDiffraction,
     }
 
     /// <summary>Sub range of the Mag mode (Mi, SA, Mh) or the STEM sub mode.</summary>
@@ -39,9 +37,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         OpticalSubModeMh = 2,
         OpticalSubModeStemLm = 3,
         OpticalSubModeLm = 4,
-        Medium = OpticalSubModeMi,
-        Low = OpticalSubModeSa,
-        High = OpticalSubModeMh,
     }
 
     /// <summary>Magnification series of the projection system; EFTEM uses the Diffraction series.</summary>
@@ -66,7 +61,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         Nano = 2,
         TwoCondenser = TwoLenses,
         ThreeCondenser = ThreeLenses,
-        ThreeLences = ThreeLenses,
     }
 
     /// <summary>The condenser lens system the column is built with.</summary>
@@ -193,9 +187,6 @@ namespace Rendario.Applications.Common.Omp.Interface
         Z = 4,
         A = 8,
         B = 16,
-        x = X,
-        y = Y,
-        z = Z,
     }
 
     /// <summary>Aperture mechanisms of the column (same order as the plug-in's own enumeration).</summary>
@@ -294,16 +285,5 @@ namespace Rendario.Applications.Common.Omp.Interface
         CameraFilter = 1,
         TemFilter = 2,
         ProjectorFilter = 3,
-    }
-}
-
-namespace Rendario.Applications.Common.Omp
-{
-    /// <summary>Coordinate system of a stage move.</summary>
-    public enum StageMoveCoordinateSystem
-    {
-        AbsoluteStage = 0,
-        AbsoluteSpecimen = 1,
-        Relative = 2,
     }
 }

@@ -33,7 +33,6 @@ namespace Rendario.Applications.AutoFunctions.Datamodel
 
 namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
 {
-
     /// <summary>One measurement of the STEM linear auto focus: a focus value and the image sharpness there.</summary>
     public class DefocusPoint
     {

@@ -18,10 +18,6 @@ namespace Rendario.Applications.Common.CalibrationsAccess
         LogicalImage,
         /// <summary>Camera sensor as read out, pixels.</summary>
         OpticalDetector,
-        /// <summary>Image orientation, metres in the specimen.</summary>
-        PhysicalImage,
-        /// <summary>Microscope axes, metres.</summary>
-        PhysicalMicroscope,
         /// <summary>Image pixels around the image centre, pixels.</summary>
         PhysicalPixelCenter,
         /// <summary>Stage axes as displayed, metres.</summary>
@@ -37,7 +33,6 @@ namespace Rendario.Applications.Common.CalibrationsAccess
     /// <summary>Unit of the output of a physical transformation.</summary>
     public enum PhysicalUnit
     {
-        Pixels,
         Meters,
     }
 

@@ -648,7 +648,7 @@ namespace Rendario.Applications.Common.Omp.Simulation
         {
             var limits = GetAxesLimits(axis);
             if (double.IsNaN(value) || value < limits.Minimum - 1e-12 || value > limits.Maximum + 1e-12)
-                throw new MicroscopeException($"Stage axis {axis}: {value} is outside {limits.Minimum}..{limits.Maximum}.");
+                throw new MicroscopeException($"Stage axis {axis.ToString().ToLowerInvariant()}: {value} is outside {limits.Minimum}..{limits.Maximum}.");
         }
     }
 
@@ -773,13 +773,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
 
     internal sealed class SimScreen : IScreen
     {
-        private readonly SimulatedInstrument instrument;
-
-        public SimScreen(SimulatedInstrument instrument)
-        {
-            this.instrument = instrument;
-        }
-
         public void SetScreenPosition(ScreenPosition position)
         {
             if (position == ScreenPosition.Unknown)

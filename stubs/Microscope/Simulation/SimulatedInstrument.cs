@@ -85,7 +85,7 @@ namespace Rendario.Applications.Common.Omp.Simulation
             acquisition = new SimAcquisition(this);
             detectors = new SimDetectors(this);
             scan = new SimScan(this);
-            screen = new SimScreen(this);
+            screen = new SimScreen();
             vacuum = new SimVacuum(this);
             ImageFormation = new ImageFormation(this);
         }
