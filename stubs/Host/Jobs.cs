@@ -105,16 +105,11 @@ namespace Maps.Common.PerseusBase
     {
     }
 
-    /// <summary>What the host's job manager asks of a plug-in's job manager.</summary>
-    public interface IJobManager
-    {
-    }
-
     /// <summary>
     /// Base of a plug-in's job manager: re-initialises the plug-in's jobs after a project load, and saves and loads
     /// them (data contract XML, one file per plug-in in the given folder).
     /// </summary>
-    public abstract class JobManagerBase<T> : IJobManager where T : class, IJob
+    public abstract class JobManagerBase<T> where T : class, IJob
     {
         protected JobManagerBase(Guid pluginGuid, IConfigurationProvider configurationProvider)
         {

@@ -55,7 +55,7 @@ namespace Stubs.HostServices
         }
     }
 
-    /// <summary>The viewer: keeps the field-of-view label, colours and state it is given.</summary>
+    /// <summary>The viewer: keeps the field-of-view label and state it is given.</summary>
     public sealed class ViewerService : IViewerService
     {
         private bool viewerIsInitialized;

@@ -68,8 +68,8 @@ namespace Stubs.HostServices
     }
 
     /// <summary>
-    /// Takes the tile images a job produces. TileStarted and TileFinished mark the tile as being
-    /// acquired; TileAcquired moves (or, with keepSourceFile, copies) the image file into the layer's
+    /// Takes the tile images a job produces. TileStarted and TileFinished check that the tile
+    /// exists; TileAcquired moves (or, with keepSourceFile, copies) the image file into the layer's
     /// data folder of the current project (the folder TileLayer.GetFullTileName resolves), under a
     /// name built from row, column, channel, plane and time, and records it on the tile, which makes
     /// the tile acquired.

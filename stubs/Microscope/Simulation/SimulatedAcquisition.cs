@@ -313,6 +313,7 @@ namespace Rendario.Applications.Common.Omp.Simulation
             return instrument.ImageFormation.Scan(simulated, rasterScanParams);
         }
 
+        /// <summary>The simulated acquisitions end within their call: there is nothing to stop.</summary>
         public void DeactivateAcquisition() { }
 
         public void GetDwellTimeMinMax(out double min, out double max)
