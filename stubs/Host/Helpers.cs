@@ -23,8 +23,6 @@ namespace Maps.Plugins.Data.Helpers.Result
 
         public bool IsSuccess { get; }
 
-        public bool IsFailure => !IsSuccess;
-
         /// <summary>The error message; empty on success.</summary>
         public string Error { get; }
 
@@ -39,7 +37,7 @@ namespace Maps.Plugins.Data.Helpers.Result
         /// <summary>Success when all are; otherwise a failure whose error joins the failures' errors, one a line.</summary>
         public static Result Combine(IEnumerable<Result> results)
         {
-            var errors = results.Where(r => r.IsFailure).Select(r => r.Error).ToList();
+            var errors = results.Where(r => !r.IsSuccess).Select(r => r.Error).ToList();
             return errors.Count == 0 ? Ok() : Fail(string.Join(Environment.NewLine, errors));
         }
 

@@ -38,7 +38,7 @@ namespace Stubs.HostServices
         public string Name { get; }
 
         /// <summary>Longest time one job may run before the director stops it.</summary>
-        public TimeSpan JobTimeout { get; set; } = TimeSpan.FromMinutes(30);
+        private static readonly TimeSpan JobTimeout = TimeSpan.FromMinutes(30);
 
         /// <summary>How long to wait, after an engine reported an error, for it to report that it stopped.</summary>
         public TimeSpan ErrorSettleTime { get; set; } = TimeSpan.FromSeconds(5);

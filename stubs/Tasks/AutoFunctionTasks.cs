@@ -90,24 +90,22 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         /// <summary>Filters of the shift measurement (kept; the simulated images need none).</summary>
         public MeasureShiftSettings MeasureShiftSettings { get; set; }
 
-        /// <summary>Defocus (m) taken last (the simulator's focus error, rounded).</summary>
-        public double MeasuredDefocus { get; private set; }
-
         protected override void Run()
         {
             var simulator = TaskSimulation.Simulator;
             double target = IterateToDefocus != 0 ? IterateToDefocus : DesiredDefocus;
             int iterations = Math.Max(1, MaximumIterations);
             bool converged = false;
+            double defocus = 0; // the simulator's focus error, rounded
             for (int i = 1; i <= iterations && !converged; i++)
             {
                 var image = AcquirePair(i);
                 double pixel = TaskSimulation.PixelSize(image);
                 double precision = UseThreeImageMethod ? 0.02 : 0.05;
                 double shiftPixels = 2 * TiltAngle * simulator.FocusError / pixel;
-                MeasuredDefocus = TaskSimulation.RoundPixels(shiftPixels, precision) * pixel / (2 * TiltAngle);
+                defocus = TaskSimulation.RoundPixels(shiftPixels, precision) * pixel / (2 * TiltAngle);
                 double tolerance = Math.Max(Math.Max(10e-9, 0.01 * Math.Abs(target)), 2 * precision * pixel / (2 * TiltAngle));
-                double deviation = MeasuredDefocus - target;
+                double deviation = defocus - target;
                 if (Math.Abs(deviation) <= tolerance)
                     converged = true;
                 else
@@ -116,7 +114,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
             }
 
             if (!converged)
-                throw Fail($"Auto focus did not converge in {iterations} iterations (last defocus {MeasuredDefocus * 1e6:F3} µm, aim {target * 1e6:F3} µm).");
+                throw Fail($"Auto focus did not converge in {iterations} iterations (last defocus {defocus * 1e6:F3} µm, aim {target * 1e6:F3} µm).");
             if (target != DesiredDefocus)
                 ChangeDefocus(DesiredDefocus - target);
         }
@@ -183,9 +181,6 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         /// <summary>Z correction (m) small enough to count as converged.</summary>
         public double MaximumZMoveDeviationFromExpectation { get; set; } = 250e-9;
 
-        /// <summary>Height error (m) taken last (the simulator's, rounded).</summary>
-        public double MeasuredHeightError { get; private set; }
-
         protected override void Run()
         {
             var simulator = TaskSimulation.Simulator;
@@ -196,6 +191,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
             double angle = Math.Min(StartAngle, finalAngle);
             int iterations = Math.Max(1, MaximumIterations);
             bool converged = false;
+            double heightError = 0; // the simulator's, rounded
             try
             {
                 for (int i = 1; i <= iterations && !converged; i++)
@@ -208,14 +204,14 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
 
                     double pixel = TaskSimulation.PixelSize(minus);
                     double shiftPixels = 2 * simulator.EucentricHeightError * Math.Sin(angle) / pixel;
-                    MeasuredHeightError = TaskSimulation.RoundPixels(shiftPixels, 0.1) * pixel / (2 * Math.Sin(angle));
+                    heightError = TaskSimulation.RoundPixels(shiftPixels, 0.1) * pixel / (2 * Math.Sin(angle));
 
                     var position = TaskSimulation.StagePosition();
-                    position.Z -= MeasuredHeightError;
+                    position.Z -= heightError;
                     position.A = start.A;
                     TaskSimulation.MoveStage(position, StageAxisMask.Z | StageAxisMask.A);
 
-                    if (Math.Abs(MeasuredHeightError) <= MaximumZMoveDeviationFromExpectation)
+                    if (Math.Abs(heightError) <= MaximumZMoveDeviationFromExpectation)
                     {
                         if (angle >= finalAngle)
                             converged = true;
@@ -235,7 +231,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
             {
                 throw Fail(angle < finalAngle
                     ? $"LoopToFinalAngle: the final angle {finalAngle * 180 / Math.PI:F1}° was not reached in {iterations} iterations (last at {angle * 180 / Math.PI:F1}°)."
-                    : $"Eucentric height did not converge in {iterations} iterations (last correction {MeasuredHeightError * 1e6:F3} µm).");
+                    : $"Eucentric height did not converge in {iterations} iterations (last correction {heightError * 1e6:F3} µm).");
             }
         }
 
