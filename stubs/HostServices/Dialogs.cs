@@ -12,10 +12,8 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs
     public interface IDialogViewModel
     {
         string Title { get; }
-        bool IsOpen { get; }
         /// <summary>Shows the dialog and waits for its answer (the stand-in answers at once).</summary>
         void Show();
-        void Close();
     }
 }
 
@@ -34,7 +32,6 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageD
         None,
         Information,
         Question,
-        Warning,
         Error,
     }
 
@@ -47,16 +44,12 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageD
         Yes,
         No,
         UserDefined1,
-        UserDefined2,
-        UserDefined3,
     }
 
     /// <summary>A message box.</summary>
     public interface IMessageDialogViewModel : IDialogViewModel
     {
         IMessageContentViewModel Content { get; }
-        ButtonPreset Buttons { get; }
-        DialogIcon Icon { get; }
         Result Result { get; set; }
     }
 }
@@ -74,7 +67,6 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.Progress
     public interface IProgressContentViewModel
     {
         string Caption { get; set; }
-        string Message { get; set; }
     }
 }
 
@@ -85,7 +77,6 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.Progress
     {
         TContent Content { get; }
         bool IsCancelVisible { get; set; }
-        bool IsOpen { get; }
         void ShowDialog();
         void Close();
     }

@@ -16,8 +16,6 @@ namespace Stubs.HostServices
     /// </summary>
     public sealed class ImageProcessingService : IImageProcessingService
     {
-        public int RotationCount { get; private set; }
-
         public void RotateImage(string imageFilePath, Angle angle)
         {
             if (string.IsNullOrEmpty(imageFilePath)) throw new ArgumentException("A file is needed.", nameof(imageFilePath));
@@ -35,7 +33,6 @@ namespace Stubs.HostServices
                 writer.Write(rotated);
                 writer.Close();
             }
-            RotationCount++;
         }
     }
 }

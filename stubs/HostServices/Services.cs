@@ -13,7 +13,6 @@ namespace Maps.Plugins.Interfaces.Services
     public enum TaskState
     {
         NotStarted,
-        Running,
         Skipped,
         Completed,
         Finished,
@@ -112,7 +111,6 @@ namespace Maps.Plugins.Interfaces.Services
     /// <summary>An open project.</summary>
     public interface IProject
     {
-        string Name { get; }
         string FileSystemLocation { get; }
     }
 

@@ -23,12 +23,9 @@ namespace Stubs.HostServices
     {
         public Project(string name, string fileSystemLocation)
         {
-            Name = name;
             FileSystemLocation = Path.GetFullPath(fileSystemLocation);
             Directory.CreateDirectory(FileSystemLocation);
         }
-
-        public string Name { get; }
         public string FileSystemLocation { get; }
     }
 
@@ -58,7 +55,7 @@ namespace Stubs.HostServices
         }
     }
 
-    /// <summary>The viewer: keeps the field-of-view label, colours and state it is given.</summary>
+    /// <summary>The viewer: keeps the field-of-view label and state it is given.</summary>
     public sealed class ViewerService : IViewerService
     {
         private bool viewerIsInitialized;
@@ -79,34 +76,21 @@ namespace Stubs.HostServices
         public event EventHandler<EventArgs<bool>> ViewerIsInitializedChanged;
 
         public string FovLabel { get; private set; }
-        public Color FovLabelTextColor { get; private set; }
-        public Color FovLabelOutlineColor { get; private set; }
         public FovState FovState { get; private set; }
 
         public void SetFovLabel(string label, Color textColor, Color outlineColor)
         {
             FovLabel = label;
-            FovLabelTextColor = textColor;
-            FovLabelOutlineColor = outlineColor;
         }
 
         public void SetFovState(FovState state) => FovState = state;
     }
 
-    /// <summary>The histogram panel: keeps the maximum pixel intensity per channel.</summary>
+    /// <summary>The histogram panel: nothing in the example reads the maximum pixel intensity, so it is not kept.</summary>
     public sealed class HistogramService : IHistogramService
     {
-        private readonly Dictionary<Guid, int> maxPixelIntensities = new Dictionary<Guid, int>();
-
         public void SetMaxPixelIntensity(Guid channelGuid, int maxPixelIntensity)
         {
-            lock (maxPixelIntensities) maxPixelIntensities[channelGuid] = maxPixelIntensity;
-        }
-
-        public int? GetMaxPixelIntensity(Guid channelGuid)
-        {
-            lock (maxPixelIntensities)
-                return maxPixelIntensities.TryGetValue(channelGuid, out var max) ? max : (int?)null;
         }
     }
 
@@ -115,22 +99,19 @@ namespace Stubs.HostServices
     {
         private sealed class Pipeline : INotificationPipeline
         {
-            public Guid Id { get; } = Guid.NewGuid();
             public string Name { get; set; }
-            public bool IsOpen { get; set; }
         }
 
         public sealed class Notification
         {
-            public Notification(string pipeline, string level, string message, bool isDetail)
+            public Notification(string pipeline, string level, string message)
             {
-                PipelineName = pipeline; Level = level; Message = message; IsDetail = isDetail;
+                PipelineName = pipeline; Level = level; Message = message;
             }
 
             public string PipelineName { get; }
             public string Level { get; }
             public string Message { get; }
-            public bool IsDetail { get; }
             public override string ToString() => $"[{Level}] {PipelineName}: {Message}";
         }
 
@@ -143,14 +124,13 @@ namespace Stubs.HostServices
 
         public INotificationPipeline OpenPipeline(string name)
         {
-            var pipeline = new Pipeline { Name = name, IsOpen = true };
+            var pipeline = new Pipeline { Name = name };
             Add(pipeline, "open", "pipeline opened", false);
             return pipeline;
         }
 
         public void ClosePipeline(INotificationPipeline pipeline)
         {
-            if (pipeline is Pipeline p) p.IsOpen = false;
             Add(pipeline, "close", "pipeline closed", false);
         }
 
@@ -160,7 +140,7 @@ namespace Stubs.HostServices
 
         private void Add(INotificationPipeline pipeline, string level, string message, bool isDetail)
         {
-            var notification = new Notification(pipeline?.Name ?? "(no pipeline)", level, message, isDetail);
+            var notification = new Notification(pipeline?.Name ?? "(no pipeline)", level, message);
             lock (notifications) notifications.Add(notification);
             if (!isDetail || PrintDetails)
                 Console.Out.WriteLine("[notification] " + notification);
@@ -186,12 +166,6 @@ namespace Stubs.HostServices
         {
             lock (estimations) return estimations.TryGetValue(jobGuid, out var t) ? t : (TimeSpan?)null;
         }
-
-        /// <summary>The sum of all registered estimates.</summary>
-        public TimeSpan TotalEstimation
-        {
-            get { lock (estimations) return estimations.Values.Aggregate(TimeSpan.Zero, (a, b) => a + b); }
-        }
     }
 
     /// <summary>End-of-job options registered by plug-ins, with their callbacks.</summary>
@@ -199,35 +173,28 @@ namespace Stubs.HostServices
     {
         public sealed class Registration
         {
-            public Registration(string name, Guid pluginGuid, Func<bool?, bool> update)
+            public Registration(string name, Func<bool?, bool> update)
             {
-                Name = name; PluginGuid = pluginGuid; Update = update;
+                Name = name; Update = update;
             }
 
             public string Name { get; }
-            public Guid PluginGuid { get; }
             public Func<bool?, bool> Update { get; }
         }
 
         private readonly List<Registration> registrations = new List<Registration>();
-        private readonly List<PostAcquisitionEventArgs> notifications = new List<PostAcquisitionEventArgs>();
 
         public IReadOnlyList<Registration> Registrations { get { lock (registrations) return registrations.ToList(); } }
-        public IReadOnlyList<PostAcquisitionEventArgs> ActivationChanges { get { lock (notifications) return notifications.ToList(); } }
 
         public void RegisterPostAcquisition(string name, Guid pluginGuid, Func<bool?, bool> update)
         {
             if (update == null) throw new ArgumentNullException(nameof(update));
-            lock (registrations) registrations.Add(new Registration(name, pluginGuid, update));
+            lock (registrations) registrations.Add(new Registration(name, update));
         }
 
         public void NotifyPostAcquisitionActivationChanged(PostAcquisitionEventArgs args)
         {
-            lock (notifications) notifications.Add(args);
         }
-
-        /// <summary>Reads an option (the first registration of that name).</summary>
-        public bool GetOption(string name) => Find(name).Update(null);
 
         /// <summary>Sets an option as the user would; returns the value the plug-in reports back.</summary>
         public bool SetOption(string name, bool value) => Find(name).Update(value);
@@ -240,38 +207,11 @@ namespace Stubs.HostServices
         }
     }
 
-    /// <summary>Job run-time statistics, kept in memory.</summary>
+    /// <summary>Job run-time statistics: nothing in the example reads them, so they are not kept.</summary>
     public sealed class JobEstimationStatisticsService : IJobEstimationStatisticsService
     {
-        public sealed class Entry
-        {
-            public Entry(string originator, JObject parameters, TimeSpan runtime)
-            {
-                Originator = originator; Parameters = parameters; Runtime = runtime;
-            }
-
-            public string Originator { get; }
-            public JObject Parameters { get; }
-            public TimeSpan Runtime { get; }
-        }
-
-        private readonly List<Entry> entries = new List<Entry>();
-
-        public IReadOnlyList<Entry> Entries { get { lock (entries) return entries.ToList(); } }
-
         public void LogJobRuntime(string originator, JObject jobParameters, TimeSpan runtime)
         {
-            lock (entries) entries.Add(new Entry(originator, (JObject)jobParameters?.DeepClone(), runtime));
-        }
-
-        /// <summary>Mean run time of the jobs of one originator, null when none was logged.</summary>
-        public TimeSpan? MeanRuntime(string originator)
-        {
-            lock (entries)
-            {
-                var runs = entries.Where(e => e.Originator == originator).ToList();
-                return runs.Count == 0 ? (TimeSpan?)null : TimeSpan.FromTicks((long)runs.Average(e => e.Runtime.Ticks));
-            }
         }
     }
 
@@ -321,59 +261,26 @@ namespace Stubs.HostServices
         public void ReportJobFailed() => Report("Job failed");
     }
 
-    /// <summary>Usage tracking: keeps the events it is given.</summary>
+    /// <summary>Usage tracking: nothing in the example reads the events, so they are not kept.</summary>
     public sealed class RevulyticsService : IRevulyticsService, IRevulyticsSdk
     {
-        private readonly List<string> events = new List<string>();
-
         public IRevulyticsSdk revulyticsSDK => this;
-
-        public IReadOnlyList<string> Events { get { lock (events) return events.ToList(); } }
 
         public void TrackEvent(string category, string name, string extra)
         {
-            lock (events) events.Add($"{category}/{name}/{extra}");
         }
     }
 
-    /// <summary>Performance logging: each entry is timed from Log until it is disposed, and kept.</summary>
+    /// <summary>Performance logging: nothing in the example reads the entries, so they are not kept.</summary>
     public sealed class PerformanceLoggingService : IPerformanceLoggingService
     {
-        public sealed class Entry : IPerformanceLog
+        private sealed class Entry : IPerformanceLog
         {
-            private readonly Stopwatch stopwatch = Stopwatch.StartNew();
-            private readonly PerformanceLoggingService owner;
-
-            internal Entry(PerformanceLoggingService owner, string tag, Originator originator, string[] parameters)
-            {
-                this.owner = owner; Tag = tag; Originator = originator; Parameters = parameters ?? new string[0];
-            }
-
-            public string Tag { get; }
-            public Originator Originator { get; }
-            public IReadOnlyList<string> Parameters { get; }
-            public TimeSpan Elapsed => stopwatch.Elapsed;
-            public bool IsEnded => !stopwatch.IsRunning;
-
             public void Dispose()
             {
-                if (!stopwatch.IsRunning) return;
-                stopwatch.Stop();
-                owner.Ended(this);
             }
         }
 
-        private readonly List<Entry> entries = new List<Entry>();
-
-        /// <summary>The entries that have ended, in the order they ended.</summary>
-        public IReadOnlyList<Entry> Entries { get { lock (entries) return entries.ToList(); } }
-
-        public IPerformanceLog Log(string tag, Originator originator, params string[] parameters) =>
-            new Entry(this, tag, originator, parameters);
-
-        private void Ended(Entry entry)
-        {
-            lock (entries) entries.Add(entry);
-        }
+        public IPerformanceLog Log(string tag, Originator originator, params string[] parameters) => new Entry();
     }
 }

@@ -18,9 +18,6 @@ namespace Stubs.HostServices
 
         public event EventHandler TemplatesChanged;
 
-        /// <summary>Raised when the active template changes.</summary>
-        public event EventHandler ActiveTemplateChanged;
-
         public IEnumerable<ITileSetTemplate> Templates { get { lock (sync) return templates.ToList(); } }
 
         /// <summary>The template active in the host's tile-set panel: the first one added unless set.</summary>
@@ -36,15 +33,11 @@ namespace Stubs.HostServices
                         throw new InvalidOperationException("Only a template of the service can be active.");
                     activeTemplate = value;
                 }
-                ActiveTemplateChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
         /// <summary>A new template of the plug-in, not yet added.</summary>
         public ITileSetTemplate CreateTemplate(Guid pluginGuid) => new TileSetTemplate(pluginGuid, "New template");
-
-        /// <summary>A factory template of the plug-in (read-only for the user), not yet added.</summary>
-        public ITileSetTemplate CreateFactoryTemplate(Guid pluginGuid, string displayName) => new TileSetTemplate(pluginGuid, displayName, isFactory: true);
 
         public void AddTemplate(ITileSetTemplate template)
         {
@@ -72,21 +65,11 @@ namespace Stubs.HostServices
             if (wasActive) ActivateTemplate = Templates.FirstOrDefault();
             TemplatesChanged?.Invoke(this, EventArgs.Empty);
         }
-
-        public ITileSetTemplate FindTemplate(Guid guid)
-        {
-            lock (sync) return templates.FirstOrDefault(t => t.Guid == guid);
-        }
-
-        public IEnumerable<ITileSetTemplate> FindTemplates(string displayName)
-        {
-            lock (sync) return templates.Where(t => t.DisplayName == displayName).ToList();
-        }
     }
 
     /// <summary>
-    /// Takes the tile images a job produces. TileStarted and TileFinished mark the tile as being
-    /// acquired; TileAcquired moves (or, with keepSourceFile, copies) the image file into the layer's
+    /// Takes the tile images a job produces. TileStarted and TileFinished check that the tile
+    /// exists; TileAcquired moves (or, with keepSourceFile, copies) the image file into the layer's
     /// data folder of the current project (the folder TileLayer.GetFullTileName resolves), under a
     /// name built from row, column, channel, plane and time, and records it on the tile, which makes
     /// the tile acquired.
@@ -95,29 +78,22 @@ namespace Stubs.HostServices
     {
         public sealed class StoredTile
         {
-            internal StoredTile(Guid layer, int row, int column, int plane, int channel, int time, string file, IDictionary<string, string> metadata)
+            internal StoredTile(Guid layer, int row, int column, int channel, string file)
             {
-                LayerGuid = layer; Row = row; Column = column; PlaneIndex = plane; ChannelIndex = channel; TimeIndex = time;
-                FilePath = file;
-                Metadata = metadata == null ? new Dictionary<string, string>() : new Dictionary<string, string>(metadata);
+                LayerGuid = layer; Row = row; Column = column; ChannelIndex = channel; FilePath = file;
             }
 
             public Guid LayerGuid { get; }
             public int Row { get; }
             public int Column { get; }
-            public int PlaneIndex { get; }
             public int ChannelIndex { get; }
-            public int TimeIndex { get; }
             public string FilePath { get; }
-            public IReadOnlyDictionary<string, string> Metadata { get; }
         }
 
         private readonly object sync = new object();
         private readonly ILayersManagerService layersManagerService;
         private readonly ConfigurationProvider configurationProvider;
-        private readonly HashSet<(Guid, int, int)> inProgress = new HashSet<(Guid, int, int)>();
         private readonly List<StoredTile> stored = new List<StoredTile>();
-        private readonly List<(Guid Layer, int Row, int Column)> finished = new List<(Guid, int, int)>();
 
         public ImageDataService(ILayersManagerService layersManagerService, ConfigurationProvider configurationProvider)
         {
@@ -128,18 +104,9 @@ namespace Stubs.HostServices
         /// <summary>Every image stored, in order.</summary>
         public IReadOnlyList<StoredTile> StoredTiles { get { lock (sync) return stored.ToList(); } }
 
-        /// <summary>Every tile finished, in order.</summary>
-        public IReadOnlyList<(Guid Layer, int Row, int Column)> FinishedTiles { get { lock (sync) return finished.ToList(); } }
-
-        public bool IsTileInProgress(Guid tileLayerGuid, int row, int column)
-        {
-            lock (sync) return inProgress.Contains((tileLayerGuid, row, column));
-        }
-
         public void TileStarted(Guid tileLayerGuid, int row, int column)
         {
             FindTile(tileLayerGuid, row, column, out _);
-            lock (sync) inProgress.Add((tileLayerGuid, row, column));
         }
 
         public void TileAcquired(string imageFilePath, Guid tileLayerGuid, int row, int column, int planeIndex, int channelIndex,
@@ -166,17 +133,12 @@ namespace Stubs.HostServices
                 File.Copy(thumbnailFilePath, Path.ChangeExtension(target, ".thumbnail" + Path.GetExtension(thumbnailFilePath)), overwrite: true);
 
             tile.SetImageFilename(channelIndex, planeIndex, timeIndex, fileName);
-            lock (sync) stored.Add(new StoredTile(tileLayerGuid, row, column, planeIndex, channelIndex, timeIndex, target, metadata));
+            lock (sync) stored.Add(new StoredTile(tileLayerGuid, row, column, channelIndex, target));
         }
 
         public void TileFinished(Guid tileLayerGuid, int row, int column)
         {
             FindTile(tileLayerGuid, row, column, out _);
-            lock (sync)
-            {
-                inProgress.Remove((tileLayerGuid, row, column));
-                finished.Add((tileLayerGuid, row, column));
-            }
         }
 
         private TileData FindTile(Guid tileLayerGuid, int row, int column, out TileLayer layer)

@@ -1,4 +1,4 @@
-// Stand-in for the microscope's auto-function library (Rendario.Applications.AutoFunctions.*): auto focus by beam tilt, auto eucentric height by stage tilt and STEM linear auto focus, measured on the simulated instrument.
+// Stand-in for the microscope's auto-function library (Rendario.Applications.AutoFunctions.*): auto focus by beam tilt and auto eucentric height by stage tilt, which take the simulated instrument's focus and height error (rounded) instead of measuring an image shift, and STEM linear auto focus, which compares the sharpness of simulated scans.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,26 +29,10 @@ namespace Rendario.Applications.AutoFunctions.Datamodel
         /// <summary>Focus found from two tilted images and set with the stage height.</summary>
         TwoImageMethod = Defocus,
     }
-
-    /// <summary>Why the stage moves.</summary>
-    public enum StageMovementType
-    {
-        Normal,
-        AutoFocus,
-        AutoEucentric,
-    }
 }
 
 namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
 {
-    /// <summary>Quality of an auto-function result.</summary>
-    public enum TaskResultQuality
-    {
-        Bad,
-        Improved,
-        Good,
-    }
-
     /// <summary>One measurement of the STEM linear auto focus: a focus value and the image sharpness there.</summary>
     public class DefocusPoint
     {
@@ -68,12 +52,12 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
     }
 
     /// <summary>
-    /// Auto focus by beam tilt (TEM). The beam is tilted by ±TiltAngle; an image pair then shows
-    /// a shift of 2·tilt·defocus, which is measured to a twentieth of a pixel (a fiftieth with the
-    /// three-image method). The correction is repeated until the measured defocus is within
+    /// Auto focus by beam tilt (TEM). The images of the tilted beam (±TiltAngle) are taken only to
+    /// check their contrast; the defocus is not measured from them: it is the simulator's focus
+    /// error, rounded to the shift (2·tilt·defocus) of a twentieth of a pixel (a fiftieth with the
+    /// three-image method). The correction is repeated until that defocus is within
     /// tolerance (1 % of the aim, at least 10 nm; lens hysteresis is taken out the same way), or
-    /// MaximumIterations is reached, which fails the task. It first iterates to IterateToDefocus (where the
-    /// measurement is reliable) and then steps by the known difference to DesiredDefocus.
+    /// MaximumIterations is reached, which fails the task. It first iterates to IterateToDefocus and then steps by the known difference to DesiredDefocus.
     /// FocusMethod Defocus moves the stage height; the others change the objective focus.
     /// </summary>
     public class AutoFocusBeamTiltTask : ControllableTaskBase
@@ -91,7 +75,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         /// <summary>Defocus (m) to end at.</summary>
         public double DesiredDefocus { get; set; }
 
-        /// <summary>Defocus (m) at which the measurement iterates (0: iterate at DesiredDefocus).</summary>
+        /// <summary>Defocus (m) at which the correction iterates (0: iterate at DesiredDefocus).</summary>
         public double IterateToDefocus { get; set; }
 
         public bool UseThreeImageMethod { get; set; }
@@ -106,29 +90,22 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         /// <summary>Filters of the shift measurement (kept; the simulated images need none).</summary>
         public MeasureShiftSettings MeasureShiftSettings { get; set; }
 
-        /// <summary>Defocus (m) measured last.</summary>
-        public double MeasuredDefocus { get; private set; }
-
-        /// <summary>Iterations of the last run.</summary>
-        public int Iterations { get; private set; }
-
         protected override void Run()
         {
             var simulator = TaskSimulation.Simulator;
             double target = IterateToDefocus != 0 ? IterateToDefocus : DesiredDefocus;
             int iterations = Math.Max(1, MaximumIterations);
             bool converged = false;
-            Iterations = 0;
+            double defocus = 0; // the simulator's focus error, rounded
             for (int i = 1; i <= iterations && !converged; i++)
             {
-                Iterations = i;
                 var image = AcquirePair(i);
                 double pixel = TaskSimulation.PixelSize(image);
                 double precision = UseThreeImageMethod ? 0.02 : 0.05;
                 double shiftPixels = 2 * TiltAngle * simulator.FocusError / pixel;
-                MeasuredDefocus = TaskSimulation.MeasurePixels(shiftPixels, precision) * pixel / (2 * TiltAngle);
+                defocus = TaskSimulation.RoundPixels(shiftPixels, precision) * pixel / (2 * TiltAngle);
                 double tolerance = Math.Max(Math.Max(10e-9, 0.01 * Math.Abs(target)), 2 * precision * pixel / (2 * TiltAngle));
-                double deviation = MeasuredDefocus - target;
+                double deviation = defocus - target;
                 if (Math.Abs(deviation) <= tolerance)
                     converged = true;
                 else
@@ -137,7 +114,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
             }
 
             if (!converged)
-                throw Fail($"Auto focus did not converge in {iterations} iterations (last measured defocus {MeasuredDefocus * 1e6:F3} µm, aim {target * 1e6:F3} µm).");
+                throw Fail($"Auto focus did not converge in {iterations} iterations (last defocus {defocus * 1e6:F3} µm, aim {target * 1e6:F3} µm).");
             if (target != DesiredDefocus)
                 ChangeDefocus(DesiredDefocus - target);
         }
@@ -175,9 +152,9 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
     }
 
     /// <summary>
-    /// Auto eucentric height by stage tilt. At a tilt of ±a the image of a specimen dz off the
-    /// eucentric height shifts by 2·dz·sin a; the shift is measured to a tenth of a pixel and Z
-    /// corrected by the resulting dz. The tilt starts at 2° and doubles up to FinalStageTiltAngle
+    /// Auto eucentric height by stage tilt. The images at a tilt of ±a are taken only to check their
+    /// contrast; the height error dz is not measured from them: it is the simulator's, rounded to
+    /// the shift (2·dz·sin a) of a tenth of a pixel, and Z is corrected by it. The tilt starts at 2° and doubles up to FinalStageTiltAngle
     /// whenever a correction was within MaximumZMoveDeviationFromExpectation; the task is done
     /// when such a small correction happens at the final angle. The tilt is restored at the end.
     /// </summary>
@@ -198,17 +175,11 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
         /// <summary>Smallest image contrast (standard deviation over mean) the cross-correlation accepts.</summary>
         public double MinimumCrossCorrelationQuality { get; set; } = 0.01;
 
-        /// <summary>Largest tilt (rad) of the measurement.</summary>
+        /// <summary>Largest tilt (rad).</summary>
         public double FinalStageTiltAngle { get; set; } = 15.0 * Math.PI / 180.0;
 
         /// <summary>Z correction (m) small enough to count as converged.</summary>
         public double MaximumZMoveDeviationFromExpectation { get; set; } = 250e-9;
-
-        /// <summary>Height error (m) measured last.</summary>
-        public double MeasuredHeightError { get; private set; }
-
-        /// <summary>Total Z move (m) of the last run.</summary>
-        public double TotalZMove { get; private set; }
 
         protected override void Run()
         {
@@ -220,7 +191,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
             double angle = Math.Min(StartAngle, finalAngle);
             int iterations = Math.Max(1, MaximumIterations);
             bool converged = false;
-            TotalZMove = 0;
+            double heightError = 0; // the simulator's, rounded
             try
             {
                 for (int i = 1; i <= iterations && !converged; i++)
@@ -233,15 +204,14 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
 
                     double pixel = TaskSimulation.PixelSize(minus);
                     double shiftPixels = 2 * simulator.EucentricHeightError * Math.Sin(angle) / pixel;
-                    MeasuredHeightError = TaskSimulation.MeasurePixels(shiftPixels, 0.1) * pixel / (2 * Math.Sin(angle));
+                    heightError = TaskSimulation.RoundPixels(shiftPixels, 0.1) * pixel / (2 * Math.Sin(angle));
 
                     var position = TaskSimulation.StagePosition();
-                    position.Z -= MeasuredHeightError;
+                    position.Z -= heightError;
                     position.A = start.A;
                     TaskSimulation.MoveStage(position, StageAxisMask.Z | StageAxisMask.A);
-                    TotalZMove -= MeasuredHeightError;
 
-                    if (Math.Abs(MeasuredHeightError) <= MaximumZMoveDeviationFromExpectation)
+                    if (Math.Abs(heightError) <= MaximumZMoveDeviationFromExpectation)
                     {
                         if (angle >= finalAngle)
                             converged = true;
@@ -261,7 +231,7 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
             {
                 throw Fail(angle < finalAngle
                     ? $"LoopToFinalAngle: the final angle {finalAngle * 180 / Math.PI:F1}° was not reached in {iterations} iterations (last at {angle * 180 / Math.PI:F1}°)."
-                    : $"Eucentric height did not converge in {iterations} iterations (last correction {MeasuredHeightError * 1e6:F3} µm).");
+                    : $"Eucentric height did not converge in {iterations} iterations (last correction {heightError * 1e6:F3} µm).");
             }
         }
 
@@ -361,9 +331,6 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
             get { lock (measurements) return measurements.ToList(); }
         }
 
-        /// <summary>Focus (m) the last run set.</summary>
-        public double BestFocus { get; private set; }
-
         protected override void Run()
         {
             var parameters = AutofocusParameters ?? new StemAutoFocusLinearParameters();
@@ -383,8 +350,6 @@ namespace Rendario.Applications.AutoFunctions.BusinessLogic.Tasks
                 Focus = start;
                 throw;
             }
-
-            BestFocus = centre;
             Focus = centre;
         }
 

@@ -73,8 +73,6 @@ namespace Rendario.Applications.Common.Tasks
 
         public void Resume() => throw new NotSupportedException($"{GetType().Name} cannot be paused.");
 
-        protected bool StopRequested => stopRequested;
-
         protected void ThrowIfStopped()
         {
             if (stopRequested)
@@ -218,8 +216,8 @@ namespace Rendario.Applications.Common.Tasks
             throw new TaskFailedException("The pixel size of the image is unknown.");
         }
 
-        /// <summary>Rounds a shift (pixels) to the precision a cross-correlation reaches.</summary>
-        public static double MeasurePixels(double shiftInPixels, double precisionInPixels) =>
+        /// <summary>Rounds a shift (pixels) to the precision a cross-correlation would reach.</summary>
+        public static double RoundPixels(double shiftInPixels, double precisionInPixels) =>
             Math.Round(shiftInPixels / precisionInPixels) * precisionInPixels;
 
         /// <summary>Moves the stage axes given (absolute) and waits for the move; move errors fail the task.</summary>
@@ -241,7 +239,5 @@ namespace Rendario.Applications.Common.Tasks
             var p = Instrument.Column.Stage.Position;
             return new StagePosition(p.X, p.Y, p.Z, p.A, p.B);
         }
-
-        public static SizeF Square(double value) => new SizeF((float)value, (float)value);
     }
 }

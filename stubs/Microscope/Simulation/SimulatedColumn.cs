@@ -648,7 +648,7 @@ namespace Rendario.Applications.Common.Omp.Simulation
         {
             var limits = GetAxesLimits(axis);
             if (double.IsNaN(value) || value < limits.Minimum - 1e-12 || value > limits.Maximum + 1e-12)
-                throw new MicroscopeException($"Stage axis {axis}: {value} is outside {limits.Minimum}..{limits.Maximum}.");
+                throw new MicroscopeException($"Stage axis {axis.ToString().ToLowerInvariant()}: {value} is outside {limits.Minimum}..{limits.Maximum}.");
         }
     }
 
@@ -714,15 +714,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
             }
         }
 
-        public void PowerUp()
-        {
-            lock (instrument.Sync)
-            {
-                instrument.State.FegOperating = true;
-                instrument.State.Emission = true;
-            }
-        }
-
         /// <summary>Advised once the emission has dropped below 90 % of a fresh tip.</summary>
         public bool IsFlashingAdvised
         {
@@ -736,7 +727,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
                 if (!instrument.State.FegOperating)
                     throw new MicroscopeException("The gun is powered down; it cannot be flashed.");
                 instrument.State.EmissionLevel = 1.0;
-                instrument.State.FlashCount++;
             }
         }
 
@@ -783,23 +773,10 @@ namespace Rendario.Applications.Common.Omp.Simulation
 
     internal sealed class SimScreen : IScreen
     {
-        private readonly SimulatedInstrument instrument;
-
-        public SimScreen(SimulatedInstrument instrument)
-        {
-            this.instrument = instrument;
-        }
-
-        public ScreenPosition ScreenPosition
-        {
-            get { lock (instrument.Sync) return instrument.State.Screen; }
-        }
-
         public void SetScreenPosition(ScreenPosition position)
         {
             if (position == ScreenPosition.Unknown)
                 throw new ArgumentException("The screen can be moved up or down only.", nameof(position));
-            lock (instrument.Sync) instrument.State.Screen = position;
         }
     }
 
@@ -808,11 +785,8 @@ namespace Rendario.Applications.Common.Omp.Simulation
         /// <summary>Fly-back time at the end of each line (s).</summary>
         public const double LineFlyback = 20e-6;
 
-        private readonly SimulatedInstrument instrument;
-
         public SimScan(SimulatedInstrument instrument)
         {
-            this.instrument = instrument;
         }
 
         public double GetFrameTime(double dwellTime, Size size)
@@ -984,12 +958,6 @@ namespace Rendario.Applications.Common.Omp.Simulation
         {
             ThrowIfDisabled();
             Change(ApertureMechanismState.Inserted);
-        }
-
-        public void Retract()
-        {
-            ThrowIfDisabled();
-            Change(ApertureMechanismState.Retracted);
         }
 
         public void SelectAperture(IAperture aperture)
