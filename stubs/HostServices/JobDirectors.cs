@@ -33,6 +33,8 @@ namespace Stubs.HostServices
         private IJobEngine currentEngine;
         private volatile bool stopRequested;
 
+        public IReadOnlyList<IJobEngine> Engines { get { lock (sync) return engines.ToList(); } }
+
         protected JobDirectorBase(string name) => Name = name;
 
         public string Name { get; }
