@@ -80,14 +80,16 @@ namespace Tests
                 Assert.DoesNotContain(gated.Container.AutoFunctions, f => f.Definition.Guid == AutoFunctionHelper.OptiStemId);
 
                 TemConfiguration.Current.EnableOptiStem = true;
-                var run = new AutoFunctionJobs.AutoFunctionRun(host, InstrumentMode.Stem, 1, 1);
+                var run = new AutoFunctionJobs.AutoFunctionRun(host, InstrumentMode.Stem, 1, 2);
                 run.SetFocusMode("none");
                 run.SetEucentricMode("none");
                 run.SetOptiStemMode("local");
                 run.Acquire();
 
-                var tile = Assert.Single(run.Results);
-                Assert.Equal(new[] { "OptiSTEM completed" }, tile.AutoFunctions);
+                // The second tile is tuned after the first tile's acquisition has blanked the beam.
+                Assert.Equal(2, run.Results.Count);
+                Assert.All(run.Results, t => Assert.Equal(new[] { "OptiSTEM completed" }, t.AutoFunctions));
+                var tile = run.Results.First();
                 Assert.True(Math.Abs(tile.FocusBefore.Value) > 1e-6 && Math.Abs(tile.FocusAfter) < 0.1e-6, $"focus {tile.FocusBefore} -> {tile.FocusAfter}");
                 Assert.Contains(host.Services.NotificationsService.Notifications, n => n.Message == "OptiSTEM successful. Quality: Good");
             }

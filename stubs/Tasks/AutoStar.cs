@@ -231,14 +231,31 @@ namespace Asc.AutoStar.TuneFirstOrderAberrations
             return new FirstOrderAberrations(c1, stigmator.X * StigmatorScale, stigmator.Y * StigmatorScale);
         }
 
-        /// <summary>Scans once with the first inserted detector; a scan without contrast fails the tuning.</summary>
+        /// <summary>
+        /// Scans once with the first inserted detector, the beam unblanked for the scan and the blanker put back
+        /// afterwards; a scan without contrast fails the tuning.
+        /// </summary>
         private void CheckBeam(string when)
         {
             var instrument = Instrument;
             var detector = instrument.Detectors.StemDetectors.FirstOrDefault(d => d.InsertionState == DetectorInsertionState.Enabled)
                            ?? throw new InvalidOperationException("OptiSTEM needs an inserted STEM detector.");
-            var scan = instrument.Acquisition.AcquireImagesWithMetadata(new[] { detector },
-                new RasterScanParams(1e-6, 16, RasterScanImageSize.Full));
+            var optics = instrument.Column.Optics;
+            bool blanked = optics.IsBeamBlanked();
+            if (blanked)
+                optics.UnblankBeam();
+            System.Collections.Generic.Dictionary<string, RawImageResult> scan;
+            try
+            {
+                scan = instrument.Acquisition.AcquireImagesWithMetadata(new[] { detector },
+                    new RasterScanParams(1e-6, 16, RasterScanImageSize.Full));
+            }
+            finally
+            {
+                if (blanked)
+                    optics.BlankBeam();
+            }
+
             var image = new MicroscopeImage(scan.Values.First().RawImage);
             double contrast = Rendario.Applications.Common.Tasks.TaskSimulation.Contrast(image);
             if (contrast < 1e-3)
