@@ -134,13 +134,14 @@ namespace Tests
         {
             var host = TestHost.Start();
 
-            var lines = AutoFunctionJobs.RunTemplates(host);
+            var steps = AutoFunctionJobs.RunTemplates(host);
 
-            Assert.Contains("can start: False", lines[0]);
-            Assert.Contains("TEM templates [Focus at 13500x]", lines[1]);
-            Assert.Contains("default focus 'Focus at 13500x', stored 'Focus at 13500x', queued job (Pending) can start: True", lines[2]);
-            Assert.Contains("default focus 'Focus at 13500x'", lines[3]);
-            Assert.Contains("default focus '', stored 'Focus at 13500x', queued job (Pending) can start: False", lines[4]);
+            // start, template saved, default selected and saved, reloaded, template removed
+            Assert.Equal(new[] { null, null, "Focus at 13500x", "Focus at 13500x", null }, steps.Select(s => s.DefaultFocus));
+            Assert.Equal(new[] { null, null, "Focus at 13500x", "Focus at 13500x", "Focus at 13500x" }, steps.Select(s => s.Stored));
+            Assert.Equal(new[] { false, false, true, true, false }, steps.Select(s => s.CanStart));
+            Assert.Equal(new[] { "Focus at 13500x" }, steps[1].Templates);
+            Assert.All(steps, s => Assert.Equal(JobState.Pending, s.JobState));
         }
 
         [Fact]

@@ -305,6 +305,19 @@ namespace Example
             public override void WriteLine(string value) { first.WriteLine(value); second.WriteLine(value); }
         }
 
+        /// <summary>What the default-template model, the stored settings and the queued job say after one step.</summary>
+        public class TemplatesStep
+        {
+            public string Step, DefaultFocus, Stored, Error;
+            public List<string> Templates;
+            public Maps.Common.PerseusBase.JobState JobState;
+            public bool CanStart;
+            public int Changes;
+
+            public override string ToString() => $"{Step}: TEM templates [{string.Join(", ", Templates)}], default focus '{DefaultFocus}', stored '{Stored}', " +
+                $"queued job ({JobState}) can start: {CanStart}{(CanStart ? "" : " (" + Error + ")")}, change events {Changes}";
+        }
+
         /// <summary>
         /// The default auto-function templates: a TEM tile set that focuses on every tile is
         /// queued (not started) while no default focus template exists; a user template is saved
@@ -312,9 +325,9 @@ namespace Example
         /// (TemAppSettings keeps it and the queued job hears of it); a reload finds it again, and
         /// removing the template clears the selection.
         /// </summary>
-        public static List<string> RunTemplates(ExampleHost host)
+        public static List<TemplatesStep> RunTemplates(ExampleHost host)
         {
-            var lines = new List<string>();
+            var lines = new List<TemplatesStep>();
             var model = host.Plugin.AutoFunctionsDefaultTemplatesModel;
             var settings = host.Plugin.Settings;
             ExampleHost.SetMicroscopeMode(InstrumentMode.Tem);
@@ -325,9 +338,12 @@ namespace Example
             host.Plugin.TileLayerManager.AutoFunctionsDefaultTemplatesChanged += (s, e) => changes++;
             var job = host.Plugin.JobCreator.CreateJobForTileLayer(layer);
             host.Services.AcquisitionJobDirector.QueueJob(job);
-            void Report(string step) => lines.Add($"{step}: TEM templates [{string.Join(", ", model.TemTemplates.Select(t => t.Name))}], " +
-                $"default focus '{model.SelectedTemplatesTem.AutoFocusTemplateSettings?.Name}', stored '{settings.AutoFunctionTemplatesSettingsTem.AutoFocusTemplateSettings?.Name}', " +
-                $"queued job ({job.JobState}) can start: {job.CanBeStarted}{(job.CanBeStarted ? "" : " (" + job.ErrorMessage + ")")}, change events {changes}");
+            void Report(string step) => lines.Add(new TemplatesStep
+            {
+                Step = step, Templates = model.TemTemplates.Select(t => t.Name).ToList(), DefaultFocus = model.SelectedTemplatesTem.AutoFocusTemplateSettings?.Name,
+                Stored = settings.AutoFunctionTemplatesSettingsTem.AutoFocusTemplateSettings?.Name, JobState = job.JobState, CanStart = job.CanBeStarted,
+                Error = job.ErrorMessage, Changes = changes,
+            });
 
             Report("start");
             var template = SaveUserTemplate(host, layer, "Focus at 13500x");
