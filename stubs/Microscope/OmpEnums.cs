@@ -287,14 +287,3 @@ namespace Rendario.Applications.Common.Omp.Interface
         ProjectorFilter = 3,
     }
 }
-
-namespace Rendario.Applications.Common.Omp
-{
-    /// <summary>Coordinate system of a stage move.</summary>
-    public enum StageMoveCoordinateSystem
-    {
-        AbsoluteStage = 0,
-        AbsoluteSpecimen = 1,
-        Relative = 2,
-    }
-}

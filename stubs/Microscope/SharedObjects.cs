@@ -113,14 +113,6 @@ namespace Rendario.SharedObjects
         Nanoprobe = 2,
     }
 
-    /// <summary>Kind of condenser system of a preset.</summary>
-    public enum CondenserLenses
-    {
-        Unknown = 0,
-        TwoLenses = 1,
-        ThreeLenses = 2,
-        AdvancedCondenser = 3,
-    }
 
     /// <summary>A binning or a scan resolution (X by Y).</summary>
     [DataContract]

@@ -33,18 +33,6 @@ namespace Rendario.Applications.Common.Tasks
         public static IInstrument Get(IMicroscopeService service) => service?.Instrument ?? OmpFactory.Instrument;
     }
 
-    /// <summary>Waits the given time.</summary>
-    public class DelayTask : IDelayTask
-    {
-        public int DelayInMilliseconds { get; set; }
-
-        public void Execute()
-        {
-            if (DelayInMilliseconds > 0)
-                Thread.Sleep(DelayInMilliseconds);
-        }
-    }
-
     /// <summary>
     /// Moves the stage to TargetStagePosition on the axes of MovementMask (by it, when
     /// DoMoveRelative). Backlash correction approaches X and Y from the same side (from below),
