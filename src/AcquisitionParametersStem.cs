@@ -1053,6 +1053,7 @@ public class AcquisitionParametersStem : AcquisitionParametersBase, IAcquisition
                 this.objectiveExcitation = stemParameters.ObjectiveExcitation;
             }
             this.stageZ = stemParameters.StageZ;
+            this.maskSelected = stemParameters.MaskSelected;
             // A new list is created so that adding or removing items does not affect the source,
             // but the FocusPoint items themselves are shared.
             this.focusPoints = stemParameters.FocusPoints == null ? null : new List<FocusPoint>(stemParameters.FocusPoints);
