@@ -916,6 +916,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 }
                 defocus = other.Defocus;
                 stageZ = other.StageZ;
+                maskSelected = other.MaskSelected;
                 // The list is duplicated, so adding or removing points afterwards does not affect
                 // the source. The FocusPoint items themselves are not duplicated by this line.
                 focusPoints = other.FocusPoints == null ? null : new List<FocusPoint>(other.FocusPoints);
