@@ -379,7 +379,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
 
         /// <summary>
         /// Health monitoring reporting on the acquisition is switched off for the task's duration.
-        /// It is switched back on only on the normal return path.
+        /// It is switched back on when the task ends, whatever the outcome.
         /// </summary>
         private IAutoFunctionTaskResult PerformTacAutoFocus(IAcquisitionParametersStem acquisitionParamsStem, CancellationToken cancellationToken)
         {
@@ -454,6 +454,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
             finally
             {
                 registration.Dispose();
+                acquisition.SetHealthMonitoringReporting(true);
             }
         }
         private IAutoFunctionTaskResult PerformTacAutoEucentric(IAcquisitionParametersStem acquisitionParameters, CancellationToken cancellationToken)
@@ -524,6 +525,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
             finally
             {
                 registration.Dispose();
+                acquisition.SetHealthMonitoringReporting(true);
             }
         }
 
@@ -606,6 +608,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
             finally
             {
                 registration.Dispose();
+                acquisition.SetHealthMonitoringReporting(true);
             }
         }
 
