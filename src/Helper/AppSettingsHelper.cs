@@ -46,14 +46,20 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper
 			catch (FormatException)
 			{
 				// Retries with en-US number formatting so values such as "1.5" still parse under a
-				// culture using a comma decimal separator; an exception here is not caught by the
-				// handler below.
-				setting = (T)Convert.ChangeType(args, typeof(T), CultureInfo.CreateSpecificCulture("en-US"));
+				// culture using a comma decimal separator; if this also fails, the default value is kept.
+				try
+				{
+					setting = (T)Convert.ChangeType(args, typeof(T), CultureInfo.CreateSpecificCulture("en-US"));
+				}
+				catch
+				{
+					Log.Warning(typeof(AppSettingsHelper), string.Format(Resources.AppSettingsHelper_GetFromAppSettingsWithFallback_CouldNotParseValueForKey, args, keyName, typeof(T).Name));
+				}
 			}
 			catch
 			{
 				// Any other conversion failure keeps the default value.
-				Log.Warning(typeof(AppSettingsHelper), string.Format(Resources.AppSettingsHelper_GetFromAppSettingsWithFallback_CouldNotParseValueForKey, args, keyName));
+				Log.Warning(typeof(AppSettingsHelper), string.Format(Resources.AppSettingsHelper_GetFromAppSettingsWithFallback_CouldNotParseValueForKey, args, keyName, typeof(T).Name));
 			}
 
 			return setting;
