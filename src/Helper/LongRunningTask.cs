@@ -34,10 +34,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.Helper
 
 		private async Task Run(Func<CancellationToken, Task> restartable, CancellationToken cancellationToken, bool restartOnException)
 		{
-			// Restarts also after a normal return, so the delegate should observe the token to
-			// end.
+			// Restarts also after a normal return, until the token is cancelled.
 			while (true)
 			{
+				cancellationToken.ThrowIfCancellationRequested();
 				try
 				{
 					await restartable(cancellationToken);
