@@ -391,6 +391,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         {
             mainThreadDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
+                State = JobState.NotStarted;
+
                 var message =
                     $"It was not possible to process iDPC on tile layer '{CurrentIdpcProcessingJob.TileLayerAdapter.DisplayName}'.";
 
