@@ -98,6 +98,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.Microscope
       // Listeners see IsMoving true for the whole duration of the move.
       isMoving = true;
       OnIsMovingChanged();
+      try
+      {
 
       StagePosition ompPosition = CalculateRawStagePosition(position);
 
@@ -119,9 +121,12 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.Microscope
       // without jitter filtering.
       StagePosition probedPosition = ReadStagePositionFromInstrument();
       UpdateCurrentPosition(probedPosition);
-
-      isMoving = false;
-      OnIsMovingChanged();
+      }
+      finally
+      {
+        isMoving = false;
+        OnIsMovingChanged();
+      }
     }
 
     private void CheckStageState()
