@@ -315,25 +315,29 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             }
 
             Dictionary<string, RawImageResult> imageResults;
-            using (Rendario.Applications.Common.Services.PerformanceLoggingService.IPerformanceLog unblankBeamLog = Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties.Performance.Log("AcquireImage"))
+            try
             {
-                if (isMultiSegmentEnabled)
+                using (Rendario.Applications.Common.Services.PerformanceLoggingService.IPerformanceLog unblankBeamLog = Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties.Performance.Log("AcquireImage"))
                 {
-                    imageResults = this.AcquireImagesUsingMultiSegmentDetector(stemDetectors, dwellTime, initBinning, rasterScanImageSize);
-                }
-                else
-                {
-                    IRasterScanParams rasterScanParams = new RasterScanParams(dwellTime, initBinning, rasterScanImageSize);
-                    imageResults = acquisition.AcquireImagesWithMetadata(stemDetectors.Select(detector => detector.StemDetector), rasterScanParams);
+                    if (isMultiSegmentEnabled)
+                    {
+                        imageResults = this.AcquireImagesUsingMultiSegmentDetector(stemDetectors, dwellTime, initBinning, rasterScanImageSize);
+                    }
+                    else
+                    {
+                        IRasterScanParams rasterScanParams = new RasterScanParams(dwellTime, initBinning, rasterScanImageSize);
+                        imageResults = acquisition.AcquireImagesWithMetadata(stemDetectors.Select(detector => detector.StemDetector), rasterScanParams);
+                    }
                 }
             }
-
-
-            // BlankBeam only runs when acquisition returns normally. If acquisition throws, the
-            // beam is left unblanked.
-            using (Rendario.Applications.Common.Services.PerformanceLoggingService.IPerformanceLog blankBeamLog = Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties.Performance.Log("optics.BlankBeam"))
+            finally
             {
-                optics.BlankBeam();
+                // BlankBeam runs whether acquisition returns normally or throws, so the beam is
+                // blanked again in both cases.
+                using (Rendario.Applications.Common.Services.PerformanceLoggingService.IPerformanceLog blankBeamLog = Rendario.Applications.Perseus.Plugin.TEM.Manager.Properties.Performance.Log("optics.BlankBeam"))
+                {
+                    optics.BlankBeam();
+                }
             }
 
             // log the generated image
