@@ -54,6 +54,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             {
                 if (apertureWithDiameter.Diameter.Equals(0.0))
                 {
+                    this.apertureToUse = apertureWithDiameter;
                     // Skip the wait when already disabled, since no state event would follow.
                     this.DisableAperture();
                     if (this.ApertureMechanismState !=
