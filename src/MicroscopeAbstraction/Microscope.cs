@@ -283,8 +283,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// <summary>
         /// The order matters. IsConnected must be true before the stage subscription and the mode
         /// checks, because the Stage and InstrumentMode getters depend on it. A missing camera for
-        /// the active mode throws after IsConnected is already true, with column events subscribed
-        /// and no FOV model or watcher started.
+        /// the active mode tears the partial connection down again, leaving IsConnected false,
+        /// before it throws.
         /// </summary>
         public void Connect()
         {
@@ -337,10 +337,12 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             this.InitStageFunctionality();
             if (this.InstrumentMode == InstrumentMode.Eftem && !this.AreAnyCamerasAvailableForMode(InstrumentMode.Eftem))
             {
+                this.Dispose();
                 throw new NoCameraForSelectedModeException("EFTEM");
             }
             if (this.InstrumentMode == InstrumentMode.Tem && !this.AreAnyCamerasAvailableForMode(InstrumentMode.Tem))
             {
+                this.Dispose();
                 throw new NoCameraForSelectedModeException("TEM");
             }
             this.InitFovModel();
