@@ -299,9 +299,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                 (double?)(stagePosition.X?.Meters ?? 0),
                 (double?)(stagePosition.Y?.Meters ?? 0),
                 (double?)(stagePosition.Z?.Meters ?? 0),
+                (double?)null,
                 (double?)(stagePosition.AT?.Radians ?? 0),
-                (double?)(stagePosition.BT?.Radians ?? 0),
-                (double?)null));
+                (double?)(stagePosition.BT?.Radians ?? 0)));
             return new Position(omp.X, omp.Y, omp.Z, stagePosition.R?.Radians ?? 0, omp.A, omp.B);
         }
 
