@@ -385,6 +385,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             FovContextTemEftem fovContextForAtlas = new FovContextTemEftem(this.microscope.InstrumentMode, atlasParams);
 
             MicroscopeImagingContext currentMicroscopeContext = GetMicroscopeImagingContext(fovContextForAtlas);
+            if (currentMicroscopeContext == null)
+            {
+                return null;
+            }
 
             return new TilingCorrectionKey(
                         this.microscope.InstrumentMode,
@@ -415,6 +419,11 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             IFovContextTemEftem fovContextEftem = this.currentFovContext as IFovContextTemEftem;
 
             MicroscopeImagingContext currentMicroscopeContext = GetMicroscopeImagingContext(fovContextEftem);
+            if (currentMicroscopeContext == null)
+            {
+                return stagePosition;
+            }
+
             TilingCorrectionKey tcKey = this.GetAtlasTilingCorrectionKey();
             return this.ConvertToTilingCorrectedPosition(currentMicroscopeContext, tcKey, stagePosition);
         }
@@ -431,6 +440,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             }
 
             MicroscopeImagingContext currentMicroscopeContext = GetMicroscopeImagingContext(fovContext);
+            if (currentMicroscopeContext == null)
+            {
+                return stagePosition;
+            }
 
             TilingCorrectionKey tilingCorrectionKey = new TilingCorrectionKey(
                         this.microscope.InstrumentMode,
@@ -502,9 +515,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 convertedPosition.X,
                 convertedPosition.Y,
                 convertedPosition.Z,
+                stagePosition.R?.Radians,
                 convertedPosition.A,
-                convertedPosition.B,
-                null);
+                convertedPosition.B);
 
             stagePosition = this.stage.GetCorrectedStagePosition(convertedToStagePosition);
 
@@ -658,6 +671,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 this.fovRectangle.X = (newStagePosition.X.Value + new Length(offset.X, Length.LengthUnit.Meter)).ToPluginType();
                 this.fovRectangle.Y = (newStagePosition.Y.Value + new Length(offset.Y, Length.LengthUnit.Meter)).ToPluginType();
 
+                this.fovRectangle.RotationAngle = this.lastOrientationFromOptics.ToPluginType();
                 var alignmentCorrection = this.GetAlignmentCorrection(this.currentFovContext);
                 // The alignment correction is added after the optics shift, in the same order as
                 // in RefreshFovFromMicroscope.
