@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Configuration;
+using System.Globalization;
 using Rendario.Applications.Common;
 using Rendario.Applications.Perseus.Base.Types;
 using Maps.Plugins.Interfaces;
@@ -59,9 +60,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         {
             if (!String.IsNullOrEmpty(ConfigurationManager.AppSettings["TileOverlapMinimum"]))
             {
-                // double.Parse uses the current culture. A value written with a dot may fail or be
-                // read differently under a culture whose decimal separator is a comma.
-                OverlapMin = double.Parse(ConfigurationManager.AppSettings["TileOverlapMinimum"]);
+                // double.Parse uses the invariant culture, so the value is read with a dot as the
+                // decimal separator regardless of the current culture.
+                OverlapMin = double.Parse(ConfigurationManager.AppSettings["TileOverlapMinimum"], CultureInfo.InvariantCulture);
             }
             else
             {
