@@ -126,7 +126,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 // A change on any detector re-syncs the default detector's contrast into the
                 // defaults. The 1e-12 tolerance avoids writes and notifications for rounding-level
                 // differences.
-                if (DefaultStemDetectorName != null && !Maps.Common.Types.Decimal.DoubleEqualsWithDelta(StemDetectorParameters[DefaultStemDetectorName].Contrast, 
+                if (DefaultStemDetectorName != null && StemDetectorParameters.ContainsKey(DefaultStemDetectorName) && !Maps.Common.Types.Decimal.DoubleEqualsWithDelta(StemDetectorParameters[DefaultStemDetectorName].Contrast, 
                     acquisitionParameters.DefaultDetectorContrast, 
                     1e-12))
                 {
@@ -134,7 +134,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 }
 
                 // Same rule as for contrast, applied to brightness.
-                if (DefaultStemDetectorName != null && !Maps.Common.Types.Decimal.DoubleEqualsWithDelta(StemDetectorParameters[DefaultStemDetectorName].Brightness,
+                if (DefaultStemDetectorName != null && StemDetectorParameters.ContainsKey(DefaultStemDetectorName) && !Maps.Common.Types.Decimal.DoubleEqualsWithDelta(StemDetectorParameters[DefaultStemDetectorName].Brightness,
                     acquisitionParameters.DefaultDetectorBrightness,
                     1e-12))
                 {
