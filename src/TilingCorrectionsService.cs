@@ -119,7 +119,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         public FileAccessResult WriteCorrectionsToFile(string filePath, List<TilingCorrection> tilingCorrections)
         {
             FileAccessResult fileAccessResult;
-            using (FileStream stream = new FileStream(filePath, FileMode.Create))
+            using (MemoryStream stream = new MemoryStream())
             {
                 try
                 {
@@ -132,6 +132,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                     fileAccessResult = new FileAccessResult(errorMessage);
                     return fileAccessResult;
                 }
+
+                File.WriteAllBytes(filePath, stream.ToArray());
             }
 
             fileAccessResult = new FileAccessResult();
@@ -152,17 +154,17 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
             // read the file
             List<TilingCorrection>? corrections;
-            using (FileStream stream = new FileStream(filePath, FileMode.Open))
+            try
             {
-                try
+                using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     corrections = DataContractSerializer.Deserialize<List<TilingCorrection>>(stream);
                 }
-                catch (Exception ex)
-                {
-                    Log.Error(this, "Failed to load tiling corrections.", ex);
-                    corrections = null;
-                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(this, "Failed to load tiling corrections.", ex);
+                corrections = null;
             }
 
             if (corrections == null)
