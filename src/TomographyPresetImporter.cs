@@ -70,6 +70,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 // Drops results of an earlier run so a mode whose read fails has no stale entry.
                 ClearLocalPresetCache(mode);
                 ReadPresets(mode);
+                if (!tomographyPresets.ContainsKey(mode))
+                {
+                    continue;
+                }
                 if (PresetIsMissingImportKey(mode))
                 {
                     unsupportedModes.Add(mode);
@@ -185,8 +189,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         }
 
         /// <summary>
-        /// Needs the cache entry for the mode, so it must run after ReadPresets; a mode whose read
-        /// threw would cause a KeyNotFoundException here.
+        /// Needs the cache entry for the mode, so it must run after ReadPresets; the caller skips a
+        /// mode whose read threw.
         /// </summary>
         private bool ArePresetNamesAlreadyUsed(InstrumentMode mode)
         {
