@@ -75,6 +75,11 @@ public class VersionValidator
             platformVersion = Version.Parse(pluginVersion.Value);
         }
 
+        if (platformVersion == null)
+        {
+            return (false, false);
+        }
+
         // Make sure the currently installed OMP interface falls into the allowed range.
         return new(compatibleVersions.Any(range => IsInRange(platformVersion, range)), IsExperimentalOnly(platformVersion, compatibleVersions));
     }
