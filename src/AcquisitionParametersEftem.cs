@@ -842,6 +842,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
                 this.defocus = eftemParameters.Defocus;
                 this.stageZ = eftemParameters.StageZ;
+                this.maskSelected = eftemParameters.MaskSelected;
                 // The focus point list is copied into a new list so adding or removing points on
                 // one instance does not affect the other; the points themselves are shared.
                 this.focusPoints = eftemParameters.FocusPoints == null
