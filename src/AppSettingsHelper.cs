@@ -38,9 +38,15 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             catch (FormatException)
             {
                 // Retries with en-US when the current culture rejects the text, e.g. "1.5" on a
-                // system using a decimal comma; if this retry fails it throws out of the method,
-                // because it sits outside the try.
-                value = (T)Convert.ChangeType(stringValue, typeof(T), CultureInfo.CreateSpecificCulture("en-US"));
+                // system using a decimal comma; if this retry fails too, the default is kept.
+                try
+                {
+                    value = (T)Convert.ChangeType(stringValue, typeof(T), CultureInfo.CreateSpecificCulture("en-US"));
+                }
+                catch
+                {
+                    Log.Write($"Could not parse the value '{stringValue}' for key '{keyName}'", LogSeverity.Warning);
+                }
             }
             catch
             {
