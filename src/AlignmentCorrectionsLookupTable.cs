@@ -156,11 +156,12 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
         public void Save(string path)
         {
-            // FileMode.Create truncates an existing file, so a failing serialization can leave a
-            // partial file behind.
-            using (var stream = System.IO.File.Open(path, System.IO.FileMode.Create))
+            // The table is serialized in memory first, so a failing serialization leaves an
+            // existing file untouched.
+            using (var stream = new System.IO.MemoryStream())
             {
                 Maps.Common.Utils.DataContractSerializer.Serialize(stream, table, false);
+                System.IO.File.WriteAllBytes(path, stream.ToArray());
             }
         }
 

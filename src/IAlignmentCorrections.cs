@@ -207,13 +207,13 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 LookupTableStem = LookupTableStem as AlignmentCorrectionsLookupTable<MagnificationKeyStem>
             };
 
-            // FileMode.Create truncates an existing file, so a failed serialization leaves a
-            // partial or empty file behind.
-            using (var fileStream = System.IO.File.Open(fullPath, System.IO.FileMode.Create))
+            // The tables are serialized in memory first, so a failed serialization leaves an
+            // existing file untouched.
+            using (var stream = new System.IO.MemoryStream())
             {
                 try
                 {
-                    Maps.Common.Utils.DataContractSerializer.Serialize(fileStream, correctionTables);
+                    Maps.Common.Utils.DataContractSerializer.Serialize(stream, correctionTables);
                 }
                 catch (Exception ex)
                 {
@@ -223,6 +223,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                         ex);
                     throw;
                 }
+
+                System.IO.File.WriteAllBytes(fullPath, stream.ToArray());
             }
         }
 
