@@ -310,6 +310,8 @@ namespace Rendario.Applications.Common.Omp.Simulation
                 throw new AcquisitionException("No detector to scan with.");
             var simulated = list.Select(d => instrument.StemDetectors.FirstOrDefault(s => ReferenceEquals(s, d) || s.Name == d?.Name)
                                               ?? throw new AcquisitionException($"Detector '{d?.Name}' is not on this instrument.")).ToList();
+            if (instrument.OtherApplicationScanning)
+                throw new System.Runtime.InteropServices.COMException("Another scantask is already active.");
             return instrument.ImageFormation.Scan(simulated, rasterScanParams);
         }
 

@@ -236,6 +236,12 @@ namespace Rendario.Applications.Common.Omp.Simulation
 
         #endregion
 
+        /// <summary>
+        /// Whether another application on the microscope (its own user interface, say) is running a
+        /// STEM scan: the scan service runs one scan task at a time and refuses a second one.
+        /// </summary>
+        public bool OtherApplicationScanning { get; set; }
+
         private static IReadOnlyList<SimulatedMagnification> BuildMagnifications()
         {
             var list = new List<SimulatedMagnification>();
