@@ -191,6 +191,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AStemScanTheMicroscopeRefusesFailsTheJobWithTheBeamBlanked()
+        {
+            var host = TestHost.Start();
+            // The microscope's own user interface is scanning: the job's scan is refused.
+            SimulatedInstrument.Current.OtherApplicationScanning = true;
+            var result = Run(host, InstrumentMode.Stem, new AcquisitionJobs.AcquisitionOptions(), "1", "1", "0", "0");
+
+            Assert.Equal("error trying to acquire an image.", result.Job.ErrorMessage);
+            Assert.Equal("Acquisition failed", host.Services.HealthMonitoring.Reports.Last(r => r.StartsWith("Acquisition", StringComparison.Ordinal)));
+            Assert.Empty(host.Services.ImageDataService.StoredTiles);
+            Assert.True(result.BeamBlankedAfter);
+        }
+
+        [Fact]
         public void StemEdsStopsAtTheAnalyticsLicence()
         {
             var host = TestHost.Start();
