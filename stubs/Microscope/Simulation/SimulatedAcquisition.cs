@@ -36,6 +36,12 @@ namespace Rendario.Applications.Common.Omp.Simulation
         /// <summary>Edge of one sensor pixel (m).</summary>
         public double PixelPitch { get; }
 
+        /// <summary>
+        /// Whether the camera's own control software is running; while it is not, the instrument
+        /// does not list the camera among its available cameras.
+        /// </summary>
+        public bool IsAvailable { get; set; } = true;
+
         public ICameraAcqParams GetDefaultAcqParams()
         {
             var readout = new SimReadoutParams(new Rectangle(0, 0, SensorPixels, SensorPixels),
@@ -274,7 +280,7 @@ namespace Rendario.Applications.Common.Omp.Simulation
 
         public IReadOnlyList<SimulatedCamera> Cameras { get; }
 
-        public IList<ICameraDetector> AvailableCameras => Cameras.Cast<ICameraDetector>().ToList();
+        public IList<ICameraDetector> AvailableCameras => Cameras.Where(c => c.IsAvailable).Cast<ICameraDetector>().ToList();
 
         public ICameraDetector CurrentCamera
         {
