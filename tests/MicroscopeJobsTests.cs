@@ -7,6 +7,7 @@ using Maps.Plugins.Interfaces;
 using Rendario.Applications.Common.Omp.Simulation;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.TEM.Manager;
+using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 using Xunit;
 using InstrumentMode = Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction.InstrumentMode;
 using OmpCondenserMode = Rendario.Applications.Common.Omp.Interface.CondenserMode;
@@ -153,6 +154,28 @@ namespace Tests
             Assert.Throws<InvalidOperationException>(() => mm.ApplyMicroscopeSettings(new TileLayer(mm.PluginGuid, "unknown")));
             var stem = host.CacheStem.GetParameters(host.CreateTileLayer(InstrumentMode.Stem, 1, 1, 0, 0));
             Assert.Throws<NotImplementedException>(() => mm.ApplyAcquisitionParameters(new object(), stem));
+        }
+
+        [Fact]
+        public void ConnectingWithNoCameraForTheModeFailsDisconnectedAndConnectsOnceTheCameraIsBack()
+        {
+            var host = TestHost.Start();
+            var microscope = host.Plugin.Microscope;
+            var fovModel = microscope.FovModel;
+            microscope.Disconnect();
+
+            // The TEM camera's control software is not running; the microscope is in TEM.
+            var ceta = SimulatedInstrument.Current.Cameras.Single(c => c.Name == "BM-Ceta");
+            ceta.IsAvailable = false;
+            Assert.Throws<NoCameraForSelectedModeException>(() => microscope.Connect());
+            Assert.False(microscope.IsConnected);
+
+            ceta.IsAvailable = true;
+            microscope.Connect();
+            Assert.True(microscope.IsConnected);
+            // Connected anew: a new field-of-view model on the new stage.
+            Assert.NotNull(microscope.FovModel);
+            Assert.NotSame(fovModel, microscope.FovModel);
         }
 
         [Fact]
