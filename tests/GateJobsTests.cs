@@ -97,5 +97,24 @@ namespace Tests
             Assert.True(back.SwitchOffCfegWhenDone);
             Assert.Equal(0.75, back.SnapshotAcquisitionParameters.ExposureTime);
         }
+
+        [Fact]
+        public void ASettingThatIsNoNumberGivesItsDefault()
+        {
+            // The plug-in's .dll.config is put back afterwards.
+            var file = TestHost.Start().Plugin.Configuration.MicroscopeSettings.ConfigurationFileFullPath;
+            var original = File.ReadAllText(file);
+            try
+            {
+                var changed = original.Replace("key=\"AutoEucentricMaximumZHeightDeviation\" value=\"0.00000025\"", "key=\"AutoEucentricMaximumZHeightDeviation\" value=\"250 nm\"");
+                Assert.NotEqual(original, changed);
+                File.WriteAllText(file, changed);
+                Assert.Equal(250e-9, new TemConfiguration(new TemMicroscopeSettings()).AutoEucentricMaximumZHeightDeviation);
+            }
+            finally
+            {
+                File.WriteAllText(file, original);
+            }
+        }
     }
 }

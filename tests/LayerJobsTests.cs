@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Example;
@@ -244,6 +245,55 @@ namespace Tests
             layers.InvalidateTilesQueuedState(layer);
             Assert.True(layer.Tiles[0, 0].Queued);
             Assert.Equal(3, layer.CountTiles());
+        }
+
+        [Fact]
+        public void TheHostsMinimumOverlapIsReadWithADotUnderACommaCulture()
+        {
+            var host = TestHost.Start();
+            var layer = host.CreateTileLayer(InstrumentMode.Tem, 2, 2, 0, 0);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(0.05, host.Plugin.TileLayerManager.GetLimits(layer).OverlapMin);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void AStoredDefaultDetectorTheMicroscopeDoesNotReportDoesNotBreakDetectorChanges()
+        {
+            var host = TestHost.Start();
+            var layer = host.CreateTileLayer(InstrumentMode.Stem, 1, 1, 0, 0);
+            var parameters = host.CacheStem.GetParameters(layer);
+            parameters.DefaultStemDetectorName = "DF4";
+            var microscope = host.Plugin.Microscope;
+            var model = new TileSetModelStem(parameters, new DigitalCorrectionModel(layer, parameters), microscope.AcquisitionStem,
+                microscope.Stage, microscope.FovModel, new InstrumentConfigurationModel(microscope), layer);
+            var changes = 0;
+            model.DetectorParametersChanged += (s, e) => changes++;
+
+            model.StemDetectorParameters["HAADF"].Contrast = 0.35;
+
+            Assert.Equal(1, changes);
+        }
+
+        [Fact]
+        public void AClonedLayersParametersKeepTheSelectedMask()
+        {
+            var host = TestHost.Start();
+            var mask = Guid.NewGuid();
+            var tem = host.CacheTem.GetParameters(host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 0, 0));
+            var stem = host.CacheStem.GetParameters(host.CreateTileLayer(InstrumentMode.Stem, 1, 1, 0, 0));
+            AcquisitionParametersEftem eftem = null;
+            WithMode(InstrumentMode.Eftem, () => eftem = host.CacheEftem.GetParameters(host.CreateTileLayer(InstrumentMode.Eftem, 1, 1, 0, 0)));
+            tem.MaskSelected = stem.MaskSelected = eftem.MaskSelected = mask;
+
+            Assert.Equal(new Guid?[] { mask, mask, mask }, new[] { tem.Clone().MaskSelected, stem.Clone().MaskSelected, eftem.Clone().MaskSelected });
         }
     }
 }
