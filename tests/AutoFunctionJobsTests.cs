@@ -117,6 +117,20 @@ namespace Tests
         }
 
         [Fact]
+        public void StemTilesReportTheirAcquisitionAfterAFailedAutoFunction()
+        {
+            var host = TestHost.Start();
+
+            var outcome = AutoFunctionJobs.AcquireWithFailingAutoFunctions(host, InstrumentMode.Stem, ignoreErrors: true);
+
+            Assert.Contains("AutoEucentric failed", outcome.HealthReports);
+            var reports = host.Services.HealthMonitoring.Reports.ToList();
+            var afterFailure = reports.Skip(reports.LastIndexOf("AutoEucentric failed") + 1);
+            Assert.Equal(2, outcome.TilesAcquired);
+            Assert.Equal(2, afterFailure.Count(r => r == "Acquisition completed"));
+        }
+
+        [Fact]
         public void IgnoredAutoFunctionErrorsOnlyWarn()
         {
             var host = TestHost.Start();

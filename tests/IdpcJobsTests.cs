@@ -94,6 +94,8 @@ namespace Tests
             Assert.Contains("(DF-A, DF-B, DF-C, DF-D)", result.Error);
             Assert.Empty(result.Files);
             Assert.Equal(JobState.Stopped, host.Services.ProcessingJobDirector.QueuedJobs.Single().JobState);
+            // The failed engine is free for the next job.
+            Assert.Equal(JobState.NotStarted, host.Plugin.IdpcProcessingJobEngine.State);
         }
 
         [Fact]
