@@ -87,7 +87,6 @@ namespace Tests
             // DPC switched on after HAADF-only tiles: the job runs and fails on the missing segments.
             host.CacheStem.GetParameters(plain).IsDpcModeEnabled = true;
             service.QueueIdpcProcessing(plain);
-            host.Services.ProcessingJobDirector.ErrorSettleTime = TimeSpan.FromSeconds(0.2);
             var result = IdpcJobs.RunProcessing(host, plain);
 
             Assert.StartsWith("It was not possible to process iDPC on tile layer 'Stem tile set'.", result.Error);

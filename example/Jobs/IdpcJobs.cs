@@ -68,8 +68,6 @@ namespace Example
                 // DPC switched on after HAADF-only tiles were taken: queued, but the engine fails.
                 host.CacheStem.GetParameters(layer).IsDpcModeEnabled = true;
                 host.Plugin.IdpcProcessingService.QueueIdpcProcessing(layer);
-                // The engine stays in its running state after an error; the director need not wait for it to go idle.
-                host.Services.ProcessingJobDirector.ErrorSettleTime = TimeSpan.FromSeconds(0.2);
                 var result = RunProcessing(host, layer);
                 Console.WriteLine($"With DPC switched on afterwards: {(result.Error == null ? "processed (unexpected)" : "failed: " + result.Error)}");
             };
