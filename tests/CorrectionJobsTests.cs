@@ -64,6 +64,25 @@ namespace Tests
         }
 
         [Fact]
+        public void FieldOfViewTurnsByTheAlignmentRotationOnceHoweverOftenTheStageMoves()
+        {
+            var host = TestHost.Start();
+            var fov = host.Plugin.Microscope.FovModel;
+            var layer = host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 0, 0);
+            host.Plugin.AlignmentCorrector.ApplyAlignmentCorrection(new[] { layer }, new AlignmentCorrection(0, 0, 0.01));
+
+            // The simulated optics give the field of view no turn of its own (0 rad), so after
+            // each move it is turned by the correction's 0.01 rad, not once more per move.
+            foreach (var x in new[] { 40e-6, 60e-6 })
+            {
+                host.Plugin.MicroscopeManager.MoveTo(host, new Position(Length.FromMeters(x), Length.FromMeters(10e-6)));
+                bool landed = ExampleHost.WaitFor(() => Math.Abs(fov.CurrentFov.X.Meters - x) < 1e-10
+                    && Math.Abs(fov.CurrentFov.RotationAngle.Radians - 0.01) < 1e-9, 5000);
+                Assert.True(landed, $"field of view at {fov.CurrentFov.X.Meters} m, turned {fov.CurrentFov.RotationAngle.Radians} rad");
+            }
+        }
+
+        [Fact]
         public void TilingJobCorrectsTilePositionsAndKeepsTheCorrectionInItsFiles()
         {
             var host = TestHost.Start();
@@ -113,6 +132,34 @@ namespace Tests
             Assert.Equal(2 * uncorrected.X.Value.Meters, calculator.CalcTilePosition(1, 1).X.Value.Meters, 9);
             parameters.TilingCorrectionEnabled = false;
             Assert.Equal(uncorrected.X.Value.Meters, calculator.CalcTilePosition(1, 1).X.Value.Meters, 12);
+        }
+
+        [Fact]
+        public void TilingCorrectedPositionKeepsItsAlphaTilt()
+        {
+            var host = TestHost.Start();
+            var parameters = host.CacheTem.GetParameters(host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 0, 0));
+            var key = new TilingCorrectionKey(InstrumentMode.Tem, parameters.CameraName, (int)Math.Round(parameters.Magnification.Value),
+                parameters.ProbeMode ?? default, parameters.MagnificationMode == MagnificationModeTem.LM ? MagnificationRange.LM : MagnificationRange.HM);
+            host.Plugin.TilingCorrectionsService.AddCorrection(key, System.Windows.Media.Matrix.Identity);
+            // EnableTomographyTilingCorrection in the plug-in's settings, which are read once per
+            // process (off in the shipped file): set for this case only.
+            var setting = typeof(TemConfiguration).GetProperty(nameof(TemConfiguration.EnableTomographyTilingCorrection));
+            var shipped = TemConfiguration.Current.EnableTomographyTilingCorrection;
+            setting.SetValue(TemConfiguration.Current, true);
+            try
+            {
+                var tilted = new Position(Length.FromMeters(10e-6), Length.FromMeters(5e-6), null, null, Angle.FromDegrees(30), null);
+
+                var corrected = host.Plugin.Microscope.FovModel.ConvertUncorrectedPositionToTilingCorrected(tilted, new FovContextTemEftem(InstrumentMode.Tem, parameters));
+
+                Assert.Equal(30, corrected.AT.Value.Degrees, 9);
+                Assert.Null(corrected.R);
+            }
+            finally
+            {
+                setting.SetValue(TemConfiguration.Current, shipped);
+            }
         }
 
         [Fact]
