@@ -372,7 +372,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         private TilingCorrectionKey GetAtlasTilingCorrectionKey()
         {
             // Construct a TilingCorrectionKey that reflects the current Atlas parameters, using the params we have on hand.
-            // This is what the Tilinging workflow does when figuring out which TilingCorrection record to retrieve from OMP.
+            // This is what the Tiling workflow does when figuring out which TilingCorrection record to retrieve from OMP.
 
             IAcquisitionParametersTemEftem atlasParams = this.GetPresetTemplate(this.microscope.InstrumentMode, PresetType.Atlas)?.PluginParametersObject as IAcquisitionParametersTemEftem;
             // Without an Atlas template or its probe mode, no key is built. The caller then

@@ -167,7 +167,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             tileLayer.TileHfw = correctedFieldSize.Width;
         }
 
-        // Tiliiiiinnnnggggggg!!! Acquire a tile to disk, go to the next tile, and repeat.
+        // Tiling: acquire a tile to disk, go to the next tile, and repeat.
         private void DoTilingLoop(ITileLayer tileLayer, TemAcquisitionParameters acqParams)
         {
             // Created after PrepareTiling, so it sees any corrected tile sizes.
