@@ -53,7 +53,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
         private void RestoreDefocusIfRequired(IAcquisitionParametersTemEftem acqParams)
         {
-            // We don't restore defocus if we are not connected (Bug 3111). Specifically, on some microscopes, disconnecting can cause a defocus.
+            // We don't restore defocus if we are not connected. Specifically, on some microscopes, disconnecting can cause a defocus.
             if (acqParams.Defocus.HasValue && microscope.IsConnected)
             {
                 // Only reached when a defocus was set, so a capture without defocus never touches

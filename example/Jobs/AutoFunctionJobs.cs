@@ -14,7 +14,7 @@ using Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction;
 namespace Example
 {
     /// <summary>
-    /// Auto focus and auto eucentric height per tile (issue 10): the modes set on the layer's
+    /// Auto focus and auto eucentric height per tile: the modes set on the layer's
     /// auto-function settings, the layer acquired through TemTileLayerJobCreator, the host's
     /// acquisition director and TemAcquisitionJobEngine.
     /// </summary>

@@ -13,7 +13,7 @@ using Rendario.Imaging;
 namespace Example
 {
     /// <summary>
-    /// iDPC processing (JOBS.md job 17): a STEM tile set with the DF-S segment channels is
+    /// iDPC processing: a STEM tile set with the DF-S segment channels is
     /// processed by IdpcProcessingService / IdpcProcessingJobEngine / DpcFilter into a new "iDPC"
     /// channel.
     /// </summary>

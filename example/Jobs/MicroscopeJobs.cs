@@ -69,7 +69,7 @@ namespace Example
 
         private static string Um(Length? length) => length.HasValue ? $"{length.Value.Meters * 1e6:0.###} µm" : "-";
 
-        /// <summary>The plug-in's view of the instrument (job 12).</summary>
+        /// <summary>The plug-in's view of the instrument.</summary>
         public static string Report(ExampleHost host)
         {
             var mm = host.Plugin.MicroscopeManager;
