@@ -74,7 +74,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// </summary>
         private void SetOpticsAndForceNormalizations(T acquisitionParams, out TimeSpan advisedSettlingTime)
         {
-            double evenglowSettlingTime;
+            double normalizerSettlingTime;
 
             var normalizer = TacFactory.CreateNormalizer();
             try
@@ -82,7 +82,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                 OpticsToSet.SetOpticsThatRequireNormalization(acquisitionParams);
                 // Normalize returns the settling time in seconds that it advises after the lenses
                 // are cycled.
-                evenglowSettlingTime = normalizer.Normalize(Lenses.All);
+                normalizerSettlingTime = normalizer.Normalize(Lenses.All);
             }
             finally
             {
@@ -95,7 +95,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             OpticsToSet.SetOpticsThatShouldBeSetAfterNormalization(acquisitionParams);
             // Example: a normalizer time of 3.5 seconds plus the fixed 1 second gives an advised
             // wait of 4.5 seconds.
-            advisedSettlingTime = TimeSpan.FromSeconds(evenglowSettlingTime) + SettlingTimeNormalizationInsensitiveOptics;
+            advisedSettlingTime = TimeSpan.FromSeconds(normalizerSettlingTime) + SettlingTimeNormalizationInsensitiveOptics;
         }
 
         /// <summary>
