@@ -50,9 +50,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                     TemConfiguration.Current.ImageLoggingOutputFolder;
                 // Millisecond timestamp keeps names distinct for images logged within the same
                 // second, e.g. 20240101.120000.123_Suffix.
-                string str = DateTime.Now.ToString("yyyyMMdd.HHmmss.fff");
+                string dateTime = DateTime.Now.ToString("yyyyMMdd.HHmmss.fff");
                 string withoutExtension = Path.Combine(imageLoggingOutputFolder,
-                    str + "_" + fileNameSuffix);
+                    dateTime + "_" + fileNameSuffix);
                 // Written before the image so the statistics survive even if the image write
                 // throws.
                 WriteImagePropertiesToTextFile(image, withoutExtension);
@@ -134,14 +134,14 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// </summary>
         private static bool IsTiffCompatible(RawImage image)
         {
-            bool flag = false;
+            bool isCompatible = false;
             if (image.Descriptor.Encoding == RawImage.Encoding.Integer &&
                 image.Descriptor.Bits == 8)
-                flag = true;
+                isCompatible = true;
             else if (image.Descriptor.Encoding == RawImage.Encoding.Integer &&
                      image.Descriptor.Bits == 16)
-                flag = true;
-            return flag;
+                isCompatible = true;
+            return isCompatible;
         }
 
         private static void WriteImageToDiskAsTiff(RawImage image, string fileName,
@@ -173,9 +173,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             {
                 using (RIPL ripl = new RIPL())
                 {
-                    double num1 = ripl.Statistics.Mean(image);
-                    double num2 = ripl.Statistics.Maximum(image);
-                    double num3 = ripl.Statistics.Minimum(image);
+                    double mean = ripl.Statistics.Mean(image);
+                    double max = ripl.Statistics.Maximum(image);
+                    double min = ripl.Statistics.Minimum(image);
                     streamWriter.WriteLine("Bits: " + (object) image.Descriptor.Bits +
                                            ", Encoding: " +
                                            (object) image.Descriptor.Encoding +
@@ -183,9 +183,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                                            (object) image.Descriptor.Width +
                                            ", Height: " +
                                            (object) image.Descriptor.Height);
-                    streamWriter.WriteLine("Pixel mean: " + num1.ToString("F2") +
-                                           ", Pixel max: " + num2.ToString("F2") +
-                                           ", Pixel min: " + num3.ToString("F2"));
+                    streamWriter.WriteLine("Pixel mean: " + mean.ToString("F2") +
+                                           ", Pixel max: " + max.ToString("F2") +
+                                           ", Pixel min: " + min.ToString("F2"));
                     streamWriter.Close();
                 }
             }
@@ -202,13 +202,13 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             double maxPercentile = 1.0 - whiteTailOutlierPercentage * 0.01;
             using (RIPL ripl = new RIPL())
             {
-                using (RawImage image1 =
+                using (RawImage normalized =
                        ripl.Basic.Normalize(image16bit, minPercentile, maxPercentile))
                 {
                     // Intermediate results are logged too, and each call to LogImage writes files
                     // when logging is on.
-                    LogImage(image1, "ImageHelper_ConvertToNormalized8bit_Normalized");
-                    RawImage image = ripl.Conversions.Recode(image1, 8,
+                    LogImage(normalized, "ImageHelper_ConvertToNormalized8bit_Normalized");
+                    RawImage image = ripl.Conversions.Recode(normalized, 8,
                         RawImage.Encoding.Integer);
                     LogImage(image, "ImageHelper_ConvertToNormalized8bit_Recoded");
                     return image;
@@ -228,14 +228,14 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                 using (RawImage sourceImage =
                        ripl.Conversions.Cast(image, 32, RawImage.Encoding.Real))
                 {
-                    double num1 = ripl.Statistics.Maximum(sourceImage);
-                    double num2 = ripl.Statistics.Minimum(sourceImage);
-                    if (num2 < 0.0 || num1 > 1.0)
+                    double max = ripl.Statistics.Maximum(sourceImage);
+                    double min = ripl.Statistics.Minimum(sourceImage);
+                    if (min < 0.0 || max > 1.0)
                     {
-                        double num3 = num1 - num2;
-                        ripl.Basic.Subtract(sourceImage, num2, sourceImage);
-                        if (num3 > 1.0)
-                            ripl.Basic.Divide(sourceImage, num3, sourceImage);
+                        double range = max - min;
+                        ripl.Basic.Subtract(sourceImage, min, sourceImage);
+                        if (range > 1.0)
+                            ripl.Basic.Divide(sourceImage, range, sourceImage);
                     }
 
                     return ripl.Conversions.Recode(sourceImage, 8,
@@ -283,7 +283,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                 int boundingBoxHeight;
                 GetBoundingBoxSizeAfterRotation(image, rotationInRads, out boundingBoxWidth,
                     out boundingBoxHeight);
-                using (RawImage image1 = new RawImage(boundingBoxWidth, boundingBoxHeight,
+                using (RawImage canvas = new RawImage(boundingBoxWidth, boundingBoxHeight,
                            image.Descriptor.Encoding, image.Descriptor.Bits,
                            RawImage.Access.ReadWrite))
                 {
@@ -291,9 +291,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                     // 1024 give 725 - 512 = 213.
                     Point location = new Point(boundingBoxWidth / 2 - image.Size.Width / 2,
                         boundingBoxHeight / 2 - image.Size.Height / 2);
-                    ripl.Basic.Blend(image1, image, location, 0.0, 1.0, image1);
+                    ripl.Basic.Blend(canvas, image, location, 0.0, 1.0, canvas);
                     using (RawImage source =
-                           ripl.Geometric.Rotate(image1, rotationInRads))
+                           ripl.Geometric.Rotate(canvas, rotationInRads))
                     {
                         Rectangle rect = new Rectangle(location, image.Size);
                         rotatedImage = ripl.Conversions.Copy(source, rect);
@@ -315,13 +315,13 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             double rotationInRads, out int boundingBoxWidth, out int boundingBoxHeight)
         {
             int width = image.Size.Width / 2;
-            int num = image.Size.Height / 2;
+            int height = image.Size.Height / 2;
             PointF[] points = new PointF[4]
             {
-                new PointF((float) width, (float) num),
-                new PointF((float) width, (float) -num),
-                new PointF((float) -width, (float) -num),
-                new PointF((float) -width, (float) num)
+                new PointF((float) width, (float) height),
+                new PointF((float) width, (float) -height),
+                new PointF((float) -width, (float) -height),
+                new PointF((float) -width, (float) height)
             };
             Matrix matrix = new Matrix();
             // Matrix.Rotate takes degrees, so radians are converted here.
@@ -350,13 +350,13 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             IImageProcessingService imageProcessingService)
         {
             string tempFileName = Path.GetTempFileName();
-            string str = Path.ChangeExtension(tempFileName, ".tiff");
+            string tiffFileName = Path.ChangeExtension(tempFileName, ".tiff");
             try
             {
-                ImageFileWriter.Save(str, image);
-                imageProcessingService.RotateImage(str,
+                ImageFileWriter.Save(tiffFileName, image);
+                imageProcessingService.RotateImage(tiffFileName,
                     Angle.FromRadians(rotationInRads));
-                image = ImageFileHelper.LoadRawImage(str);
+                image = ImageFileHelper.LoadRawImage(tiffFileName);
             }
             catch (Exception ex)
             {
@@ -368,7 +368,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             finally
             {
                 File.Delete(tempFileName);
-                File.Delete(str);
+                File.Delete(tiffFileName);
             }
 
             return image;
