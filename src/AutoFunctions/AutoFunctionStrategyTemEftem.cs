@@ -100,13 +100,13 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
             // the tile set win over the template.
             ApplyAutoFocusParametersFromTileSet(acquisitionParameters, acqParamsTileset);
 
-            var (valid, message2) =
+            var (valid, validationMessage) =
                 autoFunctionParametersValidator.ValidateAutoFocusParameters(acquisitionParameters);
 
             if (!valid)
             {
                 autoFunctionsReporter.ReportAutoFocusFailed();
-                return new AutoFunctionTaskResult(Maps.Plugins.Interfaces.Services.TaskState.Failed, message2);
+                return new AutoFunctionTaskResult(Maps.Plugins.Interfaces.Services.TaskState.Failed, validationMessage);
             }
 
             currentJobTimeTracker.StartMeasurement(MeasurementType.MicroscopeSetup);
@@ -188,13 +188,13 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
             // cross-correlation quality always come from configuration, not from the tile set.
             ApplyAutoEucentricParametersFromConfiguration(acquisitionParameters);
 
-            var (valid, message2) =
+            var (valid, validationMessage) =
                 autoFunctionParametersValidator.ValidateAutoEucentricParameters(acquisitionParameters);
 
             if (!valid)
             {
                 autoFunctionsReporter.ReportAutoEucentricFailed();
-                return new AutoFunctionTaskResult(Maps.Plugins.Interfaces.Services.TaskState.Failed, message2);
+                return new AutoFunctionTaskResult(Maps.Plugins.Interfaces.Services.TaskState.Failed, validationMessage);
             }
 
             currentJobTimeTracker.StartMeasurement(MeasurementType.MicroscopeSetup);
@@ -274,13 +274,13 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
             // defaults here, because there is no tile set to take them from.
             ApplyAutoEucentricParametersFromSettings(acquisitionParameters);
 
-            var (valid, message2) =
+            var (valid, validationMessage) =
                 autoFunctionParametersValidator.ValidateAutoEucentricParameters(acquisitionParameters);
 
             if (!valid)
             {
                 autoFunctionsReporter.ReportAutoEucentricFailed();
-                return new AutoFunctionTaskResult(Maps.Plugins.Interfaces.Services.TaskState.Failed, message2);
+                return new AutoFunctionTaskResult(Maps.Plugins.Interfaces.Services.TaskState.Failed, validationMessage);
             }
 
             microscope.SetupMicroscope(acquisitionParameters);

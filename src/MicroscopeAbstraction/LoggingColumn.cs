@@ -72,9 +72,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                      CallFunc("ApertureMechanisms",
                          (Func<IList<Common.Omp.Interface.IApertureMechanism>>) (() => (IList<Common.Omp.Interface.IApertureMechanism>) this.next.ApertureMechanisms)))
             {
-                LoggingApertureMechanism apertureMechanism1 =
+                LoggingApertureMechanism loggingApertureMechanism =
                     new LoggingApertureMechanism(apertureMechanism);
-                this.ApertureMechanisms.Add(apertureMechanism1);
+                this.ApertureMechanisms.Add(loggingApertureMechanism);
             }
         }
     }
