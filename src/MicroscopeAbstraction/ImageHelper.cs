@@ -78,7 +78,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                     File.AppendAllText(withoutExtension + ".txt",
                         string.Format(Resources
                             .ImageHelper_LogImage_ExceptionOccuredWhileWritingImageToDisk,
-                            (object) ex));
+                            ex));
                 }
             }
 
@@ -104,7 +104,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                 Maps.LoggingService.Log.Warning(typeof(ImageHelper),
                     string.Format(Resources
                         .ImageHelper_AssureImageLoggingOutputFolder_NoImageLogOutputFolderSpecifiedFallingBackTo,
-                        (object) imageLoggingOutputFolder), (Exception) null,
+                        imageLoggingOutputFolder), null,
                     nameof(AssureImageLoggingOutputFolder), Array.Empty<object>());
                 return true;
             }
@@ -120,8 +120,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                 Maps.LoggingService.Log.Warning(typeof(ImageHelper),
                     string.Format(Resources
                             .ImageHelper_AssureImageLoggingOutputFolder_LogOutputFolderNotCreated,
-                        (object) imageLoggingOutputFolder, (object) ex.Message),
-                    (Exception) null, nameof(AssureImageLoggingOutputFolder),
+                        imageLoggingOutputFolder, ex.Message),
+                    null, nameof(AssureImageLoggingOutputFolder),
                     Array.Empty<object>());
             }
 
@@ -176,13 +176,13 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                     double mean = ripl.Statistics.Mean(image);
                     double max = ripl.Statistics.Maximum(image);
                     double min = ripl.Statistics.Minimum(image);
-                    streamWriter.WriteLine("Bits: " + (object) image.Descriptor.Bits +
+                    streamWriter.WriteLine("Bits: " + image.Descriptor.Bits +
                                            ", Encoding: " +
-                                           (object) image.Descriptor.Encoding +
+                                           image.Descriptor.Encoding +
                                            ", Width: " +
-                                           (object) image.Descriptor.Width +
+                                           image.Descriptor.Width +
                                            ", Height: " +
-                                           (object) image.Descriptor.Height);
+                                           image.Descriptor.Height);
                     streamWriter.WriteLine("Pixel mean: " + mean.ToString("F2") +
                                            ", Pixel max: " + max.ToString("F2") +
                                            ", Pixel min: " + min.ToString("F2"));
@@ -263,7 +263,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             if (image.Size.Width % 2 != 0 || image.Size.Height % 2 != 0)
                 throw new ArgumentException(Resources
                     .ImageHelper_RotateImage_Legacy_FunctionOnlyWorksForImagesWithEvenDimensions);
-            RawImage rotatedImage = (RawImage) null;
+            RawImage rotatedImage = null;
             RawImage rawImage =
                 RotateWithRiplBugWorkAround(image, rotationInRads, rotatedImage);
             LogImage(image, "ImageHelper_RotateImage_Rotated");
@@ -318,19 +318,19 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             int height = image.Size.Height / 2;
             PointF[] points = new PointF[4]
             {
-                new PointF((float) width, (float) height),
-                new PointF((float) width, (float) -height),
-                new PointF((float) -width, (float) -height),
-                new PointF((float) -width, (float) height)
+                new PointF(width, height),
+                new PointF(width, -height),
+                new PointF(-width, -height),
+                new PointF(-width, height)
             };
             Matrix matrix = new Matrix();
             // Matrix.Rotate takes degrees, so radians are converted here.
             matrix.Rotate((float) (180.0 * rotationInRads / Math.PI));
             matrix.TransformPoints(points);
-            float minX = points.Min<PointF>((Func<PointF, float>) (p => p.X));
-            float maxX = points.Max<PointF>((Func<PointF, float>) (p => p.X));
-            float minY = points.Min<PointF>((Func<PointF, float>) (p => p.Y));
-            float maxY = points.Max<PointF>((Func<PointF, float>) (p => p.Y));
+            float minX = points.Min<PointF>(p => p.X);
+            float maxX = points.Max<PointF>(p => p.X);
+            float minY = points.Min<PointF>(p => p.Y);
+            float maxY = points.Max<PointF>(p => p.Y);
             boundingBoxWidth = (int) (maxX - minX + 2f);
             boundingBoxHeight = (int) (maxY - minY + 2f);
             if (boundingBoxWidth % 2 != 0)
