@@ -30,9 +30,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// </summary>
         public IList<LoggingAperture> Apertures => CallFunc(nameof(Apertures),
             (() => this.apertureMechanism.Apertures.Select<Common.Omp.Interface.IAperture, LoggingAperture>(
-                (Func<Common.Omp.Interface.IAperture, LoggingAperture>) (aperture =>
-                    new LoggingAperture(aperture))).Prepend<LoggingAperture>(
-                new LoggingAperture((Common.Omp.Interface.IAperture) this.emptyAperture)).ToList<LoggingAperture>()));
+                aperture =>
+                    new LoggingAperture(aperture)).Prepend<LoggingAperture>(
+                new LoggingAperture(this.emptyAperture)).ToList<LoggingAperture>()));
 
         public ApertureMechanismId Id => (ApertureMechanismId) this.apertureMechanism.Id;
 
@@ -43,7 +43,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         public void SelectApertureWithDiameter(double diameter)
         {
             LoggingAperture apertureWithDiameter =
-                this.Apertures.FirstOrDefault<LoggingAperture>((Func<LoggingAperture, bool>) (x => x.Diameter.Equals(diameter)));
+                this.Apertures.FirstOrDefault<LoggingAperture>(x => x.Diameter.Equals(diameter));
             if (apertureWithDiameter == null)
                 return;
             this.mre = new ManualResetEventSlim(false);
@@ -78,7 +78,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             }
             catch (Exception ex)
             {
-                Maps.LoggingService.Log.Error((object) this, "Aperture insertion failed", ex,
+                Maps.LoggingService.Log.Error(this, "Aperture insertion failed", ex,
                     nameof(SelectApertureWithDiameter), Array.Empty<object>());
                 throw;
             }
@@ -87,7 +87,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                 this.apertureMechanism.ApertureMechanismStateChanged -= new EventHandler<Rendario.Applications.Common.Omp.Interface.ApertureMechanismStateChangedEventArgs>(this.ApertureMechanism_ApertureMechanismStateChanged);
                 this.mre.Dispose();
                 // Cleared so events arriving after return are ignored by the handler.
-                this.apertureToUse = (LoggingAperture) null;
+                this.apertureToUse = null;
             }
         }
 
@@ -104,28 +104,28 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             {
                 case MicroscopeAbstraction.ApertureMechanismState.Disabled:
                     CallAction("ApertureMechanism.Enable",
-                        (Action) (() => this.apertureMechanism.Enable()));
+                        () => this.apertureMechanism.Enable());
                     break;
                 case MicroscopeAbstraction.ApertureMechanismState.Retracted:
                     CallAction("ApertureMechanism.Insert",
-                        (Action) (() => this.apertureMechanism.Insert()));
+                        () => this.apertureMechanism.Insert());
                     break;
                 case MicroscopeAbstraction.ApertureMechanismState.Arbitrary:
                     CallAction("ApertureMechanism.SelectAperture",
-                        (Action) (() => this.apertureMechanism.SelectAperture(
+                        () => this.apertureMechanism.SelectAperture(
                             this.apertureMechanism.Apertures.First<Common.Omp.Interface.IAperture>(
-                                (Func<Common.Omp.Interface.IAperture, bool>) (a =>
-                                    a.Name == this.apertureToUse.Name)))));
+                                a =>
+                                    a.Name == this.apertureToUse.Name)));
                     break;
                 case MicroscopeAbstraction.ApertureMechanismState.Inserted:
                     if (this.SelectedAperture.Diameter.Equals(this.apertureToUse.Diameter))
                         this.mre.Set();
                     else
                         CallAction("ApertureMechanism.SelectAperture",
-                            (Action) (() => this.apertureMechanism.SelectAperture(
+                            () => this.apertureMechanism.SelectAperture(
                                 this.apertureMechanism.Apertures.First<Common.Omp.Interface.IAperture>(
-                                    (Func<Common.Omp.Interface.IAperture, bool>) (a =>
-                                        a.Name == this.apertureToUse.Name)))));
+                                    a =>
+                                        a.Name == this.apertureToUse.Name)));
                     break;
             }
         }
@@ -135,14 +135,14 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             if (this.ApertureMechanismState == MicroscopeAbstraction.ApertureMechanismState.Disabled)
                 return;
             CallAction("ApertureMechanism.Disable",
-                (Action) (() => this.apertureMechanism.Disable()));
+                () => this.apertureMechanism.Disable());
         }
 
         public LoggingAperture SelectedAperture => new LoggingAperture(CallFunc(nameof(SelectedAperture),
             (() => this.apertureMechanism.SelectedAperture)));
 
         public MicroscopeAbstraction.ApertureMechanismState ApertureMechanismState =>
-            CallFunc(nameof(ApertureMechanismState), (Func<MicroscopeAbstraction.ApertureMechanismState>) (() => (MicroscopeAbstraction.ApertureMechanismState) this.apertureMechanism.State));
+            CallFunc(nameof(ApertureMechanismState), () => (MicroscopeAbstraction.ApertureMechanismState) this.apertureMechanism.State);
 
         /// <summary>
         /// Only C2 events while a selection is pending count. Done is Disabled or Retracted for
@@ -167,7 +167,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
                 }
                 catch (Exception ex)
                 {
-                    Maps.LoggingService.Log.Error((object) this,
+                    Maps.LoggingService.Log.Error(this,
                         "Failed to set C2 aperture to specified diameter.", ex,
                         nameof(ApertureMechanism_ApertureMechanismStateChanged),
                         Array.Empty<object>());

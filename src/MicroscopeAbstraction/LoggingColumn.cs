@@ -18,7 +18,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         internal LoggingColumn(Common.Omp.Interface.IColumn next)
         {
             this.next = next;
-            this.ApertureMechanisms = (IList<LoggingApertureMechanism>) new List<LoggingApertureMechanism>();
+            this.ApertureMechanisms = new List<LoggingApertureMechanism>();
             this.FillApertureMechanisms();
         }
 
@@ -33,7 +33,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 
         public ColumnMode Mode
         {
-            get => CallFunc(nameof(Mode), (Func<ColumnMode>) (() => this.next.Mode));
+            get => CallFunc(nameof(Mode), () => this.next.Mode);
             set => CallAction(nameof(Mode),
                 new Action<ColumnMode>((v => this.next.Mode = v)), value);
         }
@@ -41,14 +41,14 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         public Vector FullScanFieldOfViewAsVector
         {
             get => CallFunc(nameof(FullScanFieldOfViewAsVector),
-                (Func<Vector>) (() => this.next.FullScanFieldOfViewAsVector));
+                () => this.next.FullScanFieldOfViewAsVector);
             set => CallAction(nameof(FullScanFieldOfViewAsVector),
                 new Action<Vector>((v => this.next.FullScanFieldOfViewAsVector = v)), value);
         }
 
         public double ScanRotation
         {
-            get => CallFunc(nameof(ScanRotation), (Func<double>) (() => this.next.ScanRotation));
+            get => CallFunc(nameof(ScanRotation), () => this.next.ScanRotation);
             set => CallAction(nameof(ScanRotation),
                 new Action<double>((v => this.next.ScanRotation = v)), value);
         }
@@ -62,15 +62,15 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         /// Null when the column has no C2 mechanism.
         /// </summary>
         public LoggingApertureMechanism C2ApertureMechanism =>
-            this.ApertureMechanisms.FirstOrDefault<LoggingApertureMechanism>((Func<LoggingApertureMechanism, bool>) (x =>
-                x.Id == ApertureMechanismId.C2));
+            this.ApertureMechanisms.FirstOrDefault<LoggingApertureMechanism>(x =>
+                x.Id == ApertureMechanismId.C2);
 
         private void FillApertureMechanisms()
         {
             this.ApertureMechanisms.Clear();
             foreach (Common.Omp.Interface.IApertureMechanism apertureMechanism in
                      CallFunc("ApertureMechanisms",
-                         (Func<IList<Common.Omp.Interface.IApertureMechanism>>) (() => (IList<Common.Omp.Interface.IApertureMechanism>) this.next.ApertureMechanisms)))
+                         () => this.next.ApertureMechanisms))
             {
                 LoggingApertureMechanism loggingApertureMechanism =
                     new LoggingApertureMechanism(apertureMechanism);
