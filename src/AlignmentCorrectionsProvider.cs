@@ -42,8 +42,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
 
             // The cast to the nullable type makes LastOrDefault return null instead of a default
             // key when nothing qualifies.
-            T? key = availableKeys.LastOrDefault();
-            return key;
+            return availableKeys.LastOrDefault();
         }
 
 

@@ -45,24 +45,21 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         {
             AcquisitionParametersEftem imagingState = tileLayerManager.EftemTileLayerDataCache.GetParameters(layerToAlign);
             var fovContext = new FovContextTemEftem(InstrumentMode.Eftem, imagingState);
-            var magKey = new MagnificationKeyEftem(fovContext.MagnificationMode, fovContext.Magnification);
-            return magKey;
+            return new MagnificationKeyEftem(fovContext.MagnificationMode, fovContext.Magnification);
         }
 
         private MagnificationKeyStem GetMagnificationKeyStem(ITileLayer layerToAlign)
         {
             AcquisitionParametersStem acqParameters = tileLayerManager.StemTileLayerDataCache.GetParameters(layerToAlign);
             var fovContext = new FovContextStem(acqParameters);
-            var magKey = new MagnificationKeyStem(fovContext.MagnificationMode, fovContext.ToStemMagnification());
-            return magKey;
+            return new MagnificationKeyStem(fovContext.MagnificationMode, fovContext.ToStemMagnification());
         }
 
         private MagnificationKeyTem GetMagnificationKeyTem(ITileLayer layerToAlign)
         {
             AcquisitionParametersTem imagingState = tileLayerManager.TemTileLayerDataCache.GetParameters(layerToAlign);
             var fovContext = new FovContextTemEftem(InstrumentMode.Tem, imagingState);
-            var magKey = new MagnificationKeyTem(fovContext.MagnificationMode, fovContext.Magnification);
-            return magKey;
+            return new MagnificationKeyTem(fovContext.MagnificationMode, fovContext.Magnification);
         }
 
 

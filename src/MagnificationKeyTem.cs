@@ -59,8 +59,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // The mode plus four times the value. Overflow wraps silently, which is harmless for a
             // hash. Equal keys always hash alike because both parts come from the fields compared
             // in Equals.
-            var calculatedHashCode = ((Int32)magnificationMode) + magnificationValue * 4;
-            return calculatedHashCode;
+            return ((Int32)magnificationMode) + magnificationValue * 4;
         }
         public static bool operator ==(MagnificationKeyTem a, MagnificationKeyTem b) => a.Equals(b);
         public static bool operator !=(MagnificationKeyTem a, MagnificationKeyTem b) => !a.Equals(b);
