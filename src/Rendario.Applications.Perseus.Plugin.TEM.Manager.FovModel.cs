@@ -531,11 +531,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         {
             // The first template whose mode and preset type both match wins. If none matches, the
             // result is null.
-            var templateId = this.tileSetTemplatesService.Templates.FirstOrDefault(
+            return this.tileSetTemplatesService.Templates.FirstOrDefault(
                 x => InstrumentModeConverter.StringToInstrumentMode(x.Mode) == mode &&
                 (x.PluginParametersObject as IPresetParameters).PresetType == presetType);
-
-            return templateId;
         }
 
         /// <inheritdoc />

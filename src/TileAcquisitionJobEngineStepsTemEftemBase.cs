@@ -86,9 +86,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // Parameters of any other type throw ArgumentException. The tile layer and tile
             // coordinates are not used by the capture itself.
             var acqParamsEftem = acqParams as IAcquisitionParametersTemEftem ?? throw new ArgumentException();
-            var images = AcquireWithDefocus(acqParamsEftem, cancelToken);
-
-            return images;
+            return AcquireWithDefocus(acqParamsEftem, cancelToken);
         }
 
         /// <summary>
@@ -119,8 +117,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             ApplyDefocusIfRequired(acqParams);
             try
             {
-                var images = AcquireWithoutDefocus(acqParams, cancelToken);
-                return images;
+                return AcquireWithoutDefocus(acqParams, cancelToken);
             }
             finally
             {

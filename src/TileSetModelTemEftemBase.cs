@@ -86,9 +86,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 // The tile height in base units times the rows, minus one overlap for each inner
                 // seam. VerticalOverlap is taken as a fraction of the tile height. For example, 3
                 // rows of 10 µm tiles at 0.1 overlap give 30 − 0.1 × 2 × 10 = 28 µm.
-                var totalVfw = this.tileLayer.Rows * this.tileLayer.TileVfw.ToBaseType()
+                return this.tileLayer.Rows * this.tileLayer.TileVfw.ToBaseType()
                     - this.tileLayer.VerticalOverlap * (this.tileLayer.Rows - 1) * this.tileLayer.TileVfw.ToBaseType();
-                return totalVfw;
             }
         }
 
@@ -98,8 +97,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             {
                 // Meters per pixel along the tile width. For example, a 20 µm wide tile at 2048
                 // pixels gives about 9.77 nm.
-                var pixelSizeInMeter = this.tileLayer.TileHfw.Meters / this.tileLayer.TilePixelWidth;
-                return pixelSizeInMeter;
+                return this.tileLayer.TileHfw.Meters / this.tileLayer.TilePixelWidth;
             }
         }
 
@@ -121,8 +119,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 // acquisition for a camera that may not apply.
                 if (!this.instrumentModel.IsInstrumentModeAvailable(this.instrumentMode))
                 {
-                    IEnumerable<ScanResolution> emptyResult = new List<ScanResolution>();
-                    return emptyResult;
+                    return new List<ScanResolution>();
                 }
 
                 return this.acquisition.GetSupportedResolutions(this.Camera.CameraName);
@@ -135,8 +132,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             {
                 if (!this.instrumentModel.IsInstrumentModeAvailable(this.instrumentMode))
                 {
-                    IEnumerable<uint> emptyResult = new List<uint>();
-                    return emptyResult;
+                    return new List<uint>();
                 }
 
                 return this.acquisition.CurrentAvailableSpotSizes;
@@ -149,8 +145,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             {
                 if (!this.instrumentModel.IsInstrumentModeAvailable(this.instrumentMode))
                 {
-                    IEnumerable<MagnificationTem> emptyResult = new List<MagnificationTem>();
-                    return emptyResult;
+                    return new List<MagnificationTem>();
                 }
 
                 return this.acquisition.GetMagnificationsForCamera(this.Camera.CameraName);
@@ -216,8 +211,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 // at most one may be selected at a time.
                 var availableCameraSelected = this.availableCameras.SingleOrDefault(m => m.IsSelected);
                 // Default to unavailable camera, if none available are selected
-                var camera = availableCameraSelected ?? this.unavailableCamera;
-                return camera;
+                return availableCameraSelected ?? this.unavailableCamera;
             }
 
             set

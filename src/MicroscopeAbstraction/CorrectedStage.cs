@@ -120,8 +120,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             double idealY = StagePivotRadius * Math.Sin(angle / StagePivotRadius);
 
             // Z and the A and B tilts are passed through unchanged; only X and Y are corrected.
-            StagePosition idealizedPositionTo = new StagePosition(idealX, idealY, realStagePosition.Z, realStagePosition.A, realStagePosition.B);
-            return idealizedPositionTo;
+            return new StagePosition(idealX, idealY, realStagePosition.Z, realStagePosition.A, realStagePosition.B);
         }
 
         /// <summary>
@@ -147,9 +146,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             // Reapplies the axis angle correction, mirroring the removal in FromStageToOrthogonal.
             double actualY = angle + (maybeHorizontalCenter * Math.Sin(stageAxisCorrection));
 
-            StagePosition realStagePosition = new StagePosition(actualX, actualY, idealizedPosition.Z, idealizedPosition.A, idealizedPosition.B);
-
-            return realStagePosition;
+            return new StagePosition(actualX, actualY, idealizedPosition.Z, idealizedPosition.A, idealizedPosition.B);
         }
 
         internal double GetStagePivotAngle(StagePosition realStagePosition)
@@ -157,9 +154,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             double actualY = realStagePosition.Y;
             // The arc length divided by the radius gives the angle in radians, negated for the
             // field-of-view sign.
-            double stagePivotAngle = - (actualY / StagePivotRadius);
-
-            return stagePivotAngle;
+            return - (actualY / StagePivotRadius);
         }
     }
 }
