@@ -71,9 +71,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         /// </summary>
         public static bool operator ==(AlignmentCorrection a, AlignmentCorrection b)
         {
-            return Decimal.DoubleEqualsWithDelta(a.shiftX, b.shiftX, 1e-12)
-                   && Decimal.DoubleEqualsWithDelta(a.shiftY, b.shiftY, 1e-12)
-                   && Decimal.DoubleEqualsWithDelta(a.rotation, b.rotation, 1e-3);
+            return Decimal.DoubleEqualsWithDelta(a.shiftX, b.shiftX, Precisions.ShiftAccuracy)
+                   && Decimal.DoubleEqualsWithDelta(a.shiftY, b.shiftY, Precisions.ShiftAccuracy)
+                   && Decimal.DoubleEqualsWithDelta(a.rotation, b.rotation, Precisions.RotationalAccuracy);
         }
 
         public static bool operator !=(AlignmentCorrection a, AlignmentCorrection b)

@@ -59,7 +59,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         {
             // Sizes within 1e-12 metres of each other count as equal, so sub-picometre rounding
             // noise does not break equality.
-            return DoubleEqualsWithDelta(lhs.Width.Meters, rhs.Width.Meters, 1e-12) && DoubleEqualsWithDelta(lhs.Height.Meters, rhs.Height.Meters, 1e-12);
+            return DoubleEqualsWithDelta(lhs.Width.Meters, rhs.Width.Meters, Precisions.FieldOfView) && DoubleEqualsWithDelta(lhs.Height.Meters, rhs.Height.Meters, Precisions.FieldOfView);
         }
 
         public static bool operator !=(FieldSize lhs, FieldSize rhs)

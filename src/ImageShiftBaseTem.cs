@@ -31,7 +31,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // Nominal magnifications match within a precision of 1, and the magnification mode
             // must match too; SingleOrDefault throws if two calibrations match.
             var calibratedMagnification = calibrations.GetCalibratedMagnifications(microscopeImagingContext)
-                .SingleOrDefault(m => m.NominalValue.DoubleEqualsWithPrecision(fovContext.Magnification, 1) &&
+                .SingleOrDefault(m => m.NominalValue.DoubleEqualsWithPrecision(fovContext.Magnification, Precisions.NominalMagnification) &&
                                       fovContext.MagnificationMode == OmpConvert.ToMagnificationModeTem(m.OpticalMode, m.OpticalSubMode));
             if (calibratedMagnification == null)
             {

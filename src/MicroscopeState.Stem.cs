@@ -30,11 +30,11 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         {
             var stemState = other as MicroscopeStateStem;
             return base.Equals(stemState) &&
-                SizeFEquals(BeamShift, stemState.BeamShift, 1e-08f) &&
-                Decimal.DoubleEqualsWithDelta(FullScanFieldOfView.X, stemState.FullScanFieldOfView.X, 1e-12) &&
-                Decimal.DoubleEqualsWithDelta(FullScanFieldOfView.Y, stemState.FullScanFieldOfView.Y, 1e-12) &&
+                SizeFEquals(BeamShift, stemState.BeamShift, Precisions.Deflector) &&
+                Decimal.DoubleEqualsWithDelta(FullScanFieldOfView.X, stemState.FullScanFieldOfView.X, Precisions.FieldOfView) &&
+                Decimal.DoubleEqualsWithDelta(FullScanFieldOfView.Y, stemState.FullScanFieldOfView.Y, Precisions.FieldOfView) &&
                 MagnificationModeStem == stemState.MagnificationModeStem &&
-                Decimal.DoubleEqualsWithDelta(ScanRotation, stemState.ScanRotation, 0.001);
+                Decimal.DoubleEqualsWithDelta(ScanRotation, stemState.ScanRotation, Precisions.RotationalAccuracy);
         }
 
         public override string ToString()

@@ -34,11 +34,11 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         {
             var temState = other as MicroscopeStateTem;
             return base.Equals(temState) &&
-                SizeFEquals(ImageBeamShift, temState.ImageBeamShift, 1e-08f) &&
-                SizeFEquals(ImageShift, temState.ImageShift, 1e-08f) &&
+                SizeFEquals(ImageBeamShift, temState.ImageBeamShift, Precisions.Deflector) &&
+                SizeFEquals(ImageShift, temState.ImageShift, Precisions.Deflector) &&
                 CameraName == temState.CameraName &&
                 MagnificationModeTem == temState.MagnificationModeTem &&
-                Decimal.DoubleEqualsWithDelta(Magnification, temState.Magnification, 1.0) &&
+                Decimal.DoubleEqualsWithDelta(Magnification, temState.Magnification, Precisions.NominalMagnification) &&
                 MagnificationIndex == temState.MagnificationIndex;
         }
 

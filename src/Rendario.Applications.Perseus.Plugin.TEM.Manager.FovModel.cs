@@ -329,7 +329,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             // recover from that anyway. Assigning sequence indices to uncalibrated magnifications is an idea.
             CalibratedMagnification calibratedMagnification = calibrations.GetCalibratedMagnifications(context)
                 .SingleOrDefault(m =>
-                    m.NominalValue.DoubleEqualsWithPrecision(fovContext.Magnification, 1) &&
+                    m.NominalValue.DoubleEqualsWithPrecision(fovContext.Magnification, Precisions.NominalMagnification) &&
                     fovContext.MagnificationMode == OmpConvert.ToMagnificationModeTem(m.OpticalMode, m.OpticalSubMode));
             // An uncalibrated magnification is logged and yields null instead of a partial
             // context.

@@ -680,7 +680,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         public void SetMagnification(MagnificationModeTem? magnificationMode, double? magnification)
         {
             if (this.acquisitionParameters.MagnificationMode != magnificationMode
-                || !this.acquisitionParameters.Magnification.DoubleEqualsWithPrecision(magnification, 1))
+                || !this.acquisitionParameters.Magnification.DoubleEqualsWithPrecision(magnification, Precisions.NominalMagnification))
             {
                 // Mode and value are both stored before OnMagnificationChanged runs, because the
                 // field-of-view lookup reads both of them.

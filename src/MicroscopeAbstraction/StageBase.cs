@@ -407,9 +407,9 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
         {
             // The 5e-08 tolerance is 50 nm in meters. Changes in A or B alone are ignored.
             bool stagePositionHasNotChanged =
-                Maps.Common.Types.Decimal.DoubleEqualsWithDelta(newInstrumentPosition.X, RawInstrumentPosition.X, 5e-08) &&
-                Maps.Common.Types.Decimal.DoubleEqualsWithDelta(newInstrumentPosition.Y, RawInstrumentPosition.Y, 5e-08) &&
-                Maps.Common.Types.Decimal.DoubleEqualsWithDelta(newInstrumentPosition.Z, RawInstrumentPosition.Z, 5e-08);
+                Maps.Common.Types.Decimal.DoubleEqualsWithDelta(newInstrumentPosition.X, RawInstrumentPosition.X, Precisions.StagePositionJitter) &&
+                Maps.Common.Types.Decimal.DoubleEqualsWithDelta(newInstrumentPosition.Y, RawInstrumentPosition.Y, Precisions.StagePositionJitter) &&
+                Maps.Common.Types.Decimal.DoubleEqualsWithDelta(newInstrumentPosition.Z, RawInstrumentPosition.Z, Precisions.StagePositionJitter);
 
             return (!stagePositionHasNotChanged);
         }
