@@ -145,7 +145,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 parameters.Resolution = null;
                 parameters.CameraNoiseReduction = false;
                 // Factory Tem templates reset the summed frame count to 4 rather than clearing it.
-                parameters.CameraFramesSummed = 4;
+                parameters.CameraFramesSummed = AcquisitionParametersTem.CameraDefaultFramesSummed;
                 parameters.CameraElectronCounting = false;
                 parameters.CameraAlignIntegratedImage = false;
                 parameters.Magnification = null;

@@ -494,7 +494,7 @@ public class TemTileSetTemplateManager : ITemTileSetTemplateManager
             templateTem.CameraNoiseReduction = false;
             // Factory default for summed frames. Every other camera setting is cleared or switched
             // off.
-            templateTem.CameraFramesSummed = 4;
+            templateTem.CameraFramesSummed = AcquisitionParametersTem.CameraDefaultFramesSummed;
             templateTem.CameraElectronCounting = false;
             templateTem.CameraAlignIntegratedImage = false;
 
