@@ -113,11 +113,11 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             double maybeHorizontalCenter = actualX / Math.Cos(stageAxisCorrection);
             // Removes the axis-angle tilt: the X component along the rotated axis is subtracted
             // from Y, leaving arc length along the pivot circle.
-            double angle = actualY - (maybeHorizontalCenter * Math.Sin(stageAxisCorrection));
+            double arcLength = actualY - (maybeHorizontalCenter * Math.Sin(stageAxisCorrection));
             // Maps the arc length to chord coordinates on the pivot circle. Example with radius 1
             // and arc 0: idealX equals the corrected center and idealY is 0.
-            double idealX = maybeHorizontalCenter + StagePivotRadius * (1.0 - Math.Cos((angle / StagePivotRadius)));
-            double idealY = StagePivotRadius * Math.Sin(angle / StagePivotRadius);
+            double idealX = maybeHorizontalCenter + StagePivotRadius * (1.0 - Math.Cos((arcLength / StagePivotRadius)));
+            double idealY = StagePivotRadius * Math.Sin(arcLength / StagePivotRadius);
 
             // Z and the A and B tilts are passed through unchanged; only X and Y are corrected.
             return new StagePosition(idealX, idealY, realStagePosition.Z, realStagePosition.A, realStagePosition.B);
@@ -135,8 +135,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 
             // Converts chord height back to arc length; this requires |idealY| <=
             // StagePivotRadius.
-            double angle = StagePivotRadius * Math.Asin(idealY / StagePivotRadius);
-            double maybeHorizontalCenter = idealX - StagePivotRadius * (1.0 - Math.Cos(angle / StagePivotRadius));
+            double arcLength = StagePivotRadius * Math.Asin(idealY / StagePivotRadius);
+            double maybeHorizontalCenter = idealX - StagePivotRadius * (1.0 - Math.Cos(arcLength / StagePivotRadius));
 
             // Stage axis angle correction in radians
             double stageAxisCorrection = TemConfiguration.Current.MicroscopeSettings.StageAxisAngleCorrection.Radians;
@@ -144,7 +144,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             // calc canonize position
             double actualX = maybeHorizontalCenter * Math.Cos(stageAxisCorrection);
             // Reapplies the axis angle correction, mirroring the removal in FromStageToOrthogonal.
-            double actualY = angle + (maybeHorizontalCenter * Math.Sin(stageAxisCorrection));
+            double actualY = arcLength + (maybeHorizontalCenter * Math.Sin(stageAxisCorrection));
 
             return new StagePosition(actualX, actualY, idealizedPosition.Z, idealizedPosition.A, idealizedPosition.B);
         }
