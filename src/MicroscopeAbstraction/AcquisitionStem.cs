@@ -414,12 +414,12 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
 
                 // Only the acquisition time is carried over into the new metadata; the rest of the
                 // microscope data is dropped.
-                var qu = new Rendario.Common.Metadata.MetadataQuantified
+                var metadata = new Rendario.Common.Metadata.MetadataQuantified
                 {
                     Acquisition = new Rendario.Common.Metadata.AcquisitionQuantified(image.Value.MicroscopeData.Acquisition.AcquisitionDateTime),
                 };
 
-                rawImageResult.Metadata = qu;
+                rawImageResult.Metadata = metadata;
 
                 imageDictionary.Add(image.Key, rawImageResult);
             }

@@ -625,10 +625,10 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.MicroscopeAbstraction
             var ctx = CreateMicroscopeContextForPhysicalSizes(cameraName, magnificationTem);
             // The angle conversion is evaluated at the origin point of the detector coordinates.
             var oriPt = new PointF(0, 0);
-            var oori = Angle.FromRadians(calibrations.ConvertAngle(ctx, oriPt, CoordinateSystem.OpticalDetector, CoordinateSystem.LogicalImage));
+            var orientation = Angle.FromRadians(calibrations.ConvertAngle(ctx, oriPt, CoordinateSystem.OpticalDetector, CoordinateSystem.LogicalImage));
             // The configured angular offset is added on top of the calibrated detector-to-image
             // angle; the uncalibrated path returns Angle.Empty without that offset.
-            return oori + TemConfiguration.Current.OpticsOrientationAngularOffset;
+            return orientation + TemConfiguration.Current.OpticsOrientationAngularOffset;
         }
 
         private static Angle GetUncalibratedViewOrientation()
