@@ -413,7 +413,6 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
                 else
                     result = new AutoFunctionTaskResult(TaskState.Completed);
 
-                acquisition.SetHealthMonitoringReporting(true);
                 return result;
             }
             catch (TaskStoppedException ex)
@@ -489,7 +488,6 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
                 if (cancellationToken.IsCancellationRequested)
                     taskResult.State = TaskState.Aborted;
 
-                acquisition.SetHealthMonitoringReporting(true);
                 return taskResult;
             }
             catch (TaskStoppedException te)
@@ -571,7 +569,6 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
                     taskResult.State = TaskState.Failed;
                 }
 
-                acquisition.SetHealthMonitoringReporting(true);
                 return taskResult;
             }
             catch (Exception e)
