@@ -131,6 +131,29 @@ namespace Tests
         }
 
         [Fact]
+        public void AHeightTemplateWhoseCameraIsGoneFailsTheSearchWithTheDefocusUndone()
+        {
+            var host = TestHost.Start();
+            var run = new AutoFunctionJobs.AutoFunctionRun(host, InstrumentMode.Tem, 1, 2);
+            run.SetFocusMode("none");
+            run.SetEucentricMode("local");
+            // The default height template asks for a size the camera can't bin to.
+            var template = (IAcquisitionParametersTemEftem)host.Plugin.AutoFunctionsDefaultTemplatesModel
+                .GetSelectedTemplatesForMode(InstrumentMode.Tem).AutoEucentricTemplateSettings.AcquisitionParameters;
+            template.Resolution = new Rendario.Applications.Perseus.Base.Types.ScanResolution(1000, 1000);
+            template.Defocus = -20e-6;
+            double defocusBefore = host.Plugin.Microscope.AcquisitionTem.CurrentFocus;
+
+            run.Acquire();
+
+            Assert.Equal(new[] { "AutoEucentric failed" }, run.Results[0].AutoFunctions);
+            // Undone after the first tile, so the second tile's search applies it again and fails the same way.
+            Assert.Equal(new[] { "AutoEucentric failed" }, run.Results[1].AutoFunctions);
+            Assert.Equal(defocusBefore, host.Plugin.Microscope.AcquisitionTem.CurrentFocus, 9);
+            Assert.Equal(JobState.Finished, run.Job.JobState);
+        }
+
+        [Fact]
         public void IgnoredAutoFunctionErrorsOnlyWarn()
         {
             var host = TestHost.Start();

@@ -481,37 +481,37 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager.AutoFunctions
         }
 
         /// <summary>
-        /// The same result mapping as for focus, but conversion and task creation happen outside
-        /// the try, so errors there reach the caller.
+        /// The same result mapping as for focus: conversion and task creation happen inside the
+        /// try as well, so errors there become a Failed result.
         /// </summary>
         private IAutoFunctionTaskResult PerformTacAutoEucentric(
             IAcquisitionParametersTemEftem acquisitionParameters,
             FovContextTemEftem fovContext,
             CancellationToken cancellationToken)
         {
-            var ompParams = acquisition.ConvertToOmpAcquisitionParameters(acquisitionParameters);
-            var cameraSpecificParameters = acquisition.GetCameraSpecificParameters(acquisitionParameters);
-
-            var aeTask = tacFactory.CreateTemAutoEucentricHeightStageTiltTask(
-                acquisitionParameters,
-                ompParams,
-                acquisition.GetViewSize(fovContext),
-                cameraSpecificParameters);
-
-            var registration = cancellationToken.Register(() => aeTask.Stop());
-
             var autoFunctionTaskResult = new AutoFunctionTaskResult(Maps.Plugins.Interfaces.Services.TaskState.Completed);
-
-            if (aeTask is LoggingTemAutoEucentricHeightStageTiltTask loggingTask)
-            {
-                autoEucentricErrorPosted = false;
-                loggingTask.ExecutionStatusChange += OnAutoEucentricExecutionStatusChanged;
-                loggingTask.NewAutoEucentricImageAvailable += OnNewAutoEucentricImageAvailable;
-                loggingTask.ErrorPosted += OnAutoEucentricErrorPosted;
-            }
 
             try
             {
+                var ompParams = acquisition.ConvertToOmpAcquisitionParameters(acquisitionParameters);
+                var cameraSpecificParameters = acquisition.GetCameraSpecificParameters(acquisitionParameters);
+
+                var aeTask = tacFactory.CreateTemAutoEucentricHeightStageTiltTask(
+                    acquisitionParameters,
+                    ompParams,
+                    acquisition.GetViewSize(fovContext),
+                    cameraSpecificParameters);
+
+                var registration = cancellationToken.Register(() => aeTask.Stop());
+
+                if (aeTask is LoggingTemAutoEucentricHeightStageTiltTask loggingTask)
+                {
+                    autoEucentricErrorPosted = false;
+                    loggingTask.ExecutionStatusChange += OnAutoEucentricExecutionStatusChanged;
+                    loggingTask.NewAutoEucentricImageAvailable += OnNewAutoEucentricImageAvailable;
+                    loggingTask.ErrorPosted += OnAutoEucentricErrorPosted;
+                }
+
                 aeTask.Execute();
                 registration.Dispose();
 
