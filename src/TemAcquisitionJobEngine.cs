@@ -185,13 +185,6 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             temAcquisitionJobEngineSteps.SetNotificationPipeline(notificationPipeline);
             currentJobTimeTracker.SetNotificationPipeline(notificationsService, notificationPipeline);
 
-            acquisitionValidator.Reset();
-
-            acquisitionValidator
-                .CheckInstrumentModeAvailable(instrumentMode)
-                .CheckCorrectInstrumentMode(instrumentMode)
-                .ThrowIfFailed();
-
             // totalTiles starts at int.MaxValue so any progress computed before PrepareTiling
             // counts queued tiles stays near zero instead of dividing by zero.
             completedTiles = 0;
@@ -203,6 +196,13 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             jobStopped = false;
             try
             {
+                acquisitionValidator.Reset();
+
+                acquisitionValidator
+                    .CheckInstrumentModeAvailable(instrumentMode)
+                    .CheckCorrectInstrumentMode(instrumentMode)
+                    .ThrowIfFailed();
+
                 if (CheckPreconditionsWithUserWarnings())
                 {
                     allTilesAcquired = AcquireTilesCore(cancelToken);

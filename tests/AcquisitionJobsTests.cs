@@ -270,6 +270,23 @@ namespace Tests
         }
 
         [Fact]
+        public void TheMicroscopeLeavingTheModeWhileTheJobStartsFailsItWithItsNotificationsClosed()
+        {
+            var host = TestHost.Start();
+            Assert.Equal(JobState.Finished, Run(host, InstrumentMode.Tem, new AcquisitionJobs.AcquisitionOptions(), "1", "1", "0", "0").Job.JobState);
+            // The user switches the microscope to STEM after the director's checks, as the engine starts.
+            var engine = host.Plugin.JobEngines[InstrumentMode.Tem];
+            EventHandler toStem = (s, e) => { if (engine.State == JobState.Starting) ExampleHost.SetMicroscopeMode(InstrumentMode.Stem); };
+            engine.StateChanged += toStem;
+            var result = Run(host, InstrumentMode.Tem, new AcquisitionJobs.AcquisitionOptions(), "1", "1", "0", "0");
+            engine.StateChanged -= toStem;
+
+            Assert.Equal(JobState.Stopped, result.Job.JobState);
+            Assert.Contains(result.DirectorLog, l => l.EndsWith("Microscope is not in the Instrument mode: TEM. Cannot Execute the Job.", StringComparison.Ordinal));
+            Assert.Equal("pipeline closed", host.Services.NotificationsService.Notifications.Last().Message);
+        }
+
+        [Fact]
         public void InterpolatedFocusWithTwoFocusPointsFailsTheJobBeforeAnyTile()
         {
             var host = TestHost.Start();
