@@ -27,6 +27,11 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         private IMicroscope microscope;
 
         /// <summary>
+        /// The column whose valve changes this job follows; a reconnect gives the microscope a new one.
+        /// </summary>
+        private IColumn column;
+
+        /// <summary>
         /// Provides interface for methods required by the Tile layer.
         /// </summary>
         private ITemTileLayerManager tileLayerManager;
@@ -177,7 +182,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             {
                 this.microscope.IsConnectedChanged += this.MicroscopeManager_IsConnectedChanged;
                 this.microscope.InstrumentModeChanged += this.MicroscopeManager_CurrentModeChanged;
-                this.microscope.Column.ColumnValvesStateChanged += this.Column_ColumnValvesStateChanged;
+                this.column = this.microscope.Column;
+                this.column.ColumnValvesStateChanged += this.Column_ColumnValvesStateChanged;
             }
 
             this.DefaultDurationEstimates.DefaultEstimatesUpdated += this.DefaultDurationEstimates_DefaultEstimatesUpdated;
@@ -230,12 +236,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             {
                 this.microscope.IsConnectedChanged -= this.MicroscopeManager_IsConnectedChanged;
                 this.microscope.InstrumentModeChanged -= this.MicroscopeManager_CurrentModeChanged;
-                // The column valves handler is only detached while the microscope reports
-                // connected, although it was attached without that condition.
-                if (this.microscope.IsConnected)
-                {
-                    this.microscope.Column.ColumnValvesStateChanged -= this.Column_ColumnValvesStateChanged;
-                }
+                this.column.ColumnValvesStateChanged -= this.Column_ColumnValvesStateChanged;
             }
 
             this.DefaultDurationEstimates.DefaultEstimatesUpdated -= this.DefaultDurationEstimates_DefaultEstimatesUpdated;

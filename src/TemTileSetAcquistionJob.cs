@@ -23,6 +23,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
     {
         public ITileLayer TileLayer { get; set; }
         private IMicroscope microscope;
+        // The column subscribed to; a reconnect gives the microscope a new one.
+        private IColumn column;
         private ITemTileLayerManager tileLayerManager;
         private IAnalyticsService analyticsService;
         private IJobControlTimeEstimationService jobControlTimeEstimationService;
@@ -128,7 +130,8 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 microscope.IsConnectedChanged += new EventHandler(MicroscopeManager_IsConnectedChanged);
                 microscope.InstrumentModeChanged += new EventHandler(MicroscopeManager_CurrentModeChanged);
                 // microscope.Column must be non-null whenever a microscope is given.
-                microscope.Column.ColumnValvesStateChanged += new EventHandler(Column_ColumnValvesStateChanged);
+                column = microscope.Column;
+                column.ColumnValvesStateChanged += new EventHandler(Column_ColumnValvesStateChanged);
             }
             backgroundTask.BackgroundTaskStarted += BackgroundTask_Started;
             backgroundTask.BackgroundTaskCompleted += BackgroundTask_Completed;
@@ -185,7 +188,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
                 // method, not the wrapper instance.
                 microscope.IsConnectedChanged -= new EventHandler(MicroscopeManager_IsConnectedChanged);
                 microscope.InstrumentModeChanged -= new EventHandler(MicroscopeManager_CurrentModeChanged);
-                microscope.Column.ColumnValvesStateChanged -= new EventHandler(Column_ColumnValvesStateChanged);
+                column.ColumnValvesStateChanged -= new EventHandler(Column_ColumnValvesStateChanged);
             }
             backgroundTask.BackgroundTaskStarted -= BackgroundTask_Started;
             backgroundTask.BackgroundTaskCompleted -= BackgroundTask_Completed;

@@ -179,6 +179,23 @@ namespace Tests
         }
 
         [Fact]
+        public void AJobDisposedWhileDisconnectedNoLongerFollowsTheColumnValves()
+        {
+            var host = TestHost.Start();
+            var microscope = host.Plugin.Microscope;
+            var job = (TemTileSetAcquisitionJob)host.Plugin.JobCreator.CreateJobForTileLayer(host.CreateTileLayer(InstrumentMode.Tem, 1, 1, 0, 0));
+            microscope.Disconnect();
+            job.Dispose();
+            host.Services.TimeEstimationService.UnregisterJobTimeEstimation(job.Guid);
+
+            microscope.Connect();
+            Assert.True(microscope.CloseColumnValves());
+
+            // A state refresh of the job would publish its time estimate again.
+            Assert.Null(host.Services.TimeEstimationService.GetTimeEstimation(job.Guid));
+        }
+
+        [Fact]
         public void WatcherFollowsTheMicroscopeAndMarksTheConnectionLost()
         {
             // The watcher takes the polling interval at the start (1 s unless configured); a
