@@ -217,7 +217,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
             {
                 return this.progress;
             }
-            private set
+            protected set
             {
                 if (this.progress != value)
                 {
@@ -230,7 +230,7 @@ namespace Rendario.Applications.Perseus.Plugin.TEM.Manager
         public string CurrentActivityDescription
         {
             get { return currentActivityDescription; }
-            private set
+            protected set
             {
                 if (currentActivityDescription != value)
                 {
