@@ -131,7 +131,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AHeightTemplateWhoseCameraIsGoneFailsTheSearchWithTheDefocusUndone()
+        public void AHeightTemplateTheCameraCannotBinToFailsTheSearchWithTheDefocusUndone()
         {
             var host = TestHost.Start();
             var run = new AutoFunctionJobs.AutoFunctionRun(host, InstrumentMode.Tem, 1, 2);
